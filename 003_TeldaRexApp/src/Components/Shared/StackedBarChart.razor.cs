@@ -1,0 +1,1 @@
+namespace TeldaRex.App.Components.Shared;

@@ -1,0 +1,11 @@
+namespace TeldaRex.App.Components;
+
+/// <summary>
+/// Holds no members; Execute is empty.
+/// </summary>
+public class _Imports
+{
+    protected void Execute()
+    {
+    }
+}

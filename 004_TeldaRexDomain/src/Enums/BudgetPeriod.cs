@@ -1,0 +1,10 @@
+namespace TeldaRex.Domain.Enums;
+
+public enum BudgetPeriod
+{
+    /// <summary>
+    /// The window a budget amount covers.
+    /// </summary>
+    Monthly = 0,
+    Yearly = 1
+}

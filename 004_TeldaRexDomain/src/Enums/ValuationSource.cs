@@ -1,0 +1,11 @@
+namespace TeldaRex.Domain.Enums;
+
+public enum ValuationSource
+{
+    Manual = 0,
+    PriceApi = 1,
+    /// <summary>
+    /// Statement values come from imported statements.
+    /// </summary>
+    Statement = 2
+}

@@ -1,0 +1,21 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using TeldaRex.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace TeldaRex.Infrastructure.Persistence.Migrations
+{
+    [DbContext(typeof(TeldaRexDbContext))]
+    [Migration("20261109081723_AddBasePaySubCategory")]
+    public partial class AddBasePaySubCategory : Migration
+    {
+        public AddBasePaySubCategory()
+        {
+        }
+    }
+}
+
+#pragma warning restore 612, 618

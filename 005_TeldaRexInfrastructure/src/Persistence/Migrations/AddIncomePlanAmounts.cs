@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace TeldaRex.Infrastructure.Persistence.Migrations;
+
+/// <inheritdoc />
+public partial class AddIncomePlanAmounts : Migration
+{
+}

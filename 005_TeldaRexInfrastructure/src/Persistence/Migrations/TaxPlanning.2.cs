@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace TeldaRex.Infrastructure.Persistence.Migrations
+{
+    /// <inheritdoc />
+    public partial class TaxPlanning : Migration
+    {
+    }
+}
