@@ -22,5 +22,7 @@ public enum InsuranceCategory
     Motor = 12,
     Home = 13,
     Travel = 14,
-    Other = 15
+    Other = 15,
+    SuperTopUp = 16,
+    TermRider = 17
 }

@@ -10,31 +10,31 @@ public static class InsuranceCategoryExtensions
     /// benefit. Protection and indemnity plans return nothing on their own, which is exactly why a
     /// sales charge is more damaging on them.</summary>
     public static bool HasCashValue(this InsuranceCategory c) => c is
-        InsuranceCategory.Whole or InsuranceCategory.Endowment or InsuranceCategory.MoneyBack
-            or InsuranceCategory.WholeLifeParticipating or InsuranceCategory.NewPensionSystem or InsuranceCategory.Ulip;
+        InsuranceCategory.WholeLife or InsuranceCategory.Endowment or InsuranceCategory.MoneyBack
+            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip;
 
     /// <summary>True when the cover is renewed term after term: health, top-up, accident and rider
     /// policies.</summary>
     public static bool IsRenewable(this InsuranceCategory c) => c is
-        InsuranceCategory.Health or InsuranceCategory.HealthComprehensive
-            or InsuranceCategory.HealthSenior or InsuranceCategory.HealthCritical
+        InsuranceCategory.Health or InsuranceCategory.HealthFamilyFloater
+            or InsuranceCategory.CriticalIllness
             or InsuranceCategory.SuperTopUp or InsuranceCategory.PersonalAccident
             or InsuranceCategory.TermRider;
 
     /// <summary>True when the plan has a fixed term and pays a lump sum when it ends.</summary>
     public static bool HasMaturity(this InsuranceCategory c) => c is
-        InsuranceCategory.Whole or InsuranceCategory.Endowment or InsuranceCategory.MoneyBack
-            or InsuranceCategory.WholeLifeParticipating or InsuranceCategory.NewPensionSystem or InsuranceCategory.Ulip;
+        InsuranceCategory.WholeLife or InsuranceCategory.Endowment or InsuranceCategory.MoneyBack
+            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip;
 
     /// <summary>True for life cover: term insurance and every plan with a cash value.</summary>
     public static bool IsLife(this InsuranceCategory c) => c is
-        InsuranceCategory.Term or InsuranceCategory.Whole or InsuranceCategory.Endowment
-            or InsuranceCategory.MoneyBack or InsuranceCategory.WholeLifeParticipating
-            or InsuranceCategory.NewPensionSystem or InsuranceCategory.Ulip;
+        InsuranceCategory.Term or InsuranceCategory.WholeLife or InsuranceCategory.Endowment
+            or InsuranceCategory.MoneyBack
+            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip;
 
     /// <summary>True when the cover pays medical bills rather than a sum on death — the only categories
     /// whose worth is measured in claims paid rather than in what remains if someone dies early.</summary>
     public static bool IsHealth(this InsuranceCategory c) => c is
-        InsuranceCategory.Health or InsuranceCategory.HealthComprehensive
-            or InsuranceCategory.HealthSenior or InsuranceCategory.HealthCritical;
+        InsuranceCategory.Health or InsuranceCategory.HealthFamilyFloater
+            or InsuranceCategory.CriticalIllness;
 }

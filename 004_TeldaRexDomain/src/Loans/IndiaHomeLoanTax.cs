@@ -100,9 +100,9 @@ public static class IndiaHomeLoanTax
                 var section80C = decimal.Round(section80CPool * share, 2);
                 return new BorrowerDeduction(
                     b.PersonId, b.Name, b.SharePercent,
-                    Interest: decimal.Round(interest * share, 2),
+                    InterestShare: decimal.Round(interest * share, 2),
                     Section24: input.SelfOccupied ? Math.Min(section24, interestCap) : section24,
-                    Principal: decimal.Round(principal * share, 2),
+                    PrincipalShare: decimal.Round(principal * share, 2),
                     Section80C: Math.Min(section80C, Section80CCap));
             }).ToList();
 

@@ -55,7 +55,7 @@ public static class LoanReplay
         // explicit start (event before spec), else the payment date after full disbursement, else
         // none.
         DateOnly? emiStart =
-            spec.Repayment != RepaymentPolicy.PreEmi ? paymentFloor
+            spec.Repayment != RepaymentPolicy.PreEmiThenEmi ? paymentFloor
             : startDate is not null ? AlignToPaymentDate(startDate.Value, spec.PaymentDay)
             : sanctionDate is not null ? NextPaymentDate(sanctionDate.Value, spec.PaymentDay)
             : null;
@@ -165,7 +165,7 @@ public static class LoanReplay
 
             // Only Pre-EMI loans have a Pre-EMI phase. It ends with the period whose closing date
             // reaches the EMI start.
-            var phase = spec.Repayment != RepaymentPolicy.PreEmi
+            var phase = spec.Repayment != RepaymentPolicy.PreEmiThenEmi
                 || (emiStart is not null && to >= emiStart.Value)
                     ? RepaymentPhase.Emi : RepaymentPhase.PreEmi;
 

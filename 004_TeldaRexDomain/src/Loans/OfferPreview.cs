@@ -115,7 +115,7 @@ public sealed record OfferPreview(
 
         var lastRelease = ordered[^1].Date;
         // Every period outside the pre-EMI phase; its count is the instalment count reported.
-        var tenure = schedule.Periods.Where(p => p.Phase is not LoanPhase.PreEmi).ToList();
+        var tenure = schedule.Periods.Where(p => p.Phase is not RepaymentPhase.PreEmi).ToList();
 
         // The first instalment charged on or after the last release: the instalment in force once the loan
         // has reached its full size. Falls back to the latest charged instalment, then to the replay's own
@@ -127,7 +127,7 @@ public sealed record OfferPreview(
 
         // Every pre-EMI period that asked for a payment, in date order.
         var preEmi = schedule.Periods
-            .Where(p => p.Phase is LoanPhase.PreEmi && p.Payment > 0)
+            .Where(p => p.Phase is RepaymentPhase.PreEmi && p.Payment > 0)
             .Select(p => new PreEmiMonth(p.To, p.Payment, p.Closing))
             .ToList();
 
@@ -183,7 +183,7 @@ public sealed record OfferPreview(
                 var shifted = LoanReplay.Run(spec with { AnnualRatePercent = spec.AnnualRatePercent + d }, events);
                 // The same settled-instalment rule as the main EMI, without the middle fallback to
                 // the latest instalment.
-                var settled = shifted.Periods.FirstOrDefault(p => p.Phase is not LoanPhase.PreEmi && p.From >= lastRelease);
+                var settled = shifted.Periods.FirstOrDefault(p => p.Phase is not RepaymentPhase.PreEmi && p.From >= lastRelease);
                 return new RateSensitivity(
                     d,
                     spec.AnnualRatePercent + d,

@@ -8,5 +8,6 @@ public enum InsightTone
     /// <summary>
     /// Act is the most urgent tone.
     /// </summary>
-    Act
+    Act,
+    Neutral
 }
