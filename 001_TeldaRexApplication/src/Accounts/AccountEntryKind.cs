@@ -17,11 +17,3 @@ public enum AccountEntryKind
     EmiInterest,
 }
 
-/// <summary>The shape an account's entries take.</summary>
-public enum EntryForm
-{
-    Cash,
-    Trade,
-    Metal,
-    Balance,
-}

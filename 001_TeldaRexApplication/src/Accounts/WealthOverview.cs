@@ -15,6 +15,9 @@ public enum WealthGroupKind
     OtherAssets,
 }
 
+/// <summary>One card on the Wealth page: the group, its value and how many accounts it holds.</summary>
+public sealed record WealthGroup(WealthGroupKind Kind, decimal Value, int Accounts);
+
 /// <summary>
 /// Own and Owe are both non-negative and always satisfy Own − Owe = NetWorth, because Own is
 /// derived from NetWorth plus Owe.

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using TeldaRex.Application.Accounts;
 using TeldaRex.Application.Common;
-using TeldaRex.Application.Reports;
-using TeldaRex.Contracts.Dtos;
 using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Application.Assistant;

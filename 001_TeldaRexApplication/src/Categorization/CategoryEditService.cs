@@ -3,7 +3,6 @@ using TeldaRex.Application.Common;
 using TeldaRex.Application.Ingestion;
 using TeldaRex.Domain.Entities;
 using TeldaRex.Domain.Enums;
-using TeldaRex.Domain.Extensions;
 
 namespace TeldaRex.Application.Categorization;
 

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using TeldaRex.Application.Common;
-using TeldaRex.Application.Contracts.Categorization;
 using TeldaRex.Application.Ingestion;
 using TeldaRex.Domain.Entities;
 using TeldaRex.Domain.Enums;

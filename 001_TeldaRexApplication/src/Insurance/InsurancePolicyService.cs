@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using TeldaRex.Application.Common;
-using TeldaRex.Application.Interfaces;
 using TeldaRex.Application.Notifications;
 using TeldaRex.Domain.Entities;
 using TeldaRex.Domain.Enums;

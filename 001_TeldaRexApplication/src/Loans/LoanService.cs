@@ -93,7 +93,7 @@ public sealed class LoanService(
         return new LoanDetail(Summarise(loan, events, today), ToInput(loan), ToTermsInput(loan.Terms), schedule, eventViews, demands, bills, shares);
     }
 
-    public async Task<IReadOnlyList<(Guid Id, string Lender)>> ListLendersAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<(Guid Id, string Name)>> ListLendersAsync(CancellationToken ct = default)
         => (await db.Institutions.Where(i => i.Kind == InstitutionKind.Lender || i.Kind == InstitutionKind.Other)
                 .OrderBy(i => i.DisplayName).Select(i => new { i.Id, i.DisplayName }).ToListAsync(ct))
             .Select(i => (i.Id, i.DisplayName)).ToList();

@@ -13,7 +13,7 @@ public sealed record OfferInput(
     decimal AnnualRatePercent,
     int TenureMonths,
     TeldaRex.Domain.Enums.RateType RateType = TeldaRex.Domain.Enums.RateType.Fixed,
-    TeldaRex.Domain.Loans.RepaymentPolicy Repayment = TeldaRex.Domain.Loans.RepaymentPolicy.Emi,
+    TeldaRex.Domain.Loans.RepaymentPolicy Repayment = TeldaRex.Domain.Loans.RepaymentPolicy.FullEmi,
     string? Benchmark = null,
     decimal? SpreadPercent = null,
     decimal ProcessingFee = 0,

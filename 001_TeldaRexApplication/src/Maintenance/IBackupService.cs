@@ -1,4 +1,3 @@
-using TeldaRex.Domain.Errors;
 
 namespace TeldaRex.Application.Maintenance;
 

@@ -10,18 +10,6 @@ namespace TeldaRex.Application.Members;
 /// </summary>
 public sealed record MemberView(Guid Id, string DisplayName, RelationshipType Relationship);
 
-public interface IMemberService
-{
-    Task<IReadOnlyList<MemberView>> ListAsync(Guid householdId, CancellationToken ct = default);
-
-    Task<Guid> CreateAsync(Guid householdId, string displayName, RelationshipType relationship, CancellationToken ct = default);
-
-    Task UpdateAsync(Guid householdId, Guid memberId, string displayName, RelationshipType relationship, CancellationToken ct = default);
-
-    /// <summary>Removes a person; refused while they still hold accounts.</summary>
-    Task<bool> DeleteAsync(Guid householdId, Guid memberId, CancellationToken ct = default);
-}
-
 public sealed class MemberService : IMemberService
 {
     private readonly ITeldaRexDbContext _db;

@@ -1,5 +1,3 @@
-using TeldaRex.Application.Contracts;
-using TeldaRex.Application.Messaging;
 using TeldaRex.Domain.Entities;
 
 namespace TeldaRex.Application.StockPlans;

@@ -1,5 +1,3 @@
-using TeldaRex.Contracts.Dto;
-using TeldaRex.Contracts.Enums;
 using TeldaRex.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 

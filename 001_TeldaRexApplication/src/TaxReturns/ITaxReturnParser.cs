@@ -1,4 +1,3 @@
-using TeldaRex.Application.Contracts.Family;
 
 namespace TeldaRex.Application.TaxReturns;
 

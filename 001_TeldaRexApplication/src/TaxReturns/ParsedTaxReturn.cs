@@ -52,3 +52,6 @@ public sealed record ParsedTaxReturn(
     IReadOnlyList<ParsedDeduction> Deductions,
 
     string RawJson);
+
+/// <summary>One Chapter VI-A deduction claimed in the return: its section label and amount.</summary>
+public sealed record ParsedDeduction(string Section, decimal Amount);

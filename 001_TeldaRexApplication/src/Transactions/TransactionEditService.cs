@@ -1,11 +1,5 @@
 namespace TeldaRex.Application.Transactions;
 
-/// <summary>Which underlying table a ledger entry is edited in.</summary>
-public enum LedgerSource { BankRow, Transaction }
-
-/// <summary>Whether the underlying entry is a spending line, an income line or an investment deal.</summary>
-public enum LedgerEditKind { Expense, Income, Investment }
-
 /// <summary>
 /// A row in the ledger as the Edit screen sees it: source pair (source + Id), kind, owner display name, the
 /// transaction date, amount, description, category and note, plus an optional label for the kind. Also

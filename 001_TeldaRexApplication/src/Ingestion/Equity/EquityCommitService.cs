@@ -14,18 +14,6 @@ using TeldaRex.Application.StockPlans;
 
 namespace TeldaRex.Application.Ingestion.Equity;
 
-public interface IEquityCommitService
-{
-    Task<EquityCommitReport> CommitAsync(Guid householdId, Guid accountId, ExtractedPortfolioStatement statement, CancellationToken ct = default, Guid? importId = null);
-    /// <summary>Adds a single trade by hand (INR-first: when no FX rate is supplied,
-    /// FX is resolved from the price service).</summary>
-    Task<Guid> AddTradeAsync(Guid householdId, Guid accountId, string symbol, string? name, string? isin,
-        string currency, DateOnly tradeDate, TradeType type, decimal quantity, decimal price, decimal fees,
-        decimal? fxRateToInr, Domain.Enums.SecurityKind kind = Domain.Enums.SecurityKind.Shares,
-        CancellationToken ct = default, string? closesLotId = null, Domain.Enums.LotRelief relief = Domain.Enums.LotRelief.None,
-        string? note = null);
-}
-
 /// <summary>
 /// Writes an extracted stock/ESPP statement into the (equity) account. Idempotent: a
 /// re-run skips trades already recorded (same security + date + type + quantity + price) and
@@ -106,7 +94,7 @@ public sealed class EquityCommitService : IEquityCommitService
                     Symbol   = t.Symbol ?? t.Isin ?? t.SecurityName ?? "UNKNOWN",
                     Name     = t.SecurityName ?? t.Symbol ?? t.Isin ?? "Unknown security",
                     Isin     = t.Isin,
-                    Kind     = Domain.Enums.SecurityKind.Shares,
+                    Kind     = Domain.Enums.SecurityKind.Equity,
                     Currency = t.Currency,
                 };
                 _db.Securities.Add(sec);
@@ -176,8 +164,8 @@ public sealed class EquityCommitService : IEquityCommitService
     /// </summary>
     public async Task<Guid> AddTradeAsync(Guid householdId, Guid accountId, string symbol, string? name, string? isin,
         string currency, DateOnly tradeDate, TradeType type, decimal quantity, decimal price, decimal fees,
-        decimal? fxRateToInr, Domain.Enums.SecurityKind kind = Domain.Enums.SecurityKind.Shares, CancellationToken ct = default,
-        string? closesLotId = null, Domain.Enums.LotRelief relief = Domain.Enums.LotRelief.None, string? note = null)
+        decimal? fxRateToInr, Domain.Enums.SecurityKind kind = Domain.Enums.SecurityKind.Equity, CancellationToken ct = default,
+        string? closesLotId = null, Domain.Enums.LotRelief relief = Domain.Enums.LotRelief.Fifo, string? note = null)
     {
         if (await _db.Accounts.FirstOrDefaultAsync(a => a.Id == accountId, ct) is null)
             throw new InvalidOperationException($"Account {accountId} not found.");

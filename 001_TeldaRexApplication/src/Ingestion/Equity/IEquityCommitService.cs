@@ -37,7 +37,7 @@ public interface IEquityCommitService
         decimal price,
         decimal fees,
         decimal? fxRateToInr,
-        SecurityKind kind = SecurityKind.Stock,
+        SecurityKind kind = SecurityKind.Equity,
         CancellationToken ct = default,
         string? closesLotId = null,
         LotRelief relief = LotRelief.Fifo,
