@@ -86,7 +86,7 @@ public static class BudgetAdvice
 					(l.CategoryId is { } id ? committed.GetValueOrDefault(
 						id) : 0m)))
 			.Where(d => d.given > 0)
-			.OrderBy(d => d.line.Necessity == CategoryNecessity.Essential ? 1 : 0)
+			.OrderBy(d => d.line.Necessity == CategoryNecessity.Need ? 1 : 0)
 			.ThenByDescending(d => d.given)
 			.FirstOrDefault();
 

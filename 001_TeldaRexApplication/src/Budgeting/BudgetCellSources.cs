@@ -9,10 +9,10 @@ public static class BudgetCellSources
 {
 	/// <summary>
 	///     A cell that is already planned for, rather than one that is still open
-	///     to be set. A rollover funds the month it falls in, whether by the
-	///     carry or by what the envelope was overdrawn, so neither can be undone
-	///     by typing over the figure.
+	///     to be set. A loan's schedule or a policy's premium funds the month it
+	///     falls in, so the figure travels with that schedule rather than being a
+	///     plan of the member's own.
 	/// </summary>
 	public static bool IsPlannedFor(this BudgetCellSource source) =>
-		source is BudgetCellSource.Rollover or BudgetCellSource.ExceptionRollover;
+		source is BudgetCellSource.Schedule or BudgetCellSource.Premium;
 }

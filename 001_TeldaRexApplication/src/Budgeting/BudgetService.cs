@@ -166,7 +166,7 @@ public sealed class BudgetService(ITeldaRexDbContext db, ILoanService? loans = n
         {
             // Steps back from the current window's first day. For a month with i = 2 and a start
             // of 1 Mar, this gives 1 Jan, and Window widens that to all of January.
-            var back = period == BudgetPeriod.Year ? start.AddYears(-i) : start.AddMonths(-i);
+            var back = period == BudgetPeriod.Yearly ? start.AddYears(-i) : start.AddMonths(-i);
             windows.Add(Window(period, back, yearStart));
         }
 
@@ -647,7 +647,7 @@ public sealed class BudgetService(ITeldaRexDbContext db, ILoanService? loans = n
 
     /// <summary>
     /// Moves a household's legacy budget rows into the monthly plan, once. A
-    /// <see cref="BudgetPeriod.Month"/> row carries over as is; a <see cref="BudgetPeriod.Year"/>
+    /// <see cref="BudgetPeriod.Monthly"/> row carries over as is; a <see cref="BudgetPeriod.Yearly"/>
     /// row becomes a twelfth of its figure, rounded to the nearest hundred. Either becomes a
     /// standing from the month of the household's first transaction, or this month when there
     /// is none.
@@ -675,8 +675,8 @@ public sealed class BudgetService(ITeldaRexDbContext db, ILoanService? loans = n
         {
             if (categoriesWithStanding.Contains(group.Key)) continue;
             // A monthly row wins over a yearly one for the same category.
-            var amount = group.FirstOrDefault(b => b.Period == BudgetPeriod.Month)?.Amount
-                ?? (group.FirstOrDefault(b => b.Period == BudgetPeriod.Year)?.Amount is { } yearly
+            var amount = group.FirstOrDefault(b => b.Period == BudgetPeriod.Monthly)?.Amount
+                ?? (group.FirstOrDefault(b => b.Period == BudgetPeriod.Yearly)?.Amount is { } yearly
                     ? Math.Round(yearly / 12m / 100m, MidpointRounding.AwayFromZero) * 100m
                     : 0m);
             // A zero result, or a row with nothing usable, creates no standing.
@@ -706,7 +706,7 @@ public sealed class BudgetService(ITeldaRexDbContext db, ILoanService? loans = n
         BudgetPeriod period, DateOnly? anchor, BudgetYearStart yearStart)
     {
         var a = anchor ?? DateOnly.FromDateTime(DateTime.Today);
-        if (period == BudgetPeriod.Year)
+        if (period == BudgetPeriod.Yearly)
         {
             var months = BudgetResolver.YearOf(a, yearStart);
             var start = months[0];

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using TeldaRex.Application.Categorization;
 using TeldaRex.Application.Common;
 using TeldaRex.Domain.Entities;
+using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Application.Budgeting;
 
@@ -36,7 +37,7 @@ public sealed class SubscriptionService(ITeldaRexDbContext db) : ISubscriptionSe
             where t.HouseholdId == householdId
                 && t.PostedDate >= since && t.PostedDate <= now
                 && t.Amount < 0
-                && t.Type != TransactionType.TransferSettlement
+                && t.Type != TransactionType.Transfer
                 && a.Type != AccountType.CreditCardSweep
             orderby t.PostedDate
             select new

@@ -46,11 +46,11 @@ public sealed class CategoryEditService(ITeldaRexDbContext db) : ICategoryEditSe
         tx.CategoryId = categoryId;
         // Clearing the category marks the row Uncategorized rather than Manual, so it can still be
         // picked up by a later bulk edit.
-        tx.CategorySource = categoryId is null ? CategorySource.Uncategorized : CategorySource.Manual;
+        tx.CategorySource = categoryId is null ? CategorySource.None : CategorySource.Manual;
         // Set before the match key is chosen, since merchant scope matches on this stored value.
         tx.MerchantKey ??= MerchantKey.From(tx.Description);
 
-        if (scope == CategoryMatchScope.None)
+        if (scope == CategoryMatchScope.OnlyThis)
         {
             await db.SaveChangesAsync(ct);
             return new CategoryEditResult(Updated: 1, SkippedManual: 0, RuleSaved: false);
@@ -58,7 +58,7 @@ public sealed class CategoryEditService(ITeldaRexDbContext db) : ICategoryEditSe
 
         // Match and store with the same shape — recomputing the hash at read time instead would force
         // every past transaction onto a new normalisation in order to find the old ones.
-        var matchKey = scope == CategoryMatchScope.Exact
+        var matchKey = scope == CategoryMatchScope.ExactDescription
             ? TransactionDeduplicator.NormalizeDescription(tx.Description)
             : tx.MerchantKey;
 
@@ -76,7 +76,7 @@ public sealed class CategoryEditService(ITeldaRexDbContext db) : ICategoryEditSe
             other.CategoryId = categoryId;
             // Siblings are marked Rule, not Manual, so a later bulk edit can still change them,
             // while the transaction the user picked stays Manual.
-            other.CategorySource = categoryId is null ? CategorySource.Uncategorized : CategorySource.Rule;
+            other.CategorySource = categoryId is null ? CategorySource.None : CategorySource.Rule;
         }
 
         // The rule is staged before the single save, so sibling updates and the rule are written
@@ -135,7 +135,7 @@ public sealed class CategoryEditService(ITeldaRexDbContext db) : ICategoryEditSe
     {
         // Household filter comes first so a bulk edit never reaches another household's rows.
         var query = source.Where(t => t.HouseholdId == householdId && t.Id != excludeId);
-        return scope == CategoryMatchScope.Exact
+        return scope == CategoryMatchScope.ExactDescription
             ? query.Where(t => t.NormalizedDescriptionHash == tx.NormalizedDescriptionHash)
             : query.Where(t => t.MerchantKey == matchKey);
     }

@@ -67,17 +67,17 @@ public static class DefaultCategories
     /// </summary>
     public static string LoanLabel(LoanKind kind) => kind switch
     {
-        LoanKind.HomeLoan          => "Home loan",
-        LoanKind.HomeLoanTopUp     => "Top-up loan",
+        LoanKind.Home              => "Home loan",
+        LoanKind.TopUp             => "Top-up loan",
         LoanKind.LoanAgainstProperty => "Loan against property",
-        LoanKind.CarLoan           => "Car loan",
-        LoanKind.PersonalLoan      => "Personal loan",
-        LoanKind.EducationLoan     => "Education loan",
+        LoanKind.Car               => "Car loan",
+        LoanKind.Personal          => "Personal loan",
+        LoanKind.Education         => "Education loan",
         _                          => "Other loan",
     };
 
     /// <summary>
-    /// For example HomeLoan gives "Home loan · EMI"; the Loans sub-categories in the tree are built
+    /// For example Home gives "Home loan · EMI"; the Loans sub-categories in the tree are built
     /// through this, so the label and the seeded name cannot drift apart.
     /// </summary>
     public static string EmiCategory(LoanKind kind) => LoanLabel(kind) + " · EMI";
@@ -194,10 +194,10 @@ public static class DefaultCategories
             S("Other insurance")),
 
         E(LoansCategory, "landmark", Need,
-            S(EmiCategory(LoanKind.HomeLoan)),
-            S(PrincipalCategory(LoanKind.HomeLoan), Want),
-            S(EmiCategory(LoanKind.CarLoan)),
-            S(PrincipalCategory(LoanKind.CarLoan), Want),
+            S(EmiCategory(LoanKind.Home)),
+            S(PrincipalCategory(LoanKind.Home), Want),
+            S(EmiCategory(LoanKind.Car)),
+            S(PrincipalCategory(LoanKind.Car), Want),
             S("Loan charges")),
 
         E("Taxes", "file-text", Need,

@@ -68,9 +68,9 @@ public sealed class TransactionCategorizer : ITransactionCategorizer
             .Select(r => new { r.Scope, r.MatchKey, r.CategoryId })
             .ToListAsync(ct);
         // ToDictionary throws if two rules in the same scope share a MatchKey.
-        var normalizedRules = rules.Where(r => r.Scope == CategoryMatchScope.NormalizedDescription)
+        var normalizedRules = rules.Where(r => r.Scope == CategoryMatchScope.ExactDescription)
             .ToDictionary(r => r.MatchKey, r => r.CategoryId, StringComparer.Ordinal);
-        var merchantRules = rules.Where(r => r.Scope == CategoryMatchScope.MerchantKey)
+        var merchantRules = rules.Where(r => r.Scope == CategoryMatchScope.Merchant)
             .ToDictionary(r => r.MatchKey, r => r.CategoryId, StringComparer.Ordinal);
         // Description rules run before merchant rules, so an exact-description rule beats a
         // broader merchant rule for the same transaction.
@@ -105,7 +105,7 @@ public sealed class TransactionCategorizer : ITransactionCategorizer
                 var verdicts = await ai.CategorizeAsync(merchants, cats.Select(c => c.Name).ToList(), examples, ct);
                 pending = Assign(pending, found, u =>
                     verdicts.TryGetValue(u.Merchant, out var name) && idByName.TryGetValue(name, out var id) ? (Guid?)id : null,
-                    CategorySource.Llm);
+                    CategorySource.Ai);
             }
             catch
             {

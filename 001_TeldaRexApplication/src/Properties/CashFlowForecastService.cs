@@ -28,7 +28,7 @@ public sealed class CashFlowForecastService : ICashFlowForecastService
         // 1. Known payments — demands, known because the builder already raised them.
         items.AddRange((await _db.BuilderDemands
             .Include(d => d.Milestone).Include(d => d.Property)
-            .Where(d => d.HouseholdId == householdId && (d.Status == BuilderDemandStatus.Raised || d.Status == BuilderDemandStatus.Partial))
+            .Where(d => d.HouseholdId == householdId && (d.Status == DemandStatus.Open || d.Status == DemandStatus.PartlyPaid))
             .Select(d => new
             {
                 d.PropertyId,
@@ -48,11 +48,11 @@ public sealed class CashFlowForecastService : ICashFlowForecastService
         // so the same call is not counted as both a demand and an expected stage. A cancelled
         // demand puts its milestone back into the forecast.
         var demanded = (await _db.BuilderDemands
-            .Where(d => d.HouseholdId == householdId && d.Status != BuilderDemandStatus.Cancelled && d.MilestoneId != null)
+            .Where(d => d.HouseholdId == householdId && d.Status != DemandStatus.Cancelled && d.MilestoneId != null)
             .Select(d => d.MilestoneId!.Value)
             .ToListAsync(ct)).ToHashSet();
         foreach (var p in plans.Where(p => p.Property is not null))
-            foreach (var m in p.Milestones.Where(m => m.Status != MilestoneStatus.Completed && !demanded.Contains(m.Id) && m.ExpectedDate is not null && m.ExpectedDate <= end))
+            foreach (var m in p.Milestones.Where(m => m.Status != MilestoneStatus.Paid && !demanded.Contains(m.Id) && m.ExpectedDate is not null && m.ExpectedDate <= end))
             {
                 var pre = PaymentPlanValidator.AmountOf(new PlanRow(m.Order, m.Name, m.Percent, m.Amount, m.GstApplicable, m.ExpectedDate), p.Property!.AgreementValue);
                 var gross = pre + (m.GstApplicable ? PaymentPlanValidator.GstOn(pre, p.GstPercent) : 0m);
@@ -62,7 +62,7 @@ public sealed class CashFlowForecastService : ICashFlowForecastService
             }
 
         // 3. Loan instalments — the EMI and any Pre-EMI interest, on the month the cycle covers.
-        foreach (var id in await _db.Loans.Where(l => l.HouseholdId == householdId && l.Status != LoanEventStatus.Closed && l.Status != LoanEventStatus.WrittenOff).OrderBy(l => l.Id).Select(l => l.Id).ToListAsync(ct))
+        foreach (var id in await _db.Loans.Where(l => l.HouseholdId == householdId && l.Status != LoanStatus.Closed && l.Status != LoanStatus.Foreclosed).OrderBy(l => l.Id).Select(l => l.Id).ToListAsync(ct))
         {
             var detail = await _loans.GetAsync(householdId, id, today, ct);
             if (detail is null)
@@ -70,12 +70,12 @@ public sealed class CashFlowForecastService : ICashFlowForecastService
             // Loan periods are placed by the end date of the cycle they cover, and only cycles
             // ending inside the window count, so a period ending before the first of this month is
             // left out even when it is still due.
-            items.AddRange(detail.Schedule.Periods.Where(p => p.Status == LoanEventStatus.Due && p.Payment > 0m && p.To >= first && p.To <= end)
+            items.AddRange(detail.Schedule.Periods.Where(p => p.Status == LoanEventStatus.Planned && p.Payment > 0m && p.To >= first && p.To <= end)
                 .Select(p => new ForecastItem(Land(p.To, today), ForecastKind.Instalment, (p.Phase == RepaymentPhase.PreEmi ? "Pre-EMI" : "EMI") + " · " + detail.Summary.Name, p.Payment, detail.Summary.PropertyId, id, false)));
         }
 
         // 4. Property outflows — active recurring bills tied to a property but not to a loan.
-        foreach (var s in await _db.ScheduledTransactions.Where(s => s.HouseholdId == householdId && s.PropertyId != null && s.LoanId == null && s.Status == ScheduledStatus.Active).ToListAsync(ct))
+        foreach (var s in await _db.ScheduledTransactions.Where(s => s.HouseholdId == householdId && s.PropertyId != null && s.LoanId == null && s.Status == ScheduledTransactionStatus.Pending).ToListAsync(ct))
         {
             var d = s.DueDate;
             // The 400-step cap bounds the loop for a far-past start date; a weekly bill has at
@@ -85,7 +85,7 @@ public sealed class CashFlowForecastService : ICashFlowForecastService
                 // Occurrences before today all land on today, so a weekly bill that started long
                 // ago piles every missed occurrence into the current month.
                 items.Add(new ForecastItem(Land(d, today), ForecastKind.PropertyBill, s.Description, Math.Abs(s.Amount), s.PropertyId, null, false));
-                if (s.Frequency == ScheduleFrequency.Once) break;
+                if (s.Frequency == ScheduleFrequency.OneOff) break;
                 d = Next(s.Frequency, d);
             }
         }

@@ -20,9 +20,9 @@ public sealed record DemandView(Guid Id, Guid? MilestoneId, string? MilestoneNam
     /// Outstanding 0.
     /// </summary>
     public decimal Outstanding => Math.Max(0m, Total - Paid);
-    public bool IsOpen => Status is DemandStatus.Received or DemandStatus.PartiallyPaid;
+    public bool IsOpen => Status is DemandStatus.Open or DemandStatus.PartlyPaid;
     /// <summary>
-    /// Only Received or PartiallyPaid demands can be overdue, and only once today is strictly past
+    /// Only Open or PartlyPaid demands can be overdue, and only once today is strictly past
     /// DueDate; a demand due today is not yet overdue.
     /// </summary>
     public bool IsOverdue(DateOnly today) => IsOpen && DueDate < today;

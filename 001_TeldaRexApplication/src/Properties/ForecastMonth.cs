@@ -14,7 +14,7 @@ public sealed record ForecastMonth(DateOnly Month, IReadOnlyList<ForecastItem> I
     public decimal Total => Items.Sum(i => i.Amount);
 
     /// <summary>Bills and recurring demands due this month.</summary>
-    public decimal Demands => Items.Where(i => i.Kind is ForecastKind.PropertyBill or ForecastKind.RecurringDemand).Sum(i => i.Amount);
+    public decimal Demands => Items.Where(i => i.Kind is ForecastKind.PropertyBill or ForecastKind.Demand).Sum(i => i.Amount);
 
     /// <summary>Loan instalments due this month — money you owe.</summary>
     public decimal Instalments => Items.Where(i => i.Kind == ForecastKind.Instalment).Sum(i => i.Amount);

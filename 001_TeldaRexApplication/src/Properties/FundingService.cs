@@ -143,13 +143,13 @@ public sealed class FundingService(ITeldaRexDbContext db, ITransactionService tr
 
         switch (input.Source)
         {
-            case FundingSource.Withdrawal:
+            case FundingSource.BankAccount:
             {
                 line.AccountId = input.AccountId ?? throw new InvalidOperationException("Choose the bank account the money left.");
                 line.TransactionId = await transactions.AddAssetPaymentAsync(householdId, line.AccountId.Value, input.Date, input.Amount, description, null, ct);
                 break;
             }
-            case FundingSource.AssetDisposal:
+            case FundingSource.InvestmentSale:
             {
                 var dto = input.Sale ?? throw new InvalidOperationException("Say which holding was sold.");
                 // Only rupee sales can fund a payment here.
@@ -186,13 +186,12 @@ public sealed class FundingService(ITeldaRexDbContext db, ITransactionService tr
                 trade.FundingLineId = line.Id;
                 break;
             }
-            case FundingSource.ProjectLoan:
+            case FundingSource.LoanDisbursement:
             {
                 // A loan payment names the disbursement it was funded from.
                 _ = input.LoanEventId ?? throw new InvalidOperationException("A loan payment needs its disbursement.");
                 break;
             }
-            case FundingSource.MadeOver:
             case FundingSource.Other:
             default:
                 break;
@@ -236,7 +235,7 @@ public sealed class FundingService(ITeldaRexDbContext db, ITransactionService tr
             HouseholdId = property.HouseholdId,
             ManualAssetId = asset.Id,
             Date = date,
-            Flow = AssetFlow.Purchase,
+            Flow = AssetFlow.Buy,
             Amount = amount,
             Note = note,
             FundingLineId = lineId,
@@ -305,9 +304,9 @@ public sealed class FundingService(ITeldaRexDbContext db, ITransactionService tr
         var funded = demand.Funding.Sum(f => f.Amount);
         // Funded amounts are compared with the same half-paisa tolerance, so 999.996 against
         // 1,000.00 counts as paid. Zero or negative funding counts as unpaid.
-        demand.Status = funded <= 0 ? DemandStatus.Unpaid
+        demand.Status = funded <= 0 ? DemandStatus.Open
             : funded + Tolerance >= demand.Total ? DemandStatus.Paid
-            : DemandStatus.PartiallyPaid;
+            : DemandStatus.PartlyPaid;
     }
 
     /// <summary>
@@ -318,7 +317,7 @@ public sealed class FundingService(ITeldaRexDbContext db, ITransactionService tr
     {
         if (line.Status == CostLineStatus.Cancelled) return;
         var funded = line.Funding.Sum(f => f.Amount) + Tolerance >= line.Amount;
-        line.Status = funded ? CostLineStatus.Paid : CostLineStatus.Open;
+        line.Status = funded ? CostLineStatus.Paid : CostLineStatus.Due;
         // The first paid date is kept once set. Falling back below the cost clears it.
         line.PaidDate = funded ? line.PaidDate ?? paidOn : null;
     }
@@ -329,11 +328,11 @@ public sealed class FundingService(ITeldaRexDbContext db, ITransactionService tr
         if (milestone is null) return;
         var demands = await db.BuilderDemands.Where(d => d.MilestoneId == milestoneId && d.Status != DemandStatus.Cancelled).ToListAsync(ct);
         // Cancelled demands are left out, so a milestone with only cancelled demands goes back to
-        // Future. It is Due only when no live demand has any funding.
-        milestone.Status = demands.Count == 0 ? MilestoneStatus.Future
-            : demands.All(d => d.Status == DemandStatus.Paid) ? MilestoneStatus.Funded
-            : demands.Any(d => d.Status is DemandStatus.Paid or DemandStatus.PartiallyPaid) ? MilestoneStatus.PartiallyFunded
-            : MilestoneStatus.Due;
+        // Expected. It is Demanded only when no live demand has any funding.
+        milestone.Status = demands.Count == 0 ? MilestoneStatus.Expected
+            : demands.All(d => d.Status == DemandStatus.Paid) ? MilestoneStatus.Paid
+            : demands.Any(d => d.Status is DemandStatus.Paid or DemandStatus.PartlyPaid) ? MilestoneStatus.PartlyPaid
+            : MilestoneStatus.Demanded;
         await db.SaveChangesAsync(ct);
     }
 }

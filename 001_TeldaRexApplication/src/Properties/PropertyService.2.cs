@@ -98,15 +98,15 @@ public sealed class PropertyService : IPropertyService
 
         CostBreakdown breakdown = Breakdown(p, planView, demandViews, costViews);
         // Loan funding whose event is not found is grouped under Guid.Empty and labelled "Loan".
-        List<LoanFunding> loanFunding = pays.Where(f => f.Source == FundingSource.Loan)
+        List<LoanFunding> loanFunding = pays.Where(f => f.Source == FundingSource.LoanDisbursement)
             .GroupBy(f => loanEvents.FirstOrDefault(e => e.Id == f.LoanEventId)?.LoanId ?? Guid.Empty)
             .Select(g => new LoanFunding(g.Key, loanNames.FirstOrDefault(l => l.Id == g.Key)?.Name ?? "Loan",
                 g.Sum(f => f.Amount)))
             .ToList();
         FundingSplit split = new(
-            pays.Where(f => f.Source == FundingSource.OwnMoney).Sum(f => f.Amount),
-            pays.Where(f => f.Source == FundingSource.TaxRefund).Sum(f => f.Amount),
-            pays.Where(f => f.Source == FundingSource.Loan).Sum(f => f.Amount),
+            pays.Where(f => f.Source == FundingSource.BankAccount).Sum(f => f.Amount),
+            pays.Where(f => f.Source == FundingSource.InvestmentSale).Sum(f => f.Amount),
+            pays.Where(f => f.Source == FundingSource.LoanDisbursement).Sum(f => f.Amount),
             pays.Where(f => f.Source == FundingSource.Other).Sum(f => f.Amount),
             loanFunding);
 
@@ -125,18 +125,18 @@ public sealed class PropertyService : IPropertyService
         // that day. Loan money and all other sources are kept in separate running sums.
         foreach (IGrouping<DateOnly, FundingLine> g in pays.OrderBy(f => f.Date).GroupBy(f => f.Date))
         {
-            loanCumulative += g.Where(f => f.Source == FundingSource.Loan).Sum(f => f.Amount);
-            cumulative += g.Where(f => f.Source != FundingSource.Loan).Sum(f => f.Amount);
+            loanCumulative += g.Where(f => f.Source == FundingSource.LoanDisbursement).Sum(f => f.Amount);
+            cumulative += g.Where(f => f.Source != FundingSource.LoanDisbursement).Sum(f => f.Amount);
             progress.Add(new FundingPoint(g.Key, cumulative, loanCumulative));
         }
 
         // Settled needs every condition at once: no actual possession date recorded, a plan with
-        // at least one milestone, every milestone Paid, and each loan either Closed, WrittenOff or
+        // at least one milestone, every milestone Paid, and each loan either Closed, Foreclosed or
         // fully drawn (Disbursed at least Sanctioned). A property with no plan, or a plan with no
         // milestones, is never settled.
         bool settled = p.ActualPossessionDate is null && planView is not null && planView.Milestones is { Count: > 0 }
             ? planView.Milestones.All(m => m.Status == MilestoneStatus.Paid)
-              && loanCards.All(l => l.Status is LoanStatus.Closed or LoanStatus.WrittenOff
+              && loanCards.All(l => l.Status is LoanStatus.Closed or LoanStatus.Foreclosed
                   || l.Disbursed >= l.Sanctioned)
             : false;
 
@@ -154,7 +154,7 @@ public sealed class PropertyService : IPropertyService
         {
             HouseholdId = householdId,
             Name = input.Name.Trim(),
-            AssetClass = AssetClass.Property,
+            AssetClass = AssetClass.RealEstate,
             AcquisitionDate = input.BookingDate ?? input.AgreementDate,
             AcquisitionCost = 0,
             IconKey = "home",
@@ -221,8 +221,8 @@ public sealed class PropertyService : IPropertyService
             await funding.RemoveAsync(householdId, fid, ct);
         }
 
-        // Only Active bills are removed. Bills in any other status keep their PropertyId.
-        db.ScheduledTransactions.RemoveRange(await db.ScheduledTransactions.Where(s => s.PropertyId == id && s.Status == ScheduledTransactionStatus.Active).ToListAsync(ct));
+        // Only Pending bills are removed. Bills in any other status keep their PropertyId.
+        db.ScheduledTransactions.RemoveRange(await db.ScheduledTransactions.Where(s => s.PropertyId == id && s.Status == ScheduledTransactionStatus.Pending).ToListAsync(ct));
         db.BuilderDemands.RemoveRange(await db.BuilderDemands.Where(d => d.PropertyId == id).ToListAsync(ct));
         db.PropertyCostLines.RemoveRange(await db.PropertyCostLines.Where(c => c.PropertyId == id).ToListAsync(ct));
 
@@ -257,7 +257,7 @@ public sealed class PropertyService : IPropertyService
         p.Status = status;
         // The date is recorded only for these three statuses and only when one is given. Otherwise
         // the stored possession date is left unchanged.
-        if ((status == PropertyStatus.Owned || status == PropertyStatus.Sold || status == PropertyStatus.UnderConstruction)
+        if ((status == PropertyStatus.HandedOver || status == PropertyStatus.Sold || status == PropertyStatus.UnderConstruction)
             && possessionDate is DateOnly d)
         {
             p.ActualPossessionDate = d;
@@ -363,36 +363,36 @@ public sealed class PropertyService : IPropertyService
         IReadOnlyList<MilestoneInput> steps = kind switch
         {
             // Booking, agreement, plinth, the slabs, brickwork/plaster, flooring, possession — ten steps.
-            PaymentPlanKind.Construction => new[]
+            PaymentPlanKind.ConstructionLinked => new[]
             {
-                new MilestoneInput(1, "Booking", 10m, null, true),
-                new MilestoneInput(2, "Agreement", 10m, null, true),
-                new MilestoneInput(3, "Plinth", 10m, null, true),
-                new MilestoneInput(4, "3rd slab", 10m, null, true),
-                new MilestoneInput(5, "6th slab", 10m, null, true),
-                new MilestoneInput(6, "9th slab", 10m, null, true),
-                new MilestoneInput(7, "Top slab", 10m, null, true),
-                new MilestoneInput(8, "Brickwork and plaster", 10m, null, true),
-                new MilestoneInput(9, "Flooring and finishing", 10m, null, true),
-                new MilestoneInput(10, "Possession", 10m, null, true),
+                new MilestoneInput(1, "Booking", 10m, null, true, null),
+                new MilestoneInput(2, "Agreement", 10m, null, true, null),
+                new MilestoneInput(3, "Plinth", 10m, null, true, null),
+                new MilestoneInput(4, "3rd slab", 10m, null, true, null),
+                new MilestoneInput(5, "6th slab", 10m, null, true, null),
+                new MilestoneInput(6, "9th slab", 10m, null, true, null),
+                new MilestoneInput(7, "Top slab", 10m, null, true, null),
+                new MilestoneInput(8, "Brickwork and plaster", 10m, null, true, null),
+                new MilestoneInput(9, "Flooring and finishing", 10m, null, true, null),
+                new MilestoneInput(10, "Possession", 10m, null, true, null),
             },
             // 10% at booking, then 15% at each interval and at possession.
-            PaymentPlanKind.BuyerPaymentPlan => new[]
+            PaymentPlanKind.TimeLinked => new[]
             {
-                new MilestoneInput(1, "Booking", 10m, null, true),
-                new MilestoneInput(2, "Within 30 days", 15m, null, true),
-                new MilestoneInput(3, "Within 90 days", 15m, null, true),
-                new MilestoneInput(4, "Within 180 days", 15m, null, true),
-                new MilestoneInput(5, "Within 270 days", 15m, null, true),
-                new MilestoneInput(6, "Within 360 days", 15m, null, true),
-                new MilestoneInput(7, "Possession", 15m, null, true),
+                new MilestoneInput(1, "Booking", 10m, null, true, null),
+                new MilestoneInput(2, "Within 30 days", 15m, null, true, null),
+                new MilestoneInput(3, "Within 90 days", 15m, null, true, null),
+                new MilestoneInput(4, "Within 180 days", 15m, null, true, null),
+                new MilestoneInput(5, "Within 270 days", 15m, null, true, null),
+                new MilestoneInput(6, "Within 360 days", 15m, null, true, null),
+                new MilestoneInput(7, "Possession", 15m, null, true, null),
             },
             // "Booking, agreement, possession."
             PaymentPlanKind.Custom => new[]
             {
-                new MilestoneInput(1, "Booking", 10m, null, true),
-                new MilestoneInput(2, "Agreement", 20m, null, true),
-                new MilestoneInput(3, "Possession", 70m, null, true),
+                new MilestoneInput(1, "Booking", 10m, null, true, null),
+                new MilestoneInput(2, "Agreement", 20m, null, true, null),
+                new MilestoneInput(3, "Possession", 70m, null, true, null),
             },
             _ => Array.Empty<MilestoneInput>(),
         };
@@ -408,7 +408,7 @@ public sealed class PropertyService : IPropertyService
             throw new ArgumentOutOfRangeException(nameof(input), "A demand needs an amount.");
         }
 
-        BuilderDemand d = new() { HouseholdId = householdId, PropertyId = id, Status = DemandStatus.Pending };
+        BuilderDemand d = new() { HouseholdId = householdId, PropertyId = id, Status = DemandStatus.Open };
         Apply(d, input);
         db.BuilderDemands.Add(d);
         await TouchMilestoneAsync(householdId, input.MilestoneId, input.DemandDate, ct);
@@ -428,11 +428,11 @@ public sealed class PropertyService : IPropertyService
         decimal paid = d.Funding.Sum(f => f.Amount);
         if (d.Status != DemandStatus.Cancelled)
         {
-            // The half-cent tolerance keeps rounding from leaving a demand Partial forever. With a
+            // The half-cent tolerance keeps rounding from leaving a demand PartlyPaid forever. With a
             // total of 1180.00 and payments of 1179.996, the sum plus 0.005 reaches the total, so
             // the demand counts as Paid. A Cancelled demand keeps its status whatever was paid.
-            d.Status = paid <= 0 ? DemandStatus.Pending
-                : paid + 0.005m >= d.Total ? DemandStatus.Paid : DemandStatus.Partial;
+            d.Status = paid <= 0 ? DemandStatus.Open
+                : paid + 0.005m >= d.Total ? DemandStatus.Paid : DemandStatus.PartlyPaid;
         }
 
         await TouchMilestoneAsync(householdId, input.MilestoneId, input.DemandDate, ct);
@@ -474,7 +474,7 @@ public sealed class PropertyService : IPropertyService
             HouseholdId = householdId,
             PropertyId = id,
             Description = input.Description.Trim(),
-            Status = CostLineStatus.Planned,
+            Status = CostLineStatus.Due,
         };
         Apply(line, input);
         db.PropertyCostLines.Add(line);
@@ -490,12 +490,12 @@ public sealed class PropertyService : IPropertyService
             .FirstOrDefaultAsync(x => x.Id == costLineId && x.HouseholdId == householdId, ct)
             ?? throw new InvalidOperationException("Cost line not found.");
         Apply(line, input);
-        if (line.Status != CostLineStatus.Deferred)
+        if (line.Status != CostLineStatus.Cancelled)
         {
-            // The same half-cent tolerance as for demands. A Deferred line keeps its status, and
-            // any other line becomes Paid or Planned purely from its funding.
+            // The same half-cent tolerance as for demands. A Cancelled line keeps its status, and
+            // any other line becomes Paid or Due purely from its funding.
             line.Status = line.Funding.Sum(f => f.Amount) + 0.005m >= line.Amount
-                ? CostLineStatus.Paid : CostLineStatus.Planned;
+                ? CostLineStatus.Paid : CostLineStatus.Due;
         }
 
         await db.SaveChangesAsync(ct);
@@ -551,7 +551,7 @@ public sealed class PropertyService : IPropertyService
             Amount = -input.Amount,
             Description = property.Name + " · " + input.Description.Trim(),
             Frequency = input.Frequency,
-            Status = ScheduledTransactionStatus.Active,
+            Status = ScheduledTransactionStatus.Pending,
             PropertyId = id,
             Notes = input.Notes,
         };
@@ -583,12 +583,12 @@ public sealed class PropertyService : IPropertyService
         decimal funded = await db.FundingLines.Where(f => f.PropertyId == p.Id)
             .SumAsync(f => f.Amount, ct);
         var openDemands = await db.BuilderDemands
-            .Where(d => d.PropertyId == p.Id && (d.Status == DemandStatus.Pending || d.Status == DemandStatus.Partial))
+            .Where(d => d.PropertyId == p.Id && (d.Status == DemandStatus.Open || d.Status == DemandStatus.PartlyPaid))
             .Select(d => new { d.Id, d.DueDate, Total = d.BaseAmount + d.GstAmount + d.LatePaymentInterest,
                 Paid = d.Funding.Sum(f => f.Amount) })
             .ToListAsync(ct);
         var openCosts = await db.PropertyCostLines
-            .Where(c => c.PropertyId == p.Id && c.Status == CostLineStatus.Planned)
+            .Where(c => c.PropertyId == p.Id && c.Status == CostLineStatus.Due)
             .Select(c => new { c.Id, c.DueDate, c.Description, Outstanding = c.Amount - c.Funding.Sum(f => f.Amount) })
             .ToListAsync(ct);
         PaymentPlan? plan = await db.PaymentPlans.Include(x => x.Milestones)
@@ -607,7 +607,7 @@ public sealed class PropertyService : IPropertyService
         // do not count, and it is never negative. With a plan total of 1180 and 1500 already
         // demanded, this is 0.
         decimal notYetDemanded = Math.Max(0, planTotal - demanded);
-        // Only Pending or Partial demands and Planned cost lines contribute their unpaid balance.
+        // Only Open or PartlyPaid demands and Due cost lines contribute their unpaid balance.
         // Late interest counts in a demand's open total, but not in the demanded figure above.
         decimal outstanding = openDemands.Sum(d => d.Total - d.Paid) + openCosts.Sum(c => c.Outstanding) + notYetDemanded;
         decimal value = await SnapshotOrder.NewestFirst(db.ValuationSnapshots.Where(v => v.ManualAssetId == p.ManualAssetId))
@@ -615,7 +615,7 @@ public sealed class PropertyService : IPropertyService
             .FirstOrDefaultAsync(ct) ?? 0;
         IReadOnlyList<PropertyLoanCard> loanCards = await LoanCardsAsync(p.Id, ct);
         decimal loansOutstanding = await LoansOutstandingAsync(p.Id, today, ct);
-        decimal owned = await db.FundingLines.Where(f => f.PropertyId == p.Id && f.Source != FundingSource.Loan)
+        decimal owned = await db.FundingLines.Where(f => f.PropertyId == p.Id && f.Source != FundingSource.LoanDisbursement)
             .SumAsync(f => f.Amount, ct);
         // This is the own-money share of all funding, rounded to one decimal place. An owned
         // amount of 300 against 1000 funded gives 30.0. When nothing is funded the share is 0,
@@ -653,7 +653,7 @@ public sealed class PropertyService : IPropertyService
 
         List<Guid> ids = loans.Select(l => l.Id).ToList();
         var disbursed = await db.LoanEvents.Where(e => ids.Contains(e.LoanId)
-                && e.Kind == LoanEventKind.Disbursement && e.Status == LoanEventStatus.Posted)
+                && e.Kind == LoanEventKind.Disbursement && e.Status == LoanEventStatus.Actual)
             .GroupBy(e => e.LoanId).Select(g => new { LoanId = g.Key, Amount = g.Sum(e => e.Amount) })
             .ToListAsync(ct);
         return loans.Select(l => new PropertyLoanCard(l.Id, l.Name, l.Institution?.DisplayName, l.Status,
@@ -665,7 +665,7 @@ public sealed class PropertyService : IPropertyService
     private async Task<decimal> LoansOutstandingAsync(Guid propertyId, DateOnly today, CancellationToken ct)
     {
         List<Loan> loans = await db.Loans.Where(l => l.PropertyId == propertyId
-            && l.Status != LoanStatus.Planned && l.Status != LoanStatus.Closed && l.Status != LoanStatus.WrittenOff)
+            && l.Status != LoanStatus.Sanctioned && l.Status != LoanStatus.Closed && l.Status != LoanStatus.Foreclosed)
             .ToListAsync(ct);
         if (loans.Count == 0)
         {
@@ -732,14 +732,14 @@ public sealed class PropertyService : IPropertyService
         decimal builderBaseOut = Math.Max(0, Math.Max(baseTotal, builderDue) - builderPaid);
         decimal builderGstOut = Math.Max(0, Math.Max(gstTotal, builderGstDue) - builderGstPaid);
 
-        List<CostLineView> spend = costs.Where(c => c.Status != CostLineStatus.Deferred).ToList();
-        List<CostLineView> ownSpend = spend.Where(c => c.Kind == CostLineKind.OwnCost).ToList();
+        List<CostLineView> spend = costs.Where(c => c.Status != CostLineStatus.Cancelled).ToList();
+        List<CostLineView> ownSpend = spend.Where(c => c.Kind == CostLineKind.Gst).ToList();
         List<CostLineView> home = spend.Where(c => IsHomeKind(c.Kind)).ToList();
-        List<CostLineView> other = spend.Where(c => c.Kind != CostLineKind.OwnCost && !IsHomeKind(c.Kind)).ToList();
+        List<CostLineView> other = spend.Where(c => c.Kind != CostLineKind.Gst && !IsHomeKind(c.Kind)).ToList();
 
         List<CostByKind> byKind = spend.GroupBy(c => c.Kind)
             .Select(g => new CostByKind(g.Key.ToString(), g.Sum(c => c.Paid), g.Sum(c => c.Outstanding))).ToList();
-        // The builder row goes first, ahead of the cost kinds grouped by enum name. Deferred lines
+        // The builder row goes first, ahead of the cost kinds grouped by enum name. Cancelled lines
         // are already left out.
         byKind.Insert(0, new CostByKind("Builder", builderPaid, builderBaseOut));
 
@@ -757,10 +757,10 @@ public sealed class PropertyService : IPropertyService
     }
 
     /// <summary>
-    /// Maintenance charges and taxes count as ongoing home costs, not as part of buying the
+    /// Interiors and renovation count as improvements to the home, not as part of buying the
     /// property.
     /// </summary>
-    internal static bool IsHomeKind(CostLineKind k) => k is CostLineKind.MaintenanceCharge or CostLineKind.Tax;
+    internal static bool IsHomeKind(CostLineKind k) => k is CostLineKind.Interiors or CostLineKind.Renovation;
 
     private static IReadOnlyList<TimelineEvent> Timeline(Property p, List<DemandView> demands, List<FundingView> funding,
         IReadOnlyList<PropertyLoanCard> loans)
@@ -797,7 +797,7 @@ public sealed class PropertyService : IPropertyService
 
         foreach (FundingView f in funding)
         {
-            events.Add(new TimelineEvent(f.Date, f.Source == FundingSource.Loan ? "disbursement" : "payment",
+            events.Add(new TimelineEvent(f.Date, f.Source == FundingSource.LoanDisbursement ? "disbursement" : "payment",
                 "Paid " + f.Target + (f.AccountName is null ? "" : " from " + f.AccountName), f.Amount, f.Id));
         }
 
@@ -824,7 +824,7 @@ public sealed class PropertyService : IPropertyService
 
         // The date it actually became due is recorded once.
         m.ActualDate ??= demandDate;
-        if (m.Status == MilestoneStatus.Pending)
+        if (m.Status == MilestoneStatus.Expected)
         {
             m.Status = MilestoneStatus.Demanded;
         }

@@ -18,15 +18,15 @@ public sealed record CostLineView(
 	decimal Paid,
 	string Notes)
 {
-	/// <summary>The amount not yet paid (zero for a waived line; never negative).</summary>
+	/// <summary>The amount not yet paid (zero for a cancelled line; never negative).</summary>
 	public decimal Outstanding =>
-		Status == CostLineStatus.Waived ? 0m : Math.Max(0m, Amount - Paid);
+		Status == CostLineStatus.Cancelled ? 0m : Math.Max(0m, Amount - Paid);
 
 	/// <summary>
 	/// True when the line is still unpaid and its due date is past — computed from <paramref name="today"/> on read.
 	/// </summary>
 	public bool IsOverdue(DateOnly today) =>
-		Status == CostLineStatus.Unpaid && DueDate is { } due && due < today;
+		Status == CostLineStatus.Due && DueDate is { } due && due < today;
 }
 
 /// <summary>A security proceeds come from when a sale funds (part of) an item's balance.</summary>

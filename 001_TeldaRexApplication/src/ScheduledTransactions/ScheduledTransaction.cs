@@ -42,9 +42,9 @@ public sealed record ScheduledTransactionDto(
     public bool IsIncome => Amount >= 0;
     public bool IsPending => Status == ScheduledTransactionStatus.Pending;
     /// <summary>
-    /// Every frequency except Once repeats.
+    /// Every frequency except OneOff repeats.
     /// </summary>
-    public bool IsRecurring => Frequency != ScheduleFrequency.Once;
+    public bool IsRecurring => Frequency != ScheduleFrequency.OneOff;
 
     /// <summary>
     /// Only pending rows can be overdue or due today; a row with any other status drops out even

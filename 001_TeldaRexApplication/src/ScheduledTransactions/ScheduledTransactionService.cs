@@ -222,7 +222,7 @@ public sealed class ScheduledTransactionService : IScheduledTransactionService
         // A recurring bill spawns its next pending instance, dated one period out, so the queue
         // keeps the bill coming up (and its reminders keep firing) instead of running out after one
         // occurrence. One-time bills stop here — that occurrence is the whole schedule.
-        if (schedule.Frequency != ScheduleFrequency.OneTime
+        if (schedule.Frequency != ScheduleFrequency.OneOff
             && schedule.LoanId is null)
         {
             this.db.ScheduledTransactions.Add(new ScheduledTransaction
@@ -248,7 +248,7 @@ public sealed class ScheduledTransactionService : IScheduledTransactionService
         {
             // The date comes from the settled instance, not from today, so paying early or late
             // keeps the premium on its original cadence.
-            policy.NextPremiumDueDate = schedule.Frequency != ScheduleFrequency.OneTime
+            policy.NextPremiumDueDate = schedule.Frequency != ScheduleFrequency.OneOff
                 ? schedule.NextDueDate()
                 : null;
         }

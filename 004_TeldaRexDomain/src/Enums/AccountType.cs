@@ -26,5 +26,6 @@ public enum AccountType
     /// Valued in grams, not in currency units.
     /// </summary>
     GoldHolding = 17,   // physical gold, valued in grams
-    DigitalMetal = 18   // digital metal held as a gram balance
+    DigitalMetal = 18,  // digital metal held as a gram balance
+    CreditCardSweep = 19 // its outflows are not real expenses
 }
