@@ -84,19 +84,19 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
         // household members.
         var me = AddMember(hh, "Arjun", RelationshipType.Self);
         var priya = AddMember(hh, "Priya", RelationshipType.Spouse);
-        AddMember(hh, "Aarav", RelationshipType.ChildElder);
+        AddMember(hh, "Aarav", RelationshipType.Child);
 
         // Accounts are seeded before any transactions, which reference their ids.
         var icici = AddAccount(hh, "ICICI Savings", AccountType.Savings, AssetClass.Cash, "bank", "XXXXXXXX1234", me.Id);
         var card = AddAccount(hh, "HDFC Credit Card", AccountType.CreditCard, AssetClass.Cash, "card", "XXXXXXXXXXXX0085", priya.Id);
         // Credit limit for the utilisation tile.
         card.CreditLimit = 200000m;
-        var zerodha = AddAccount(hh, "Zerodha", AccountType.Demat, AssetClass.IndianEquity, "chart", null, me.Id);
-        var groww = AddAccount(hh, "Groww", AccountType.Demat, AssetClass.IndianEquity, "chart", null, priya.Id);
-        var ibkr = AddAccount(hh, "Interactive Brokers", AccountType.Demat, AssetClass.IntlBroker, "chart", null, me.Id);
-        var rsu = AddAccount(hh, "Microsoft RSUs", AccountType.EmployerGrant, AssetClass.IntlBroker, "chart", null, me.Id);
+        var zerodha = AddAccount(hh, "Zerodha", AccountType.Equity, AssetClass.EquityIndia, "chart", null, me.Id);
+        var groww = AddAccount(hh, "Groww", AccountType.Equity, AssetClass.EquityIndia, "chart", null, priya.Id);
+        var ibkr = AddAccount(hh, "Interactive Brokers", AccountType.Equity, AssetClass.EquityInternational, "chart", null, me.Id);
+        var rsu = AddAccount(hh, "Microsoft RSUs", AccountType.RsuAccount, AssetClass.EquityInternational, "chart", null, me.Id);
         rsu.Currency = "USD";
-        var epf = AddAccount(hh, "EPF", AccountType.Epf, AssetClass.PensionAndProvidentFund, "piggy-bank", null, me.Id);
+        var epf = AddAccount(hh, "EPF", AccountType.Epf, AssetClass.Retirement, "piggy-bank", null, me.Id);
 
         // 12 months of activity and a matching savings trend.
         SeedYearOfActivity(hh, icici.Id, card.Id, categories);
@@ -220,7 +220,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
             HouseholdId = hh,
             Name = "Bills & Utilities",
             IconKey = "bills",
-            Necessity = CategoryNecessity.Essential,
+            Necessity = CategoryNecessity.Need,
         };
         db.Categories.Add(bills);
         map[bills.Name] = bills.Id;
@@ -465,7 +465,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
                 var averageBalance = balanceAtYearStart + (balance - balanceAtYearStart) / 2;
                 var interest = decimal.Round(averageBalance * AnnualRate, 0);
                 AddTypedTx(hh, epf, new DateOnly(month.Year, 3, 31), interest, "Interest credited",
-                    TransactionType.Other, null);
+                    TransactionType.Interest, null);
                 balance += interest;
                 // Credited interest is carried into the next year's opening balance, so later
                 // years compound.
@@ -492,7 +492,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
     }
 
     private void AddSnapshot(Guid hh, Guid accountId, DateOnly asOf, decimal value) =>
-        db.ValuationSnapshots.Add(new ValuationSnapshot { HouseholdId = hh, AccountId = accountId, AsOfDate = asOf, Value = value, Source = ValuationSource.Demo });
+        db.ValuationSnapshots.Add(new ValuationSnapshot { HouseholdId = hh, AccountId = accountId, AsOfDate = asOf, Value = value, Source = ValuationSource.Manual });
 
     // Budgets: 14 recurring amounts from 11 months back, overrides for
     // electricity in May and festivals in October, and the planned salary.
@@ -509,19 +509,19 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
             ("Streaming", 800), ("Medicines", 1500)
         ];
         foreach (var (category, amount) in monthly)
-            AddBudget(hh, cat[category], start, BudgetAmountKind.Recurring, amount);
+            AddBudget(hh, cat[category], start, BudgetAmountKind.Standing, amount);
 
         // This is the most recent May on or before the current month. In March, for example, that
         // is May of the previous year.
         var electricityRevised = new DateOnly(today.Month >= 5 ? today.Year : today.Year - 1, 5, 1);
-        AddBudget(hh, cat["Electricity"], electricityRevised, BudgetAmountKind.Override, 6500);
+        AddBudget(hh, cat["Electricity"], electricityRevised, BudgetAmountKind.Exception, 6500);
 
         // The same rule gives the most recent October.
         var festivalMonth = new DateOnly(today.Month >= 10 ? today.Year : today.Year - 1, 10, 1);
-        AddBudget(hh, cat["Festivals & functions"], festivalMonth, BudgetAmountKind.Override, 25000);
+        AddBudget(hh, cat["Festivals & functions"], festivalMonth, BudgetAmountKind.Exception, 25000);
 
         // Matches the 180,000 salary credited each month.
-        db.IncomePlanAmounts.Add(new IncomePlanAmount { HouseholdId = hh, CategoryId = cat["Base Pay"], Month = start, Kind = BudgetAmountKind.Recurring, Amount = 180000m });
+        db.IncomePlanAmounts.Add(new IncomePlanAmount { HouseholdId = hh, CategoryId = cat["Base Pay"], Month = start, Kind = BudgetAmountKind.Standing, Amount = 180000m });
     }
 
     private void AddBudget(Guid hh, Guid categoryId, DateOnly month, BudgetAmountKind kind, decimal amount) =>
@@ -593,7 +593,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
         var itc = AddSecurity("ITC.NS", "ITC Ltd", sector: "Consumer Defensive");
         AddTrade(hh, groww, reliance.Id, new DateOnly(2025, 3, 20), TradeType.Buy, 15, 2400);
         AddTrade(hh, groww, itc.Id, new DateOnly(2025, 8, 5), TradeType.Buy, 100, 420);
-        var nifty = AddSecurity("NIFTYBEES.NS", "Nippon India Nifty 50 BeES", kind: SecurityKind.EtfUnits);
+        var nifty = AddSecurity("NIFTYBEES.NS", "Nippon India Nifty 50 BeES", kind: SecurityKind.Etf);
         AddTrade(hh, groww, nifty.Id, new DateOnly(2025, 5, 14), TradeType.Buy, 400, 255);
 
         var aapl = AddSecurity("AAPL", "Apple Inc", currency: "USD", sector: "Technology");
@@ -658,7 +658,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
                 var acquire = new SecurityTransaction
                 {
                     HouseholdId = hh, AccountId = rsu, SecurityId = msftId, TradeDate = tranche.Date,
-                    Type = TradeType.Vest, Quantity = tranche.Units, Price = fmv[vestIndex],
+                    Type = TradeType.VestRsu, Quantity = tranche.Units, Price = fmv[vestIndex],
                     Currency = "USD", FxRateToInr = rate, LotId = lot, AcquiredDate = tranche.Date,
                     Notes = "Grant vest"
                 };
@@ -666,7 +666,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
                 {
                     HouseholdId = hh, AccountId = rsu, SecurityId = msftId, TradeDate = tranche.Date,
                     Type = TradeType.Sell, Quantity = withheld, Price = fmv[vestIndex], Currency = "USD",
-                    FxRateToInr = rate, ClosesLotId = lot, Relief = LotRelief.Section49Indexed,
+                    FxRateToInr = rate, ClosesLotId = lot, Relief = LotRelief.SpecificId,
                     Notes = "Sold to cover tax"
                 };
                 db.SecurityTransactions.AddRange(acquire, sale);
@@ -688,12 +688,12 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
     private ManualAsset SeedManualAssets(Guid hh)
     {
         var today = DateOnly.FromDateTime(DateTime.Today);
-        AddManualAsset(hh, "Digital Gold", AssetClass.Gold, 120000m, 180000m, today);
+        AddManualAsset(hh, "Digital Gold", AssetClass.DigitalGold, 120000m, 180000m, today);
         AddManualAsset(hh, "Parag Parikh Flexi Cap", AssetClass.MutualFund, 250000m, 330000m, today);
-        AddManualAsset(hh, "Bharat Bond ETF 2030", AssetClass.EtfUnits, 300000m, 315000m, today);
-        AddManualAsset(hh, "Acme Robotics ESOP", AssetClass.EsopRsuPublic, 76000m, 76000m, today);
+        AddManualAsset(hh, "Bharat Bond ETF 2030", AssetClass.MutualFund, 300000m, 315000m, today);
+        AddManualAsset(hh, "Acme Robotics ESOP", AssetClass.EquityIndia, 76000m, 76000m, today);
         // Only the last asset is returned; the others are reachable only through the context.
-        return AddManualAsset(hh, "LIC Jeevan Anand", AssetClass.LifeInsuranceEndowment, 980000m, 980000m, today);
+        return AddManualAsset(hh, "LIC Jeevan Anand", AssetClass.Insurance, 980000m, 980000m, today);
     }
 
     /// <summary>Four policies — term life, family health, an LIC endowment and
@@ -706,7 +706,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
         // Insurers are looked up by code from reference data. A code that is absent leaves the
         // policy with no institution.
         var insurers = await db.Institutions
-            .Where(i => i.Kind == InstitutionKind.InsuranceCompany)
+            .Where(i => i.Kind == InstitutionKind.Insurer)
             .ToDictionaryAsync(i => i.Code, i => i.Id, ct);
         // If there is no Insurance category, insuranceCat stays Guid.Empty; the schedule below
         // treats that as no category.
@@ -715,33 +715,33 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
         AddInsurancePolicy(new InsurancePolicy
         {
             HouseholdId = hh, MemberId = me, InstitutionId = Ref("HDFC_LIFE"),
-            Category = InsuranceCategory.Life, PlanName = "Click 2 Protect Super", PolicyNumber = "22334455",
+            Category = InsuranceCategory.Term, PlanName = "Click 2 Protect Super", PolicyNumber = "22334455",
             Uin = "101N145V01", SumAssured = 10_000_000m, Nominee = "Priya", PremiumAmount = 18_000.00m, PremiumFrequency = PremiumFrequency.Yearly,
             NextPremiumDueDate = today.AddDays(20), GracePeriodDays = 30,
             StartDate = today.AddYears(-4), PolicyTermYears = 40, PremiumPayingTermYears = 40,
-            Status = PolicyStatus.InForce, PayingAccountId = bankId
+            Status = PolicyStatus.Active, PayingAccountId = bankId
         });
         AddInsurancePolicy(new InsurancePolicy
         {
             HouseholdId = hh, MemberId = me, InstitutionId = Ref("NIVA_BUPA"),
-            Category = InsuranceCategory.HealthMediclaim, PlanName = "ReAssure 2.0", PolicyNumber = "31122334",
+            Category = InsuranceCategory.Health, PlanName = "ReAssure 2.0", PolicyNumber = "31122334",
             SumAssured = 1000000m, InsuredNames = ["Arjun", "Priya", "Aarav"],
             PremiumAmount = 24_000.00m, PremiumFrequency = PremiumFrequency.Yearly,
             NextPremiumDueDate = today.AddDays(45), GracePeriodDays = 30,
             StartDate = today.AddDays(45).AddYears(-1), PolicyTermYears = 1,
             EndDate = today.AddDays(45), // happens to coincide with next premium; for term/health, EndDate ≈ renewal
-            Status = PolicyStatus.InForce, PayingAccountId = bankId
+            Status = PolicyStatus.Active, PayingAccountId = bankId
         });
         AddInsurancePolicy(new InsurancePolicy
         {
             HouseholdId = hh, MemberId = priya, InstitutionId = Ref("LIC"),
-            Category = InsuranceCategory.EndowmentMoneyBack, PlanName = "Jeevan Anand",
+            Category = InsuranceCategory.Endowment, PlanName = "Jeevan Anand",
             PolicyNumber = "98765432", SumAssured = 1000000m, Nominee = "Arjun",
             PremiumAmount = 48_000.00m, PremiumFrequency = PremiumFrequency.Yearly,
             NextPremiumDueDate = today.AddDays(70), GracePeriodDays = 30,
             StartDate = new DateOnly(2012, 3, 1), PolicyTermYears = 25, PremiumPayingTermYears = 20,
             MaturityDate = new DateOnly(2037, 3, 1),
-            Status = PolicyStatus.InForce, PayingAccountId = bankId,
+            Status = PolicyStatus.Active, PayingAccountId = bankId,
             LinkedManualAssetId = licAssetId
         });
         AddInsurancePolicy(new InsurancePolicy
@@ -752,7 +752,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
             PremiumAmount = 14_500.00m, PremiumFrequency = PremiumFrequency.Yearly,
             NextPremiumDueDate = today.AddDays(12), GracePeriodDays = 0,
             StartDate = today.AddDays(12).AddYears(-1), PolicyTermYears = 1, EndDate = today.AddDays(12),
-            Status = PolicyStatus.InForce, PayingAccountId = bankId
+            Status = PolicyStatus.Active, PayingAccountId = bankId
         });
         return;
 
@@ -780,9 +780,9 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
                         PremiumFrequency.Quarterly => ScheduleFrequency.Quarterly,
                         PremiumFrequency.Monthly => ScheduleFrequency.Monthly,
                         PremiumFrequency.Yearly => ScheduleFrequency.Yearly,
-                        _ => ScheduleFrequency.Once
+                        _ => ScheduleFrequency.OneOff
                     },
-                    Status = ScheduledTransactionStatus.Enabled,
+                    Status = ScheduledTransactionStatus.Pending,
                     InsurancePolicyId = p.Id
                 });
             }
@@ -804,14 +804,14 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
 
         var asset = new ManualAsset
         {
-            HouseholdId = hh, Name = "Skyline Heights 12B", AssetClass = AssetClass.ResidentialLandOrFlat,
+            HouseholdId = hh, Name = "Skyline Heights 12B", AssetClass = AssetClass.RealEstate,
             AcquisitionDate = booking, AcquisitionCost = 0m, IconKey = "home"
         };
         db.ManualAssets.Add(asset);
 
         var property = new Property
         {
-            HouseholdId = hh, ManualAssetId = asset.Id, Name = "Skyline Heights 12B", Type = PropertyType.ResidentialLandOrFlat,
+            HouseholdId = hh, ManualAssetId = asset.Id, Name = "Skyline Heights 12B", Type = PropertyType.Apartment,
             Status = PropertyStatus.UnderConstruction, AgreementValue = 8_000_000m,
             Builder = "Prestige", ProjectName = "Skyline Heights", UnitNumber = "Tower B, 12B",
             City = "Bengaluru", State = "Karnataka", ReraNumber = "PRM/KA/RERA/1251/446/PR/010426/007291",
@@ -837,7 +837,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
             {
                 HouseholdId = hh, PlanId = plan.Id, Order = i + 1, Name = names[i],
                 Percent = 10m, GstApplicable = i < 9, ExpectedDate = booking.AddMonths(i * 2),
-                Status = i < 2 ? MilestoneStatus.Paid : i < 4 ? MilestoneStatus.Demanded : MilestoneStatus.Pending,
+                Status = i < 2 ? MilestoneStatus.Paid : i < 4 ? MilestoneStatus.Demanded : MilestoneStatus.Expected,
                 ActualDate = i < 4 ? booking.AddMonths(i * 2).AddDays(i >= 2 ? 20 : 0) : null
             };
             milestones.Add(milestone);
@@ -855,12 +855,12 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
         var loanRule = new Loan
         {
             HouseholdId = hh, AccountId = loan.Id, PropertyId = property.Id, InstitutionId = lender?.Id,
-            PayingAccountId = bankId, Name = "HDFC home loan", Kind = LoanKind.HomeLoan,
-            MaskedAccountNumber = "XXXXXX7781", Status = LoanStatus.Active,
+            PayingAccountId = bankId, Name = "HDFC home loan", Kind = LoanKind.Home,
+            MaskedAccountNumber = "XXXXXX7781", Status = LoanStatus.PartiallyDisbursed,
             SanctionedAmount = 6_400_000m, TenureMonths = 240, AnnualRatePercent = 8.5m,
             RateType = RateType.Floating, StartDate = booking.AddDays(40), PaymentDay = 5,
-            Disbursement = DisbursementPolicy.ConstructionLinked, Repayment = RepaymentPolicy.EmiFromDisbursement,
-            InterestMethod = InterestMethod.ReducingBalance,
+            Disbursement = DisbursementPolicy.Staged, Repayment = RepaymentPolicy.FullEmi,
+            InterestMethod = InterestMethod.DailyReducing,
             BorrowerSharesJson = $$"""[{"memberId":"{{me}}","percent":60},{"memberId":"{{priya}}","percent":40}]""",
         };
         db.Loans.Add(loanRule);
@@ -896,7 +896,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
                 HouseholdId = hh, PropertyId = property.Id, MilestoneId = milestone.Id,
                 DemandDate = demandDate, DueDate = demandDate.AddDays(15),
                 BaseAmount = 800_000m, GstAmount = 40_000m,
-                Status = i < 2 ? DemandStatus.Paid : DemandStatus.Due, Reference = $"PSH/DL/{117 + i}"
+                Status = i < 2 ? DemandStatus.Paid : DemandStatus.Open, Reference = $"PSH/DL/{117 + i}"
             };
             db.BuilderDemands.Add(demand);
 
@@ -912,7 +912,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
                     line = new FundingLine
                     {
                         HouseholdId = hh, PropertyId = property.Id, DemandId = demand.Id,
-                        Date = methodDate, Amount = demand.Total, Source = FundingSource.Account, AccountId = bankId
+                        Date = methodDate, Amount = demand.Total, Source = FundingSource.BankAccount, AccountId = bankId
                     };
                     var bankTx = new Transaction
                     {
@@ -929,7 +929,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
                     var evt = new LoanEventRow
                     {
                         HouseholdId = hh, LoanId = loanRule.Id, Kind = LoanEventKind.Disbursement,
-                        Date = methodDate, Status = LoanEventStatus.Occurred, Amount = demand.Total,
+                        Date = methodDate, Status = LoanEventStatus.Actual, Amount = demand.Total,
                         DemandId = demand.Id, Note = "first tranche"
                     };
                     db.LoanEvents.Add(evt);
@@ -956,14 +956,14 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
                     line = new FundingLine
                     {
                         HouseholdId = hh, PropertyId = property.Id, DemandId = demand.Id,
-                        Date = methodDate, Amount = demand.Total, Source = FundingSource.LoanTranche, LoanEventId = evt.Id
+                        Date = methodDate, Amount = demand.Total, Source = FundingSource.LoanDisbursement, LoanEventId = evt.Id
                     };
                 }
 
                 var assetMovement = new ManualAssetTransaction
                 {
                     HouseholdId = hh, ManualAssetId = asset.Id, Date = methodDate,
-                    Flow = AssetFlow.ValueAdded, Amount = demand.Total, Note = $"{names[i]} demand",
+                    Flow = AssetFlow.Buy, Amount = demand.Total, Note = $"{names[i]} demand",
                     FundingLineId = line.Id
                 };
                 db.ManualAssetTransactions.Add(assetMovement);
@@ -986,14 +986,14 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
         // Purchase cost lines...
         db.PropertyCostLines.Add(new PropertyCostLine { HouseholdId = hh, PropertyId = property.Id,
             Kind = CostLineKind.StampDuty, Description = "Stamp duty at 5.6%", Amount = 448_000m,
-            DueDate = today.AddMonths(20), Status = CostLineStatus.Acknowledged });
+            DueDate = today.AddMonths(20), Status = CostLineStatus.Due });
         // 1% of 8,000,000 = 80,000. The stamp duty line above is 5.6% of that, which is 448,000.
         db.PropertyCostLines.Add(new PropertyCostLine { HouseholdId = hh, PropertyId = property.Id,
-            Kind = CostLineKind.Registration, Description = "Registration at 1%", Amount = 80_000m,
-            DueDate = today.AddMonths(20), Status = CostLineStatus.Acknowledged });
+            Kind = CostLineKind.RegistrationFee, Description = "Registration at 1%", Amount = 80_000m,
+            DueDate = today.AddMonths(20), Status = CostLineStatus.Due });
         db.PropertyCostLines.Add(new PropertyCostLine { HouseholdId = hh, PropertyId = property.Id,
-            Kind = CostLineKind.CarParking, Description = "Covered car park", Amount = 450_000m,
-            DueDate = today.AddMonths(6), Status = CostLineStatus.Acknowledged });
+            Kind = CostLineKind.Parking, Description = "Covered car park", Amount = 450_000m,
+            DueDate = today.AddMonths(6), Status = CostLineStatus.Due });
         // ...and a monthly maintenance advance.
         db.ScheduledTransactions.Add(new ScheduledTransaction
         {
@@ -1001,7 +1001,7 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
             CategoryId = cat.TryGetValue("Bills & Utilities", out var billsCategory) ? billsCategory : null,
             DueDate = today.AddDays(40), Amount = -12500m,
             Description = "Skyline Heights 12B · Maintenance advance",
-            Frequency = ScheduleFrequency.Monthly, Status = ScheduledTransactionStatus.Enabled,
+            Frequency = ScheduleFrequency.Monthly, Status = ScheduledTransactionStatus.Pending,
             PropertyId = property.Id
         });
 
@@ -1024,10 +1024,10 @@ public sealed class DemoDataService(ITeldaRexDbContext db) : IDemoDataService
             new LoanOffer
             {
                 HouseholdId = hh, PropertyId = property.Id, InstitutionId = by?.Id, Name = name,
-                Kind = LoanKind.HomeLoan, Amount = 6_400_000m, AnnualRatePercent = rate,
+                Kind = LoanKind.Home, Amount = 6_400_000m, AnnualRatePercent = rate,
                 RateType = RateType.Floating, Benchmark = benchmark, SpreadPercent = spread,
-                TenureMonths = 240, Repayment = RepaymentPolicy.EmiFromDisbursement,
-                InterestMethod = InterestMethod.ReducingBalance, ProcessingFee = fee,
+                TenureMonths = 240, Repayment = RepaymentPolicy.FullEmi,
+                InterestMethod = InterestMethod.DailyReducing, ProcessingFee = fee,
                 OtherFees = other, InsurancePremium = premium, InsuranceFinanced = financed,
                 PrepaymentChargePercent = prepay, ForeclosureChargePercent = prepay
             };

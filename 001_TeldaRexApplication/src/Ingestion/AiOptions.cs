@@ -18,14 +18,14 @@ public sealed record AiOptions
     public AiExtractionMode Mode { get; init; } = AiExtractionMode.Off;
 
     /// <summary>
-    /// OpenAI-compatible chat-completions endpoint — an Ollama server for <see cref="AiExtractionMode.Local"/>,
-    /// or e.g. <c>https://api.openai.com</c> for <see cref="AiExtractionMode.External"/>.
+    /// OpenAI-compatible chat-completions endpoint — an Ollama server for <see cref="AiExtractionMode.LocalServer"/>,
+    /// or e.g. <c>https://api.openai.com</c> for <see cref="AiExtractionMode.Cloud"/>.
     /// </summary>
     public string Endpoint { get; init; } = "http://localhost:11434";
 
     public string Model { get; init; } = "";
 
-    /// <summary>Required for <see cref="AiExtractionMode.External"/>; never logged.</summary>
+    /// <summary>Required for <see cref="AiExtractionMode.Cloud"/>; never logged.</summary>
     public string ApiKey { get; init; } = "";
 
     /// <summary>
@@ -41,13 +41,13 @@ public sealed record AiOptions
     public int? ContextTokens { get; init; }
 
     /// <summary>
-    /// Off is the only mode that needs no endpoint, so a new mode must be added here and to IsLocal
+    /// Off and LocalEmbedded need no endpoint, so a new mode must be added here and to IsLocal
     /// deliberately.
     /// </summary>
-    public bool UsesEndpoint => Mode is AiExtractionMode.Local or AiExtractionMode.External;
+    public bool UsesEndpoint => Mode is AiExtractionMode.LocalServer or AiExtractionMode.Cloud;
 
     /// <summary>True when the statement text stays on the machine.</summary>
-    public bool IsLocal => Mode is AiExtractionMode.Off or AiExtractionMode.Local;
+    public bool IsLocal => Mode is AiExtractionMode.Off or AiExtractionMode.LocalEmbedded or AiExtractionMode.LocalServer;
 
     /// <summary>
     /// This replaces the record's generated member printing, so ToString and logging show only
@@ -59,7 +59,7 @@ public sealed record AiOptions
         builder.Append("Mode = ").Append(Mode);
         builder.Append(", Endpoint = ").Append(Endpoint);
         builder.Append(", Model = ").Append(Model);
-        // An empty key prints as nothing, so a log shows at a glance whether External mode has a
+        // An empty key prints as nothing, so a log shows at a glance whether Cloud mode has a
         // key at all.
         builder.Append(", ApiKey = ").Append(string.IsNullOrEmpty(ApiKey) ? "" : "***");
         builder.Append(", ParserConfidenceThreshold = ").Append(ParserConfidenceThreshold);

@@ -48,7 +48,7 @@ public sealed class StatementCommitService : IStatementCommitService
                 BalanceAfter = tx.Balance,
                 StatementImportId = importId,
                 CategoryId = tx.CategoryId,
-                CategorySource = tx.CategoryId is null ? CategorySource.Uncategorized : tx.CategorySource,
+                CategorySource = tx.CategoryId is null ? CategorySource.None : tx.CategorySource,
                 MerchantKey = MerchantKey.From(tx.Description)
             });
         }
@@ -76,10 +76,10 @@ public sealed class StatementCommitService : IStatementCommitService
         // One save commits rows, snapshot and import status together; if it throws, none of them
         // are stored.
         await db.SaveChangesAsync(ct);
-        // DuplicateCount counts only rows at or after the cutoff, so the three counts add up to
+        // DuplicatesSkipped counts only rows at or after the cutoff, so the three counts add up to
         // the reviewed row total.
-        return new CommitReport(NewCount: newRows.Count,
-            DuplicateCount: rows.Count - newRows.Count, BeforeCutoffCount: beforeCutoff);
+        return new CommitReport(Inserted: newRows.Count,
+            DuplicatesSkipped: rows.Count - newRows.Count, BeforeCutoff: beforeCutoff);
     }
 
     /// <summary>

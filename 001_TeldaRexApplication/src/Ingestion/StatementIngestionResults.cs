@@ -14,7 +14,7 @@ public sealed record UnlockResult(
     /// Listing the two failing outcomes rather than the successful ones means any other
     /// UnlockOutcome value, including one added later, counts as success and lets Content be used.
     /// </summary>
-    public bool Succeeded => Outcome is not (UnlockOutcome.PasswordRequired
+    public bool Succeeded => Outcome is not (UnlockOutcome.NeedsPassword
         or UnlockOutcome.Failed);
 }
 

@@ -44,7 +44,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         // The whole document history — the current copy and every one it replaced — so the drawer
         // can offer to open each. A superseded copy is older proof of the same policy, not
         // something to lose.
-        var docs = (await dcm.PolicyDocuments.Where(d => d.PolicyId == id && d.Status == DocumentStatus.Active)
+        var docs = (await dcm.PolicyDocuments.Where(d => d.PolicyId == id && d.Status == DocumentExtractionStatus.Committed)
                 .ToListAsync(ct))
             .OrderByDescending(d => d.CreatedUtc).ToList();
 
@@ -118,7 +118,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         // Only active schedules are removed; paid history stays. Pending reminders are dismissed
         // rather than deleted.
         var open = await dcm.ScheduledTransactions.Where(s => s.InsurancePolicyId == id
-                                                            && s.Status == ScheduleStatus.Active).ToListAsync(ct);
+                                                            && s.Status == ScheduledTransactionStatus.Pending).ToListAsync(ct);
         dcm.ScheduledTransactions.RemoveRange(open);
         foreach (var n in await dcm.Notifications.Where(n => n.SourceId == id
                                                           && n.Status == NotificationStatus.Pending).ToListAsync(ct))
@@ -160,7 +160,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
     }
 
     public async Task<IReadOnlyList<(Guid Id, string Name)>> ListInsurersAsync(CancellationToken ct = default)
-        => (await dcm.Institutions.Where(i => i.Kind == InstitutionKind.InsuranceCompany)
+        => (await dcm.Institutions.Where(i => i.Kind == InstitutionKind.Insurer)
                 .OrderBy(i => i.DisplayName).Select(r => new { r.Id, r.DisplayName }).ToListAsync(ct))
             .Select(r => (r.Id, r.DisplayName)).ToList();
 
@@ -220,7 +220,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         if (string.IsNullOrEmpty(name)) return null;
 
         var existing = await dcm.Institutions.FirstOrDefaultAsync(
-            i => i.Kind == InstitutionKind.InsuranceCompany && i.DisplayName.ToLower() == name.ToLower(), ct);
+            i => i.Kind == InstitutionKind.Insurer && i.DisplayName.ToLower() == name.ToLower(), ct);
         if (existing is not null) return existing.Id;
 
         var code = CodeFor(name);
@@ -229,7 +229,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         {
             Code = clash ? code + "_" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant() : code,
             DisplayName = name,
-            Kind = InstitutionKind.InsuranceCompany,
+            Kind = InstitutionKind.Insurer,
         };
         // The institution is only added to the context here. It is written by the caller's
         // SaveChangesAsync, together with the policy that points at it.
@@ -301,7 +301,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
             p.Institution != null ? p.Institution.DisplayName : null, p.PolicyNumber,
             p.Member != null ? p.Member.DisplayName : null, p.SumAssured, p.PremiumAmount, p.PremiumFrequency,
             p.NextPremiumDueDate, p.GracePeriodDays, p.EndDate, p.MaturityDate, p.Status, p.NeedsReview,
-            p.Documents.Count(d => d.Status == DocumentStatus.Active)) { MemberId = p.MemberId });
+            p.Documents.Count(d => d.Status == DocumentExtractionStatus.Committed)) { MemberId = p.MemberId });
 
     /// <summary>
     /// Whitespace-only text is stored as null rather than as an empty string.

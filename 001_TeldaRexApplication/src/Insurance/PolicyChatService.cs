@@ -147,10 +147,10 @@ public sealed partial class PolicyChatService(ITeldaRexDbContext db, IInsuranceA
     {
         var docIds = await db.PolicyDocuments
             .Where(d => d.HouseholdId == householdId && d.PolicyId == policyId
-                && d.Status == PolicyDocumentStatus.Ready)
+                && d.Status == DocumentExtractionStatus.Committed)
             .Select(d => d.Id)
             .ToListAsync(ct);
-        // Only documents marked Ready are read. With none of them, both lists come back empty and
+        // Only documents marked Committed are read. With none of them, both lists come back empty and
         // the caller reports that there is no document.
         if (docIds.Count == 0)
             return ([], []);

@@ -23,11 +23,11 @@ public static class PremiumSchedule
         => category switch
         {
             _ when category.IsLife() => "Life insurance",
-            InsuranceCategory.Health or InsuranceCategory.Accident
-                or InsuranceCategory.Disability or InsuranceCategory.CriticalIllness
+            InsuranceCategory.Health or InsuranceCategory.PersonalAccident
+                or InsuranceCategory.CriticalIllness
                     => "Health insurance",
-            InsuranceCategory.Vehicle => "Vehicle insurance",
-            InsuranceCategory.Property => "Home insurance",
+            InsuranceCategory.Motor => "Vehicle insurance",
+            InsuranceCategory.Home => "Home insurance",
             _ => "Other insurance",
         };
 

@@ -36,7 +36,7 @@ public sealed class PremiumScheduleSync : IPremiumScheduleSync
         // Ordered by due date so the earliest active bill is the one kept and edited, and any
         // later ones are removed.
         var open = await _db.ScheduledTransactions
-                .Where(s => s.InsurancePolicyId == policy.Id && s.Status == ScheduledTransactionStatus.Active)
+                .Where(s => s.InsurancePolicyId == policy.Id && s.Status == ScheduledTransactionStatus.Pending)
                 .OrderBy(s => s.DueDate)
                 .ToListAsync(ct);
 
@@ -74,7 +74,7 @@ public sealed class PremiumScheduleSync : IPremiumScheduleSync
 
                 Description = description,
                 Frequency = Frequency(policy.PremiumFrequency),
-                Status = ScheduledTransactionStatus.Active,
+                Status = ScheduledTransactionStatus.Pending,
                 InsurancePolicyId = policy.Id,
             });
             return;
@@ -106,11 +106,11 @@ public sealed class PremiumScheduleSync : IPremiumScheduleSync
     {
         PremiumFrequency.Monthly => ScheduleFrequency.Monthly,
         PremiumFrequency.Quarterly => ScheduleFrequency.Quarterly,
-        PremiumFrequency.HalfYearly => ScheduleFrequency.Semiannual,
-        PremiumFrequency.Yearly => ScheduleFrequency.Annual,
+        PremiumFrequency.HalfYearly => ScheduleFrequency.HalfYearly,
+        PremiumFrequency.Yearly => ScheduleFrequency.Yearly,
 
         // A one-off premium is a single bill.
-        _ => ScheduleFrequency.Once,
+        _ => ScheduleFrequency.OneOff,
     };
 
     private static string Describe(InsurancePolicy policy)
@@ -156,6 +156,6 @@ public sealed class PremiumScheduleSync : IPremiumScheduleSync
         // than being added.
         return parent?.Id
             ?? await _transactions.AddCategoryAsync(
-                householdId, CategoryName, "shield", CategoryKind.Both, ct);
+                householdId, CategoryName, "shield", CategoryKind.Expense, ct);
     }
 }

@@ -6,7 +6,7 @@ using TeldaRex.Domain.Enums;
 namespace TeldaRex.Application.StockPlans;
 
 /// <summary>
-/// Ties open vests to the lots they vested as: a Buy (<see cref="StockTradeKind.Vest"/>) trade whose
+/// Ties open vests to the lots they vested as: a Buy (<see cref="TradeType.VestRsu"/>) trade whose
 /// date is within a few days of the vest date, the same symbol, and no more shares than the vest
 /// units. A matched vest becomes <see cref="VestStatus.Vested"/> and links the lot. Idempotent — it
 /// only ever fills links, so it never fabricates history.
@@ -26,7 +26,7 @@ public static class GrantVestMatcher
 
         var buys = await db.SecurityTransactions
             .Include(t => t.Security)
-            .Where(t => t.AccountId == accountId && t.Type == StockTradeKind.Vest)
+            .Where(t => t.AccountId == accountId && t.Type == TradeType.VestRsu)
             .ToListAsync(ct);
 
         // Exclude any lot already linked to a vest so we never move an allocation.
@@ -36,7 +36,7 @@ public static class GrantVestMatcher
         foreach (var grant in grants)
         {
             // Earliest vests pick first, so two close vests never both claim one lot.
-            foreach (var vest in grant.Vests.Where(v => v.Status == VestStatus.Upcoming).OrderBy(v => v.VestDate))
+            foreach (var vest in grant.Vests.Where(v => v.Status == VestStatus.Scheduled).OrderBy(v => v.VestDate))
             {
                 // Picks the nearest unused lot with the same symbol (case-insensitive), traded
                 // within Window days of the vest, holding no more shares than vested. With a vest
@@ -83,7 +83,7 @@ public static class GrantVestMatcher
     internal static void Settle(StockGrant grant)
     {
         if (grant.Status == GrantStatus.Cancelled) return;
-        grant.Status = grant.Vests.Count > 0 && grant.Vests.All(v => v.Status != VestStatus.Upcoming)
+        grant.Status = grant.Vests.Count > 0 && grant.Vests.All(v => v.Status != VestStatus.Scheduled)
             ? GrantStatus.Completed
             : GrantStatus.Active;
     }

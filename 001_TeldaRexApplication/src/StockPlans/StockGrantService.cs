@@ -46,12 +46,12 @@ public sealed class StockGrantService(
                 g.Symbol, g.CompanyName, g.GrantNumber, g.GrantDate, g.AcceptedDate, g.TotalUnits,
                 g.Currency, g.Status, g.Notes,
                 g.Vests.OrderBy(v => v.VestDate).ThenBy(v => v.Id)
-                    .Select(v => new VestView(v.Id, v.VestDate, v.Units,
+                    .Select(v => new VestView(v.Id, v.VestDate, v.Units, v.Status,
+                        v.FmvPerShare, v.SharesWithheld, v.SecurityTransactionId,
                         v.SecurityTransactionId == null
                             ? null
                             : lots.GetValueOrDefault(v.SecurityTransactionId.Value),
-                        v.FmvPerShare, v.SharesWithheld, v.Status,
-                        v.Status == VestStatus.Pending && v.VestDate > today))
+                        v.Status == VestStatus.Scheduled && v.VestDate > today))
                     .ToList()))
             .ToList();
     }
@@ -85,7 +85,7 @@ public sealed class StockGrantService(
 
         // Settled vests are history: they must still fit the grant (a topped-up one draws one
         // down); the rest of the schedule is rebuilt from the draft.
-        var settled = grant?.Vests.Where(v => v.Status != VestStatus.Pending).ToList() ?? [];
+        var settled = grant?.Vests.Where(v => v.Status != VestStatus.Scheduled).ToList() ?? [];
         var settledIds = settled.Select(v => v.Id).ToHashSet();
         // A draft entry whose id belongs to a settled vest is ignored, so saving never edits
         // history.
@@ -119,7 +119,7 @@ public sealed class StockGrantService(
 
         // Only pending vests absent from the draft are removed. Settled and cancelled vests always
         // stay attached to the grant.
-        foreach (var v in (grant.Vests ?? []).Where(v => v.Status == VestStatus.Pending
+        foreach (var v in (grant.Vests ?? []).Where(v => v.Status == VestStatus.Scheduled
                 && !wanted.Any(w => w.Id == v.Id)).ToList())
         {
             grant.Vests!.Remove(v);   // dropped from the schedule
@@ -153,7 +153,7 @@ public sealed class StockGrantService(
         return grant.Id;
     }
 
-    /// <summary>The grant's own account, as a <see cref="AccountType.RsuVesting"/>
+    /// <summary>The grant's own account, as a <see cref="AccountType.RsuAccount"/>
     /// account in the grant's currency.</summary>
     private async Task<Guid> NewAccountAsync(Guid householdId, GrantDraft draft, string symbol,
         string currency, CancellationToken ct)
@@ -163,8 +163,8 @@ public sealed class StockGrantService(
             HouseholdId = householdId,
             Name = Blank(draft.NewAccountName)
                    ?? $"{Blank(draft.CompanyName) ?? symbol} RSUs",
-            Type = AccountType.RsuVesting,
-            AssetClass = currency == "INR" ? AssetClass.IndianEquity : AssetClass.UsEquity,
+            Type = AccountType.RsuAccount,
+            AssetClass = currency == "INR" ? AssetClass.EquityIndia : AssetClass.EquityInternational,
             Currency = currency,
         };
         db.Accounts.Add(account);
@@ -190,7 +190,7 @@ public sealed class StockGrantService(
 
     /// <summary>Sell to cover tax: the lot takes the full vest at the FMV; a second disposal
     /// sells the withheld shares at <paramref name="salePrice"/> (the FMV when unknown) against
-    /// the vest's own lot (<see cref="LotRelief.DesignatedLot"/>).</summary>
+    /// the vest's own lot (<see cref="LotRelief.SpecificId"/>).</summary>
     public async Task<Guid> RecordVestAsync(Guid householdId, Guid vestId,
         VestExecution execution, CancellationToken ct = default)
     {
@@ -198,7 +198,7 @@ public sealed class StockGrantService(
         var vest = await db.GrantVests.Include(v => v.Grant).ThenInclude(g => g!.Vests)
                        .FirstOrDefaultAsync(v => v.Id == vestId && v.HouseholdId == householdId, ct)
                    ?? throw new InvalidOperationException("That vest no longer exists.");
-        if (vest.Status != VestStatus.Pending)
+        if (vest.Status != VestStatus.Scheduled)
             throw new InvalidOperationException("That vest is already settled.");
         if (cost <= 0)
             throw new ArgumentException("Enter the cost per share: the market value on the vest date.");
@@ -221,7 +221,7 @@ public sealed class StockGrantService(
             // Only a pending vest dated on or after this one can absorb the difference. Example: a
             // 100-unit vest settles at 110, so a delta of 10 leaves the next 100-unit vest at 90.
             // With no such vest, the grant total grows to match.
-            var next = grant.Vests!.Where(v => v.Status == VestStatus.Pending && v.Id != vest.Id
+            var next = grant.Vests!.Where(v => v.Status == VestStatus.Scheduled && v.Id != vest.Id
                     && v.VestDate >= vest.VestDate)
                 .OrderBy(v => v.VestDate).ThenBy(v => v.Id).FirstOrDefault();
             if (next == null)
@@ -236,8 +236,8 @@ public sealed class StockGrantService(
 
         var lotTx = await equity.AddTradeAsync(householdId, grant.AccountId, grant.Symbol,
             grant.CompanyName ?? grant.Symbol, null, grant.Currency, vest.VestDate,
-            TradeType.Buy, vestedUnits, cost, 0, null, SecurityKind.IndianEquity, ct,
-            notes: VestNote);
+            TradeType.Buy, vestedUnits, cost, 0, null, SecurityKind.Equity, ct,
+            note: VestNote);
 
         Guid? taxSaleId = null;
         if (sold > 0)
@@ -247,8 +247,8 @@ public sealed class StockGrantService(
             var lot = await db.SecurityTransactions.Where(t => t.Id == lotTx).Select(t => t.LotId).FirstAsync(ct);
             taxSaleId = await equity.AddTradeAsync(householdId, grant.AccountId, grant.Symbol,
                 grant.CompanyName ?? grant.Symbol, null, grant.Currency, vest.VestDate,
-                TradeType.Sell, sold, salePrice ?? cost, 0, null, SecurityKind.IndianEquity, ct,
-                closesLotId: lot ?? $"tx:{lotTx:N}", lotRelief: LotRelief.DesignatedLot, notes: TaxSaleNote);
+                TradeType.Sell, sold, salePrice ?? cost, 0, null, SecurityKind.Equity, ct,
+                closesLotId: lot ?? $"tx:{lotTx:N}", relief: LotRelief.SpecificId, note: TaxSaleNote);
         }
 
         vest.Status = VestStatus.Vested;
@@ -296,7 +296,7 @@ public sealed class StockGrantService(
             }
         }
 
-        vest.Status = VestStatus.Pending;
+        vest.Status = VestStatus.Scheduled;
         vest.FmvPerShare = null;
         vest.SharesWithheld = null;
         vest.SecurityTransactionId = null;
@@ -316,8 +316,8 @@ public sealed class StockGrantService(
         if (grant == null) return;
 
         // Only pending vests are cancelled. Settled vests keep their lots.
-        foreach (var v in (grant.Vests ?? []).Where(v => v.Status == VestStatus.Pending))
-            v.Status = VestStatus.Cancelled;
+        foreach (var v in (grant.Vests ?? []).Where(v => v.Status == VestStatus.Scheduled))
+            v.Status = VestStatus.Forfeited;
         grant.Status = GrantStatus.Cancelled;
         await db.SaveChangesAsync(ct);
         replan?.NotifyChanged();

@@ -9,7 +9,7 @@ namespace TeldaRex.Application.StockPlans;
 
 /// <summary>The tax lots of a stock-plan (RSU/ESPP) account.</summary>
 /// <remarks>
-/// In a <see cref="AccountType.StockPlanRsu"/> or <see cref="AccountType.StockPlanEspp"/>
+/// In a <see cref="AccountType.RsuAccount"/> or <see cref="AccountType.EsppAccount"/>
 /// account every acquisition starts a lot. A lot with no name, or with a name derived
 /// automatically, is given a serial name from its position; a name typed by hand is kept.
 /// </remarks>
@@ -25,7 +25,7 @@ public static class StockPlanLots
 
     /// <summary>Whether an account's rows carry lots at all.</summary>
     public static bool IsStockPlan(AccountType type) =>
-        type is AccountType.StockPlanRsu or AccountType.StockPlanEspp;
+        type is AccountType.RsuAccount or AccountType.EsppAccount;
 
     /// <summary>
     /// The transaction type a page records when asked to save an ACQUISITION — the
@@ -33,8 +33,8 @@ public static class StockPlanLots
     /// </summary>
     public static TradeType AcquisitionFor(AccountType type) => type switch
     {
-        AccountType.StockPlanRsu => TradeType.Vest,
-        AccountType.StockPlanEspp => TradeType.Purchase,
+        AccountType.RsuAccount => TradeType.VestRsu,
+        AccountType.EsppAccount => TradeType.EsppPurchase,
         _ => TradeType.Buy,
     };
 
@@ -73,7 +73,7 @@ public static class StockPlanLots
     }
 
     private static bool IsAcquisition(TradeType type) =>
-        type is TradeType.Buy or TradeType.TransferIn or TradeType.Vest or TradeType.Purchase;
+        type is TradeType.Buy or TradeType.TransferIn or TradeType.VestRsu or TradeType.EsppPurchase;
 
     /// <summary>
     /// Give every acquisition a date and every lot a name.
@@ -164,7 +164,7 @@ public static class StockPlanLots
         // Only accounts that have at least one transaction are visited; empty stock-plan accounts
         // have nothing to name.
         var accounts = await db.SecurityTransactions
-            .Where(t => t.Account.Type == AccountType.StockPlanRsu || t.Account.Type == AccountType.StockPlanEspp)
+            .Where(t => t.Account.Type == AccountType.RsuAccount || t.Account.Type == AccountType.EsppAccount)
             .Select(t => t.AccountId)
             .Distinct()
             .ToListAsync(ct);

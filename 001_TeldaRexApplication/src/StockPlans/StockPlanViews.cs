@@ -19,12 +19,12 @@ public sealed record GrantView(
 {
 	public decimal VestedUnits => Vests.Where(v => v.Status == VestStatus.Vested).Sum(v => v.Units);
 	public decimal ForfeitedUnits => Vests.Where(v => v.Status == VestStatus.Forfeited).Sum(v => v.Units);
-	public decimal UnvestedUnits => Vests.Where(v => v.Status == VestStatus.Unvested).Sum(v => v.Units);
+	public decimal UnvestedUnits => Vests.Where(v => v.Status == VestStatus.Scheduled).Sum(v => v.Units);
 	/// <summary>
 	/// This takes the first unvested entry in list order, so it is the earliest vest only when
 	/// Vests is sorted by date. It is null when nothing is unvested.
 	/// </summary>
-	public VestView? NextVest => Vests.FirstOrDefault(v => v.Status == VestStatus.Unvested);
+	public VestView? NextVest => Vests.FirstOrDefault(v => v.Status == VestStatus.Scheduled);
 	/// <summary>
 	/// This counts IsDue across every status, not only unvested vests.
 	/// </summary>

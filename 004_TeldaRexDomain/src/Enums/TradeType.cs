@@ -12,5 +12,7 @@ public enum TradeType
     /// VestRsu and EsppPurchase are acquisitions like Buy, carrying lot data.
     /// </summary>
     VestRsu = 6,
-    EsppPurchase = 7
+    EsppPurchase = 7,
+    // Shares moved in from another account: an acquisition like Buy, carrying lot data.
+    TransferIn = 8
 }

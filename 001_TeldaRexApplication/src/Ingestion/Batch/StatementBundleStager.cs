@@ -127,8 +127,8 @@ public sealed class StatementBundleStager : IStatementBundleStager
                 HouseholdId = householdId,
                 SourceFileName = Clip(file.FileName + " › " + label, 512),
                 FileSha256 = hash,
-                Status = ImportStatus.Staged,
-                Method = ExtractionMethod.Backup,
+                Status = ImportStatus.InReview,
+                Method = ExtractionMethod.Bundle,
             };
 
             if (portfolio != null)

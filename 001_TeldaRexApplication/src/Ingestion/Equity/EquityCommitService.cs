@@ -55,7 +55,7 @@ public sealed class EquityCommitService : IEquityCommitService
                 });
         }
 
-        var tradeRows = statement.Trades.Where(t => t.Kind is EquityRowKind.Trade or EquityRowKind.EsppPurchase).ToList();
+        var tradeRows = statement.Trades.Where(t => t.Kind is EquityRowKind.Trade).ToList();
         if (tradeRows.Count == 0)
         {
             // No trade rows: just mark the import committed.
@@ -210,7 +210,7 @@ public sealed class EquityCommitService : IEquityCommitService
         if (type == TradeType.Sell)
         {
             trade.ClosesLotId = string.IsNullOrWhiteSpace(closesLotId) ? null : closesLotId;
-            trade.Relief = trade.ClosesLotId is null ? relief : Domain.Enums.LotRelief.Eri;
+            trade.Relief = trade.ClosesLotId is null ? relief : Domain.Enums.LotRelief.SpecificId;
         }
         _db.SecurityTransactions.Add(trade);
         await _db.SaveChangesAsync(ct);
@@ -229,7 +229,7 @@ public sealed class EquityCommitService : IEquityCommitService
         row.Term = t.Term ?? default;
         row.ClosesLotId = Trim(t.ClosesLotId);
         if (row.ClosesLotId is not null)
-            row.Relief = Domain.Enums.LotRelief.Eri;
+            row.Relief = Domain.Enums.LotRelief.SpecificId;
     }
 
     private static string? Trim(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim()[..Math.Min(64, s.Trim().Length)];

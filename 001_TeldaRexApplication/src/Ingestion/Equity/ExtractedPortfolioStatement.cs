@@ -52,7 +52,7 @@ public sealed class ExtractedPortfolioStatement
     /// Defaults to INR, matching the per-row default on ExtractedTrade.
     /// </summary>
     public string StatementCurrency { get; set; } = "INR";
-    public AccountType SuggestedAccountType { get; set; } = AccountType.DerivativeEquity;
+    public AccountType SuggestedAccountType { get; set; } = AccountType.Equity;
     public string Source { get; set; } = "";
     /// <summary>
     /// Starts empty rather than null, so callers can enumerate or append without a null check.

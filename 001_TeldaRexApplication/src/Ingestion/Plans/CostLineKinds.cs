@@ -14,15 +14,15 @@ public static class CostLineKinds
         // both import paths agree.
         var n = name.ToLowerInvariant();
         if (n.Contains("stamp")) return CostLineKind.StampDuty;
-        if (n.Contains("registration")) return CostLineKind.Registration;
-        if (n.Contains("legal") || n.Contains("documentation")) return CostLineKind.LegalDocumentation;
+        if (n.Contains("registration")) return CostLineKind.RegistrationFee;
+        if (n.Contains("legal") || n.Contains("documentation")) return CostLineKind.Legal;
         // Any name containing "deposit" lands here and so stays off cost basis. Checks run top to
         // bottom and the first match wins, so "Stamp duty deposit" is StampDuty.
         if (n.Contains("maintenance") || n.Contains("corpus") || n.Contains("deposit")) return CostLineKind.MaintenanceDeposit;
-        if (n.Contains("car park") || n.Contains("parking")) return CostLineKind.CarPark;
+        if (n.Contains("car park") || n.Contains("parking")) return CostLineKind.Parking;
         if (n.Contains("club")) return CostLineKind.ClubMembership;
         // "plc" is a bare substring test and also matches longer words that contain it.
-        if (n.Contains("floor rise") || n.Contains("preferential") || n.Contains("plc")) return CostLineKind.FloorRise;
+        if (n.Contains("floor rise") || n.Contains("preferential") || n.Contains("plc")) return CostLineKind.Plc;
         if (n.Contains("brokerage")) return CostLineKind.Brokerage;
         return CostLineKind.Other;
     }

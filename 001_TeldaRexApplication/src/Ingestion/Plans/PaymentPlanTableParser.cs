@@ -380,8 +380,8 @@ public static partial class PaymentPlanTableParser
         var gst = percents.Cast<Match>().Where(m => m.Index > amount.Index)
             .Select(PercentOf).Where(x => x > 0 && x <= 28).Cast<decimal?>().LastOrDefault();
 
-        return new PlanCostLineDraft(label, amount: first, gstPercent: gst,
-            payable: last < first ? first : last, section: section, category: CostLineKinds.Guess(label), page: page, raw: text);
+        return new PlanCostLineDraft(label, Amount: first, GstPercent: gst,
+            Payable: last < first ? first : last, Section: section, Kind: CostLineKinds.Guess(label), SourcePage: page, SourceLine: text);
     }
 
     /// <summary>
