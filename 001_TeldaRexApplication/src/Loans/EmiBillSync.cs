@@ -26,7 +26,7 @@ public sealed class EmiBillSync(ITeldaRexDbContext db, ITransactionService trans
             .ToListAsync(ct);
 
         // An open loan without a paying account has no bill to raise.
-        bool open = loan.Status is LoanStatus.Draft or LoanStatus.Active or LoanStatus.Rebooted;
+        bool open = loan.Status is LoanStatus.Sanctioned or LoanStatus.PartiallyDisbursed or LoanStatus.FullyDisbursed;
         // Looks back 45 days from today, so an instalment that fell due up to 45 days ago is still
         // offered as the next bill rather than skipped.
         LoanPeriod? next = open && loan.PayingAccountId is not null

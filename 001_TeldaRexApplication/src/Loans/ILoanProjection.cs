@@ -21,7 +21,7 @@ public interface ILoanProjection
     /// The denormal fields and the event must be written in one save. A bank transaction id, when
     /// given, couples the bank side in that same unit of work.
     /// </summary>
-    Task ApplyAsync(Loan loan, LoanEventRow row, LoanPeriod period, Guid? bankTransactionId, CancellationToken ct = default);
+    Task ApplyAsync(Loan loan, LoanEventRow row, LoanPeriod? period, Guid? bankTransactionId, CancellationToken ct = default);
 
     /// <summary>
     /// Undo an event that's being deleted — restores the event-side AND,

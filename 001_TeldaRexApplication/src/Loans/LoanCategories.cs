@@ -29,9 +29,9 @@ public static class LoanCategories
         // The "Loans" parent is created only when a new leaf is needed; a same-named non-root
         // category does not count as the parent.
         var parentId = all.FirstOrDefault(c => c.ParentId is null && string.Equals(c.Name, "Loans", StringComparison.OrdinalIgnoreCase))?.Id
-                     ?? await transactions.AddCategoryAsync(householdId, "Loans", icon: "landmark", CategoryKind.Expense,
-                         parentId: null, necessity: CategoryNecessity.Optional, cancellationToken: ct);
-        return await transactions.AddCategoryAsync(householdId, name, icon: null, CategoryKind.Expense, parentId: parentId,
-            necessity: necessity, cancellationToken: ct);
+                     ?? await transactions.AddCategoryAsync(householdId, "Loans", iconKey: "landmark", CategoryKind.Expense,
+                         parentId: null, necessity: CategoryNecessity.Want, ct: ct);
+        return await transactions.AddCategoryAsync(householdId, name, iconKey: null, CategoryKind.Expense, parentId: parentId,
+            necessity: necessity, ct: ct);
     }
 }

@@ -45,7 +45,7 @@ public sealed class LoanOfferService(ITeldaRexDbContext db, ILoanService loans, 
         Validate(input);
         // Kind and name are set here and again in ApplyAsync, so an update sets them the same way
         // a new offer does.
-        var offer = new LoanOffer { HouseholdId = householdId, Name = input.Name.Trim(), Kind = LoanKind.HomeLoan };
+        var offer = new LoanOffer { HouseholdId = householdId, Name = input.Name.Trim(), Kind = LoanKind.Home };
         await ApplyAsync(offer, input, ct);
         db.LoanOffers.Add(offer);
         await db.SaveChangesAsync(ct);
@@ -102,22 +102,20 @@ public sealed class LoanOfferService(ITeldaRexDbContext db, ILoanService loans, 
             householdId,
             new LoanInput(
                 Name: input.LoanName?.Trim() is { Length: > 0 } name ? name : $"{plan.LenderName ?? plan.Name} home loan",
-                Kind: LoanKind.HomeLoan,
-                Lender: plan.LenderName,
+                Kind: LoanKind.Home,
+                LenderName: plan.LenderName,
                 MaskedAccountNumber: input.MaskedAccountNumber,
-                Amount: plan.Amount + financed,
+                SanctionedAmount: plan.Amount + financed,
                 TenureMonths: plan.TenureMonths,
                 AnnualRatePercent: plan.AnnualRatePercent,
                 RateType: plan.RateType,
                 StartDate: input.StartDate,
                 PaymentDay: input.PaymentDay,
-                Disbursal: plan.PropertyId is null ? DisbursementPolicy.Single : DisbursementPolicy.Phased,
+                Disbursement: plan.PropertyId is null ? DisbursementPolicy.Single : DisbursementPolicy.Staged,
                 Repayment: plan.Repayment,
-                InterestMethod: InterestMethod.ReducingBalance,
-                DayCount: DayCount.Calendar365,
-                ResetMode: RateResetMode.OnStartDate,
-                ResetMonths: 0,
-                LastResetDate: null,
+                InterestMethod: InterestMethod.DailyReducing,
+                DayCount: DayCount.Actual365,
+                DefaultResetMode: RateResetMode.KeepEmiAdjustTenure,
                 PropertyId: plan.PropertyId,
                 PayingAccountId: input.PayingAccountId,
                 Notes: plan.Notes),
@@ -151,24 +149,24 @@ public sealed class LoanOfferService(ITeldaRexDbContext db, ILoanService loans, 
             if (plan.ProcessingFee > 0)
             {
                 await properties.AddCostLineAsync(householdId, propertyId, new CostLineInput(
-                    CostLineKind.BankProcessingFee,
+                    CostLineKind.LoanProcessingFee,
                     $"{plan.LenderName ?? "Lender"} processing fee",
                     plan.ProcessingFee,
                     input.StartDate,
                     plan.LenderName,
-                    FundedByLoan: true,
-                    LoanId: loanId), ct);
+                    LoanId: loanId,
+                    FinancedIntoLoan: true), ct);
             }
             if (plan.OtherFees > 0)
             {
                 await properties.AddCostLineAsync(householdId, propertyId, new CostLineInput(
-                    CostLineKind.LegalAndTechnical,
+                    CostLineKind.LoanLegalTechnical,
                     $"{plan.LenderName ?? "Lender"} legal and technical",
                     plan.OtherFees,
                     input.StartDate,
                     plan.LenderName,
-                    FundedByLoan: true,
-                    LoanId: loanId), ct);
+                    LoanId: loanId,
+                    FinancedIntoLoan: true), ct);
             }
             // The premium line is marked as capitalised only when it was added to the loan amount
             // above; a recurring premium is booked as its first year only.
@@ -180,9 +178,8 @@ public sealed class LoanOfferService(ITeldaRexDbContext db, ILoanService loans, 
                     plan.InsurancePremium,
                     input.StartDate,
                     plan.LenderName,
-                    FundedByLoan: false,
                     LoanId: loanId,
-                    CapitalisedOnLoan: financed > 0), ct);
+                    FinancedIntoLoan: financed > 0), ct);
             }
         }
 
@@ -237,7 +234,7 @@ public sealed class LoanOfferService(ITeldaRexDbContext db, ILoanService loans, 
         var (releases, releasesBasis) = await ReleasesAsync(householdId, input, today, ct);
         var preview = OfferPreview.Of(new OfferTerms(
             Spec: new LoanSpec(input.Amount, input.AnnualRatePercent, input.TenureMonths, today, 5, input.Repayment),
-            ProcessingFee: input.ProcessingFee + input.OtherFees,
+            UpfrontFees: input.ProcessingFee + input.OtherFees,
             InsurancePremium: input.InsurancePremium,
             InsuranceFinanced: input.InsuranceFinanced,
             InsuranceRecurring: input.InsuranceRecurring,
@@ -303,13 +300,13 @@ public sealed class LoanOfferService(ITeldaRexDbContext db, ILoanService loans, 
         o.Name = i.Name.Trim();
         o.InstitutionId = lender?.Id;
         o.Institution = lender;
-        o.Kind = LoanKind.HomeLoan;
+        o.Kind = LoanKind.Home;
         o.Amount = i.Amount;
         o.AnnualRatePercent = i.AnnualRatePercent;
         o.TenureMonths = i.TenureMonths;
         o.RateType = i.RateType;
         o.Repayment = i.Repayment;
-        o.InterestMethod = InterestMethod.ReducingBalance;
+        o.InterestMethod = InterestMethod.DailyReducing;
         o.Benchmark = Blank(i.Benchmark);
         o.SpreadPercent = i.SpreadPercent;
         o.ProcessingFee = i.ProcessingFee;

@@ -31,7 +31,7 @@ public sealed class LoanProjection : ILoanProjection
         Loan loan, LoanEventRow row, LoanPeriod? period, Guid? bankTransactionId, CancellationToken ct = default)
     {
         // Voided rows project nothing - the caller removes what there was.
-        if (row.Status != LoanEventStatus.Approved) return;
+        if (row.Status != LoanEventStatus.Actual) return;
 
         string lender = await LenderAsync(loan, ct);
 
@@ -72,10 +72,10 @@ public sealed class LoanProjection : ILoanProjection
                     bank.LoanEventId = row.Id;
                     // Overwritten when the bank row has no category or one not chosen by the user;
                     // either way the result is marked as a user choice, so a later pass keeps it.
-                    if (bank.CategoryId is null || bank.CategorySource != CategorySource.User)
+                    if (bank.CategoryId is null || bank.CategorySource != CategorySource.Manual)
                     {
                         bank.CategoryId = categoryId;
-                        bank.CategorySource = CategorySource.User;
+                        bank.CategorySource = CategorySource.Manual;
                     }
                 }
                 else if (loan.PayingAccountId is { } payAccount)
@@ -100,7 +100,7 @@ public sealed class LoanProjection : ILoanProjection
                         loan.HouseholdId, loan.AccountId, row.Date, -interest,
                         lender + " interest",
                         await CategoryAsync(loan.HouseholdId, InterestCategory, "percent", ct),
-                        TransactionType.Regular, null, row.Id));
+                        TransactionType.Debit, null, row.Id));
                 }
 
                 break;
@@ -128,7 +128,7 @@ public sealed class LoanProjection : ILoanProjection
                             loan.HouseholdId, payAccount, row.Date, -row.Charges,
                             lender + " prepayment charges",
                             await CategoryAsync(loan.HouseholdId, ChargesCategory, "percent", ct),
-                            TransactionType.Regular, null, row.Id));
+                            TransactionType.Debit, null, row.Id));
                     }
                 }
 
@@ -171,7 +171,7 @@ public sealed class LoanProjection : ILoanProjection
             // its category.
             if (leg.StatementImportId is not null)
             {
-                leg.Type = TransactionType.Regular;
+                leg.Type = TransactionType.Debit;
                 leg.TransferGroupId = null;
                 leg.LoanEventId = null;
             }
@@ -189,7 +189,7 @@ public sealed class LoanProjection : ILoanProjection
     {
         // Every repayment's interest leg is recomputed from the schedule.
         var repayments = events
-            .Where(e => e.Kind == LoanEventKind.Repayment && e.Status == LoanEventStatus.Approved)
+            .Where(e => e.Kind == LoanEventKind.Repayment && e.Status == LoanEventStatus.Actual)
             .ToList();
         if (repayments.Count == 0) return;
 
@@ -199,7 +199,7 @@ public sealed class LoanProjection : ILoanProjection
         var rows = await db.Transactions
             .Where(t => t.AccountId == loan.AccountId &&
                         t.LoanEventId != null && ids.Contains(t.LoanEventId.Value) &&
-                        t.Type == TransactionType.Regular)
+                        t.Type == TransactionType.Debit)
             .ToListAsync(ct);
 
         bool changed = false;
@@ -219,7 +219,7 @@ public sealed class LoanProjection : ILoanProjection
                     loan.HouseholdId, loan.AccountId, row.Date, -interest,
                     await LenderAsync(loan, ct) + " interest",
                     await CategoryAsync(loan.HouseholdId, InterestCategory, "percent", ct),
-                    TransactionType.Regular, null, row.Id));
+                    TransactionType.Debit, null, row.Id));
             }
             else if (interest == 0m)
             {
@@ -281,7 +281,7 @@ public sealed class LoanProjection : ILoanProjection
             NormalizedDescriptionHash = hash,
             OccurrenceIndex = loanEventId.GetHashCode() & 0x7FFF,
             CategoryId = categoryId,
-            CategorySource = categoryId is null ? CategorySource.Uncategorized : CategorySource.User,
+            CategorySource = categoryId is null ? CategorySource.None : CategorySource.Manual,
             MerchantKey = Categorization.MerchantKey.From(description),
             TransferGroupId = transferGroupId,
             LoanEventId = loanEventId,

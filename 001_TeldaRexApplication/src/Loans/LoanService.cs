@@ -65,7 +65,7 @@ public sealed class LoanService(
         if (loan.PropertyId is { } pid)
         {
             var candidates = await db.BuilderDemands.Include(d => d.Milestone).Include(d => d.Funding)
-                .Where(d => d.PropertyId == pid && (d.Status == DemandStatus.Requested || d.Status == DemandStatus.PartPaid))
+                .Where(d => d.PropertyId == pid && (d.Status == DemandStatus.Open || d.Status == DemandStatus.PartlyPaid))
                 .OrderBy(d => d.DueDate).ToListAsync(ct);
 
             demands = candidates.Select(d => new DemandChoice(d.Id, d.Milestone?.Name ?? d.Reference ?? $"Demand of {d.DemandDate:d MMM}", d.DueDate,
@@ -94,7 +94,7 @@ public sealed class LoanService(
     }
 
     public async Task<IReadOnlyList<(Guid Id, string Name)>> ListLendersAsync(CancellationToken ct = default)
-        => (await db.Institutions.Where(i => i.Kind == InstitutionKind.Lender || i.Kind == InstitutionKind.Other)
+        => (await db.Institutions.Where(i => i.Kind == InstitutionKind.Lender || i.Kind == InstitutionKind.Unknown)
                 .OrderBy(i => i.DisplayName).Select(i => new { i.Id, i.DisplayName }).ToListAsync(ct))
             .Select(i => (i.Id, i.DisplayName)).ToList();
 
@@ -123,7 +123,7 @@ public sealed class LoanService(
 
         var loan = new Loan
         {
-            HouseholdId = householdId, AccountId = account.Id, Name = input.Name.Trim(), Status = LoanStatus.Planned,
+            HouseholdId = householdId, AccountId = account.Id, Name = input.Name.Trim(), Status = LoanStatus.Sanctioned,
             InstitutionId = lender?.Id
         };
 
@@ -239,7 +239,7 @@ public sealed class LoanService(
         };
 
         db.LoanEvents.Add(row);
-        await projection.ApplyAsync(loan, row, ct: ct);
+        await projection.ApplyAsync(loan, row, null, null, ct);
         // This is saved before the funding call, so the event row exists when the funding line
         // refers to it.
         await db.SaveChangesAsync(ct);
@@ -250,10 +250,10 @@ public sealed class LoanService(
 
         // Funding is booked only when the event is paid, has a demand and the loan is tied to a
         // property. A planned release books nothing.
-        if (input.DemandId is { } demandId && input.Status == LoanEventStatus.Paid && loan.PropertyId is { } propertyId)
+        if (input.DemandId is { } demandId && input.Status == LoanEventStatus.Actual && loan.PropertyId is { } propertyId)
         {
             await funding.PayAsync(householdId, propertyId, new FundingInput(
-                input.Date, input.Amount, FundingSource.Loan, demandId, null,
+                input.Date, input.Amount, FundingSource.LoanDisbursement, demandId, null,
                 null, null, row.Id, Blank(input.Note)), ct);
 
             warning = await MarginWarningAsync(propertyId, ct);
@@ -282,7 +282,7 @@ public sealed class LoanService(
         // The share is rounded to one decimal. For example, 6,00,000 own money out of 20,00,000
         // paid is 30.0%, and with 30% required no warning is raised. A rounded 29.9% is below 30
         // by more than 0.05, so it warns.
-        var own = Math.Round(lines.Where(f => f.Source != FundingSource.Loan).Sum(f => f.Amount) * 100 / paid, 1);
+        var own = Math.Round(lines.Where(f => f.Source != FundingSource.LoanDisbursement).Sum(f => f.Amount) * 100 / paid, 1);
 
         return own + 0.05m < need
             ? $"Own contribution is {own:0.#}% of what has been paid; the lender expects {need:0.#}%."
@@ -298,13 +298,13 @@ public sealed class LoanService(
         var row = new LoanEventRow
         {
             HouseholdId = householdId, LoanId = id, Kind = LoanEventKind.Prepayment, Date = input.Date,
-            Status = LoanEventStatus.Paid, Amount = input.Amount, PrepaymentMode = input.Mode, Charges = input.Charges,
+            Status = LoanEventStatus.Actual, Amount = input.Amount, PrepaymentMode = input.Mode, Charges = input.Charges,
             Note = Blank(input.Note)
         };
 
         db.LoanEvents.Add(row);
 
-        await projection.ApplyAsync(loan, row, ct: ct);
+        await projection.ApplyAsync(loan, row, null, null, ct);
         await SettleAsync(loan, ct);
         return row.Id;
     }
@@ -318,7 +318,7 @@ public sealed class LoanService(
         var row = new LoanEventRow
         {
             HouseholdId = householdId, LoanId = id, Kind = LoanEventKind.RateChange, Date = input.Date,
-            Status = LoanEventStatus.Paid, NewAnnualRatePercent = input.NewAnnualRatePercent, ResetMode = input.Mode,
+            Status = LoanEventStatus.Actual, NewAnnualRatePercent = input.NewAnnualRatePercent, ResetMode = input.Mode,
             Note = Blank(input.Note)
         };
 
@@ -369,7 +369,7 @@ public sealed class LoanService(
         // Closed, withdrawn and revised offers are left out, so their bills are not synced here.
         var loans = await db.Loans.Include(l => l.Institution)
             .Where(l => l.HouseholdId == householdId
-                        && (l.Status == LoanStatus.Active || l.Status == LoanStatus.Planned || l.Status == LoanStatus.Disbursed))
+                        && (l.Status == LoanStatus.FullyDisbursed || l.Status == LoanStatus.Sanctioned || l.Status == LoanStatus.PartiallyDisbursed))
             .ToListAsync(ct);
 
         foreach (var loan in loans)
@@ -392,7 +392,7 @@ public sealed class LoanService(
     {
         // Only bills marked paid and tied to a loan become repayments. Skipped or other
         // settlements leave the loan alone.
-        if (bill.LoanId is not { } loanId || status != ScheduledTransactionStatus.Paid) return;
+        if (bill.LoanId is not { } loanId || status != ScheduledTransactionStatus.Done) return;
 
         var loan = await db.Loans.Include(l => l.Institution).FirstOrDefaultAsync(l => l.Id == loanId, ct);
         if (loan is null) return;
@@ -419,7 +419,7 @@ public sealed class LoanService(
         var row = new LoanEventRow
         {
             HouseholdId = loan.HouseholdId, LoanId = loan.Id, Kind = LoanEventKind.Repayment, Date = date,
-            Status = LoanEventStatus.Paid, Amount = amount, ScheduledTransactionId = billId,
+            Status = LoanEventStatus.Actual, Amount = amount, ScheduledTransactionId = billId,
             Note = note
         };
 
@@ -477,7 +477,7 @@ public sealed class LoanService(
     private static void UpdateStatus(Loan loan, LoanSchedule schedule, DateOnly today)
     {
         // These states are left as they are.
-        if (loan.Status is LoanStatus.RevisedOffer or LoanStatus.Withdrawn or LoanStatus.Closed)
+        if (loan.Status is LoanStatus.Closed or LoanStatus.Foreclosed or LoanStatus.Transferred)
             return;
 
         // Closed once the replay's closure date has passed on a loan that was drawn.
@@ -488,8 +488,8 @@ public sealed class LoanService(
         }
 
         loan.Status = schedule.TotalDisbursed <= 0
-            ? LoanStatus.Planned
-            : schedule.TotalDisbursed + 0.005m >= loan.SanctionedAmount ? LoanStatus.Active : LoanStatus.Disbursed;
+            ? LoanStatus.Sanctioned
+            : schedule.TotalDisbursed + 0.005m >= loan.SanctionedAmount ? LoanStatus.FullyDisbursed : LoanStatus.PartiallyDisbursed;
     }
 
     /// <summary>The period a date falls in, or else the one ending on it.</summary>
@@ -542,11 +542,10 @@ public sealed class LoanService(
         // non-period movements (disbursals, prepayments) are added — and only up to today,
         // so a future disbursal does not show until its date passes.
         var balance = schedule.OutstandingOn(today) + rows
-            .Where(r => r.Date > since && r.Date <= today && r.Status == LoanEventStatus.Paid)
+            .Where(r => r.Date > since && r.Date <= today && r.Status == LoanEventStatus.Actual)
             .Sum(r => r.Kind switch
             {
                 LoanEventKind.Disbursement => r.Amount,
-                LoanEventKind.Drawdown => r.Amount,
                 LoanEventKind.Prepayment => -r.Amount,
                 _ => 0m
             });
@@ -556,8 +555,8 @@ public sealed class LoanService(
 
         // Interest on paid periods in the current financial year, as the replay assigned it.
         var fy = FinancialYear.Of(today);
-        var interestThisYear = schedule.Periods.Where(p => p.FinancialYear == fy && p.Status == LoanEventStatus.Paid).Sum(p => p.Interest);
-        var paidSoFar = schedule.Periods.Where(p => p.Status == LoanEventStatus.Paid).ToList();
+        var interestThisYear = schedule.Periods.Where(p => p.FinancialYear == fy && p.Status == LoanEventStatus.Actual).Sum(p => p.Interest);
+        var paidSoFar = schedule.Periods.Where(p => p.Status == LoanEventStatus.Actual).ToList();
 
         var phase = due?.Phase
             ?? (loan.EmiStartDate is { } s && today >= s ? RepaymentPhase.Emi : RepaymentPhase.PreEmi);

@@ -51,5 +51,5 @@ public sealed record LoanSummary(
         : Math.Round(PrincipalRepaid * 100 / Disbursed, 1);
 
     /// <summary>Whether the loan still has dues to pay — sanctioned, disbursing or in repayment.</summary>
-    public bool IsLive => Status is LoanStatus.Disbursing or LoanStatus.InRepayment or LoanStatus.Sanctioned;
+    public bool IsLive => Status is LoanStatus.PartiallyDisbursed or LoanStatus.FullyDisbursed or LoanStatus.Sanctioned;
 }

@@ -47,7 +47,7 @@ public sealed class MetalService : IMetalService
 
     public async Task<IReadOnlyList<MetalHoldingView>> GetHoldingsAsync(Guid householdId, CancellationToken ct = default)
     {
-        var rows = await MetalSnapshots.RowsAsync(_db, householdId, ct: ct);
+        var rows = await MetalSnapshots.RowsAsync(_db, householdId, null, ct);
         if (rows.Count == 0) return [];
 
         var rates = await GetRatesAsync(ct);
@@ -65,7 +65,7 @@ public sealed class MetalService : IMetalService
 
             foreach (var byPurity in byAccount.GroupBy(x => MetalSnapshots.PurityOf(x.Symbol, metal)))
             {
-                var replay = FifoLotEngine.Replay(byPurity.Select(x => x.Row).ToLegs());
+                var replay = FifoLotEngine.Replay(byPurity.Select(x => x.Trade).ToLegs());
                 // Realised gains are summed over every fineness, including ones now fully sold.
                 // This happens before the open-quantity skip so they still count.
                 realised += replay.RealizedGains.Sum(r => r.Gain);
@@ -104,7 +104,7 @@ public sealed class MetalService : IMetalService
                 InvestedInr:   pieces.Sum(p => p.InvestedInr),
                 MarketValueInr:pieces.Sum(p => p.MarketValueInr),
                 Rate:          headline,
-                RealizedGainInr:realised) { Purities = pieces });
+                RealizedInr:   realised) { Purities = pieces });
         }
 
         var ordered = new List<MetalHoldingView>();
@@ -122,12 +122,12 @@ public sealed class MetalService : IMetalService
         var rows = await MetalSnapshots.RowsAsync(_db, householdId, accountId, ct);
 
         var list = new List<MetalTradeView>();
-        list.AddRange(rows.OrderByDescending(x => x.Row.TradeDate).ThenByDescending(x => x.Row.Id)
+        list.AddRange(rows.OrderByDescending(x => x.Trade.TradeDate).ThenByDescending(x => x.Trade.Id)
             .Take(take)
             .Select(x => new MetalTradeView(
-                x.Row.Id, x.Row.TradeDate,
+                x.Trade.Id, x.Trade.TradeDate,
                 x.Account.Id, x.Account.Name, MetalOf(x.Account.AssetClass),
-                x.Row.Type, x.Row.Quantity, x.Row.Quantity * x.Row.Price, x.Row.Price, x.Row.Notes) { Purity = MetalSnapshots.PurityOf(x.Symbol, MetalOf(x.Account.AssetClass)) }));
+                x.Trade.Type, x.Trade.Quantity, x.Trade.Quantity * x.Trade.Price, x.Trade.Price, x.Trade.Notes) { Purity = MetalSnapshots.PurityOf(x.Symbol, MetalOf(x.Account.AssetClass)) }));
 
         return list;
     }
@@ -157,7 +157,7 @@ public sealed class MetalService : IMetalService
             // settle a 22K sale.
             var rows = (await MetalSnapshots.RowsAsync(_db, householdId, accountId, ct))
                 .Where(x => MetalSnapshots.PurityOf(x.Symbol, metal) == fineness);
-            var held = FifoLotEngine.Replay(rows.Select(x => x.Row).ToLegs()).OpenQuantity;
+            var held = FifoLotEngine.Replay(rows.Select(x => x.Trade).ToLegs()).OpenQuantity;
             if (grams > held)
             {
                 // The fineness is named only when the metal has more than one.
@@ -191,9 +191,9 @@ public sealed class MetalService : IMetalService
         _db.SecurityTransactions.Add(trade);
         await _db.SaveChangesAsync(ct);
 
-        // Snapshots are rebuilt from today onward after the save, so the new trade is already part
+        // Snapshots are rebuilt through today after the save, so the new trade is already part
         // of the replay.
-        await MetalSnapshots.RebuildAsync(_db, householdId, accountId, ct, from: Today);
+        await MetalSnapshots.RebuildAsync(_db, householdId, accountId, ct, through: Today);
         return trade.Id;
     }
 
@@ -245,9 +245,9 @@ public sealed class MetalService : IMetalService
         trade.Notes     = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
 
         await _db.SaveChangesAsync(ct);
-        // The rebuild starts at the later of the old date and today, so no snapshot before today
-        // is ever rewritten.
-        await MetalSnapshots.RebuildAsync(_db, householdId, account.Id, ct, from: Max(wasOn, Today));
+        // The rebuild runs through the later of the old date and today, so a snapshot on the old
+        // date is re-marked too.
+        await MetalSnapshots.RebuildAsync(_db, householdId, account.Id, ct, through: Max(wasOn, Today));
     }
 
     public async Task DeleteAsync(Guid householdId, Guid tradeId, CancellationToken ct = default)
@@ -262,7 +262,7 @@ public sealed class MetalService : IMetalService
         await _db.SaveChangesAsync(ct);
         // The trade's date is read from the entity after the save. It is still the stored date
         // because it wasn't changed.
-        await MetalSnapshots.RebuildAsync(_db, householdId, account.Id, ct, from: Max(trade.TradeDate, Today));
+        await MetalSnapshots.RebuildAsync(_db, householdId, account.Id, ct, through: Max(trade.TradeDate, Today));
     }
 
     private static DateOnly Today => DateOnly.FromDateTime(DateTime.Today);
@@ -304,7 +304,7 @@ public sealed class MetalService : IMetalService
         // Per fineness — grams of 24K cannot settle a sale of 22K. A karat is a
         // different security, so it is tracked separately.
         var symbols = await _db.Securities
-            .Where(s => s.Kind == SecurityKind.DigitalGold || s.Kind == SecurityKind.DigitalSilver)
+            .Where(s => s.Kind == SecurityKind.Gold || s.Kind == SecurityKind.Silver)
             .ToDictionaryAsync(s => s.Id, s => s.Symbol, ct);
 
         // Trades whose security isn't in the digital metal lookup get a null symbol. They are
@@ -338,12 +338,12 @@ public sealed class MetalService : IMetalService
         if (account is null || !IsMetalClass(account.AssetClass)) return null;
 
         var last = (await MetalSnapshots.RowsAsync(_db, householdId, accountId, ct))
-            .OrderByDescending(x => x.Row.TradeDate).ThenByDescending(x => x.Row.Id)
+            .OrderByDescending(x => x.Trade.TradeDate).ThenByDescending(x => x.Trade.Id)
             .FirstOrDefault();
 
-        // RowsAsync returns tuples, so an empty result gives a default tuple. A null Row here
+        // RowsAsync returns tuples, so an empty result gives a default tuple. A null Trade here
         // means there are no trades.
-        return last.Row is null ? null : MetalSnapshots.PurityOf(last.Symbol, MetalOf(account.AssetClass));
+        return last.Trade is null ? null : MetalSnapshots.PurityOf(last.Symbol, MetalOf(account.AssetClass));
     }
 
     public async Task<bool> RefreshValuationsAsync(Guid householdId, CancellationToken ct = default)
@@ -375,7 +375,7 @@ public sealed class MetalService : IMetalService
         {
             Symbol   = purity.Symbol,
             Name     = purity.SecurityName,
-            Kind     = purity.Metal == Metal.Gold ? SecurityKind.DigitalGold : SecurityKind.DigitalSilver,
+            Kind     = purity.Metal == Metal.Gold ? SecurityKind.Gold : SecurityKind.Silver,
             Currency = "INR"
         };
         _db.Securities.Add(security);

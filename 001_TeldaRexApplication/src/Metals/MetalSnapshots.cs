@@ -7,8 +7,8 @@ using TeldaRex.Domain.Services;
 namespace TeldaRex.Application.Metals;
 
 /// <summary>
-/// Keeps the per-day value of metal-bullion investment accounts (<c>PreciousMetalInvestment</c>,
-/// <c>BaseMetalInvestment</c>) as ordinary <see cref="ValuationSnapshot"/>s.
+/// Keeps the per-day value of digital metal accounts (<c>DigitalGold</c>,
+/// <c>DigitalSilver</c>) as ordinary <see cref="ValuationSnapshot"/>s.
 /// </summary>
 /// <remarks>
 /// The value on a date is the book cost of what the account's trades up to that date still hold,
@@ -28,8 +28,8 @@ public static class MetalSnapshots
         var rows = await (
             from t in trades
             join a in db.Accounts on t.AccountId equals a.Id
-            where a.AssetClass == AssetClass.PreciousMetalInvestment
-                  || a.AssetClass == AssetClass.BaseMetalInvestment
+            where a.AssetClass == AssetClass.DigitalGold
+                  || a.AssetClass == AssetClass.DigitalSilver
             join s in db.Securities on t.SecurityId equals s.Id into ss
             from s in ss.DefaultIfEmpty()
             select new { Trade = t, Account = a, Symbol = s != null ? s.Symbol : null })
@@ -102,8 +102,8 @@ public static class MetalSnapshots
     public static async Task<bool> RebuildAllAsync(ITeldaRexDbContext db, CancellationToken ct = default)
     {
         var accounts = await db.Accounts
-            .Where(a => a.AssetClass == AssetClass.PreciousMetalInvestment
-                     || a.AssetClass == AssetClass.BaseMetalInvestment)
+            .Where(a => a.AssetClass == AssetClass.DigitalGold
+                     || a.AssetClass == AssetClass.DigitalSilver)
             .Select(a => new { a.Id, a.HouseholdId })
             .ToListAsync(ct);
         var changed = 0;
@@ -151,7 +151,7 @@ public static class MetalSnapshots
         db.ValuationSnapshots.Add(new ValuationSnapshot
         {
             HouseholdId = householdId, AccountId = accountId, AsOfDate = asOf,
-            Value = value, Currency = "INR", Source = ValuationSource.Confirmed,
+            Value = value, Currency = "INR", Source = ValuationSource.Manual,
         });
         return true;
     }

@@ -16,6 +16,6 @@ public sealed record NotificationDto(
     /// <summary>
     /// Only a FIRED notification counts as unread. Any other status, including UPCOMING, does not.
     /// </summary>
-    public bool IsUnread => Status == NotificationStatus.FIRED;
-    public bool IsUpcoming => Status == NotificationStatus.UPCOMING;
+    public bool IsUnread => Status == NotificationStatus.Delivered;
+    public bool IsUpcoming => Status == NotificationStatus.Pending;
 }

@@ -38,13 +38,13 @@ public sealed class NotificationService : INotificationService
             .Where(p => p.HouseholdId == householdId && p.Status == PolicyStatus.Active)
             .ToListAsync(ct);
         var demands = await db.BuilderDemands.Include(d => d.Property).Include(d => d.Milestone).Include(d => d.Funding)
-            .Where(d => d.HouseholdId == householdId && (d.Status == DemandStatus.Pending || d.Status == DemandStatus.Overdue))
+            .Where(d => d.HouseholdId == householdId && (d.Status == DemandStatus.Open || d.Status == DemandStatus.PartlyPaid))
             .ToListAsync(ct);
         var bills = await db.ScheduledTransactions
-            .Where(s => s.HouseholdId == householdId && s.PropertyId != null && s.Status == ScheduledStatus.Active)
+            .Where(s => s.HouseholdId == householdId && s.PropertyId != null && s.Status == ScheduledTransactionStatus.Pending)
             .ToListAsync(ct);
         var exemptBills = await db.ScheduledTransactions
-            .Where(s => s.HouseholdId == householdId && s.LoanId != null && s.Status == ScheduledStatus.Active)
+            .Where(s => s.HouseholdId == householdId && s.LoanId != null && s.Status == ScheduledTransactionStatus.Pending)
             .ToListAsync(ct);
         var loanIds = await db.Loans.Where(l => l.HouseholdId == householdId)
             .Select(l => new { l.Id, l.Name, l.Repayment, l.EmiStartDate }).ToListAsync(ct);
@@ -58,7 +58,7 @@ public sealed class NotificationService : INotificationService
                 // other loan-linked bill is labelled EMI.
                 var isPreEmi = bill.Description.EndsWith("Pre-EMI", StringComparison.OrdinalIgnoreCase);
                 instalments.Add(new InstalmentReminderSource(loan.Id, loan.Name, isPreEmi ? "Pre-EMI" : "EMI",
-                    bill.DueDate, Math.Abs(bill.Amount)));
+                    bill.DueDate, Math.Abs(bill.Amount), null, null));
             }
         }
 
@@ -112,7 +112,7 @@ public sealed class NotificationService : INotificationService
                 row.DueDate = reminder.DueDate;
                 // Only rows not yet delivered move to the new fire time; delivered or read rows
                 // keep the time they were shown at.
-                if (row.Status == NotificationStatus.Scheduled)
+                if (row.Status == NotificationStatus.Pending)
                     row.FireAtUtc = reminder.FireAtUtc;
                 continue;
             }
@@ -126,7 +126,7 @@ public sealed class NotificationService : INotificationService
                 Route = reminder.Route,
                 DueDate = reminder.DueDate,
                 FireAtUtc = reminder.FireAtUtc,
-                Status = NotificationStatus.Scheduled,
+                Status = NotificationStatus.Pending,
                 SourceId = reminder.SourceId,
                 DedupKey = key,
             };
@@ -142,7 +142,7 @@ public sealed class NotificationService : INotificationService
         // dismissed rows stay as history even when their source is gone.
         foreach (var row in existing)
         {
-            if (row.Status == NotificationStatus.Scheduled && !planned.ContainsKey(row.DedupKey))
+            if (row.Status == NotificationStatus.Pending && !planned.ContainsKey(row.DedupKey))
             {
                 db.Notifications.Remove(row);
                 rows.Remove(row.DedupKey);
@@ -153,7 +153,7 @@ public sealed class NotificationService : INotificationService
         // delivered in the same save.
         foreach (var row in rows.Values)
         {
-            if (row.Status == NotificationStatus.Scheduled && row.FireAtUtc <= now)
+            if (row.Status == NotificationStatus.Pending && row.FireAtUtc <= now)
             {
                 row.Status = NotificationStatus.Delivered;
                 row.DeliveredUtc = now;
@@ -176,7 +176,7 @@ public sealed class NotificationService : INotificationService
 
         // Despite the name, this holds only rows still scheduled for the future, ordered by fire
         // time, and it replaces whatever the device had queued.
-        var delivered = rows.Values.Where(n => n.Status == NotificationStatus.Scheduled && n.FireAtUtc > now)
+        var delivered = rows.Values.Where(n => n.Status == NotificationStatus.Pending && n.FireAtUtc > now)
             .OrderBy(n => n.FireAtUtc)
             .Select(ToScheduled).ToList();
         // Permission is requested only when there is something to show or schedule.
@@ -194,8 +194,8 @@ public sealed class NotificationService : INotificationService
         var result = new List<InstalmentReminderSource>();
         var loans = await db.Loans
             .Where(l => l.HouseholdId == householdId
-                && l.Repayment == RepaymentPolicy.EmiPreCoupled
-                && (l.Status == LoanStatus.Disbursed || l.Status == LoanStatus.Active))
+                && l.Repayment == RepaymentPolicy.PreEmiThenEmi
+                && (l.Status == LoanStatus.PartiallyDisbursed || l.Status == LoanStatus.FullyDisbursed))
             .ToListAsync(ct);
         foreach (var loan in loans)
         {
@@ -205,7 +205,7 @@ public sealed class NotificationService : INotificationService
             {
                 // The horizon is 13 months ahead, so an EMI start up to about a year out is still
                 // found. A spec or event stream that replay rejects skips only this loan.
-                schedule = LoanReplay.Run(loan.ToSpec(), events.Select(e => e.ToEvent()), horizon: today.AddMonths(13));
+                schedule = LoanReplay.Run(loan.ToSpec(), events.Select(e => e.ToEvent()), projectTo: today.AddMonths(13));
             }
             catch (ArgumentOutOfRangeException)
             {
@@ -235,8 +235,8 @@ public sealed class NotificationService : INotificationService
             .ToListAsync(ct);
         // Scheduled rows come first, soonest fire time first. Delivered and read rows follow, most
         // recent first, by negating the ticks.
-        return rows.OrderBy(n => n.Status != NotificationStatus.Scheduled ? 1 : 0)
-            .ThenBy(n => n.Status != NotificationStatus.Scheduled ? -n.FireAtUtc.Ticks : n.FireAtUtc.Ticks)
+        return rows.OrderBy(n => n.Status != NotificationStatus.Pending ? 1 : 0)
+            .ThenBy(n => n.Status != NotificationStatus.Pending ? -n.FireAtUtc.Ticks : n.FireAtUtc.Ticks)
             .Select(n => new NotificationDto(n.Id, n.Kind, n.Title, n.Body, n.Route,
                 n.DueDate, n.FireAtUtc, n.Status, n.SourceId))
             .ToList();

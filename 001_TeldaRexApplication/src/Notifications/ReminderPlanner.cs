@@ -115,7 +115,7 @@ public static class ReminderPlanner
                 // The announcement fires seven days before the start but never before today. If
                 // the start is three days away, it fires today.
                 planned.Add(new PlannedReminder(
-                    NotificationKind.EmiStartsToday,
+                    NotificationKind.EmiSwitch,
                     $"emiswitch:{instalment.LoanId}:{start:yyyyMMdd}",
                     "Pre-EMI ends, EMI starts",
                     $"{instalment.LoanName}: the first EMI of {Money(first)} is due {Date(start)}.",
@@ -138,7 +138,7 @@ public static class ReminderPlanner
                 var fireDate = vest.VestDate.AddDays(-lead);
                 if (fireDate < today || fireDate > horizonEnd) continue;
                 planned.Add(new PlannedReminder(
-                    NotificationKind.RsuVest,
+                    NotificationKind.VestDue,
                     $"vest:{vest.VestId}:{vest.VestDate:yyyyMMdd}:L{lead}",
                     lead == 0 ? "RSU vest today" : $"RSU vest in {Days(lead)}",
                     $"{vest.Label}: {units} units vest {Date(vest.VestDate)}. Execute it with the cost and the shares sold for tax.",
@@ -153,7 +153,7 @@ public static class ReminderPlanner
                 // The key has no lead suffix, so this follow-up never collides with the vest-day
                 // reminders.
                 planned.Add(new PlannedReminder(
-                    NotificationKind.RsuVest,
+                    NotificationKind.VestDue,
                     $"vestwait:{vest.VestId}:{vest.VestDate:yyyyMMdd}",
                     "RSU vest to execute",
                     $"{vest.Label}: {units} units vested {Date(vest.VestDate)}. Enter the cost and the shares sold for tax.",
@@ -175,7 +175,7 @@ public static class ReminderPlanner
             {
                 // The key carries no date, so re-planning yields the same single reminder until
                 // the flag clears.
-                AddPlanned(NotificationKind.PolicyNeedsReview, $"review:{policy.Id}", "Policy needs a look",
+                AddPlanned(NotificationKind.NeedsReview, $"review:{policy.Id}", "Policy needs a look",
                     $"{name}: some details could not be read with confidence. Check them.", today, today);
             }
 
@@ -213,7 +213,7 @@ public static class ReminderPlanner
                 foreach (var lead in settings.RenewalLeadDays.Distinct())
                 {
                     AddPlanned(
-                        NotificationKind.PolicyRenewalDue,
+                        NotificationKind.PolicyRenewal,
                         $"renewal:{policy.Id}:{end:yyyyMMdd}:L{lead}",
                         lead == 0 ? "Policy expires today" : $"Renewal due in {Days(lead)}",
                         $"{name}: cover ends {Date(end)}. Renew to stay covered.",
@@ -226,7 +226,7 @@ public static class ReminderPlanner
                 foreach (var lead in settings.MaturityLeadDays.Distinct())
                 {
                     AddPlanned(
-                        NotificationKind.PolicyMaturityDue,
+                        NotificationKind.Maturity,
                         $"maturity:{policy.Id}:{maturity:yyyyMMdd}:L{lead}",
                         lead == 0 ? "Policy matures today" : $"Maturity in {Days(lead)}",
                         $"{name} matures {Date(maturity)}.",
@@ -242,7 +242,7 @@ public static class ReminderPlanner
                     foreach (var lead in settings.SurvivalLeadDays.Distinct())
                     {
                         AddPlanned(
-                            NotificationKind.SurvivalBenefitDue,
+                            NotificationKind.SurvivalBenefit,
                             $"survival:{policy.Id}:{benefit.Date:yyyyMMdd}:L{lead}",
                             lead == 0 ? "Survival benefit due today" : $"Survival benefit in {Days(lead)}",
                             $"{name}: {(benefit.Amount is { } amount ? Money(amount) + " " : "")}payable {Date(benefit.Date)}.",

@@ -18,5 +18,6 @@ public enum AssetClass
     /// Both digital classes are gram balances, not securities.
     /// </summary>
     DigitalGold = 12,   // gold held as a platform gram balance
-    DigitalSilver = 13  // silver held as a platform gram balance
+    DigitalSilver = 13, // silver held as a platform gram balance
+    Liability = 14      // money owed: loans and credit cards
 }
