@@ -185,7 +185,7 @@ public sealed partial class TaxYearService(ITeldaRexDbContext db, IHomeLoanTaxSe
 
         // The latest word on whether a fund is equity-oriented.
         var fundKinds = treatments
-            .Where(t => t.SecurityId != null && (t.Kind == TaxTreatmentKind.EquityFund || t.Kind == TaxTreatmentKind.NonEquityFund))
+            .Where(t => t.SecurityId != null && (t.Kind == TaxTreatmentKind.EquityFund || t.Kind == TaxTreatmentKind.DebtFund))
             .GroupBy(t => t.SecurityId!.Value)
             .ToDictionary(g => g.Key, g => g.OrderByDescending(t => t.ModifiedUtc).First().Kind);
 
@@ -203,7 +203,7 @@ public sealed partial class TaxYearService(ITeldaRexDbContext db, IHomeLoanTaxSe
                           && !security.Currency.Equals("INR", StringComparison.OrdinalIgnoreCase);
 
             var lotFx = txns
-                .Where(t => t.Type is TradeType.Buy or TradeType.Bonus or TradeType.TransferIn or TradeType.Rights)
+                .Where(t => t.Type is TradeType.Buy or TradeType.Bonus or TradeType.VestRsu or TradeType.EsppPurchase)
                 .ToDictionary(LotEngineKeys.LotIdOf, FxToInr);
             // This average is not weighted by quantity. A holding with no buying trade falls back
             // to a rate of 1.
@@ -387,7 +387,7 @@ public sealed partial class TaxYearService(ITeldaRexDbContext db, IHomeLoanTaxSe
     {
         var existing = await db.TaxTreatments
             .Where(t => t.HouseholdId == householdId && t.SecurityId == securityId
-                     && (t.Kind == TaxTreatmentKind.EquityFund || t.Kind == TaxTreatmentKind.NonEquityFund))
+                     && (t.Kind == TaxTreatmentKind.EquityFund || t.Kind == TaxTreatmentKind.DebtFund))
             .ToListAsync(ct);
         db.TaxTreatments.RemoveRange(existing);
 
@@ -397,7 +397,7 @@ public sealed partial class TaxYearService(ITeldaRexDbContext db, IHomeLoanTaxSe
             {
                 HouseholdId = householdId,
                 SecurityId = securityId,
-                Kind = isEquity ? TaxTreatmentKind.EquityFund : TaxTreatmentKind.NonEquityFund,
+                Kind = isEquity ? TaxTreatmentKind.EquityFund : TaxTreatmentKind.DebtFund,
             });
         }
 
@@ -422,7 +422,7 @@ public sealed partial class TaxYearService(ITeldaRexDbContext db, IHomeLoanTaxSe
             Amount = amount,
             Label = string.IsNullOrWhiteSpace(label) ? kind.ToString() : label.Trim(),
             Section = section?.Trim(),
-            GainClass = kind == TaxAdjustmentKind.CapitalGain ? gainClass ?? GainClass.OtherShort : (GainClass?)null,
+            GainClass = kind == TaxAdjustmentKind.CapitalGain ? gainClass ?? GainClass.Slab : (GainClass?)null,
             Date = date,
         };
 
