@@ -1,7 +1,5 @@
 namespace TeldaRex.Application.Assistant;
 
-public enum AssistantModelSize { Auto = 0, Small = 1, Large = 2 }
-
 public sealed record AssistantModelSpec(AssistantModelSize Size, string Name, string Repo, string File, string SizeHint, long ApproximateBytes);
 
 public static class AssistantModelChoice

@@ -111,10 +111,9 @@ public sealed partial class AssistantTools
         Func<HoldingView, bool> india = h => h.Currency == "INR";
         IEnumerable<HoldingView> picked = market switch { "india" => holdings.Where(india), "international" => holdings.Where(h => !india(h)), _ => holdings };
         // Manual assets are listed only for the "all" market, since they carry no currency to
-        // place them in India or abroad; emergency funds are left out. Otherwise "manual" is null.
+        // place them in India or abroad. Otherwise "manual" is null.
         var manual = market == "all"
             ? (await sp.GetRequiredService<IManualAssetService>().ListAsync(Hh, CancellationToken.None))
-                .Where(m => m.AssetClass != AssetClass.EmergencyFund)
                 .Select(m => new { name = m.Name, kind = Label(m.AssetClass), value = R(m.LatestValue) })
                 .ToList()
             : null;

@@ -87,16 +87,16 @@ public sealed partial class AssistantTools
             loanSection = report.In(report.Current).Select(x => new
             {
                 loan = x.Loan.LoanName,
-                year = x.Year.Year.Label,
-                projected = x.Year.Projected,
-                interest_paid = R(x.Year.InterestPaid),
-                principal_paid = R(x.Year.PrincipalPaid),
-                interest_before_possession = R(x.Year.PreConstructionInterestToDate),
-                section_24_claimed = R(x.Year.Section24Claimed),
-                section_80c_claimed = R(x.Year.Section80CClaimed),
+                year = x.Row.Year.Label,
+                projected = x.Row.Projected,
+                interest_paid = R(x.Row.InterestPaid),
+                principal_paid = R(x.Row.PrincipalPaid),
+                interest_before_possession = R(x.Row.PreConstructionInterestToDate),
+                section_24_claimed = R(x.Row.Section24Claimed),
+                section_80c_claimed = R(x.Row.Section80CClaimed),
                 completed = x.Loan.Completion,
                 completion_expected = x.Loan.CompletionExpected,
-                note = x.Year.Section24Claimed == 0 && x.Year.PreConstructionInterestToDate > 0
+                note = x.Row.Section24Claimed == 0 && x.Row.PreConstructionInterestToDate > 0
                     ? "Interest paid before possession is pooled and claimed in five equal parts from the year of possession." : null,
             }).ToList();
         }
@@ -185,7 +185,7 @@ public sealed partial class AssistantTools
     {
         // Checked before any argument is read, so nothing is cleaned or sent while search is
         // switched off.
-        if (!dsw)
+        if (!webEnabled)
             return Out(new { result = "Web search is turned off in Settings. Answer from what the app holds, or say it needs the web." });
 
         // Strip amounts and account numbers first: only the cleaned query string leaves the device.
@@ -238,7 +238,7 @@ public sealed partial class AssistantTools
 
     private Task<string> OpenWebPage(JsonElement a) => With(async sp =>
     {
-        if (!dsw) return Out(new { result = "Web search is turned off in Settings." });
+        if (!webEnabled) return Out(new { result = "Web search is turned off in Settings." });
 
         // Only absolute http or https addresses are fetched. A relative path, file: or any other
         // scheme is refused before anything leaves the device.
@@ -275,59 +275,12 @@ public sealed partial class AssistantTools
         });
     }
 
-    /// <summary>
-    /// Keeps the model's arguments exactly as sent. A body that is not a JSON object, such as an
-    /// array or a number, becomes an empty object.
-    /// </summary>
-    private static JsonObject Args(JsonElement a) =>
-        JsonNode.Parse(a.GetRawText()) as JsonObject ?? [];
-
-    /// <summary>
-    /// The category goes into the title only when it resolves exactly to an existing one. The raw
-    /// arguments are passed on unchanged.
-    /// </summary>
-    private Task<string> ProposeTransaction(JsonElement a) => With(async sp =>
-    {
-        var categories = await sp.GetRequiredService<ICategoryService>().ListAsync(Hh);
-        var category = string.IsNullOrWhiteSpace(Str(a, "category")) ? null
-            : TeldaRex.Application.Categorization.CategoryResolver.Exact(Str(a, "category")!, categories)?.Name;
-        var title = $"{(category is null ? "Uncategorised" : category)} • " +
-                    $"{Str(a, "party") ?? "?"} • {Date(a, "date") ?? Today} • " +
-                    $"{(category is null ? "Uncategorised" : category)} • {Inr(Num(a, "amount"))} debit";
-        return Prepared("add_transaction", title, Args(a));
-    });
-
-    private Task<string> ProposeTrade(JsonElement a) => With(async sp =>
-    {
-        // An unknown or missing side falls back to Buy, so a proposal always has a side.
-        var side = Str(a, "side")?.ToLowerInvariant() switch
-        {
-            "sell" or "s" => TransactionSide.Sell,
-            "bonus" => TransactionSide.Bonus,
-            "dividend" => TransactionSide.Dividend,
-            _ => TransactionSide.Buy,
-        };
-        var holdings = await sp.GetRequiredService<IHoldingService>().ListAsync(Hh);
-        var holding = Pick(holdings, h => h.Name, Str(a, "instrument"));
-        var category = sp.GetRequiredService<TeldaRex.Application.Categorization.ITransactionSuggestionService>()
-            .SuggestCategory(side == TransactionSide.Sell ? "BUY" : side.ToString(),
-                Str(a, "instrument"), null, null, null)?.Category;
-        var qty = Num(a, "quantity");
-        var unit = Num(a, "unit_price");
-        // Abs keeps the title amount positive whatever sign the quantity or price carries. For
-        // example, 10 × 250 gives 2,500.
-        var total = Math.Abs(qty * unit);
-        var title = $"{category ?? "Uncategorised"} • {(holding?.Name ?? Str(a, "instrument") ?? "?")} • " +
-                    $"{Date(a, "date") ?? Today} • {category ?? "Uncategorised"} • {Inr(total)} {side.ToString().ToLowerInvariant()}";
-        return Prepared("add_trade", title, Args(a));
-    });
-
     private Task<string> ProposeMarkBillPaid(JsonElement a) => With(async sp =>
     {
         // Only open bills are considered, earliest due first. Pick therefore chooses among the
         // ones still to be paid.
         var bills = (await sp.GetRequiredService<TeldaRex.Application.ScheduledTransactions.IScheduledTransactionService>()
-            .ListAsync(Hh)).Where(b => b.Status == ScheduledTransactionStatus.Open).OrderBy(b => b.DueDate).ToList();
+            .ListAsync(Hh)).Where(b => b.Status == ScheduledTransactionStatus.Pending).OrderBy(b => b.DueDate).ToList();
         var bill = Pick(bills, b => b.Description, Str(a, "bill"));
         // When no bill matches, the open bill names are returned so the model can ask again using
         // a real one.
@@ -348,26 +301,4 @@ public sealed partial class AssistantTools
         return Prepared("mark_bill_paid",
             $"Mark {bill.Description} ({Inr(bill.Amount)}, due {bill.DueDate:d MMM}) paid", args);
     });
-
-    private Task<string> ProposeRecategorize(JsonElement a) => With(async sp =>
-    {
-        var categories = await sp.GetRequiredService<ICategoryService>().ListAsync(Hh);
-        // Looks for a category of the type implied by the sign first: zero or more means Income,
-        // less than zero means Expense. If none is found it falls back to any exact match by name.
-        var category = string.IsNullOrWhiteSpace(Str(a, "category")) ? null
-            : TeldaRex.Application.Categorization.CategoryResolver.ExactType(Str(a, "category")!, categories,
-                Num(a, "amount") >= 0 ? CategoryType.Income : CategoryType.Expense)?.Name
-              ?? TeldaRex.Application.Categorization.CategoryResolver.Exact(Str(a, "category")!, categories)?.Name;
-        var title = $"{category ?? "Uncategorised"} • {Str(a, "description") ?? "?"} • {Date(a, "date") ?? Today} • " +
-                    $"{category ?? "Uncategorised"} • {Inr(Num(a, "amount"))}";
-        return Prepared("recategorize", title, Args(a));
-    });
-
-    /// <summary>
-    /// Only the file name appears in the title. The full path stays in the arguments for the
-    /// confirm step.
-    /// </summary>
-    private Task<string> ProposeImport(JsonElement a) => With(async sp =>
-        Prepared("import_file", $"Import the file {Path.GetFileName(Str(a, "file_path") ?? "")} on screen",
-            new JsonObject { ["file_path"] = Str(a, "file_path") }));
 }

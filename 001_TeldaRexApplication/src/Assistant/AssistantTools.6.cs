@@ -24,7 +24,7 @@ public sealed partial class AssistantTools
         var n = (int)(Num(a, "months") ?? 6);
         n = Math.Clamp(n, 1, 24);
         var svc = sp.GetRequiredService<SpendingAnalyzer>();
-        var months = await svc.GetCashflowAsync(Hh, n, asOf: Today);
+        var months = await svc.GetCashflowAsync(Hh, n, today: Today);
         // The previous month is found by adding one month and comparing with Today, so December
         // 2024 is labelled last month when Today is in January 2025.
         return Out(new
@@ -57,7 +57,7 @@ public sealed partial class AssistantTools
         // No lower bound on due date, so overdue active bills stay in the list, marked by the
         // overdue flag, alongside bills due up to Today plus days.
         var upcoming = all
-            .Where(b => b.Status == ScheduledTransactionStatus.Active && b.DueDate <= Today.AddDays(days))
+            .Where(b => b.Status == ScheduledTransactionStatus.Pending && b.DueDate <= Today.AddDays(days))
             .OrderBy(b => b.DueDate)
             .Select(b => new
             {
@@ -73,7 +73,7 @@ public sealed partial class AssistantTools
         // Takes only bills past the upcoming window, so no bill appears in both lists. Keeps the
         // earliest due bill per description, then the 15 soonest of those.
         var later = all
-            .Where(b => b.Status == ScheduledTransactionStatus.Active && b.DueDate > Today.AddDays(days) && b.DueDate <= Today.AddYears(1))
+            .Where(b => b.Status == ScheduledTransactionStatus.Pending && b.DueDate > Today.AddDays(days) && b.DueDate <= Today.AddYears(1))
             .GroupBy(b => b.Description)
             .Select(g => g.OrderBy(b => b.DueDate).First())
             .OrderBy(b => b.DueDate)

@@ -9,6 +9,12 @@ namespace TeldaRex.Application.Assistant;
 
 public sealed partial class AssistantTools
 {
+    /// <summary>What a static tool reads of the instance: the household, today, and dates read against today.</summary>
+    private sealed record ToolContext(Guid Hh, DateOnly Today)
+    {
+        public DateOnly? Date(JsonElement a, string name) => AssistantDates.Parse(Str(a, name), Today);
+    }
+
     /// <summary>
     /// Builds a tool that compares a loan's schedule with and without one projected prepayment;
     /// nothing is written back, since every query is no-tracking and the extra events live only in
@@ -40,7 +46,7 @@ public sealed partial class AssistantTools
         if (current.EmiStart == null || current.EmiStart > ctx.Today)
         {
             decimal undisbursed = spec.SanctionedAmount - current.TotalDisbursed;
-            if (undisbursed > 0m) events.Add(LoanEvent.Disbursement(ctx.Today, undisbursed, LoanEventStatus.Projected));
+            if (undisbursed > 0m) events.Add(LoanEvent.Disbursement(ctx.Today, undisbursed, LoanEventStatus.Planned));
             // First day of next month, e.g. today 2025-03-18 gives 2025-04-01.
             DateOnly emiStart = new DateOnly(ctx.Today.Year, ctx.Today.Month, 1).AddMonths(1);
             events.Add(LoanEvent.EmiStart(emiStart));
@@ -54,7 +60,7 @@ public sealed partial class AssistantTools
         LoanSchedule without = LoanReplay.Run(spec, events, horizon);
         // Both runs share the same events and horizon, so interestSaved reflects only the
         // prepayment.
-        LoanSchedule with = LoanReplay.Run(spec, [.. events, LoanEvent.Prepayment(date, amount, mode) with { Status = LoanEventStatus.Projected }], horizon);
+        LoanSchedule with = LoanReplay.Run(spec, [.. events, LoanEvent.Prepayment(date, amount, mode) with { Status = LoanEventStatus.Planned }], horizon);
         return Out(new
         {
             loan = loan.Name,

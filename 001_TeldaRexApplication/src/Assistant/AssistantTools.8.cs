@@ -7,8 +7,8 @@ using TeldaRex.Domain.Entities;
 
 namespace TeldaRex.Application.Assistant;
 
-public sealed partial class AssistantTools(IServiceScopeFactory scopes)
-{public Task<string> SearchPolicyDocAsync(JsonElement a) => Scoped(async sp => {
+public sealed partial class AssistantTools
+{public Task<string> SearchPolicyDocAsync(JsonElement a) => With(async sp => {
     var db = sp.GetRequiredService<ITeldaRexDbContext>();
     string query = Str(a, "question") ?? "";
     string? plan = Str(a, "policy");

@@ -76,13 +76,13 @@ public sealed partial class AssistantTools
     public async Task<string> AddTradeAsync(IServiceProvider sp, JsonElement a)
     {
         ITeldaRexDbContext db = sp.GetRequiredService<ITeldaRexDbContext>();
-        // Only equity, mutual fund and crypto accounts can take a trade. The asset-class filter
+        // Only equity and mutual fund accounts can take a trade. The asset-class filter
         // runs in memory after the query, so the error below lists only those accounts.
         var accounts = (await db.Accounts.AsNoTracking()
                 .Where(x => x.HouseholdId == Hh)
                 .Select(x => new { x.Id, x.Name, x.AssetClass })
                 .ToListAsync())
-            .Where(x => x.AssetClass is AssetClass.Equity or AssetClass.MutualFund or AssetClass.Crypto)
+            .Where(x => x.AssetClass is AssetClass.EquityIndia or AssetClass.EquityInternational or AssetClass.MutualFund)
             .ToList();
         var account = Pick(accounts, x => x.Name, Str(a, "account"));
         if (account == null)

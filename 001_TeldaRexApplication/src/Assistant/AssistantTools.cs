@@ -194,14 +194,14 @@ public sealed partial class AssistantTools(
 
     private static string Label(AssetClass c) => c switch
     {
-        AssetClass.IndianEquity => "Indian equity",
-        AssetClass.InternationalEquity => "International equity",
+        AssetClass.EquityIndia => "Indian equity",
+        AssetClass.EquityInternational => "International equity",
         AssetClass.MutualFund => "Mutual funds",
         AssetClass.FixedIncome => "Fixed income",
         AssetClass.RealEstate => "Real estate",
-        AssetClass.Gold => "Gold and silver",
+        AssetClass.Bullion => "Gold and silver",
         AssetClass.Insurance => "Insurance (cash value)",
-        AssetClass.Unlisted => "Unlisted shares",
+        AssetClass.UnlistedShares => "Unlisted shares",
         _ => c.ToString()
     };
 
@@ -284,7 +284,7 @@ public sealed partial class AssistantTools(
                 P("group_by", "string", "How to group the totals", @enum: ["category", "merchant", "month"]),
                 P("category", "string", "One of the household's categories, exactly as listed"),
                 P("account", "string", "One of the household's accounts, exactly as listed")),
-            GetSpending),
+            a => With(sp => ComputeReporting(a, sp))),
         new("find_transactions",
             "Find individual transactions by text in the description or notes, date range, account, category or " +
             "amount. Returns the count, the total and up to 15 rows.",
@@ -297,11 +297,11 @@ public sealed partial class AssistantTools(
                 P("min_amount", "number", "Smallest absolute amount"),
                 P("max_amount", "number", "Largest absolute amount"),
                 P("direction", "string", "Money out, in, or both", @enum: ["out", "in", "both"])),
-            FindTransactions),
+            a => With(sp => SearchTransactionsAsync(sp, a))),
         new("get_cashflow",
             "Income against spending per calendar month for the last N months (transfers between own accounts excluded).",
             Schema(P("months", "integer", "How many months, including this one (default 6)")),
-            GetCashflow),
+            a => With(GetCashflow(a))),
         new("get_budgets",
             "Budget limits against spending for the current month or year, per category and overall.",
             Schema(P("period", "string", "Which budget", @enum: ["monthly", "yearly"])),
@@ -309,7 +309,7 @@ public sealed partial class AssistantTools(
         new("get_bills",
             "Scheduled bills: upcoming ones (rent, utilities, premiums, EMIs, maintenance) and those already paid this month.",
             Schema(P("days_ahead", "integer", "How far ahead to list upcoming bills (default 30)")),
-            GetBills),
+            a => With(GetBills(a))),
         new("get_investments",
             "Investment portfolio: invested amount, market value, unrealised and realised gains, XIRR, each stock/ETF holding, mutual funds, gold, bonds and other assets.",
             Schema(P("market", "string", "Only Indian or international holdings", @enum: ["india", "international", "all"])),
@@ -329,7 +329,7 @@ public sealed partial class AssistantTools(
                 P("date", "string", "When, yyyy-MM-dd (default today)"),
                 P("mode", "string", "Keep the EMI and shorten the tenure, or keep the tenure and lower the EMI", @enum: ["reduce_tenure", "reduce_emi"]),
                 P("loan", "string", "Loan name if there is more than one")),
-            PrepaymentWhatIf),
+            a => With(PrepaymentImpact(a, new ToolContext(Hh, Today)))),
         new("get_stock_grants",
             "RSU grants: units granted, vested, unvested, the vesting schedule and the next vest.",
             Schema(),
@@ -338,7 +338,7 @@ public sealed partial class AssistantTools(
             "Properties being bought or owned: agreement value, paid to the builder so far, still due, other costs " +
             "(stamp duty, registration, parking), the next builder demand, loans against it, funding split.",
             Schema(),
-            _ => GetProperty()),
+            _ => With(PropertiesAsync)),
         new("get_insurance",
             "Insurance policies: type, insurer, insured person, cover (sum assured), premium and when it is next due, plus total life and health cover.",
             Schema(),
@@ -349,7 +349,7 @@ public sealed partial class AssistantTools(
             Schema(
                 P("question", "string", "What to look for, e.g. 'cataract waiting period'", required: true),
                 P("policy", "string", "Policy or plan name")),
-            SearchPolicy),
+            SearchPolicyDocAsync),
         new("get_goals",
             "Savings goals with target, amount saved, progress and target date.",
             Schema(),
@@ -382,18 +382,18 @@ public sealed partial class AssistantTools(
                 P("direction", "string", "Money out (expense) or in (income)", required: true, @enum: ["out", "in"]),
                 P("description", "string", "Merchant or description", required: true),
                 P("category", "string", "Category name")),
-            ProposeTransaction),
+            a => With(sp => AddTransactionAsync(sp, a))),
         new("propose_import",
             "Prepare several transactions read from pasted text or an attached file for the import review " +
             "screen (nothing is saved until the user commits). Give every row.",
             ImportSchema(),
-            ProposeImport),
+            a => With(sp => ImportAsync(a, sp))),
         new("propose_recategorize",
             "Prepare moving every transaction of a merchant to a category, for the user to confirm.",
             Schema(
                 P("merchant", "string", "Merchant text to match, e.g. 'swiggy'", required: true),
                 P("category", "string", "Target category", required: true)),
-            ProposeRecategorize),
+            a => With(sp => RecategorizeAsync(a, sp))),
         new("propose_trade",
             "Prepare a buy or sell of a stock or ETF for the user to confirm.",
             Schema(
@@ -403,7 +403,7 @@ public sealed partial class AssistantTools(
                 P("quantity", "number", "Units", required: true),
                 P("price", "number", "Price per unit in the security's currency", required: true),
                 P("date", "string", "yyyy-MM-dd", required: true)),
-            ProposeTrade),
+            a => With(sp => AddTradeAsync(sp, a))),
         new("propose_mark_bill_paid",
             "Prepare marking a scheduled bill as paid, for the user to confirm.",
             Schema(
@@ -477,7 +477,7 @@ public sealed partial class AssistantTools(
         {
             var db = sp.GetRequiredService<ITeldaRexDbContext>();
             var members = await db.Members.Where(m => m.HouseholdId == Hh)
-                .Select(m => new { m.Id, m.Name, m.FullName })
+                .Select(m => new { m.Id, FullName = m.DisplayName })
                 .ToListAsync();
             // Only members with a full name are listed, since an account holder is matched by full
             // name.

@@ -4,6 +4,9 @@ using System.Text.RegularExpressions;
 
 namespace TeldaRex.Application.Assistant;
 
+/// <summary>One tool call read out of a reply: the tool's name and its arguments as JSON text.</summary>
+public sealed record ParsedToolCall(string Name, string Arguments);
+
 /// <summary>Pulls tool calls out of a model reply: <tool_call>{...}</tool_call>, ```tool_call``` fences, or a bare JSON object.</summary>
 public static partial class ToolCallParser
 {
