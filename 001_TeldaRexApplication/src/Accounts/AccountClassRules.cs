@@ -16,7 +16,7 @@ public static class AccountClassRules
     /// other than the retirement schemes).</summary>
     public static AssetClass? FixedClass(AccountType type) => type switch
         {
-        AccountType.Ppf or AccountType.Nps or AccountType.Epf => AssetClass.RetirementBalance,
+        AccountType.Ppf or AccountType.Nps or AccountType.Epf => AssetClass.Retirement,
         _ => null,
     };
 
@@ -24,13 +24,12 @@ public static class AccountClassRules
     /// for types that have no default of their own.</summary>
     public static AssetClass Suggested(AccountType type, AssetClass current) => FixedClass(type) ?? (type switch
     {
-        AccountType.Savings or AccountType.Current or AccountType.Wallet or AccountType.CashFund => AssetClass.CashAndEquivalents,
-        AccountType.FixedDeposit or AccountType.DomesticRecurringDeposit => AssetClass.Deposits,
-        AccountType.Equity => AssetClass.Equity,
-        AccountType.PMS => AssetClass.Alternatives,
-        AccountType.InsurancePolicy => AssetClass.Insurance,
+        AccountType.Savings or AccountType.Current or AccountType.Cash => AssetClass.Cash,
+        AccountType.FixedDeposit or AccountType.RecurringDeposit => AssetClass.FixedIncome,
+        AccountType.Equity => AssetClass.EquityIndia,
+        AccountType.Insurance => AssetClass.Insurance,
         AccountType.CreditCard => AssetClass.Liability,
-        AccountType.GoldBond or AccountType.Metal => AssetClass.GoldAndCommodities,
+        AccountType.GoldHolding => AssetClass.Bullion,
         _ => current,
     });
 
@@ -39,18 +38,18 @@ public static class AccountClassRules
     public static AssetClass Enforce(AccountType type, AssetClass requested) => FixedClass(type) ?? requested;
 
     /// <summary>Moves retirement-scheme accounts that were saved under another class back to
-    /// RetirementBalance. Returns the number fixed.</summary>
+    /// Retirement. Returns the number fixed.</summary>
     public static async Task<int> RepairAsync(ITeldaRexDbContext db, CancellationToken ct = default)
     {
         // The type test mirrors FixedClass; a scheme added there but not here is never repaired.
         var wrong = await db.Accounts
             .Where(a =>
-                    (a.Type == AccountType.Epf || a.Type == AccountType.Nps || a.Type == AccountType.Ppf) && a.AssetClass != AssetClass.RetirementBalance)
+                    (a.Type == AccountType.Epf || a.Type == AccountType.Nps || a.Type == AccountType.Ppf) && a.AssetClass != AssetClass.Retirement)
             .ToListAsync(ct);
         // Entities come back tracked, so setting the property is enough for SaveChangesAsync to
         // write it.
         foreach (var account in wrong)
-            account.AssetClass = AssetClass.RetirementBalance;
+            account.AssetClass = AssetClass.Retirement;
         // Skips the save round-trip when nothing was wrong; the count is still returned, so zero
         // means nothing changed.
         if (wrong.Count > 0)

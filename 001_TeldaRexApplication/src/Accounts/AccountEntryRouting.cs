@@ -47,14 +47,14 @@ public static class AccountEntryRouting
     /// <summary>The kinds an account on this book accepts. Empty for books the page drives elsewhere.</summary>
     public static IReadOnlyList<AccountEntryKind> KindsFor(AccountType type, AssetClass assetClass) => type switch
     {
-        AccountType.FixedDeposit or AccountType.DomesticRecurringDeposit => DepositKinds,
+        AccountType.FixedDeposit or AccountType.RecurringDeposit => DepositKinds,
         AccountType.Ppf or AccountType.Nps or AccountType.Epf => RetirementKinds,
-        AccountType.InsurancePolicy => InsuranceKinds,
+        AccountType.Insurance => InsuranceKinds,
         AccountType.Loan => LoanKinds,
         _ => assetClass switch
         {
-            AssetClass.Deposits => DepositKinds,
-            AssetClass.RetirementBalance => RetirementKinds,
+            AssetClass.FixedIncome => DepositKinds,
+            AssetClass.Retirement => RetirementKinds,
             AssetClass.Insurance => InsuranceKinds,
             _ => [],
         },
@@ -62,12 +62,13 @@ public static class AccountEntryRouting
 
     /// <summary>The form an account page offers, or null for accounts with their own page (credit cards).</summary>
     public static EntryForm? FormFor(AccountType type, AssetClass assetClass) =>
-        assetClass is AssetClass.GoldAndCommodities or AssetClass.GoldLoan || type == AccountType.Metal ? EntryForm.Metal
-        : assetClass is AssetClass.Equity or AssetClass.PrivateEquity or AssetClass.Alternatives
-          || type is AccountType.Equity or AccountType.PMS or AccountType.AIF or AccountType.CapitalGainsStatement ? EntryForm.Trade
+        assetClass is AssetClass.Bullion or AssetClass.DigitalGold or AssetClass.DigitalSilver
+          || type is AccountType.GoldHolding or AccountType.DigitalMetal ? EntryForm.Metal
+        : assetClass is AssetClass.EquityIndia or AssetClass.EquityInternational or AssetClass.UnlistedShares
+          || type is AccountType.Equity ? EntryForm.Trade
         : KindsFor(type, assetClass).Count > 0 ? EntryForm.Balance
-        : assetClass == AssetClass.CashAndEquivalents
-          || type is AccountType.Savings or AccountType.Current or AccountType.Wallet or AccountType.CashFund ? EntryForm.Cash
+        : assetClass == AssetClass.Cash
+          || type is AccountType.Savings or AccountType.Current or AccountType.Cash ? EntryForm.Cash
         : null;
 
     /// <summary>The kind a description was saved as — by its label, so "Interest credited — quarterly"

@@ -42,7 +42,7 @@ public sealed class AccountEntryService(ITeldaRexDbContext db, ITransactionServi
         // The description is the label, or "label — note", the exact shape KindOf parses back;
         // e.g. "Withdrawal — partial".
         var id = await transactions.AddAsync(householdId, accountId, date,
-            LedgerAmount(kind, amount), string.IsNullOrWhiteSpace(note) ? AccountEntryRouting.Label(kind) : $"{AccountEntryRouting.Label(kind)} — {note.Trim()}", ct: ct);
+            LedgerAmount(kind, amount), string.IsNullOrWhiteSpace(note) ? AccountEntryRouting.Label(kind) : $"{AccountEntryRouting.Label(kind)} — {note.Trim()}", null, ct);
         // Runs after the posting is saved so the rebuilt balances include it.
         await EntryBalances.RebuildAsync(db, account.Id, ct);
         return id;

@@ -27,7 +27,7 @@ public sealed class AccountService : IAccountService
                 a.CreditLimit,
                 a.MemberId,
                 HolderName = a.Member != null ? a.Member.DisplayName : null,
-                HolderIsSelf = a.Member != null && a.Member.Relationship == MemberRelationship.Self,
+                HolderIsSelf = a.Member != null && a.Member.Relationship == RelationshipType.Self,
                 InstitutionName = a.Institution != null ? a.Institution.DisplayName : null,
             })
             .ToListAsync(ct);
@@ -52,7 +52,7 @@ public sealed class AccountService : IAccountService
         // Only cash/vault accounts and cards carry a transaction-derived figure, so only
         // they are summed.
         var txnAccountIds = accounts
-            .Where(a => a.AssetClass == AssetClass.Deposit || a.AssetClass == AssetClass.Vault
+            .Where(a => a.AssetClass == AssetClass.Cash
                         || a.Type == AccountType.CreditCard)
             .Select(a => a.Id)
             .ToHashSet();
@@ -69,7 +69,7 @@ public sealed class AccountService : IAccountService
 
         return accounts.Select(a =>
         {
-            var isCash = a.AssetClass == AssetClass.Deposit || a.AssetClass == AssetClass.Vault;
+            var isCash = a.AssetClass == AssetClass.Cash;
             var isCard = a.Type == AccountType.CreditCard;
             // Accounts with no transactions, or not summed at all, read as 0m here rather than
             // missing.
@@ -329,8 +329,8 @@ public sealed class AccountService : IAccountService
         AccountType.CreditCard => "card",
         AccountType.Savings or AccountType.Current => "bank",
         AccountType.FixedDeposit or AccountType.RecurringDeposit => "vault",
-        AccountType.Brokerage or AccountType.MutualFund => "chart",
-        AccountType.Gold => "gold",
+        AccountType.Equity or AccountType.MutualFundFolio => "chart",
+        AccountType.GoldHolding => "gold",
         AccountType.RealEstate => "house",
         _ => "coin",
     };

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using TeldaRex.Application.Common;
 using TeldaRex.Domain.Entities;
+using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Application.Accounts;
 
@@ -21,7 +22,7 @@ public sealed class CreditCardService : ICreditCardService
         var account = await _db.Accounts
             .Where(a => a.Id == accountId
                 && a.HouseholdId == householdId
-                && a.Type == AccountType.Credit)
+                && a.Type == AccountType.CreditCard)
             .Select(a => new
             {
                 a.Id, a.Name, a.MaskedNumber, a.Currency, a.CreditLimit,

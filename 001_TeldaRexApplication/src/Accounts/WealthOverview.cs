@@ -28,13 +28,13 @@ public sealed record WealthOverview(decimal NetWorth, decimal Own, decimal Owe,
     /// <summary>Where an account sits on the Wealth page, whatever it happens to be worth.</summary>
     public static WealthGroupKind GroupOf(AccountType type) => type switch
     {
-        AccountType.Savings or AccountType.Checking or AccountType.Wallet or AccountType.ForeignCurrency
+        AccountType.Savings or AccountType.Current or AccountType.Cash
             => WealthGroupKind.Banking,
         AccountType.CreditCard or AccountType.Loan
             => WealthGroupKind.CreditAndLoans,
-        AccountType.StockGrant or AccountType.StockOption
+        AccountType.RsuAccount or AccountType.EsppAccount
             => WealthGroupKind.StockPlans,
-        AccountType.Other
+        AccountType.Unknown
             => WealthGroupKind.OtherAssets,
         _
             => WealthGroupKind.Investments,

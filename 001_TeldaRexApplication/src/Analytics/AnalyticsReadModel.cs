@@ -76,11 +76,11 @@ public static class EquityClassifier
     /// <summary>
     /// Only a case-insensitive "INR" counts as domestic; any other string, including an empty one,
     /// falls through to international. A null currency also compares unequal and so returns
-    /// InternationalEquity rather than throwing. This matches HoldingView.IsForeign, so a holding
+    /// EquityInternational rather than throwing. This matches HoldingView.IsForeign, so a holding
     /// is foreign exactly when it classes as international equity.
     /// </summary>
     public static AssetClass ForCurrency(string currency) =>
         string.Equals(currency, "INR", StringComparison.OrdinalIgnoreCase)
-            ? AssetClass.Equity
-            : AssetClass.InternationalEquity;
+            ? AssetClass.EquityIndia
+            : AssetClass.EquityInternational;
 }

@@ -85,7 +85,7 @@ public sealed class AssetAllocationService
                 .ToDictionaryAsync(x => x.Id, x => x.Symbol, ct);
 
         // Provident-fund entry accounts — invested comes from their entry balance.
-        var pfIds = allAccounts.Where(a => a.AssetClass == AssetClass.ProvidentFund).Select(a => a.Id).ToList();
+        var pfIds = allAccounts.Where(a => a.AssetClass == AssetClass.Retirement).Select(a => a.Id).ToList();
         var entryInvested = new Dictionary<Guid, decimal>();
         if (pfIds.Count > 0)
         {
@@ -141,7 +141,7 @@ public sealed class AssetAllocationService
 
         // Uninvested balance of stock / crypto accounts, converted to INR and shown as cash.
         var equityIds = allAccounts
-            .Where(a => a.AssetClass is AssetClass.Stocks or AssetClass.Crypto)
+            .Where(a => a.AssetClass is AssetClass.EquityIndia or AssetClass.EquityInternational)
             .ToDictionary(a => a.Id, a => (a.Name, a.Currency));
         if (equityIds.Count > 0)
         {
@@ -186,7 +186,7 @@ public sealed class AssetAllocationService
         var gramsByClass = metalTrades.GroupBy(t => classOf[t.AccountId])
             .ToDictionary(g => g.Key,
                 g => g.GroupBy(t => MetalPurities.BySymbol(metalSymbols.GetValueOrDefault(t.SecurityId))
-                        ?? MetalPurities.Default(g.Key == AssetClass.Silver ? Metal.Silver : Metal.Gold))
+                        ?? MetalPurities.Default(g.Key == AssetClass.DigitalSilver ? Metal.Silver : Metal.Gold))
                     .Select(p => (Purity: p.Key, Grams: p.Sum(t => t.Type == TradeType.Sell ? -t.Quantity : t.Quantity)))
                     .Where(p => p.Grams > decimal.Zero)
                     .OrderBy(p => MetalPurities.All.ToList().IndexOf(p.Purity))

@@ -28,7 +28,6 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
 
         var rows = await query
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
-            .Where(x => x.s.Kind != SecurityKind.Deposit && x.s.Kind != SecurityKind.Loan)
             .Join(db.Accounts, x => x.t.AccountId, a => a.Id, (x, a) => new { x.t, x.s, a })
             .OrderByDescending(x => x.t.TradeDate)
             .ThenByDescending(x => x.t.Id)
@@ -70,7 +69,6 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
         var legMaterial = await db.SecurityTransactions
             .Where(t => t.HouseholdId == householdId)
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
-            .Where(x => x.s.Kind != SecurityKind.Deposit && x.s.Kind != SecurityKind.Loan)
             .Join(db.Accounts, x => x.t.AccountId, a => a.Id, (x, a) => new { x.t, x.s, a })
             .ToListAsync(ct);
 
@@ -117,8 +115,7 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
 
             // Foreign lots are replayed in their own currency; value them at the average of the lots'
             // stored rates when they have one, else at the latest quote (or 1 when there is none).
-            decimal averageLotFx = grp.Where(x => (x.t.Type == TradeType.Buy || x.t.Type == TradeType.Add
-                                                   || x.t.Type == TradeType.TransferIn)
+            decimal averageLotFx = grp.Where(x => (x.t.Type == TradeType.Buy || x.t.Type == TradeType.TransferIn)
                                                   && x.t.FxRateToInr is > 0)
                 .Select(x => x.t.FxRateToInr!.Value)
                 .DefaultIfEmpty(0m)
@@ -217,7 +214,7 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
 
     /// <summary>12 months for INR stocks, ETFs and mutual funds; 24 months for everything else.</summary>
     public static int LongTermMonths(SecurityKind kind, string currency)
-        => kind is SecurityKind.Stock or SecurityKind.Etf or SecurityKind.MutualFund
+        => kind is SecurityKind.Equity or SecurityKind.Etf or SecurityKind.MutualFund
            && Inr(currency)
             ? 12
             : 24;

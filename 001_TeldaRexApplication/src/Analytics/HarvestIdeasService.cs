@@ -42,8 +42,6 @@ public sealed class HarvestIdeasService
         var rows = await _db.SecurityTransactions
             .Where(t => t.HouseholdId == householdId)
             .Join(_db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
-            // Cash / valuation rows never open a share lot; only real securities replay.
-            .Where(x => x.s.Kind != SecurityKind.Cash && x.s.Kind != SecurityKind.Valuation)
             // The broker the lot sits in — FIFO keys on (account, security), so the account travels with each leg.
             .Join(_db.Accounts, x => x.t.AccountId, a => a.Id, (x, a) => new { x.t, x.s, AccountName = a.Name })
             .ToListAsync(ct);
@@ -76,7 +74,7 @@ public sealed class HarvestIdeasService
             var security = group.First().s;   // every leg in the group shares (Kind, Currency)
 
             LotReplayResult replay;
-            if (security.Kind is SecurityKind.IndianEquity or SecurityKind.MutualFund or SecurityKind.ForeignEquity)
+            if (security.Kind is SecurityKind.Equity or SecurityKind.MutualFund)
             {
                 replay = FifoLotEngine.Replay(LotEngineKeys.ToLegs(group.Select(x => x.t)).ToList());
 
@@ -84,7 +82,8 @@ public sealed class HarvestIdeasService
                     if (TaxBucketCalculator.FinancialYearOf(rg.SellDate) == thisFy)
                         gains.Add(new TaxableGain(
                             rg.AcquiredDate, rg.SellDate, rg.Gain, security.Kind,
-                            IsEquity: security.Kind is SecurityKind.IndianEquity or SecurityKind.MutualFund));
+                            IsEquityOriented: security.Kind == SecurityKind.MutualFund
+                                              || EquityClassifier.ForCurrency(security.Currency) == AssetClass.EquityIndia));
             }
             else
             {

@@ -1,6 +1,7 @@
 using TeldaRex.Application.Common;
 using TeldaRex.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
+using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Application.Analytics;
 

@@ -15,7 +15,6 @@ public sealed class PortfolioAnalyticsService(ITeldaRexDbContext db, IPriceClien
         var rows = await db.SecurityTransactions
             .Where(t => t.HouseholdId == householdId)
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
-            .Where(x => x.s.Kind != SecurityKind.NetWorthItem && x.s.Kind != SecurityKind.Holding)
             .ToListAsync(ct);
 
         // With no qualifying trades, everything is zero, the return is null and there are no tax
@@ -71,7 +70,7 @@ public sealed class PortfolioAnalyticsService(ITeldaRexDbContext db, IPriceClien
                 return latest > 0 ? latest : 1m;
             }
 
-            bool IsBuyLike(int i) => txns[i].Type is TradeType.Buy or TradeType.Sip or TradeType.TransferIn;
+            bool IsBuyLike(int i) => txns[i].Type is TradeType.Buy or TradeType.TransferIn;
 
             var buyRates = Enumerable.Range(0, txns.Count).Where(IsBuyLike).Select(RateAt).ToList();
             // Buy-side rates are averaged per trade, not weighted by quantity: buys at 80 and 84
@@ -91,7 +90,6 @@ public sealed class PortfolioAnalyticsService(ITeldaRexDbContext db, IPriceClien
                 switch (leg.Type)
                 {
                     case TradeType.Buy:
-                    case TradeType.Sip:
                     case TradeType.TransferIn:
                         // Money paid in is negative and money received is positive, as the return
                         // calculation expects.
@@ -116,7 +114,7 @@ public sealed class PortfolioAnalyticsService(ITeldaRexDbContext db, IPriceClien
                     gain.SellDate,
                     gain.Gain * avgBuyFx,
                     security.Kind,
-                    security.Kind is SecurityKind.Equity or SecurityKind.EquityFund));
+                    security.Kind is SecurityKind.Equity or SecurityKind.MutualFund));
                 if (TaxBucketCalculator.FinancialYearOf(gain.SellDate) == fyNow)
                     realisedThisFy += gain.Gain * avgBuyFx;
             }

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using TeldaRex.Application.Common;
 using TeldaRex.Domain.Entities;
+using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Application.Analytics;
 
@@ -26,7 +27,7 @@ public sealed class SpendingAnalyzer
         Guid householdId, DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         return await _db.Transactions
-            .Where(t => t.HouseholdId == householdId && t.PostedDate >= from && t.PostedDate <= to && t.Amount < 0 && t.Type != TransactionType.TransferInternal)
+            .Where(t => t.HouseholdId == householdId && t.PostedDate >= from && t.PostedDate <= to && t.Amount < 0 && t.Type != TransactionType.Transfer)
             .GroupBy(t => t.AccountId)
             .Select(g => new { Key = g.Key, Spent = -g.Sum(t => t.Amount) })
             .ToDictionaryAsync(x => x.Key, x => x.Spent, ct);
@@ -38,7 +39,7 @@ public sealed class SpendingAnalyzer
     public async Task<IReadOnlyList<SpendingDay>> GetDailySpendAsync(Guid householdId, DateOnly from, DateOnly to, CancellationToken ct = default, IReadOnlyCollection<Guid>? accounts = null)
     {
         var days = await Rows(householdId, accounts)
-            .Where(t => t.PostedDate >= from && t.PostedDate <= to && t.Amount < 0 && t.Type != TransactionType.TransferInternal)
+            .Where(t => t.PostedDate >= from && t.PostedDate <= to && t.Amount < 0 && t.Type != TransactionType.Transfer)
             .GroupBy(t => t.PostedDate)
             .Select(g => new SpendingDay(g.Key, -g.Sum(t => t.Amount)))
             .ToListAsync(ct);
@@ -53,7 +54,7 @@ public sealed class SpendingAnalyzer
         // Zero-amount transactions still create a day with both totals zero. A day with only
         // debits reports income 0.
         var days = await _db.Transactions
-            .Where(t => t.HouseholdId == householdId && t.PostedDate >= from && t.PostedDate <= to && t.Type != TransactionType.TransferInternal)
+            .Where(t => t.HouseholdId == householdId && t.PostedDate >= from && t.PostedDate <= to && t.Type != TransactionType.Transfer)
             .GroupBy(t => t.PostedDate)
             .Select(g => new DayCashflow(
                 g.Key,
@@ -73,7 +74,7 @@ public sealed class SpendingAnalyzer
         // collecting them under "Uncategorized". A real category with that name merges into the
         // same bucket.
         var cs = await Rows(householdId, accounts)
-            .Where(t => t.PostedDate >= from && t.PostedDate <= to && t.Amount < 0 && t.Type != TransactionType.TransferInternal)
+            .Where(t => t.PostedDate >= from && t.PostedDate <= to && t.Amount < 0 && t.Type != TransactionType.Transfer)
             .GroupJoin(_db.Categories, t => t.CategoryId, c => c.Id, (t, cs) => new { t, cs })
             .SelectMany(x => x.cs.DefaultIfEmpty(), (x, c) => new { x.t.Amount, Category = c != null ? c.Name : "Uncategorized" })
             .GroupBy(x => x.Category)
@@ -91,7 +92,7 @@ public sealed class SpendingAnalyzer
         Guid householdId, DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var rows = await _db.Transactions
-            .Where(t => t.HouseholdId == householdId && t.PostedDate >= from && t.PostedDate <= to && t.Amount < 0 && t.Type != TransactionType.TransferInternal)
+            .Where(t => t.HouseholdId == householdId && t.PostedDate >= from && t.PostedDate <= to && t.Amount < 0 && t.Type != TransactionType.Transfer)
             .GroupJoin(_db.Categories, t => t.CategoryId, c => c.Id, (t, cs) => new { t, cs })
             .SelectMany(x => x.cs.DefaultIfEmpty(), (x, c) => new { x.t.PostedDate, x.t.Amount, Category = c != null ? c.Name : "Uncategorized", IconKey = c != null ? c.IconKey : null })
             .GroupBy(x => new { x.PostedDate, x.Category, x.IconKey })
@@ -119,7 +120,7 @@ public sealed class SpendingAnalyzer
         // and emitted as their own months. The whole set is pulled into memory and grouped by
         // month client-side.
         var rows = await Rows(householdId, accounts)
-            .Where(t => t.PostedDate >= start && t.Type != TransactionType.TransferInternal)
+            .Where(t => t.PostedDate >= start && t.Type != TransactionType.Transfer)
             .Select(t => new { t.PostedDate, t.Amount })
             .ToListAsync(ct);
 

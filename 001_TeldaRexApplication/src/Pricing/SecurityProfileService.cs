@@ -21,8 +21,7 @@ public sealed class SecurityProfileService(ITeldaRexDbContext db, IPriceClient p
         var pending = await db.SecurityTransactions.Where(t => t.HouseholdId == householdId)
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (_, s) => s)
             .Distinct()
-            .Where(s => s.Sector == null && s.Kind != SecurityKind.MUTUAL_FUND && s.Kind != SecurityKind.GOLD
-                && s.Kind != SecurityKind.FD && s.Kind != SecurityKind.SAVINGS)
+            .Where(s => s.Sector == null && s.Kind != SecurityKind.MutualFund && s.Kind != SecurityKind.Gold)
             .ToListAsync(ct);
         // Return early so the profile feed is not called with an empty symbol list.
         if (pending.Count == 0) return 0;

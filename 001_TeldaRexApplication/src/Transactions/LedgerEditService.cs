@@ -109,6 +109,59 @@ public sealed partial class LedgerEditService : ILedgerEditService
 
     // ─────────────────────────────  Cash  ─────────────────────────────
 
+    private async Task<LedgerEditView?> CashViewAsync(
+        Guid householdId, Guid id, CancellationToken ct)
+    {
+        var tx = await _db.Transactions.AsNoTracking()
+            .FirstOrDefaultAsync(x => x.Id == id && x.HouseholdId == householdId, ct);
+        if (tx is null)
+        {
+            return null;
+        }
+
+        var account = await _db.Accounts.AsNoTracking()
+            .FirstAsync(a => a.Id == tx.AccountId, ct);
+        var entry = EntryKindOf(account, tx);
+        var kind = tx.TransferGroupId is not null ? LedgerEditKind.Transfer
+            : entry is not null ? LedgerEditKind.Entry
+            : LedgerEditKind.Cash;
+
+        string? managedBy = null;
+        string? route = null;
+        // A funding line takes precedence over a loan event when deciding who manages the row.
+        var line = await _db.FundingLines.AsNoTracking()
+            .FirstOrDefaultAsync(f => f.TransactionId == id, ct);
+        if (line is not null)
+        {
+            kind = LedgerEditKind.Managed;
+            managedBy = "a payment toward the property";
+            route = $"assets/property/{line.PropertyId}";
+        }
+        else if (tx.LoanEventId is not null)
+        {
+            kind = LedgerEditKind.Managed;
+            managedBy = "a loan's repayment record";
+            route = "loans";
+        }
+
+        // An entry shows the magnitude and its note, since the kind gives the sign and the label; a
+        // transfer shows the magnitude, since each leg keeps its own sign; a cash row stays signed.
+        return new LedgerEditView(
+            tx.Id,
+            LedgerSource.Cash,
+            kind,
+            account.Name,
+            tx.PostedDate,
+            kind is LedgerEditKind.Entry or LedgerEditKind.Transfer ? Math.Abs(tx.Amount) : tx.Amount,
+            kind == LedgerEditKind.Entry ? NotePart(tx.Description, entry!.Value) : tx.Description,
+            tx.CategoryId,
+            tx.Notes ?? "",
+            tx.StatementImportId is not null,
+            kind == LedgerEditKind.Entry ? AccountEntryRouting.Label(entry!.Value) : null,
+            ManagedBy: managedBy,
+            ManagedRoute: route);
+    }
+
     private static AccountEntryKind? EntryKindOf(Account account, Transaction tx)
     {
         // Statement rows are never treated as manual entries, whatever their description says.
@@ -135,7 +188,7 @@ public sealed partial class LedgerEditService : ILedgerEditService
     /// the row — always recorded as positive.
     /// </summary>
     private static decimal LedgerAmount(AccountEntryKind kind, decimal amount)
-        => kind is AccountEntryKind.Withdrawal or AccountEntryKind.Sip or AccountEntryKind.Swp
+        => kind is AccountEntryKind.Withdrawal or AccountEntryKind.EmiPrincipal or AccountEntryKind.EmiInterest
             ? -amount
             : amount;
 
@@ -204,9 +257,9 @@ public sealed partial class LedgerEditService : ILedgerEditService
         {
             // Only expense and income rows are retyped by the sign of the new amount; other types
             // keep their type.
-            if (tx.Type is TransactionType.Expense or TransactionType.Income)
+            if (tx.Type is TransactionType.Debit or TransactionType.Credit)
             {
-                tx.Type = tx.Amount >= 0 ? TransactionType.Income : TransactionType.Expense;
+                tx.Type = tx.Amount >= 0 ? TransactionType.Credit : TransactionType.Debit;
             }
             if (tx.CategoryId != edit.CategoryId)
             {
@@ -214,8 +267,8 @@ public sealed partial class LedgerEditService : ILedgerEditService
                 // Clearing the category marks the row uncategorized, while setting one marks it as
                 // the user's choice; an unchanged category keeps its source.
                 tx.CategorySource = edit.CategoryId is null
-                    ? CategorySource.Uncategorized
-                    : CategorySource.UserManual;
+                    ? CategorySource.None
+                    : CategorySource.Manual;
             }
         }
 
@@ -616,7 +669,7 @@ public sealed partial class LedgerEditService : ILedgerEditService
 
             return new LedgerEditView(
                 row.Id,
-                LedgerSource.Asset,
+                LedgerSource.AssetAdjustment,
                 LedgerEditKind.Managed,
                 asset.Name,
                 row.Date,
@@ -638,7 +691,7 @@ public sealed partial class LedgerEditService : ILedgerEditService
 
         return new LedgerEditView(
             row.Id,
-            LedgerSource.Asset,
+            LedgerSource.AssetAdjustment,
             LedgerEditKind.AssetFlow,
             asset.Name,
             row.Date,

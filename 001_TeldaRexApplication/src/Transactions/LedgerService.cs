@@ -55,7 +55,7 @@ public sealed class LedgerService
             if (!accounts.TryGetValue(t.AccountId, out var a)) continue;
             // Bank and card rows on an ETF or stock account are cash movements, not holdings, so
             // they are filed under Cash.
-            var ac = a.AssetClass is AssetClass.Etf or AssetClass.Stock ? AssetClass.Cash : a.AssetClass;
+            var ac = a.AssetClass is AssetClass.EquityIndia or AssetClass.EquityInternational ? AssetClass.Cash : a.AssetClass;
             var refKind = t.Type switch
             {
                 TransactionType.Transfer => "Transfer",
@@ -70,7 +70,7 @@ public sealed class LedgerService
                 _ => null,
             };
             all.Add(new LedgerEntry(
-                t.Id, t.PostedDate, LedgerSource.Bank, ac,
+                t.Id, t.PostedDate, LedgerSource.Cash, ac,
                 a.Id, a.Name, t.Description, null,
                 t.Amount, refKind,
                 t.CategoryId, t.CategoryId is { } cid && cats.TryGetValue(cid, out var cn) ? cn : null,
@@ -95,7 +95,7 @@ public sealed class LedgerService
             if (!accounts.TryGetValue(t.AccountId, out var a)) continue;
             // Equity accounts are split by trade currency rather than keeping the account's own
             // class.
-            var ac = a.AssetClass is AssetClass.Etf or AssetClass.Stock
+            var ac = a.AssetClass is AssetClass.EquityIndia or AssetClass.EquityInternational
                 ? Analytics.EquityClassifier.ForCurrency(t.Currency)
                 : a.AssetClass;
             // A missing FX rate is treated as an amount already in rupees.
@@ -106,7 +106,7 @@ public sealed class LedgerService
             // Buys, transfers in and SIPs are outflows, everything else counts as inflow; the sign
             // is applied before converting to rupees. Example: Buy 10 @ 12.5 USD at rate 83 gives
             // -(125) * 83 = -10375.
-            var signed = (t.Type is TradeType.Buy or TradeType.TransferIn or TradeType.Sip ? -gross : gross) * rate;
+            var signed = (t.Type is TradeType.Buy or TradeType.TransferIn ? -gross : gross) * rate;
             var isMetal = t.Kind is SecurityKind.Gold or SecurityKind.Silver;
             var what = isMetal
                 ? $"{t.Type} {t.Quantity:0.####} g {(t.Kind == SecurityKind.Gold ? "gold" : "silver")}"
@@ -114,7 +114,7 @@ public sealed class LedgerService
             var sub = isMetal ? $"at {t.Price:N0}/g · {a.Name}"
                 : t.Price != 0 ? $"@ {t.Price:0.##} {t.Currency} · {a.Name}" : $"{t.SecurityName} · {a.Name}";
             all.Add(new LedgerEntry(
-                t.Id, t.TradeDate, LedgerSource.Investment, ac,
+                t.Id, t.TradeDate, LedgerSource.Trade, ac,
                 a.Id, a.Name, what, sub, signed, t.Type.ToString(),
                 null, null, null, null, null, null));
         }
@@ -129,9 +129,9 @@ public sealed class LedgerService
         {
             // Movements on assets missing from the map are skipped, as with accounts above.
             if (!assets.TryGetValue(t.ManualAssetId, out var m)) continue;
-            var signed = t.Flow == AssetFlow.Outflow ? -t.Amount : t.Amount;
+            var signed = t.Flow == AssetFlow.Sell ? -t.Amount : t.Amount;
             all.Add(new LedgerEntry(
-                t.Id, t.Date, LedgerSource.Other, m.AssetClass,
+                t.Id, t.Date, LedgerSource.AssetAdjustment, m.AssetClass,
                 m.Id, m.Name, $"{t.Flow} · {m.Name}", t.Note, signed, t.Flow.ToString(),
                 null, null, null, null, null, null));
         }

@@ -160,7 +160,7 @@ public sealed class TransactionService(ITeldaRexDbContext db) : ITransactionServ
             ?? throw new InvalidOperationException($"Transaction {transactionId} not found.");
 
         t.CategoryId = categoryId;
-        t.CategorySource = categoryId is null ? CategorySource.Uncategorized : CategorySource.Manual;
+        t.CategorySource = categoryId is null ? CategorySource.None : CategorySource.Manual;
         await db.SaveChangesAsync(ct);
     }
 
@@ -455,7 +455,7 @@ public sealed class TransactionService(ITeldaRexDbContext db) : ITransactionServ
             NormalizedDescriptionHash = hash,
             OccurrenceIndex = index,
             CategoryId = categoryId,
-            CategorySource = categoryId is null ? CategorySource.Uncategorized : CategorySource.Manual,
+            CategorySource = categoryId is null ? CategorySource.None : CategorySource.Manual,
             MerchantKey = MerchantKey.From(desc),
             TransferGroupId = transferGroupId
         };

@@ -7,5 +7,7 @@ public enum ValuationSource
     /// <summary>
     /// Statement values come from imported statements.
     /// </summary>
-    Statement = 2
+    Statement = 2,
+    // The account's opening balance, kept as the first point of its series.
+    Opening = 3
 }
