@@ -41,7 +41,7 @@ public sealed class MicrosoftIdentityService : ICloudIdentityProvider
     private readonly IPublicClientApplication? _app;
     private string? _accountId;
 
-    public CloudProvider Provider => CloudProvider.OneDrive;
+    public CloudProvider Provider => CloudProvider.Microsoft;
     public bool IsConfigured => _options.IsConfigured;
 
     public MicrosoftIdentityService(MicrosoftAuthOptions options, ProtectedTokenFile? tokenFile = null)
@@ -171,7 +171,7 @@ public sealed class MicrosoftIdentityService : ICloudIdentityProvider
             result.Account?.HomeAccountId?.Identifier ?? result.UniqueId ?? name,
             name,
             result.Account?.Username,
-            CloudProvider.OneDrive);
+            CloudProvider.Microsoft);
     }
 
     private static void EnablePersistentCache(ITokenCache cache, string path, ProtectedTokenFile file)

@@ -172,7 +172,7 @@ public sealed class SqliteDatabaseMaintenanceService : IDatabaseMaintenanceServi
     {
         var automatic = new DirectoryInfo(BackupDirectory).EnumerateFiles("*.db")
             .Select(Describe).OfType<DatabaseBackup>()
-            .Where(b => b.Trigger is BackupTrigger.BeforeRestore or BackupTrigger.BeforeClear or BackupTrigger.Automatic or BackupTrigger.DailyFirstOpen);
+            .Where(b => b.Trigger is BackupTrigger.BeforeRestore or BackupTrigger.BeforeClear or BackupTrigger.BeforeCloudPull or BackupTrigger.BeforeUpgrade);
 
         // Never prune the backup that was just restored from.
         foreach (var old in automatic

@@ -30,7 +30,7 @@ public sealed class PriceApiClient : IPriceClient, IMetalRateClient
         => OneAsync<SilverRatesDto>("silver", "api/silver", PriceMemo.Live, ct);
 
     public Task<IReadOnlyList<EquityQuoteDto>> GetEquitiesAsync(IReadOnlyCollection<string> symbols, CancellationToken ct = default)
-        => PerKeyAsync(
+        => PerKeyAsync<EquityQuoteDto>(
             "quote",
             symbols,
             q => q.Symbol,
@@ -43,7 +43,7 @@ public sealed class PriceApiClient : IPriceClient, IMetalRateClient
     /// enumerate it again.
     /// </summary>
     public Task<IReadOnlyList<SecurityProfileDto>> GetProfilesAsync(IEnumerable<string> symbols, CancellationToken ct = default)
-        => PerKeyAsync(
+        => PerKeyAsync<SecurityProfileDto>(
             "profile",
             symbols as IReadOnlyCollection<string> ?? symbols.ToList(),
             p => p.Symbol,
@@ -52,7 +52,7 @@ public sealed class PriceApiClient : IPriceClient, IMetalRateClient
             ct);
 
     public Task<IReadOnlyList<MfNavDto>> GetNavsAsync(IReadOnlyCollection<string> schemeCodes, CancellationToken ct = default)
-        => PerKeyAsync(
+        => PerKeyAsync<MfNavDto>(
             "nav",
             schemeCodes,
             n => n.SchemeCode,

@@ -20,7 +20,7 @@ public sealed class GoogleDriveSyncStore(HttpClient http, ICloudIdentityService 
     private const string Fields = "id,name,size,modifiedTime,md5Checksum,version";
 
     public async Task<bool> IsAvailableAsync(CancellationToken ct = default)
-        => identity.ActiveProvider == CloudProvider.GoogleDrive
+        => identity.ActiveProvider == CloudProvider.Google
            && await identity.GetAccessTokenAsync(ct) is not null;
 
     public async Task<CloudBlobInfo?> GetInfoAsync(string blobName, CancellationToken ct = default)

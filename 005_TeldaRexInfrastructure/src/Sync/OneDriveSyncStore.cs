@@ -24,7 +24,7 @@ public sealed class OneDriveSyncStore : ICloudSyncStore
     }
 
     public async Task<bool> IsAvailableAsync(CancellationToken ct = default) =>
-        identity.ActiveProvider == CloudProvider.OneDrive
+        identity.ActiveProvider == CloudProvider.Microsoft
         && await identity.GetAccessTokenAsync(ct) is not null;
 
     public async Task<CloudBlobInfo?> GetInfoAsync(string blobName, CancellationToken ct = default)
@@ -143,9 +143,9 @@ public sealed class OneDriveSyncStore : ICloudSyncStore
     }
 
     private static CloudBlobInfo Parse(JsonElement item) => new(
-        Version: item.TryGetProperty("eTag", out var etag) ? etag.GetString() ?? "" : "",
-        Fingerprint: item.TryGetProperty("cTag", out var ctag) ? ctag.GetString() ?? "" : "",
-        SizeBytes: item.TryGetProperty("size", out var size) ? size.GetInt64() : 0,
-        LastUpdatedUtc: item.TryGetProperty("lastModifiedDateTime", out var lm) && lm.TryGetDateTimeOffset(out var ts)
+        ETag: item.TryGetProperty("eTag", out var etag) ? etag.GetString() ?? "" : "",
+        CTag: item.TryGetProperty("cTag", out var ctag) ? ctag.GetString() ?? "" : "",
+        Size: item.TryGetProperty("size", out var size) ? size.GetInt64() : 0,
+        LastModified: item.TryGetProperty("lastModifiedDateTime", out var lm) && lm.TryGetDateTimeOffset(out var ts)
             ? ts : DateTimeOffset.UtcNow);
 }

@@ -26,8 +26,8 @@ public sealed class ProviderCloudSyncStore : ICloudSyncStore
     /// </summary>
     private ICloudSyncStore? Active => identity.ActiveProvider switch
     {
-        CloudProvider.OneDrive => oneDrive,
-        CloudProvider.GoogleDrive => googleDrive,
+        CloudProvider.Microsoft => oneDrive,
+        CloudProvider.Google => googleDrive,
         _ => null,
     };
 

@@ -57,7 +57,7 @@ public sealed class SqliteDatabaseSnapshot : ILocalDatabaseSnapshot
         await SqliteFile.ValidateAsync(sourcePath, "The downloaded file", ct);
         // A first pull has no local file, so there is nothing to back up.
         if (File.Exists(DbPath))
-            await maintenance.BackupAsync(BackupTrigger.PreSync, ct);
+            await maintenance.BackupAsync(BackupTrigger.BeforeCloudPull, ct);
         SqliteFile.Replace(DbPath, sourcePath);
     }
 
@@ -74,7 +74,7 @@ public sealed class SqliteDatabaseSnapshot : ILocalDatabaseSnapshot
     {
         await SqliteFile.ValidateAsync(remotePath, "The cloud copy", ct);
         if (File.Exists(DbPath))
-            await maintenance.BackupAsync(BackupTrigger.PreSync, ct); // one-click recovery undoes a merge
+            await maintenance.BackupAsync(BackupTrigger.BeforeCloudPull, ct); // one-click recovery undoes a merge
         await using var db = SqliteFile.Open(DbPath);
         await db.OpenAsync(ct);
         // Without a sync base the merger gets null and has no common ancestor to compare against.

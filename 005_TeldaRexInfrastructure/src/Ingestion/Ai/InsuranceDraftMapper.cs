@@ -278,6 +278,10 @@ public static partial class InsuranceDraftMapper
         return draft with { OverallConfidence = overall };
     }
 
+    /// <summary>The read as a whole: the mean of the per-field scores, or null when the model gave none.</summary>
+    private static double? Overall(InsurancePolicyDraft draft, System.Collections.Generic.IReadOnlyDictionary<string, double> confidences)
+        => confidences.Count == 0 ? null : confidences.Values.Average();
+
     /// <summary>
     /// The model answers confidence keys in its own JSON field names; the few that differ
     /// from the draft's property names are mapped onto them. Any other key is kept as it
@@ -330,7 +334,7 @@ public static partial class InsuranceDraftMapper
         // "floater" is a health-plan label, checked before the general health keywords.
         if (t.Contains("floater"))
         {
-            return InsuranceCategory.FamilyFloater;
+            return InsuranceCategory.HealthFamilyFloater;
         }
         if (t.Contains("critical"))
         {
@@ -338,7 +342,7 @@ public static partial class InsuranceDraftMapper
         }
         if (t.Contains("accident"))
         {
-            return InsuranceCategory.Accident;
+            return InsuranceCategory.PersonalAccident;
         }
         if (t.Contains("health") || t.Contains("mediclaim") || t.Contains("hospital"))
         {
@@ -368,11 +372,11 @@ public static partial class InsuranceDraftMapper
         // whose name shares a token with an endowment is still read as a pension.
         if (t.Contains("pension") || t.Contains("annuity") || t.Contains("retire"))
         {
-            return InsuranceCategory.Pension;
+            return InsuranceCategory.PensionAnnuity;
         }
         if (t.Contains("child"))
         {
-            return InsuranceCategory.Child;
+            return InsuranceCategory.ChildPlan;
         }
         if (t.Contains("whole life"))
         {
@@ -408,7 +412,7 @@ public static partial class InsuranceDraftMapper
         // "Single" is checked first, so "single premium" is never read as anything else.
         if (t.Contains("single") || t.Contains("one time") || t.Contains("one-time"))
         {
-            return PremiumFrequency.SinglePremium;
+            return PremiumFrequency.Single;
         }
         // "Half yearly" contains "year", so this test must stay ahead of the yearly one.
         if (t.Contains("half") || t.Contains("semi"))

@@ -55,7 +55,7 @@ public sealed class ReconfigurableAiExtractor : IAiExtractor, IMultiAccountAiExt
         {
             // Both are OpenAI-compatible chat backends behind the SAME JSON prompt — no silent fallback to rules.
             AiExtractionMode.LocalServer => new OpenAiCompatibleExtractor(ChatClientFactory.Create(options), "AI · Local server"),
-            AiExtractionMode.CloudAi => new OpenAiCompatibleExtractor(ChatClientFactory.Create(options), "AI · Cloud"),
+            AiExtractionMode.Cloud => new OpenAiCompatibleExtractor(ChatClientFactory.Create(options), "AI · Cloud"),
 
             // Small trained model, fully in-process and isolated (the seam supplies it).
             AiExtractionMode.LocalEmbedded => _embedded?.Create(options) ?? new OpenAiCompatibleExtractor(null, "AI"),

@@ -15,7 +15,7 @@ public sealed class ReconfigurableAssistantModel : IAssistantModel
     /// <param name="initial">The configuration it starts out with.</param>
     /// <param name="onDevice">
     /// The model the device can run itself, if any. When it is absent, choosing
-    /// <see cref="AiExtractionMode.OnDeviceModel"/> says so rather than silently changing
+    /// <see cref="AiExtractionMode.LocalEmbedded"/> says so rather than silently changing
     /// what the user asked for.
     /// </param>
     public ReconfigurableAssistantModel(AiOptions initial, IAssistantModel? onDevice = null)
@@ -54,11 +54,11 @@ public sealed class ReconfigurableAssistantModel : IAssistantModel
         Mode = options.Mode;
         return options.Mode switch
         {
-            AiExtractionMode.Local => new ChatClientAssistantModel(
+            AiExtractionMode.LocalServer => new ChatClientAssistantModel(
                 ChatClientFactory.Create(options), "AI · Local server"),
             AiExtractionMode.Cloud => new ChatClientAssistantModel(
                 ChatClientFactory.Create(options), "AI · Cloud"),
-            AiExtractionMode.OnDeviceModel => _onDevice
+            AiExtractionMode.LocalEmbedded => _onDevice
                 ?? new UnavailableAssistantModel(
                     "This device cannot run the assistant itself. Choose a local server or Cloud under Settings → AI."),
             _ => new UnavailableAssistantModel(

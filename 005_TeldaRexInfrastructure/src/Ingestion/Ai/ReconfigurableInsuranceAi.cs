@@ -64,7 +64,7 @@ public sealed class ReconfigurableInsuranceAi : IInsuranceAi
             AiExtractionMode.LocalServer => new OpenAiCompatibleInsuranceAi(
                 ChatClientFactory.Create(options), "AI · Local server", LocalBudget(options)),
 
-            AiExtractionMode.CloudAi => new OpenAiCompatibleInsuranceAi(
+            AiExtractionMode.Cloud => new OpenAiCompatibleInsuranceAi(
                 ChatClientFactory.Create(options), "AI · Cloud", CloudBudgetChars),
 
             // The small trained model, fully in-process and isolated (the seam supplies it).

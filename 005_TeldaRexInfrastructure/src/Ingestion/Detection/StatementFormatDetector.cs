@@ -17,15 +17,15 @@ public sealed class StatementFormatDetector : IStatementFormatDetector
     private static readonly Dictionary<string, (string Code, BankProfile Profile, StatementKind Kind)> BySender =
         new(StringComparer.OrdinalIgnoreCase)
         {
-            ["estatement@icicibank.com"] = ("ICICI_BANK", BankProfile.Icici, StatementKind.Account),
-            ["estatement@icici.bank.in"] = ("ICICI_BANK", BankProfile.Icici, StatementKind.Account),
-            ["credit_cards@icicibank.com"] = ("ICICI_BANK", BankProfile.Icici, StatementKind.Card),
-            ["credit_cards@icici.bank.in"] = ("ICICI_BANK", BankProfile.Icici, StatementKind.Card),
-            ["hdfcbanksmartstatement@hdfcbank.net"] = ("HDFC_BANK", BankProfile.Hdfc, StatementKind.Account),
-            ["emailstatements.cards@hdfcbank.net"] = ("HDFC_BANK", BankProfile.Hdfc, StatementKind.Card),
-            ["statements@axisbank.com"] = ("AXIS_BANK", BankProfile.Axis, StatementKind.Account),
-            ["cc.statements@axisbank.com"] = ("AXIS_BANK", BankProfile.Axis, StatementKind.Card),
-            ["statements@sbicard.com"] = ("SBI_CARD", BankProfile.Sbi, StatementKind.Card),
+            ["estatement@icicibank.com"] = ("ICICI_BANK", BankProfile.Icici, StatementKind.BankAccount),
+            ["estatement@icici.bank.in"] = ("ICICI_BANK", BankProfile.Icici, StatementKind.BankAccount),
+            ["credit_cards@icicibank.com"] = ("ICICI_BANK", BankProfile.Icici, StatementKind.CreditCard),
+            ["credit_cards@icici.bank.in"] = ("ICICI_BANK", BankProfile.Icici, StatementKind.CreditCard),
+            ["hdfcbanksmartstatement@hdfcbank.net"] = ("HDFC_BANK", BankProfile.Hdfc, StatementKind.BankAccount),
+            ["emailstatements.cards@hdfcbank.net"] = ("HDFC_BANK", BankProfile.Hdfc, StatementKind.CreditCard),
+            ["statements@axisbank.com"] = ("AXIS_BANK", BankProfile.Axis, StatementKind.BankAccount),
+            ["cc.statements@axisbank.com"] = ("AXIS_BANK", BankProfile.Axis, StatementKind.CreditCard),
+            ["statements@sbicard.com"] = ("SBI_CARD", BankProfile.Sbi, StatementKind.CreditCard),
         };
 
     public StatementFormatDetector(IPdfTextExtractor textExtractor) => _textExtractor = textExtractor;
@@ -39,7 +39,7 @@ public sealed class StatementFormatDetector : IStatementFormatDetector
             ".pdf" => DocumentKind.Pdf,
             ".csv" => DocumentKind.Csv,
             ".xls" or ".xlsx" => DocumentKind.Excel,
-            _ => DocumentKind.Unsupported,
+            _ => DocumentKind.Unknown,
         };
 
         // A known sender address wins at 0.95 confidence, before the PDF is ever opened.
@@ -87,7 +87,7 @@ public sealed class StatementFormatDetector : IStatementFormatDetector
             ("ICICI_BANK", BankProfile.Icici, stmtKind, Count(upper, "ICICI BANK") * 5 + Count(upper, "ICICI")),
             ("HDFC_BANK", BankProfile.Hdfc, stmtKind, Count(upper, "HDFC BANK") * 5 + Count(upper, "HDFC")),
             ("AXIS_BANK", BankProfile.Axis, stmtKind, Count(upper, "AXIS BANK") * 5 + Count(upper, "AXIS")),
-            ("SBI_CARD", BankProfile.Sbi, StatementKind.Card, (Count(upper, "SBI CARD") + Count(upper, "SBICARD")) * 5),
+            ("SBI_CARD", BankProfile.Sbi, StatementKind.CreditCard, (Count(upper, "SBI CARD") + Count(upper, "SBICARD")) * 5),
         };
         // On a tie, MaxBy returns the first in array order, so ICICI wins over later banks with
         // equal scores.
@@ -115,15 +115,15 @@ public sealed class StatementFormatDetector : IStatementFormatDetector
         if (upper.Contains("SAVINGS ACCOUNT") || upper.Contains("SAVINGS A/C") ||
             upper.Contains("CURRENT ACCOUNT") || upper.Contains("STATEMENT OF TRANSACTIONS"))
         {
-            return StatementKind.Account;
+            return StatementKind.BankAccount;
         }
         if (upper.Contains("MINIMUM AMOUNT DUE") || upper.Contains("TOTAL AMOUNT DUE") ||
             upper.Contains("CREDIT CARD STATEMENT") || upper.Contains("PAYMENT DUE DATE") ||
             upper.Contains("STATEMENT FOR CREDIT CARD"))
         {
-            return StatementKind.Card;
+            return StatementKind.CreditCard;
         }
-        return StatementKind.Account;
+        return StatementKind.BankAccount;
     }
 
     private string? SafeFirstPageText(byte[] pdf)

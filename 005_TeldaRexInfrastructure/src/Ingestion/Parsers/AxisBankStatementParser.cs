@@ -8,7 +8,7 @@ namespace TeldaRex.Infrastructure.Ingestion.Parsers;
 /// </summary>
 public sealed class AxisBankStatementParser : ColumnBankStatementParser
 {
-    protected override BankProfile Bank => BankProfile.AxisBank;
+    protected override BankProfile Bank => BankProfile.Axis;
 
     protected override string InstitutionCode => "AXIS_BANK";
 
@@ -53,7 +53,7 @@ public sealed class AxisBankStatementParser : ColumnBankStatementParser
         return null;
     }
 
-    protected override (DateOnly? Start, DateOnly? End) FindPeriod(string full)
+    protected override (DateOnly? start, DateOnly? end) FindPeriod(string full)
     {
         // This matches two day-month-year dates separated by "to", a hyphen or an en dash; the
         // first such pair in the text wins.

@@ -23,7 +23,7 @@ public sealed class HdfcCardStatementParser() : DelegatingParser(new ParserProfi
 {
     InstitutionCode = "HDFC_BANK",
     BankDisplayName = "HDFC Bank",
-    Bank = BankProfile.HdfcBank,
+    Bank = BankProfile.Hdfc,
     Kind = StatementKind.CreditCard,
     AccountNumberPattern = @"Card\s*(?:No|Number)[:\s.]*([X\d\s]{4,})",
 });
@@ -32,7 +32,7 @@ public sealed class AxisCardStatementParser() : DelegatingParser(new ParserProfi
 {
     InstitutionCode = "AXIS_BANK",
     BankDisplayName = "Axis Bank",
-    Bank = BankProfile.AxisBank,
+    Bank = BankProfile.Axis,
     Kind = StatementKind.CreditCard,
     AccountNumberPattern = @"Card\s*(?:No|Number)[:\s.]*([X\d\s]{4,})",
 });
@@ -44,7 +44,7 @@ public sealed class SbiCardStatementParser() : DelegatingParser(new ParserProfil
 {
     InstitutionCode = "SBI_CARD",
     BankDisplayName = "SBI Card",
-    Bank = BankProfile.SbiCard,
+    Bank = BankProfile.Sbi,
     Kind = StatementKind.CreditCard,
     AccountNumberPattern = @"Card\s*(?:No|Number)[:\s.]*([X\d\s]{4,})",
 });

@@ -446,6 +446,10 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
         public decimal? Balance { get; }
 
         public bool HasDate => DateText is not null;
+        /// <summary>A deposit or a withdrawal is printed on the row.</summary>
+        public bool HasMovement => Deposit is not null || Withdrawal is not null;
+        /// <summary>A row with an amount or a balance; a row with text only continues the posting above or below it.</summary>
+        public bool IsPosting => HasMovement || Balance is not null;
         public bool HasOwnParticulars => _fragments.Count > 0;
         public string ParticularsText => _fragments.Count > 0 ? _fragments[0].Text : "";
 

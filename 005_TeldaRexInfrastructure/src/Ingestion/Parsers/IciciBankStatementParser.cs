@@ -6,7 +6,7 @@ namespace TeldaRex.Infrastructure.Ingestion.Parsers;
 /// <summary>Parser for ICICI Bank savings-account e-statements ("ACCOUNT HOLDERS" / "Opening Balance" / "Closing Balance").</summary>
 public sealed class IciciBankStatementParser : ColumnBankStatementParser
 {
-    protected override BankProfile Bank => BankProfile.IciciBank;
+    protected override BankProfile Bank => BankProfile.Icici;
 
     protected override string InstitutionCode => "ICICI_BANK";
 
@@ -42,7 +42,7 @@ public sealed class IciciBankStatementParser : ColumnBankStatementParser
         return null;
     }
 
-    protected override (DateOnly? Start, DateOnly? End) FindPeriod(string full)
+    protected override (DateOnly? start, DateOnly? end) FindPeriod(string full)
     {
         // ICICI prints "for the period " + start-date newline + "September 25, 2025 to October 24, 2025".
         var wide = Regex.Match(

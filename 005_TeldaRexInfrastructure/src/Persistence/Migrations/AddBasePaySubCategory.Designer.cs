@@ -8,8 +8,6 @@ using TeldaRex.Infrastructure.Persistence;
 
 namespace TeldaRex.Infrastructure.Persistence.Migrations
 {
-    [DbContext(typeof(TeldaRexDbContext))]
-    [Migration("20261109081723_AddBasePaySubCategory")]
     public partial class AddBasePaySubCategory : Migration
     {
         public AddBasePaySubCategory()

@@ -43,7 +43,7 @@ public sealed partial class FidelityStockPlanParser : IEquityStatementParser
             BrokerName = BrokerName,
             InstitutionCode = "FIDELITY",
             StatementCurrency = "USD",
-            SuggestedAccountType = AccountType.BrokerageUs,
+            SuggestedAccountType = AccountType.Equity,
             Source = "Fidelity parser",
             AccountHolder = Holder(full),
             AccountNumber = Field(full, @"Participant Number:?\s*(\S+)")

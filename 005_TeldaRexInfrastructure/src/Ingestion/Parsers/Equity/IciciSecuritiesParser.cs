@@ -34,7 +34,7 @@ public sealed partial class IciciSecuritiesParser : IEquityStatementParser
             BrokerName = BrokerName,
             InstitutionCode = "ICICI_SECURITIES",
             StatementCurrency = "INR",
-            SuggestedAccountType = AccountType.DematIndia,
+            SuggestedAccountType = AccountType.Equity,
             Source = "ICICI Securities parser",
             AccountHolder = FindHolder(full),
             AccountNumber = FindClientCode(full),

@@ -30,7 +30,7 @@ public sealed partial class InteractiveBrokersParser : IEquityStatementParser
             BrokerName = BrokerName,
             InstitutionCode = "INTERACTIVE_BROKERS",
             StatementCurrency = "USD",
-            SuggestedAccountType = AccountType.DematIndia,
+            SuggestedAccountType = AccountType.Equity,
             Source = "Interactive Brokers parser",
         };
         // Rows without a leading date inherit the last date seen. Trade and dividend lines seen

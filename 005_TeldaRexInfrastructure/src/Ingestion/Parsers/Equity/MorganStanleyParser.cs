@@ -27,7 +27,7 @@ public sealed partial class MorganStanleyParser : IEquityStatementParser
             BrokerName = BrokerName,
             InstitutionCode = "MORGAN_STANLEY",
             StatementCurrency = "USD",
-            SuggestedAccountType = AccountType.Stock,
+            SuggestedAccountType = AccountType.Equity,
             Source = "Morgan Stanley parser",
             AccountNumber = Field(full, @"Account Number:\s*(\S+)"),
             AccountHolder = FirstNonEmpty(text),
@@ -62,7 +62,7 @@ public sealed partial class MorganStanleyParser : IEquityStatementParser
             result.Trades.Add(new ExtractedTrade
             {
                 TradeDate = vestDate,
-                Type = TradeType.EsopVest,
+                Type = TradeType.VestRsu,
                 Kind = EquityRowKind.Trade,
                 Symbol = symbol,
                 SecurityName = planName ?? "Morgan Stanley Stock Awards",
@@ -72,7 +72,7 @@ public sealed partial class MorganStanleyParser : IEquityStatementParser
                 Notes = "RSU vest",
                 LotId = m.Groups["lot"].Value,
                 AcquiredDate = vestDate,
-                Term = m.Groups["term"].Value == "Long" ? LotTerm.Long : LotTerm.Short,
+                Term = m.Groups["term"].Value == "Long" ? LotTerm.LongTerm : LotTerm.ShortTerm,
                 CostBasisPerShare = fmv,
             });
         }

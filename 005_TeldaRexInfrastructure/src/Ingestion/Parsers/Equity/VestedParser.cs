@@ -31,7 +31,7 @@ public sealed partial class VestedParser : IEquityStatementParser
             BrokerName = BrokerName,
             InstitutionCode = "VESTED",
             StatementCurrency = "USD",
-            SuggestedAccountType = AccountType.ExpenseAsset,
+            SuggestedAccountType = AccountType.Equity,
             Source = "Vested parser",
             AccountHolder = Field(full, @"Name\s+(.+)"),
             AccountNumber = Field(full, @"DriveWealth Account Number\s+(\S+)"),
@@ -69,10 +69,10 @@ public sealed partial class VestedParser : IEquityStatementParser
                 case "DIV":
                     // Dividends and charges keep their sign and use a price of zero; the amount
                     // still reaches NetAmount through Make.
-                    result.Trades.Add(Make(date, TradeType.Dividend, EquityRowKind.CashFlow, security, amount, 0M, "Dividend"));
+                    result.Trades.Add(Make(date, TradeType.Dividend, EquityRowKind.Cash, security, amount, 0M, "Dividend"));
                     break;
                 default:
-                    result.Trades.Add(Make(date, TradeType.ChargeOrRefund, EquityRowKind.Charge, security, amount, 0M, type));
+                    result.Trades.Add(Make(date, TradeType.Unknown, EquityRowKind.Cash, security, amount, 0M, type));
                     break;
             }
         }
