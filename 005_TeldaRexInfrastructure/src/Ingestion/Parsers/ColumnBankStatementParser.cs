@@ -430,6 +430,7 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
             // A row's own text is its first fragment. ParticularsText therefore never includes
             // text added later.
             _fragments = string.IsNullOrWhiteSpace(particulars) ? [] : [(y, particulars.Trim())];
+            HasOwnParticulars = _fragments.Count > 0;
             Page = page;
             Y = y;
             DateText = dateText;
@@ -450,7 +451,7 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
         public bool HasMovement => Deposit is not null || Withdrawal is not null;
         /// <summary>A row with an amount or a balance; a row with text only continues the posting above or below it.</summary>
         public bool IsPosting => HasMovement || Balance is not null;
-        public bool HasOwnParticulars => _fragments.Count > 0;
+        public bool HasOwnParticulars { get; }
         public string ParticularsText => _fragments.Count > 0 ? _fragments[0].Text : "";
 
         public void AddFragment(double fragY, string text) => _fragments.Add((fragY, text.Trim()));
