@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using TeldaRex.App.Services;
 using TeldaRex.Application.Assistant;
 
 namespace TeldaRex.App.Assistant;

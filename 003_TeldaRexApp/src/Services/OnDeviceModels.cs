@@ -1,5 +1,3 @@
-using TeldaRex.Application.Import;
-
 namespace TeldaRex.App.Services;
 
 /// <summary>The two model slots a device can host — one per task.</summary>
