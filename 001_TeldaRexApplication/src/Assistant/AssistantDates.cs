@@ -30,7 +30,8 @@ public static class AssistantDates
         // A timestamp such as 2025-04-04T10:30:00 keeps its day.
         if (s.Length > 10 && s[10] == 'T') s = s[..10];
         if (DateOnly.TryParseExact(s, WithYear, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var d)) return d;
-        if (DateOnly.TryParseExact(s, NoYear, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out d))
+        // Read against a leap year: left to itself the parser fills in the machine's year, where 29 Feb fails.
+        if (DateOnly.TryParseExact(s + " 2000", [.. NoYear.Select(f => f + " yyyy")], CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out d))
         {
             // 29 Feb becomes 28 Feb in a year without it.
             var day = new DateOnly(today.Year, d.Month, Math.Min(d.Day, DateTime.DaysInMonth(today.Year, d.Month)));
