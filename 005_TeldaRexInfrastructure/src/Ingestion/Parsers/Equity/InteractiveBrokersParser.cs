@@ -21,7 +21,7 @@ public sealed partial class InteractiveBrokersParser : IEquityStatementParser
 
     /// <summary>
     /// No holder, account number or period is read from this format. SuggestedAccountType is set to
-    /// DematIndia even though the currency is USD.
+    /// Equity; the currency is USD.
     /// </summary>
     public ExtractedPortfolioStatement Parse(PdfTextModel text)
     {
