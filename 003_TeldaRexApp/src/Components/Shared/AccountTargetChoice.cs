@@ -25,6 +25,9 @@ public sealed class AccountTargetChoice
     public Guid? ExistingAccountId =>
         CreateNew || !Guid.TryParse(ExistingId, out var id) ? null : id;
 
+    /// <summary>Ready to import into: an existing account picked, or a new one with a name.</summary>
+    public bool IsComplete => CreateNew ? !string.IsNullOrWhiteSpace(NewName) : ExistingAccountId is not null;
+
     /// <summary>Pick an existing account; clears any create-new state and notes whether it was auto-matched.</summary>
     public void UseExisting(Guid id, bool autoMatched) { CreateNew = false; ExistingId = id.ToString(); AutoMatched = autoMatched; }
 
