@@ -141,6 +141,257 @@ public partial class Accounts : ComponentBase, IDisposable
         builder.AddMarkupContent(385, Styles);
     }
 
+    /// <summary>The add/edit form inside the modal: what the account is, who holds it, card terms and the statement password.</summary>
+    private void FormContent(RenderTreeBuilder builder)
+    {
+        var f = _form!;
+        var inv = CultureInfo.InvariantCulture;
+        builder.OpenElement(19, "div");
+        builder.AddAttribute(20, "class", "acct-form");
+        builder.OpenElement(21, "div");
+        builder.AddAttribute(22, "class", "acct-grid");
+
+        builder.OpenElement(23, "label");
+        builder.AddAttribute(24, "class", "field");
+        builder.AddMarkupContent(25, "<span>Name</span>");
+        builder.OpenElement(26, "input");
+        builder.AddAttribute(27, "value", f.Name);
+        builder.AddAttribute(28, "onchange", EventCallback.Factory.CreateBinder(this, SetName, f.Name));
+        builder.SetUpdatesAttributeName("value");
+        builder.CloseElement();
+        builder.CloseElement();
+
+        builder.OpenElement(29, "label");
+        builder.AddAttribute(30, "class", "field");
+        builder.AddMarkupContent(31, "<span>Type</span>");
+        builder.OpenElement(32, "select");
+        builder.AddAttribute(33, "value", BindConverter.FormatValue(f.Type, (CultureInfo?)null));
+        builder.AddAttribute(34, "onchange", EventCallback.Factory.CreateBinder(this, SetType, f.Type, (CultureInfo?)null));
+        builder.SetUpdatesAttributeName("value");
+        foreach (var t in Enum.GetValues<AccountType>())
+        {
+            builder.OpenElement(35, "option");
+            builder.AddAttribute(36, "value", t);
+            builder.AddContent(37, Display.AccountTypeOption(t));
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.CloseElement();
+
+        builder.OpenElement(38, "label");
+        builder.AddAttribute(39, "class", "field");
+        builder.AddMarkupContent(40, "<span>Asset class</span>");
+        builder.OpenElement(41, "select");
+        builder.AddAttribute(42, "value", BindConverter.FormatValue(f.AssetClass, (CultureInfo?)null));
+        builder.AddAttribute(43, "onchange", EventCallback.Factory.CreateBinder(this, SetAssetClass, f.AssetClass, (CultureInfo?)null));
+        builder.SetUpdatesAttributeName("value");
+        foreach (var c in Enum.GetValues<AssetClass>())
+        {
+            builder.OpenElement(44, "option");
+            builder.AddAttribute(45, "value", c);
+            builder.AddContent(46, Display.AssetClassLabel(c));
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.CloseElement();
+
+        builder.OpenElement(47, "div");
+        builder.AddAttribute(48, "class", "field");
+        builder.AddMarkupContent(49, "<span>Holder</span>");
+        builder.OpenElement(50, "div");
+        builder.AddAttribute(51, "class", "acct-holderrow");
+        builder.OpenElement(52, "select");
+        builder.AddAttribute(53, "value", BindConverter.FormatValue(f.MemberId, (CultureInfo?)null));
+        builder.AddAttribute(54, "onchange", EventCallback.Factory.CreateBinder(this, SetMemberId, f.MemberId, (CultureInfo?)null));
+        builder.SetUpdatesAttributeName("value");
+        builder.OpenElement(55, "option");
+        builder.AddAttribute(56, "value", "");
+        builder.AddContent(57, "—");
+        builder.CloseElement();
+        foreach (var m in _members.Where(IsHolderChoice))
+        {
+            builder.OpenElement(58, "option");
+            builder.AddAttribute(59, "value", m.Id.ToString());
+            builder.AddContent(60, HolderLabel(m));
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.OpenElement(61, "button");
+        builder.AddAttribute(62, "class", "btn");
+        builder.AddAttribute(63, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleAddingHolder));
+        builder.AddContent(64, f.AddingHolder ? "Cancel" : "+ New");
+        builder.CloseElement();
+        builder.CloseElement();
+        if (f.AddingHolder)
+        {
+            builder.OpenElement(65, "div");
+            builder.AddAttribute(66, "class", "acct-newholder");
+            builder.OpenElement(67, "input");
+            builder.AddAttribute(68, "placeholder", "Name");
+            builder.AddAttribute(69, "value", f.NewHolderName);
+            builder.AddAttribute(70, "onchange", EventCallback.Factory.CreateBinder(this, SetNewHolderName, f.NewHolderName));
+            builder.SetUpdatesAttributeName("value");
+            builder.CloseElement();
+            builder.OpenElement(71, "select");
+            builder.AddAttribute(72, "value", BindConverter.FormatValue(f.NewHolderRel, (CultureInfo?)null));
+            builder.AddAttribute(73, "onchange", EventCallback.Factory.CreateBinder(this, SetNewHolderRel, f.NewHolderRel, (CultureInfo?)null));
+            builder.SetUpdatesAttributeName("value");
+            foreach (var r in Relationships)
+            {
+                builder.OpenElement(74, "option");
+                builder.AddAttribute(75, "value", r);
+                builder.AddContent(76, r.ToString());
+                builder.CloseElement();
+            }
+            builder.CloseElement();
+            builder.OpenElement(77, "button");
+            builder.AddAttribute(78, "class", "btn");
+            builder.AddAttribute(79, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AddHolderAsync));
+            builder.AddContent(80, "Add");
+            builder.CloseElement();
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+
+        builder.OpenElement(81, "label");
+        builder.AddAttribute(82, "class", "field");
+        builder.AddMarkupContent(83, "<span>Account number</span>");
+        builder.OpenElement(84, "input");
+        builder.AddAttribute(85, "value", f.MaskedNumber);
+        builder.AddAttribute(86, "onchange", EventCallback.Factory.CreateBinder(this, SetMaskedNumber, f.MaskedNumber ?? ""));
+        builder.SetUpdatesAttributeName("value");
+        builder.CloseElement();
+        builder.CloseElement();
+
+        builder.OpenElement(87, "label");
+        builder.AddAttribute(88, "class", "field");
+        builder.AddMarkupContent(89, "<span>Currency</span>");
+        builder.OpenElement(90, "select");
+        builder.AddAttribute(91, "value", f.Currency);
+        builder.AddAttribute(92, "onchange", EventCallback.Factory.CreateBinder(this, SetCurrency, f.Currency));
+        builder.SetUpdatesAttributeName("value");
+        foreach (var code in Currencies)
+        {
+            builder.OpenElement(93, "option");
+            builder.AddAttribute(94, "value", code);
+            builder.AddContent(95, code);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.CloseElement();
+
+        builder.OpenElement(96, "label");
+        builder.AddAttribute(97, "class", "field");
+        builder.AddMarkupContent(98, "<span>Opening balance</span>");
+        builder.OpenElement(99, "input");
+        builder.AddAttribute(100, "type", "number");
+        builder.AddAttribute(101, "step", "0.01");
+        builder.AddAttribute(102, "value", BindConverter.FormatValue(f.OpeningBalance, inv));
+        builder.AddAttribute(103, "onchange", EventCallback.Factory.CreateBinder(this, SetOpeningBalance, f.OpeningBalance, inv));
+        builder.SetUpdatesAttributeName("value");
+        builder.CloseElement();
+        builder.CloseElement();
+
+        if (f.Type == AccountType.CreditCard)
+        {
+            builder.OpenElement(104, "label");
+            builder.AddAttribute(105, "class", "field");
+            builder.AddMarkupContent(106, "<span>Credit limit</span>");
+            builder.OpenElement(107, "input");
+            builder.AddAttribute(108, "type", "number");
+            builder.AddAttribute(109, "step", "1");
+            builder.AddAttribute(110, "value", BindConverter.FormatValue(f.CreditLimit, inv));
+            builder.AddAttribute(111, "onchange", EventCallback.Factory.CreateBinder(this, SetCreditLimit, f.CreditLimit, inv));
+            builder.SetUpdatesAttributeName("value");
+            builder.CloseElement();
+            builder.CloseElement();
+
+            builder.OpenElement(112, "label");
+            builder.AddAttribute(113, "class", "field");
+            builder.AddMarkupContent(114, "<span>Statement day</span>");
+            builder.OpenElement(115, "input");
+            builder.AddAttribute(116, "type", "number");
+            builder.AddAttribute(117, "min", "1");
+            builder.AddAttribute(118, "max", "31");
+            builder.AddAttribute(119, "value", BindConverter.FormatValue(f.StatementDay, inv));
+            builder.AddAttribute(120, "onchange", EventCallback.Factory.CreateBinder(this, SetStatementDay, f.StatementDay, inv));
+            builder.SetUpdatesAttributeName("value");
+            builder.CloseElement();
+            builder.CloseElement();
+
+            builder.OpenElement(121, "label");
+            builder.AddAttribute(122, "class", "field");
+            builder.AddMarkupContent(123, "<span>Due day</span>");
+            builder.OpenElement(124, "input");
+            builder.AddAttribute(125, "type", "number");
+            builder.AddAttribute(126, "min", "1");
+            builder.AddAttribute(127, "max", "31");
+            builder.AddAttribute(128, "value", BindConverter.FormatValue(f.DueDay, inv));
+            builder.AddAttribute(129, "onchange", EventCallback.Factory.CreateBinder(this, SetDueDay, f.DueDay, inv));
+            builder.SetUpdatesAttributeName("value");
+            builder.CloseElement();
+            builder.CloseElement();
+
+            builder.OpenElement(130, "label");
+            builder.AddAttribute(131, "class", "field");
+            builder.AddMarkupContent(132, "<span>Interest (APR %)</span>");
+            builder.OpenElement(133, "input");
+            builder.AddAttribute(134, "type", "number");
+            builder.AddAttribute(135, "step", "0.01");
+            builder.AddAttribute(136, "value", BindConverter.FormatValue(f.Apr, inv));
+            builder.AddAttribute(137, "onchange", EventCallback.Factory.CreateBinder(this, SetApr, f.Apr, inv));
+            builder.SetUpdatesAttributeName("value");
+            builder.CloseElement();
+            builder.CloseElement();
+
+            builder.AddMarkupContent(138, "<p class=\"acct-cardnote\">Statement and due days are days of the month.</p>");
+        }
+        builder.CloseElement();
+
+        builder.AddMarkupContent(139, "<p class=\"acct-pwnote\">Statement password: kept on this device, so this account's protected statements open without asking.</p>");
+        builder.OpenElement(140, "div");
+        builder.AddAttribute(141, "class", "acct-pwrow");
+        builder.OpenElement(142, "input");
+        builder.AddAttribute(143, "type", "password");
+        builder.AddAttribute(144, "placeholder", f.HasSavedPassword ? "Saved: type to replace" : "Password (optional)");
+        builder.AddAttribute(145, "value", f.NewPassword);
+        builder.AddAttribute(146, "onchange", EventCallback.Factory.CreateBinder(this, SetNewPassword, f.NewPassword));
+        builder.SetUpdatesAttributeName("value");
+        builder.CloseElement();
+        if (f.HasSavedPassword)
+        {
+            builder.OpenElement(147, "button");
+            builder.AddAttribute(148, "class", "btn acct-pwclear");
+            builder.AddAttribute(149, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClearPassword));
+            builder.AddContent(150, "Forget password");
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+
+        builder.OpenElement(151, "div");
+        builder.AddAttribute(152, "class", "acct-actions");
+        builder.OpenElement(153, "button");
+        builder.AddAttribute(154, "class", "btn btn--accent");
+        builder.AddAttribute(155, "disabled", _busy);
+        builder.AddAttribute(156, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAsync));
+        builder.AddContent(157, _busy ? "Saving…" : f.Id is null ? "Add account" : "Save");
+        builder.CloseElement();
+        builder.OpenElement(158, "button");
+        builder.AddAttribute(159, "class", "btn");
+        builder.AddAttribute(160, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseForm));
+        builder.AddContent(161, "Cancel");
+        builder.CloseElement();
+        if (_error is not null)
+        {
+            builder.OpenElement(162, "span");
+            builder.AddAttribute(163, "class", "acct-error");
+            builder.AddContent(164, _error);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.CloseElement();
+    }
+
     /// <summary>One card per wealth group, the largest groups first, the biggest accounts first inside each.</summary>
     private void BuildGroups(RenderTreeBuilder builder)
     {
@@ -409,7 +660,7 @@ public partial class Accounts : ComponentBase, IDisposable
             builder.AddMarkupContent(372, "\r\n                                ");
             builder.OpenElement(373, "span");
             builder.AddAttribute(374, "class", "acct-memberrole");
-            builder.AddContent(375, member.Relationship == RelationshipType.Me ? "Me" : member.Relationship.ToString());
+            builder.AddContent(375, member.Relationship == RelationshipType.Self ? "Me" : member.Relationship.ToString());
             builder.CloseElement();
             builder.CloseElement();
             builder.AddMarkupContent(376, "\r\n                            ");
@@ -439,7 +690,7 @@ public partial class Accounts : ComponentBase, IDisposable
         WealthGroupKind.Banking => "Banking",
         WealthGroupKind.Investments => "Investments",
         WealthGroupKind.StockPlans => "Stock plans",
-        WealthGroupKind.Credit => "Credit & loans",
+        WealthGroupKind.CreditAndLoans => "Credit & loans",
         _ => "Other assets",
     };
 
@@ -516,7 +767,7 @@ public partial class Accounts : ComponentBase, IDisposable
             var priced = grp.All(x => price.ContainsKey(x.Symbol));
             // The nearest pending vest across all of the account's grants, whatever its date; null
             // when none is pending, and the row then omits the "next" part.
-            var next = grp.SelectMany(x => x.Vests).Where(v => v.Status == VestStatus.Pending).OrderBy(v => v.Date).FirstOrDefault();
+            var next = grp.SelectMany(x => x.Vests).Where(v => v.Status == VestStatus.Scheduled).OrderBy(v => v.Date).FirstOrDefault();
             _unvested[grp.Key] = new UnvestedLine(units, string.Join("/", grp.Select(x => x.Symbol).Distinct()),
                 priced ? grp.Sum(x => x.UnvestedUnits * price[x.Symbol]) : null, grp.First().Currency, next);
         }
@@ -688,7 +939,7 @@ public partial class Accounts : ComponentBase, IDisposable
     private static RowKind KindOf(AccountType type) => type switch
     {
         AccountType.CreditCard => RowKind.Card,
-        AccountType.Brokerage or AccountType.StockPlan or AccountType.RetirementPF or AccountType.RetirementNPS => RowKind.Equity,
+        AccountType.Equity or AccountType.RsuAccount or AccountType.EsppAccount or AccountType.Epf or AccountType.Nps => RowKind.Equity,
         _ => RowKind.Plain,
     };
 
@@ -757,11 +1008,11 @@ public partial class Accounts : ComponentBase, IDisposable
     {
         switch (a.AssetClass)
         {
-            case AssetClass.Property:
+            case AssetClass.RealEstate:
                 return "tile--gold";
-            case AssetClass.EquityShares or AssetClass.Mutual or AssetClass.Retirement or AssetClass.Bond:
+            case AssetClass.EquityIndia or AssetClass.EquityInternational or AssetClass.MutualFund or AssetClass.Retirement:
                 return "tile--blue";
-            case AssetClass.Cash or AssetClass.Fixed:
+            case AssetClass.Cash or AssetClass.FixedIncome:
                 return "tile--green";
         }
         // Only asset classes not matched above fall through to a hash of the institution name, or
@@ -775,7 +1026,7 @@ public partial class Accounts : ComponentBase, IDisposable
         return (hash % 3) switch { 0 => "tile--green", 1 => "tile--gold", _ => "tile--blue" };
     }
 
-    private static string HolderLabel(MemberView m) => m.Relationship == RelationshipType.Me ? "Me" : $"{m.DisplayName} ({m.Relationship})";
+    private static string HolderLabel(MemberView m) => m.Relationship == RelationshipType.Self ? "Me" : $"{m.DisplayName} ({m.Relationship})";
 
     /// <summary>
     /// Market value and cost paired on one holder path: accounts with no holdings at all

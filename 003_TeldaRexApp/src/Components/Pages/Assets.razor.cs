@@ -18,13 +18,13 @@ public partial class Assets
 
     private readonly AssetClass[] _assetClasses =
     {
-        AssetClass.Gold, AssetClass.RealEstate, AssetClass.Unlisted, AssetClass.Pension, AssetClass.Insurance,
-        AssetClass.Debt, AssetClass.Mutual, AssetClass.Equity, AssetClass.Other
+        AssetClass.Bullion, AssetClass.RealEstate, AssetClass.UnlistedShares, AssetClass.Retirement, AssetClass.Insurance,
+        AssetClass.FixedIncome, AssetClass.MutualFund, AssetClass.EquityIndia, AssetClass.Other
     };
     private List<ManualAssetView> _assets = new();
     private IReadOnlyList<PropertySummary> _properties = Array.Empty<PropertySummary>();
     private string _name = "";
-    private AssetClass _class = AssetClass.Gold;
+    private AssetClass _class = AssetClass.Bullion;
 
     protected override async Task OnInitializedAsync() => await LoadAsync();
 
@@ -87,10 +87,10 @@ public partial class Assets
     private static string Label(AssetClass ac) => ac switch
     {
         AssetClass.RealEstate => "Property",
-        AssetClass.Pension => "PPF / EPF / NPS",
-        AssetClass.Debt => "FD / Bonds",
-        AssetClass.Mutual => "Mutual Fund",
-        AssetClass.Unlisted => "Unlisted Shares",
+        AssetClass.Retirement => "PPF / EPF / NPS",
+        AssetClass.FixedIncome => "FD / Bonds",
+        AssetClass.MutualFund => "Mutual Fund",
+        AssetClass.UnlistedShares => "Unlisted Shares",
         _ => ac.ToString()
     };
 }

@@ -92,7 +92,7 @@ public partial class CreditCardDetails
         }
         var cycle = SelectedCycle;
         _cycleRows = await Txns.ListAsync(
-            Session.HouseholdId, accountId: Id, from: cycle.From, to: cycle.To, limit: 500);
+            Session.HouseholdId, accountId: Id, from: cycle.From, to: cycle.To, take: 500);
         ApplyFilter();
     }
 
@@ -129,7 +129,7 @@ public partial class CreditCardDetails
         // One fetch spans all six windows and is then bucketed in memory. The 2000-row limit caps
         // it, so a very busy card can show low older bars.
         var rows = await Txns.ListAsync(
-            Session.HouseholdId, accountId: Id, from: starts[0], to: _card.CurrentCycle.To, limit: 2000);
+            Session.HouseholdId, accountId: Id, from: starts[0], to: _card.CurrentCycle.To, take: 2000);
         for (var i = 0; i < starts.Count; i++)
         {
             var current = i == starts.Count - 1;
@@ -230,7 +230,7 @@ public partial class CreditCardDetails
         try
         {
             await Scheduled.AddAsync(Session.HouseholdId,
-                new NewScheduledTransaction(Id, _payDate, amount, $"Card payment · {card.Name}"));
+                new NewScheduledTransaction(Id, _payDate, amount, $"Card payment · {card.Name}", null, ScheduleFrequency.OneOff, null));
             _showSheet = false;
             _scheduledNote = $"{Services.Money.Inr0(amount)} scheduled for {_payDate:d MMM}";
         }
@@ -253,7 +253,7 @@ public partial class CreditCardDetails
         null => "no bill due",
         < 0 and var d => $"overdue by {-d} {Plural(-d)}",
         0 => "due today",
-        var d => $"next due in {d} {Plural(d)}",
+        int d => $"next due in {d} {Plural(d)}",
     };
 
     private static string DaysHeadline(int days) => days switch

@@ -82,7 +82,7 @@ public partial class PropertyPage
     protected override async Task OnInitializedAsync()
     {
         var accounts = await Accounts.ListAsync(Session.HouseholdId);
-        _banks = accounts.Where(a => a.AssetClass == AssetClass.BankBalance).ToList();
+        _banks = accounts.Where(a => a.AssetClass == AssetClass.Cash).ToList();
         await LoadAsync();
     }
 
@@ -97,7 +97,7 @@ public partial class PropertyPage
         // date.
         _detail = await Properties.GetAsync(Session.HouseholdId, Id, Today);
         if (_detail is not null)
-            Assistant.SetPage(new TeldaRex.Application.Assistant.PageContext("Property", Subject: _detail.Summary.Name));
+            Assistant.SetPage(new TeldaRex.Application.Assistant.PageContext("Property", Detail: _detail.Summary.Name));
         if (_detail is null) Nav.NavigateTo("assets");
     }
 
@@ -111,7 +111,7 @@ public partial class PropertyPage
         var parts = new List<string>();
         if (!string.IsNullOrEmpty(s.Builder)) parts.Add(s.Builder!);
         if (!string.IsNullOrEmpty(s.City)) parts.Add(s.City!);
-        if (s.ExpectedPossessionDate is { } p && s.Status is PropertyStatus.UnderConstruction or PropertyStatus.BookedOrAllotted)
+        if (s.ExpectedPossessionDate is { } p && s.Status is PropertyStatus.UnderConstruction or PropertyStatus.Booked)
             parts.Add($"possession expected {p:MMM yyyy}");
         return parts.Count > 0 ? string.Join(" · ", parts) : "Agreement value " + Money.Compact(s.AgreementValue);
     }
@@ -231,7 +231,7 @@ public partial class PropertyPage
             // The possession date comes from the date picker on the handover card and defaults to
             // today.
             await Properties.SetStatusAsync(Session.HouseholdId, Id,
-                PropertyStatus.PossessionReceived, DateOnly.FromDateTime(_possessionOn));
+                PropertyStatus.HandedOver, DateOnly.FromDateTime(_possessionOn));
             await LoadAsync();
             Toasts.Show("Possession recorded");
         }

@@ -77,7 +77,7 @@ public class AddTransactionPanel : ComponentBase
 
     /// <summary>Everything money moves in and out of — bank accounts and the cash held at a broker.</summary>
     private IEnumerable<AccountSummary> CashAccounts =>
-        Accounts.Where(a => a.AssetClass is AssetClass.Banking or AssetClass.Brokerage or AssetClass.UsBrokerage);
+        Accounts.Where(a => a.AssetClass is AssetClass.Cash or AssetClass.EquityIndia or AssetClass.EquityInternational);
 
     /// <summary>Every account, for moves between any two of the user's own.</summary>
     private IEnumerable<AccountSummary> AllAccounts => Accounts;
@@ -87,11 +87,11 @@ public class AddTransactionPanel : ComponentBase
     /// clearly means its cash balance, not its holdings.
     /// </summary>
     private static string CashAccountLabel(AccountSummary a) =>
-        a.AssetClass is AssetClass.Brokerage or AssetClass.UsBrokerage ? $"{a.Name} (cash)" : a.Name;
+        a.AssetClass is AssetClass.EquityIndia or AssetClass.EquityInternational ? $"{a.Name} (cash)" : a.Name;
 
     /// <summary>Accounts held in rows — brokers and mutual fund folios. Both sides of a buy/sell live there.</summary>
     private IEnumerable<AccountSummary> TradeAccounts =>
-        Accounts.Where(a => a.AssetClass is AssetClass.Brokerage or AssetClass.UsBrokerage or AssetClass.MutualFunds
+        Accounts.Where(a => a.AssetClass is AssetClass.EquityIndia or AssetClass.EquityInternational or AssetClass.MutualFund
                             && InFilter(a.AssetClass));
 
     /// <summary>Digital gold / silver holdings, entered as weight + an amount of cash.</summary>
@@ -140,23 +140,23 @@ public class AddTransactionPanel : ComponentBase
     };
 
     /// <summary>
-    /// MutualFunds is not in this exclusion list, so unfiltered fund-class manual assets still
+    /// MutualFund is not in this exclusion list, so unfiltered fund-class manual assets still
     /// appear among the asset options.
     /// </summary>
     private static bool IsManualClass(AssetClass c) => c is not (
-        AssetClass.Banking or AssetClass.Brokerage or AssetClass.UsBrokerage
+        AssetClass.Cash or AssetClass.EquityIndia or AssetClass.EquityInternational
         or AssetClass.DigitalGold or AssetClass.DigitalSilver);
 
     /// <summary>The market a row's ticker search should look in, from the account the row sits in.</summary>
     private string? MarketOf(string ownerId)
     {
         // An unparsable or unknown owner id gives a null class, and so a null market. A null
-        // market is also returned for any class that is not Brokerage, UsBrokerage or MutualFunds.
+        // market is also returned for any class that is not EquityIndia, EquityInternational or MutualFund.
         var cls = AccountFor(ownerId)?.AssetClass;
         return cls switch
         {
-            AssetClass.Brokerage or AssetClass.MutualFunds => "IN",
-            AssetClass.UsBrokerage => "US",
+            AssetClass.EquityIndia or AssetClass.MutualFund => "IN",
+            AssetClass.EquityInternational => "US",
             _ => null,
         };
     }
@@ -311,11 +311,11 @@ public class AddTransactionPanel : ComponentBase
     /// </summary>
     private Mode InferMode(AssetClass? cls) => cls switch
     {
-        null or AssetClass.Banking => Mode.Cash,
-        AssetClass.Brokerage or AssetClass.UsBrokerage or AssetClass.MutualFunds => Mode.Trade,
+        null or AssetClass.Cash => Mode.Cash,
+        AssetClass.EquityIndia or AssetClass.EquityInternational or AssetClass.MutualFund => Mode.Trade,
         AssetClass.DigitalGold or AssetClass.DigitalSilver => Mode.Metal,
         _ => Accounts.Any(a => a.AssetClass == cls
-                && AccountEntryRouting.FormFor(a.Type, a.AssetClass) == EntryForm.AccountEntry) ? Mode.Entry : Mode.Asset,
+                && AccountEntryRouting.FormFor(a.Type, a.AssetClass) == EntryForm.Balance) ? Mode.Entry : Mode.Asset,
     };
 
     /// <summary>
@@ -377,7 +377,7 @@ public class AddTransactionPanel : ComponentBase
                     // as money in it is saved as 250.
                     var cash = entered.Select(r => new NewTransaction(
                         AccountId: Guid.Parse(r.OwnerId), Date: r.Date,
-                        Amount: r.IsOut ? -r.Amount : r.Amount,
+                        SignedAmount: r.IsOut ? -r.Amount : r.Amount,
                         Description: string.IsNullOrWhiteSpace(r.Description) ? "Manual entry" : r.Description,
                         CategoryId: Guid.TryParse(r.CategoryId, out var cid) ? cid : null,
                         Source: CategorySource.Manual)).ToList();
@@ -430,7 +430,7 @@ public class AddTransactionPanel : ComponentBase
                     var missing = entered.FirstOrDefault(r => r.Price <= 0);
                     if (missing != null)
                     {
-                        _error = AccountFor(missing.OwnerId)?.AssetClass == AssetClass.MutualFunds
+                        _error = AccountFor(missing.OwnerId)?.AssetClass == AssetClass.MutualFund
                             ? "Enter the NAV each unit was bought or sold at."
                             : "Enter the price each unit was traded at.";
                         _saving = false;
@@ -440,18 +440,18 @@ public class AddTransactionPanel : ComponentBase
                     {
                         await EquityCommit.AddTradeAsync(
                             householdId: household,
-                            ownerId: Guid.Parse(r.OwnerId),
+                            accountId: Guid.Parse(r.OwnerId),
                             symbol: r.Symbol.Trim().ToUpperInvariant(),
                             name: r.Name,
-                            exchange: null,
+                            isin: null,
                             currency: r.Currency,
-                            date: r.Date,
+                            tradeDate: r.Date,
                             type: r.Side,
                             quantity: r.Quantity,
                             price: r.Price,
                             fees: 0,
-                            brokerRealizedGain: null,
-                            kind: AccountFor(r.OwnerId)?.AssetClass == AssetClass.MutualFunds
+                            fxRateToInr: null,
+                            kind: AccountFor(r.OwnerId)?.AssetClass == AssetClass.MutualFund
                                 ? Domain.Enums.SecurityKind.MutualFund
                                 : Domain.Enums.SecurityKind.Equity);
                     }
@@ -488,10 +488,10 @@ public class AddTransactionPanel : ComponentBase
                     foreach (var r in entered)
                         await MetalsSvc.RecordAsync(
                             householdId: household,
-                            ownerId: Guid.Parse(r.OwnerId),
+                            accountId: Guid.Parse(r.OwnerId),
                             date: r.Date,
                             type: r.Side,
-                            amount: r.Amount,
+                            amountInr: r.Amount,
                             grams: r.Grams,
                             note: string.IsNullOrWhiteSpace(r.Note) ? null : r.Note);
                     break;
@@ -825,7 +825,7 @@ public class AddTransactionPanel : ComponentBase
             // The fund check is recomputed on every render from the row's current account.
             // Changing the account immediately switches the placeholder, the lookup kind and the
             // Units/NAV labels.
-            var isFund = AccountFor(r.OwnerId)?.AssetClass == AssetClass.MutualFunds;
+            var isFund = AccountFor(r.OwnerId)?.AssetClass == AssetClass.MutualFund;
 
             builder.OpenElement(4, "tr");
             DateCell(builder, 5, r.Date, v => r.Date = v);
@@ -836,7 +836,7 @@ public class AddTransactionPanel : ComponentBase
             builder.AddAttribute(8, "data-label", "Symbol / code");
             builder.OpenComponent<SecurityPicker>(9);
             builder.AddComponentParameter(10, "Placeholder", isFund ? "Fund or AMFI code" : "Name or ticker");
-            builder.AddComponentParameter(11, "Lookup", isFund ? SecurityPicker.Kind.Fund : SecurityPicker.Kind.Equity);
+            builder.AddComponentParameter(11, "Lookup", isFund ? SecurityPicker.Kind.Funds : SecurityPicker.Kind.Stocks);
             builder.AddComponentParameter(12, "Market", MarketOf(r.OwnerId));
             // Picking a listing fills name and currency only. The symbol itself arrives separately
             // through ValueChanged. A currency typed earlier is overwritten by the listing's
@@ -1010,11 +1010,11 @@ public class AddTransactionPanel : ComponentBase
             builder.AddAttribute(11, "onchange", EventCallback.Factory.CreateBinder<AssetFlow>(this, v => r.Flow = v, r.Flow));
             builder.SetUpdatesAttributeName("value");
             builder.OpenElement(12, "option");
-            builder.AddAttribute(13, "value", AssetFlow.Add);
+            builder.AddAttribute(13, "value", AssetFlow.Buy);
             builder.AddContent(14, "Buy more");
             builder.CloseElement();
             builder.OpenElement(15, "option");
-            builder.AddAttribute(16, "value", AssetFlow.Remove);
+            builder.AddAttribute(16, "value", AssetFlow.Sell);
             builder.AddContent(17, "Sell");
             builder.CloseElement();
             builder.CloseElement();

@@ -229,13 +229,13 @@ public class AssetAllocationTable : ComponentBase
     /// </summary>
     private static string Label(AssetClass ac) => ac switch
     {
-        AssetClass.Real         => "Real-Estate",
-        AssetClass.Equity       => "Equity (India)",
-        AssetClass.Intl         => "Equity (International)",
-        AssetClass.Fund         => "Mutual Fund",
-        AssetClass.Fixed        => "Fixed Income",
+        AssetClass.RealEstate   => "Real-Estate",
+        AssetClass.EquityIndia  => "Equity (India)",
+        AssetClass.EquityInternational => "Equity (International)",
+        AssetClass.MutualFund   => "Mutual Fund",
+        AssetClass.FixedIncome  => "Fixed Income",
         AssetClass.Retirement   => "PPF / EPF / NPS",
-        AssetClass.Unlisted     => "Unlisted Shares",
+        AssetClass.UnlistedShares => "Unlisted Shares",
         _                       => ac.ToString(),
     };
 }

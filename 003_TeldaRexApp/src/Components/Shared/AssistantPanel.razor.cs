@@ -419,7 +419,7 @@ public partial class AssistantPanel : ComponentBase, IDisposable
         // Cards are keyed by message id and position, because one answer can hold several
         // proposals of the same kind.
         var key = (m.Id, index);
-        var settled = p.State != ProposalState.Offered;
+        var settled = p.State != ProposalState.Open;
 
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "asst-prop " + (settled ? "asst-prop--done" : ""));

@@ -109,7 +109,7 @@ public partial class Attachments
 
     private static string Where(DocumentPlace place) => place switch
     {
-        DocumentPlace.DeviceAndCloud => "device + cloud",
+        DocumentPlace.Both => "device + cloud",
         DocumentPlace.Device => "this device",
         DocumentPlace.Cloud => "cloud",
         _ => "missing",

@@ -17,8 +17,8 @@ public partial class BudgetBurndown
 {
     private static string KindClass(ForecastKind kind) => kind switch
     {
-        ForecastKind.Loan => "loan",
-        ForecastKind.Bill => "bill",
+        ForecastKind.Instalment => "loan",
+        ForecastKind.PropertyBill => "bill",
         _ => "builder",
     };
 

@@ -23,7 +23,7 @@ public partial class BudgetCellDialog : ComponentBase
 
     private decimal? _amount;
     private string? _amountText;
-    private BudgetChangeScope _scope = BudgetChangeScope.FromHereOn;
+    private BudgetChangeScope _scope = BudgetChangeScope.FromThisMonth;
     private IReadOnlyList<DateOnly> _later = [];
     private bool _replaceLater;
     private bool _saving;
@@ -41,7 +41,7 @@ public partial class BudgetCellDialog : ComponentBase
         _amount = Cell?.Amount == 0 ? null : Cell?.Amount / 1.0000000000000000000000000000m;
         // A month already set on its own opens scoped to that month only, so saving does not
         // overwrite later months by default.
-        _scope = Cell?.IsException == true ? BudgetChangeScope.ThisMonth : BudgetChangeScope.FromHereOn;
+        _scope = Cell?.IsException == true ? BudgetChangeScope.ThisMonth : BudgetChangeScope.FromThisMonth;
         AmountChanged();
         // Loaded after the scope is set; until it returns, the keep-or-replace question stays
         // hidden.

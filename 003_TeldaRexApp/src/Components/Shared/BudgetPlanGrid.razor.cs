@@ -83,7 +83,7 @@ public partial class BudgetPlanGrid : ComponentBase
 
     private static string CellClass(BudgetPlanRow row, BudgetCell cell) => cell.Source switch
     {
-        BudgetCellSource.Set => "bplan__cell--exception",
+        BudgetCellSource.Exception => "bplan__cell--exception",
         BudgetCellSource.Schedule => "bplan__cell--schedule",
         BudgetCellSource.Premium => "bplan__cell--schedule bplan__cell--premium",
         BudgetCellSource.None => "bplan__cell--none",

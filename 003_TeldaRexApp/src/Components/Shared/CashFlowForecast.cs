@@ -142,9 +142,9 @@ public class CashFlowForecast : Microsoft.AspNetCore.Components.ComponentBase
                 __builder.AddAttribute(62, "class", "cff__item");
                 __builder.OpenElement(63, "i");
                 Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder1 = __builder;
-                // Any kind other than Instalment or Bill is drawn as a builder demand, so a new
+                // Any kind other than Instalment or PropertyBill is drawn as a builder demand, so a new
                 // kind would silently take the builder colour.
-                builder1.AddAttribute(64, "class", "cff__key cff__key--" + (item.Kind == TeldaRex.Application.Properties.ForecastKind.Instalment ? "loan" : item.Kind == TeldaRex.Application.Properties.ForecastKind.Bill ? "bill" : "builder"));
+                builder1.AddAttribute(64, "class", "cff__key cff__key--" + (item.Kind == TeldaRex.Application.Properties.ForecastKind.Instalment ? "loan" : item.Kind == TeldaRex.Application.Properties.ForecastKind.PropertyBill ? "bill" : "builder"));
                 __builder.CloseElement();
                 __builder.AddMarkupContent(65, "\r\n                        ");
                 __builder.OpenElement(66, "span");

@@ -327,7 +327,7 @@ public class EquityReview : ComponentBase
         if (PreferredAccountId is { } pref && _accounts.Any(a => a.Id == pref))
             _target.UseExisting(pref, PreferredIsAutoMatch);
         else if (await Accounts.FindMatchAsync(Session.HouseholdId, Portfolio.AccountNumber, Portfolio.InstitutionCode) is { } match)
-            _target.UseExisting(match, isAutoMatch: true);
+            _target.UseExisting(match, autoMatched: true);
         else
             _target.UseNew();
     }
@@ -352,14 +352,14 @@ public class EquityReview : ComponentBase
             if (_target.CreateNew)
             {
                 accountId = await Accounts.CreateAsync(Session.HouseholdId, _target.NewName.Trim(), _target.NewType, _target.NewAssetClass,
-                    number: Portfolio.AccountNumber, institutionCode: Portfolio.InstitutionCode);
+                    maskedNumber: Portfolio.AccountNumber, institutionCode: Portfolio.InstitutionCode);
             }
             else if (_target.ExistingAccountId is { } id) accountId = id;
             else { _error = "Choose an account to save into."; return; }
 
             // The import id is passed so the saved trades stay linked to their source file. The
             // result reports inserted rows, duplicates skipped and securities created.
-            var item = await EquityCommit.CommitAsync(Session.HouseholdId, accountId, Portfolio, importFileId: ImportId);
+            var item = await EquityCommit.CommitAsync(Session.HouseholdId, accountId, Portfolio, importId: ImportId);
 
             await Accounts.LearnIdentityAsync(Session.HouseholdId, accountId, Portfolio.AccountNumber, Portfolio.InstitutionCode);
 

@@ -204,7 +204,7 @@ public class GrantForm : ComponentBase
         var draft = new GrantDraft(
             Id: Existing?.Id,
             AccountId: Guid.TryParse(_account, out var id) ? id : null,
-            AccountName: null,
+            NewAccountName: null,
             Symbol: _symbol,
             CompanyName: _company,
             GrantNumber: _number,
@@ -447,12 +447,12 @@ public class GrantForm : ComponentBase
         builder.CloseElement();
         builder.AddMarkupContent(143, " ");
         builder.OpenElement(144, "option");
-        builder.AddAttribute(145, "value", VestFrequency.SemiAnnual);
+        builder.AddAttribute(145, "value", VestFrequency.HalfYearly);
         builder.AddContent(146, "Six months");
         builder.CloseElement();
         builder.AddMarkupContent(147, " ");
         builder.OpenElement(148, "option");
-        builder.AddAttribute(149, "value", VestFrequency.Annual);
+        builder.AddAttribute(149, "value", VestFrequency.Yearly);
         builder.AddContent(150, "Year");
         builder.CloseElement();
         builder.CloseElement();

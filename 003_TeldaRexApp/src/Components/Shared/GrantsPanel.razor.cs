@@ -196,7 +196,7 @@ public partial class GrantsPanel : ComponentBase, IDisposable
 
     private async Task LoadAccountsAsync() =>
         _rsuAccounts = (await AccountsSvc.ListAsync(Session.HouseholdId))
-            .Where(a => a.Type == TeldaRex.Domain.Enums.AccountType.Rsu).ToList();
+            .Where(a => a.Type == TeldaRex.Domain.Enums.AccountType.RsuAccount).ToList();
 
     private async Task OpenNew()
     {

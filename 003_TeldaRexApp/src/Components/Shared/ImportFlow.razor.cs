@@ -946,7 +946,7 @@ public class ImportFlow : ComponentBase
 
         switch (result.Status)
         {
-            case IngestionStatus.Success:
+            case IngestionStatus.Staged:
                 item.State = FileState.Parsed;
                 item.Message = null;
                 // The saved-password path keeps UnlockedPassword null. Only a typed password is
@@ -970,12 +970,12 @@ public class ImportFlow : ComponentBase
                 item.Message = explicitPassword is null ? "Password-protected" : "That password didn't open it.";
                 break;
 
-            case IngestionStatus.Duplicate:
+            case IngestionStatus.AlreadyImported:
                 item.State = FileState.AlreadyImported;
                 item.Message = "Already imported.";
                 break;
 
-            case IngestionStatus.WrongDocument:
+            case IngestionStatus.InsurancePolicy:
                 item.State = FileState.Policy;
                 item.Message = "This is an insurance policy, not a statement.";
                 // The password is kept here too, since OpenInInsurance passes it along with the
@@ -1009,13 +1009,13 @@ public class ImportFlow : ComponentBase
         item.Message = staged.Message;
         switch (staged.Status)
         {
-            case IngestionStatus.Success:
+            case IngestionStatus.Staged:
                 item.State = FileState.Parsed;
                 item.Statements = staged.Statements
                     .Select(s => new BatchStatement(s.Label, s.ImportId, s.Extracted, s.Portfolio))
                     .ToList();
                 break;
-            case IngestionStatus.Duplicate:
+            case IngestionStatus.AlreadyImported:
                 item.State = FileState.AlreadyImported;
                 break;
             default:
@@ -1323,7 +1323,7 @@ public class ImportFlow : ComponentBase
 
                 // A success with zero statements falls through to the inline error, the same as a
                 // failure status. An exception goes to the page-wide error instead.
-                if (res.Status == IngestionStatus.Success && res.Statements.Count > 0)
+                if (res.Status == IngestionStatus.Staged && res.Statements.Count > 0)
                 {
                     // All statements the file yielded are replaced, not just the one clicked.
                     // Every split statement shares the file's single import id and carries the
@@ -1511,14 +1511,14 @@ public class ImportFlow : ComponentBase
             // Keyed by the same import id as an ordinary statement's, so a re-import is refused
             // instead of writing the same lots in again.
             var report = await EquityCommit.CommitAsync(
-                Session.HouseholdId, accountId, s.Portfolio!, existingImportId: s.ImportId);
+                Session.HouseholdId, accountId, s.Portfolio!, importId: s.ImportId);
             outcome = new ReviewOutcome(accountId, report.Inserted, report.DuplicatesSkipped,
                 report.SecuritiesCreated, 0);
         }
         else
         {
             var report = await Commit.CommitAsync(
-                s.ImportId, s.Extracted, accountId, cutoff: baseline is { Trims: true } ? baseline.Cutoff : null);
+                s.ImportId, s.Extracted, accountId, keepFrom: baseline is { Trims: true } ? baseline.Cutoff : null);
             outcome = new ReviewOutcome(accountId, report.Inserted, report.DuplicatesSkipped, 0, report.BeforeCutoff);
         }
 
@@ -1557,7 +1557,7 @@ public class ImportFlow : ComponentBase
 
         var created = await AccountsSvc.CreateAsync(
             Session.HouseholdId, g.Choice.NewName.Trim(), g.Choice.NewType, g.Choice.NewAssetClass,
-            accountNumber: g.Group.AccountNumber, institutionCode: g.Group.InstitutionCode);
+            maskedNumber: g.Group.AccountNumber, institutionCode: g.Group.InstitutionCode);
 
         // Re-fetch so this account shows up in the next group's "new account" choice and in the
         // existing-account picker on the same page.

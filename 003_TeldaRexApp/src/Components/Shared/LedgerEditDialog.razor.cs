@@ -58,13 +58,13 @@ public partial class LedgerEditDialog : ComponentBase
     private string? _error;
 
     /// <summary>
-    /// Derived rows are owned by another record, so the dialog only links there through GoToSource.
+    /// Managed rows are owned by another record, so the dialog only links there through GoToSource.
     /// </summary>
     private string Heading => _view is null ? "Edit transaction" : _view.Kind switch
     {
         LedgerEditKind.Transfer => $"Transfer · {_view.OwnerName}",
         LedgerEditKind.Trade => $"Trade · {_view.OwnerName}",
-        LedgerEditKind.Derived => "Recorded elsewhere",
+        LedgerEditKind.Managed => "Recorded elsewhere",
         _ => _view.OwnerName,
     };
 
@@ -78,7 +78,7 @@ public partial class LedgerEditDialog : ComponentBase
         _view = await Edits.GetAsync(Session.HouseholdId, Source, EntryId);
         if (_view is null) { _error = "That transaction is no longer there."; return; }
 
-        if (_view.Kind == LedgerEditKind.Spending)
+        if (_view.Kind == LedgerEditKind.Cash)
             _categories = await Txns.ListCategoriesAsync(Session.HouseholdId);
 
         // Zero counts as money in. The input always shows the magnitude, and the sign is put back
@@ -110,7 +110,7 @@ public partial class LedgerEditDialog : ComponentBase
             var amount = Parse(_amount);
             // Only spending rows carry a sign from the tabs; transfers and trades pass the
             // positive amount as it stands.
-            var signed = _view.Kind == LedgerEditKind.Spending
+            var signed = _view.Kind == LedgerEditKind.Cash
                 ? (_in ? amount : -amount)
                 : amount;
             // A dividend shows only the amount field, so its amount goes in the quantity slot and

@@ -38,7 +38,7 @@ public class LoanForm : ComponentBase
     /// </summary>
     private int _tenure = 20 * 12, _paymentDay = 5;
     private RateType _rateType;
-    private DisbursementPolicy _disbursement = DisbursementPolicy.ReleasesInStages;
+    private DisbursementPolicy _disbursement = DisbursementPolicy.Staged;
     private RepaymentPolicy _repayment;
     private InterestMethod _interest;
     private RateResetMode _reset;
@@ -231,12 +231,12 @@ public class LoanForm : ComponentBase
         builder.AddAttribute(104, "onchange", EventCallback.Factory.CreateBinder<DisbursementPolicy>(this, v => _disbursement = v, _disbursement));
         builder.SetUpdatesAttributeName("value");
         builder.OpenElement(105, "option");
-        builder.AddAttribute(106, "value", (object)DisbursementPolicy.ReleasesInStages);
+        builder.AddAttribute(106, "value", (object)DisbursementPolicy.Staged);
         builder.AddContent(107, "In stages, against demands");
         builder.CloseElement();
         builder.AddMarkupContent(108, "\n");
         builder.OpenElement(109, "option");
-        builder.AddAttribute(110, "value", (object)DisbursementPolicy.AllAtOnce);
+        builder.AddAttribute(110, "value", (object)DisbursementPolicy.Single);
         builder.AddContent(111, "All at once");
         builder.CloseElement();
         builder.CloseElement();
@@ -256,7 +256,7 @@ public class LoanForm : ComponentBase
         builder.CloseElement();
         builder.AddMarkupContent(122, "\n");
         builder.OpenElement(123, "option");
-        builder.AddAttribute(124, "value", (object)RepaymentPolicy.EmiPerTranche);
+        builder.AddAttribute(124, "value", (object)RepaymentPolicy.TrancheEmi);
         builder.AddContent(125, "EMI on each tranche");
         builder.CloseElement();
         builder.AddMarkupContent(126, "\n");
@@ -296,12 +296,12 @@ public class LoanForm : ComponentBase
         builder.AddAttribute(150, "onchange", EventCallback.Factory.CreateBinder<RateResetMode>(this, v => _reset = v, _reset));
         builder.SetUpdatesAttributeName("value");
         builder.OpenElement(151, "option");
-        builder.AddAttribute(152, "value", (object)RateResetMode.KeepEmi);
+        builder.AddAttribute(152, "value", (object)RateResetMode.KeepEmiAdjustTenure);
         builder.AddContent(153, "Keep the EMI, change the tenure");
         builder.CloseElement();
         builder.AddMarkupContent(154, "\n");
         builder.OpenElement(155, "option");
-        builder.AddAttribute(156, "value", (object)RateResetMode.KeepTenure);
+        builder.AddAttribute(156, "value", (object)RateResetMode.KeepTenureAdjustEmi);
         builder.AddContent(157, "Keep the tenure, change the EMI");
         builder.CloseElement();
         builder.CloseElement();
@@ -457,7 +457,7 @@ public class LoanForm : ComponentBase
         _lenders = await Loans.ListLendersAsync();
         // Only asset accounts that are neither property nor "other" can pay instalments.
         _banks = (await Accounts.ListAsync(Session.HouseholdId))
-            .Where(a => a.AssetClass == AssetClass.Asset && a.Type != AccountType.Property && a.Type != AccountType.Other).ToList();
+            .Where(a => a.AssetClass == AssetClass.Cash && a.Type != AccountType.RealEstate && a.Type != AccountType.Unknown).ToList();
         // The property list is taken as of today.
         _properties = await Properties.ListAsync(Session.HouseholdId, DateOnly.FromDateTime(DateTime.Today));
         var members = await Members.ListAsync(Session.HouseholdId);
@@ -528,7 +528,7 @@ public class LoanForm : ComponentBase
         { _error = "Borrower shares must add up to 100%."; return; }
 
         var input = new LoanInput(
-            _name.Trim(), LoanKind.HomeLoan, _lender, _masked, _amount, _tenure, _rate, _rateType,
+            _name.Trim(), LoanKind.Home, _lender, _masked, _amount, _tenure, _rate, _rateType,
             DateOnly.FromDateTime(_start), _paymentDay, _disbursement, _repayment, _interest,
             default(DayCount), _reset, 0,
             _emiStart is { } d ? DateOnly.FromDateTime(d) : null,

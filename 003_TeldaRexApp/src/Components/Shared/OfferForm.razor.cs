@@ -230,11 +230,11 @@ public class OfferForm : ComponentBase
         builder.AddContent(88, "Pre-EMI, then EMI");
         builder.CloseElement();
         builder.OpenElement(89, "option");
-        builder.AddAttribute(90, "value", RepaymentPolicy.EmiOnEachTranche);
+        builder.AddAttribute(90, "value", RepaymentPolicy.TrancheEmi);
         builder.AddContent(91, "EMI on each tranche");
         builder.CloseElement();
         builder.OpenElement(92, "option");
-        builder.AddAttribute(93, "value", RepaymentPolicy.FullEmiFromStart);
+        builder.AddAttribute(93, "value", RepaymentPolicy.FullEmi);
         builder.AddContent(94, "Full EMI from the start");
         builder.CloseElement();
         builder.CloseElement();

@@ -103,7 +103,7 @@ public class PayDemand : ComponentBase
         builder.AddContent(30, "Bank account");
         builder.CloseElement();
         builder.OpenElement(31, "option");
-        builder.AddAttribute(32, "value", (object)FundingSource.AssetSale);
+        builder.AddAttribute(32, "value", (object)FundingSource.InvestmentSale);
         builder.AddContent(33, "Selling an investment");
         builder.CloseElement();
         builder.OpenElement(34, "option");
@@ -123,7 +123,7 @@ public class PayDemand : ComponentBase
             AccountSelect(builder, 40, "Pick an account…");
             builder.CloseElement();
         }
-        else if (_source == FundingSource.AssetSale)
+        else if (_source == FundingSource.InvestmentSale)
         {
             builder.OpenElement(41, "label");
             builder.AddAttribute(42, "class", "field pay__field pay__field--holding pay__field--wide");
@@ -271,11 +271,11 @@ public class PayDemand : ComponentBase
         // in full. Changing Outstanding after the first render does not reset the amount.
         _amount = Outstanding;
         var accounts = await Accounts.ListAsync(Session.HouseholdId);
-        // Only interest-class accounts of these three types count as banks that money can leave or
+        // Only cash-class accounts of these three types count as banks that money can leave or
         // land in. The first one is preselected, so the picker is empty only when the household
         // has none.
-        _banks = accounts.Where(a => a.AssetClass == AssetClass.Interest &&
-                                     a.Type is AccountType.Savings or AccountType.CurrentAccount or AccountType.FearlessTerm).ToList();
+        _banks = accounts.Where(a => a.AssetClass == AssetClass.Cash &&
+                                     a.Type is AccountType.Savings or AccountType.Current or AccountType.Cash).ToList();
         _accountId = _banks.FirstOrDefault()?.Id.ToString() ?? "";
 
         try
@@ -309,7 +309,7 @@ public class PayDemand : ComponentBase
 
             // A sale brings its own dealing; proceeds are a credit into a bank account.
             SaleInput? sale = null;
-            if (_source == FundingSource.AssetSale)
+            if (_source == FundingSource.InvestmentSale)
             {
                 // Matching on the composite key rather than the symbol alone picks the right row
                 // when one symbol is held in more than one account.
@@ -333,8 +333,7 @@ public class PayDemand : ComponentBase
             await Funding.PayAsync(Session.HouseholdId, PropertyId, new FundingInput(
                 DateOnly.FromDateTime(_date), _amount, _source,
                 DemandId, CostLineId, bankId, sale,
-                RecurringPaymentLinkId: null,
-                Note: string.IsNullOrWhiteSpace(_note) ? null : _note.Trim()));
+                Notes: string.IsNullOrWhiteSpace(_note) ? null : _note.Trim()));
 
             await OnPaid.InvokeAsync();
         }

@@ -30,11 +30,11 @@ public class PlanEditor : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         // A reading takes precedence over a saved plan. Its kind comes from the saved plan or
-        // defaults to Construction, because the draft carries no kind of its own. GST falls back
+        // defaults to ConstructionLinked, because the draft carries no kind of its own. GST falls back
         // from the reading to the saved plan to 5.
         if (Draft is not null)
         {
-            _kind = Existing?.Kind ?? PaymentPlanKind.Construction;
+            _kind = Existing?.Kind ?? PaymentPlanKind.ConstructionLinked;
             _gst = Draft.GstPercent ?? Existing?.GstPercent ?? 5;
             _issues = Draft.Issues;
             // Cost lines only ever come from a reading, so a plan typed by hand or loaded from a
@@ -178,7 +178,7 @@ public class PlanEditor : ComponentBase
                       + (c.GstPercent is { } g ? $" ({c.Amount:#,0} + {g:0.##}% GST)" : "");
 
             await Properties.AddCostLineAsync(Session.HouseholdId, PropertyId,
-                new CostLineInput(c.Kind, c.Name, c.Payable, CostBasis: basis,
+                new CostLineInput(c.Kind, c.Name, c.Payable, Notes: basis,
                     CountsTowardCostBasis: c.CountsTowardCostBasis));
         }
         // Emptying the list stops a later save from offering the same lines again. If an add
@@ -190,7 +190,7 @@ public class PlanEditor : ComponentBase
     /// <summary>A row's payable amount, GST included.</summary>
     private decimal Total(Row r)
     {
-        var amount = PaymentPlanValidator.AmountOf(new PlanRow(r.Order, r.Name, r.Percent, r.Amount, r.Gst), Value);
+        var amount = PaymentPlanValidator.AmountOf(new PlanRow(r.Order, r.Name, r.Percent, r.Amount, r.Gst, r.Expected is { } e ? DateOnly.FromDateTime(e) : null), Value);
         // The GST is added on top of the row's worked-out amount, and only for rows ticked for
         // GST, using the plan-wide percentage.
         return amount + (r.Gst ? PaymentPlanValidator.GstOn(amount, _gst) : 0m);

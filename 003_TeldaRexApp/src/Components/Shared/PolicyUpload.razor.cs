@@ -169,7 +169,7 @@ public partial class PolicyUpload : ComponentBase
 
             switch (result.Status)
             {
-                case PolicyIngestStatus.Ready:
+                case PolicyIngestStatus.Staged:
                     _documentId = result.DocumentId;
                     _draft = result.Draft;
                     _phase = Phase.Review;
@@ -182,7 +182,7 @@ public partial class PolicyUpload : ComponentBase
                     _phase = Phase.NeedsPassword;
                     break;
 
-                case PolicyIngestStatus.Duplicate:
+                case PolicyIngestStatus.AlreadyExists:
                     // Nothing was added — but the user should see it (they clicked Upload, and now
                     // there's no policy where they expected one) and be taken there.
                     _error = result.Message;

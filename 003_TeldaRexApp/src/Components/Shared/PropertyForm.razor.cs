@@ -47,8 +47,8 @@ public partial class PropertyForm
             _owners.Add(new Owner
             {
                 Id = m.Id, Name = m.DisplayName,
-                Selected = m.Relationship == RelationshipType.Primary,
-                Percent = m.Relationship == RelationshipType.Primary ? 100m : 0m,
+                Selected = m.Relationship == RelationshipType.Self,
+                Percent = m.Relationship == RelationshipType.Self ? 100m : 0m,
             });
 
         if (Existing is { } e)

@@ -99,9 +99,9 @@ public partial class QuickAdd
     private CategorySource _categorySource;
     private bool _brokerCash;
     private decimal _quantity;
-    private LotRelief _relief = LotRelief.FIFO;
+    private LotRelief _relief = LotRelief.Fifo;
     private AccountEntryKind _entryKind;
-    private AssetFlow _assetFlow = AssetFlow.CashIn;
+    private AssetFlow _assetFlow = AssetFlow.Buy;
 
     private enum Form { Cash, Trade, Metal, Entry, Asset }
 
@@ -127,8 +127,8 @@ public partial class QuickAdd
         var preferred = Guid.TryParse(last, out var id) ? Owners.FirstOrDefault(o => o.Id == id) : null;
         // Spending is by far the commonest thing added, so without a last-used account a
         // checking or savings bank account goes first, then any bank account.
-        preferred ??= Owners.FirstOrDefault(o => o.Account is { AssetClass: AssetClass.Bank, Type: AccountType.Checking or AccountType.Savings })
-                  ?? Owners.FirstOrDefault(o => o.Account is { AssetClass: AssetClass.Bank });
+        preferred ??= Owners.FirstOrDefault(o => o.Account is { AssetClass: AssetClass.Cash, Type: AccountType.Current or AccountType.Savings })
+                  ?? Owners.FirstOrDefault(o => o.Account is { AssetClass: AssetClass.Cash });
         // Moving the preferred owner to the front keeps it inside the first fold of chips and
         // makes it the default for modes that pick the first owner.
         if (preferred is not null) { Owners.Remove(preferred); Owners.Insert(0, preferred); }
@@ -146,9 +146,9 @@ public partial class QuickAdd
     {
         // A flow opens on the thing that flow is *for* - "Bank in" that lands on a Zerodha
         // account with buy/sell fields is the wrong default.
-        bool IsCash(Owner o) => o.Account is { AssetClass: AssetClass.Bank };
-        bool IsTrade(Owner o) => o.Account is { AssetClass: AssetClass.Stock or AssetClass.UsStock or AssetClass.MutualFund };
-        bool IsMetal(Owner o) => o.Account is { AssetClass: AssetClass.GoldSovereign or AssetClass.Silver };
+        bool IsCash(Owner o) => o.Account is { AssetClass: AssetClass.Cash };
+        bool IsTrade(Owner o) => o.Account is { AssetClass: AssetClass.EquityIndia or AssetClass.EquityInternational or AssetClass.MutualFund };
+        bool IsMetal(Owner o) => o.Account is { AssetClass: AssetClass.DigitalGold or AssetClass.DigitalSilver };
         switch (mode)
         {
             case "cash-in":
@@ -236,7 +236,7 @@ public partial class QuickAdd
         if (Kind == Form.Trade)
             _currency = o.Account!.AssetClass switch
             {
-                AssetClass.UsStock => o.Account.Currency is { Length: 3 } c ? c : "USD",
+                AssetClass.EquityInternational => o.Account.Currency is { Length: 3 } c ? c : "USD",
                 _ => "INR",
             };
         // Transfer exists only on the cash form, so any other form falls back to money out.
@@ -276,15 +276,15 @@ public partial class QuickAdd
 
     private string BuyLabel => _owner?.Account?.Type switch
     {
-        AccountType.ESPP => "Vest",
-        AccountType.PF => "Purchase",
+        AccountType.RsuAccount => "Vest",
+        AccountType.EsppAccount => "Purchase",
         _ => "Buy",
     };
 
     private string? TradeMarket => _owner?.Account?.AssetClass switch
     {
-        AssetClass.Stock or AssetClass.MutualFund => "IN",
-        AssetClass.UsStock => "US",
+        AssetClass.EquityIndia or AssetClass.MutualFund => "IN",
+        AssetClass.EquityInternational => "US",
         _ => null,
     };
 
@@ -307,6 +307,17 @@ public partial class QuickAdd
         && _chosenLots.All(id => _takes.GetValueOrDefault(id) > 0
             && _takes.GetValueOrDefault(id) <= (_lots.FirstOrDefault(l => l.LotId == id)?.Quantity ?? 0))
         && _quantity == TakeTotal;
+
+    /// <summary>
+    /// Save needs an owner and a positive amount; a transfer also needs where it goes, and a sale
+    /// that chooses its lots needs takes that add up.
+    /// </summary>
+    private bool CanSave => _owner is not null && Amount is not null && Kind switch
+    {
+        Form.Cash when _direction == Direction.Transfer => _to is not null,
+        Form.Trade when !_brokerCash && _side == TradeType.Sell && _relief == LotRelief.SpecificId => TakesValid,
+        _ => true,
+    };
 
     /// <summary>
     /// What a lot is *called* when it isn't being addressed by itself: a buy you entered (its
@@ -357,7 +368,7 @@ public partial class QuickAdd
 
         // With no open lots the lot list is hidden, so relief returns to FIFO. Otherwise the
         // trade's currency is taken from the lots.
-        if (_lots.Count == 0) _relief = LotRelief.FIFO;
+        if (_lots.Count == 0) _relief = LotRelief.Fifo;
         else _currency = _lots[0].Currency;
     }
 
@@ -401,7 +412,7 @@ public partial class QuickAdd
     {
         // Only "Choose lots" with at least one ticked lot spreads the quantity. The other reliefs
         // leave takes alone.
-        if (_relief != LotRelief.LotSplit || _chosenLots.Count == 0) return;
+        if (_relief != LotRelief.SpecificId || _chosenLots.Count == 0) return;
         var remaining = _quantity;
         foreach (var id in _chosenLots)
         {
@@ -448,7 +459,7 @@ public partial class QuickAdd
             if (history?.CategoryId is { } cid)
             {
                 _categoryId = cid;
-                _categorySource = CategorySource.Learned;
+                _categorySource = CategorySource.History;
             }
         }
         catch { /* keep the typed value */ }
@@ -471,18 +482,18 @@ public partial class QuickAdd
     private static string? SourceLabel(CategorySource s) => s switch
     {
         CategorySource.Rule => "rule",
-        CategorySource.Learned => "learned",
+        CategorySource.History => "learned",
         CategorySource.Ai => "AI",
-        CategorySource.Heuristic => "guess",
+        CategorySource.Keyword => "guess",
         _ => null,
     };
 
     private static string SourceHint(CategorySource s) => s switch
     {
         CategorySource.Rule => "From a rule you created before.",
-        CategorySource.Learned => "How you categorised this merchant last time.",
+        CategorySource.History => "How you categorised this merchant last time.",
         CategorySource.Ai => "Suggested by the AI.",
-        CategorySource.Heuristic => "Matched a built-in keyword. Change it if it's wrong.",
+        CategorySource.Keyword => "Matched a built-in keyword. Change it if it's wrong.",
         _ => "",
     };
 
@@ -540,13 +551,13 @@ public partial class QuickAdd
                     var market = _owner.Account!.AssetClass == AssetClass.MutualFund;
                     var symbol = _symbol.Trim().ToUpperInvariant();
                     var ccy = _currency.Trim().ToUpperInvariant();
-                    var kind = market ? SecurityKind.FundDirect : SecurityKind.StockUs;
+                    var kind = market ? SecurityKind.MutualFund : SecurityKind.Equity;
                     // A buy on a stock plan account is recorded as that plan's own kind of acquisition.
                     var type = _side == TradeType.Buy ? StockPlanLots.AcquisitionFor(_owner.Account.Type) : _side;
                     // Each chosen lot goes in as its own sale with its take and the same per-unit
                     // price. A zero take is skipped, so an emptied but still ticked lot records
                     // nothing.
-                    if (_side == TradeType.Sell && _relief == LotRelief.LotSplit && _chosenLots.Count > 0)
+                    if (_side == TradeType.Sell && _relief == LotRelief.SpecificId && _chosenLots.Count > 0)
                     {
                         // Each chosen lot's own take is entered as its own sale, so a lot
                         // not being touched at all simply isn't passed.
@@ -555,7 +566,7 @@ public partial class QuickAdd
                             var take = _takes.GetValueOrDefault(id);
                             if (take <= 0) continue;
                             await EquityCommit.AddTradeAsync(hh, _owner.Id, symbol, _name.Trim(), null, ccy, _date,
-                                _side, take, amount, 0, null, kind, lotId: id);
+                                _side, take, amount, 0, null, kind, closesLotId: id);
                         }
                     }
                     else
@@ -563,7 +574,7 @@ public partial class QuickAdd
                         // One trade covers buys and sales that don't choose lots. Relief is passed
                         // for a sale, and a buy always sends FIFO.
                         await EquityCommit.AddTradeAsync(hh, _owner.Id, symbol, _name.Trim(), null, ccy, _date,
-                            type, _quantity, amount, 0, null, kind, relief: _side == TradeType.Sell ? _relief : LotRelief.FIFO);
+                            type, _quantity, amount, 0, null, kind, relief: _side == TradeType.Sell ? _relief : LotRelief.Fifo);
                     }
                     var bought = _side == TradeType.Buy
                         ? BuyLabel switch { "Vest" => "Vested", "Purchase" => "Purchased", _ => "Bought" }
@@ -588,7 +599,7 @@ public partial class QuickAdd
                     break;
                 default: // Form.Asset
                     await AssetsSvc.AddTransactionAsync(_owner.Id, _date, _assetFlow, amount, Blank(_note));
-                    done = $"{(_assetFlow == AssetFlow.CashIn ? "Bought more of" : "Sold from")} {_owner.Name} · {Money.Inr0(amount)}";
+                    done = $"{(_assetFlow == AssetFlow.Buy ? "Bought more of" : "Sold from")} {_owner.Name} · {Money.Inr0(amount)}";
                     break;
             }
 
@@ -630,7 +641,7 @@ public partial class QuickAdd
         _lots = [];
         _chosenLots.Clear();
         _takes.Clear();
-        _relief = LotRelief.FIFO;
+        _relief = LotRelief.Fifo;
         // Owner, direction, date, side, currency and purity are kept for the next entry, and the
         // amount box gets focus again.
         _focusPending = true;
@@ -693,8 +704,8 @@ public partial class QuickAdd
             if (_owner is null) return Form.Cash;
             if (_owner.Asset is not null) return Form.Asset;
             if (_owner.Account is not { } a) return Form.Cash;
-            if (a.AssetClass is AssetClass.Stock or AssetClass.UsStock or AssetClass.MutualFund) return Form.Trade;
-            if (a.AssetClass is AssetClass.GoldSovereign or AssetClass.Silver) return Form.Metal;
+            if (a.AssetClass is AssetClass.EquityIndia or AssetClass.EquityInternational or AssetClass.MutualFund) return Form.Trade;
+            if (a.AssetClass is AssetClass.DigitalGold or AssetClass.DigitalSilver) return Form.Metal;
             return Entries.KindsFor(a.Type, a.AssetClass).Count > 0
                 ? Form.Entry
                 : Form.Cash;
@@ -707,7 +718,7 @@ public partial class QuickAdd
     /// <summary>Price per gram from the amount and the weight.</summary>
     private decimal? RatePerGram => Amount is { } a && Grams > 0 ? a / Grams : null;
 
-    private Metal OwnerMetal => _owner?.Account?.AssetClass == AssetClass.Silver ? Metal.Silver : Metal.Gold;
+    private Metal OwnerMetal => _owner?.Account?.AssetClass == AssetClass.DigitalSilver ? Metal.Silver : Metal.Gold;
 
     /// <summary>Which purities this account's metal actually comes in.</summary>
     private IReadOnlyList<MetalPurity> MetalPurityChoices => MetalPurities.For(OwnerMetal);

@@ -160,7 +160,7 @@ public class ReviewStatement : ComponentBase
     /// <summary>
     /// How a row's category got its value, for the small source marker under the dropdown.
     /// <see cref="CategorySource.Rule"/>, <see cref="CategorySource.History"/>,
-    /// <see cref="CategorySource.Llm"/> and <see cref="CategorySource.Heuristic"/> read "set by
+    /// <see cref="CategorySource.Ai"/> and <see cref="CategorySource.Keyword"/> read "set by
     /// the system, unconfirmed"; <see cref="CategorySource.Manual"/> reads as the household's own
     /// pick. <see cref="CategorySource.None"/> needs no marker.
     /// </summary>
@@ -168,8 +168,8 @@ public class ReviewStatement : ComponentBase
     {
         CategorySource.Rule => "rule",
         CategorySource.History => "learned",
-        CategorySource.Llm => "AI",
-        CategorySource.Heuristic => "guess",
+        CategorySource.Ai => "AI",
+        CategorySource.Keyword => "guess",
         CategorySource.Manual => "yours",
         _ => null,
     };
@@ -178,8 +178,8 @@ public class ReviewStatement : ComponentBase
     {
         CategorySource.Rule => "From a rule you created by re-categorising this merchant before.",
         CategorySource.History => "Copied from how you categorised this merchant previously.",
-        CategorySource.Llm => "Suggested by the AI — worth a glance before you commit.",
-        CategorySource.Heuristic => "Matched a built-in keyword. Change it if it's wrong.",
+        CategorySource.Ai => "Suggested by the AI — worth a glance before you commit.",
+        CategorySource.Keyword => "Matched a built-in keyword. Change it if it's wrong.",
         CategorySource.Manual => "You chose this.",
         _ => "",
     };
@@ -862,7 +862,7 @@ public class ReviewStatement : ComponentBase
                 // another.
                 accountId = await Accounts.CreateAsync(
                     Session.HouseholdId, _target.NewName.Trim(), _target.NewType, _target.NewAssetClass,
-                    accountNumber: _accountNumber, institutionCode: Extracted.InstitutionCode);
+                    maskedNumber: _accountNumber, institutionCode: Extracted.InstitutionCode);
             }
             else if (_target.ExistingAccountId is { } id)
             {
@@ -881,21 +881,21 @@ public class ReviewStatement : ComponentBase
             {
                 AccountName = _accountName, AccountNumber = _accountNumber,
                 Branch = _branch, Ifsc = _ifsc,
-            };
-            // Time of day is dropped, which is lossless since the inputs only ever produce
-            // midnight.
-            edited.PeriodStart = _periodStart is { } s ? DateOnly.FromDateTime(s) : null;
-            edited.PeriodEnd = _periodEnd is { } e ? DateOnly.FromDateTime(e) : null;
-            edited.OpeningBalance = _opening;
-            edited.ClosingBalance = _closing;
-            edited.Transactions = _rows.Select(r => new ExtractedTransaction
+                // Time of day is dropped, which is lossless since the inputs only ever produce
+                // midnight.
+                PeriodStart = _periodStart is { } s ? DateOnly.FromDateTime(s) : null,
+                PeriodEnd = _periodEnd is { } e ? DateOnly.FromDateTime(e) : null,
+                OpeningBalance = _opening,
+                ClosingBalance = _closing,
+                Transactions = _rows.Select(r => new ExtractedTransaction
             {
                 Date = r.Date, Description = r.Description, Debit = r.Debit, Credit = r.Credit,
                 Balance = r.Balance,
                 // The category the household actually saw and chose, source included — so a
                 // pick made here reads as theirs rather than as the guesser's work left unconfirmed.
                 CategoryId = r.CategoryId, CategorySource = r.Source,
-            }).ToList();
+            }).ToList(),
+            };
 
             // Duplicate skipping happens in the commit service; the report carries both counts
             // back.

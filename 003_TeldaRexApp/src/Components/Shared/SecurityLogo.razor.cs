@@ -12,7 +12,7 @@ namespace TeldaRex.App.Components.Shared;
 public partial class SecurityLogo
 {
     [Parameter, EditorRequired] public string Symbol { get; set; } = "";
-    [Parameter] public SecurityKind Kind { get; set; } = SecurityKind.Stock;
+    [Parameter] public SecurityKind Kind { get; set; } = SecurityKind.Equity;
     [Parameter] public double Size { get; set; } = 32;
 
     /// <summary>The real name, for a tooltip and a cleaner monogram than the bare symbol.</summary>
@@ -43,7 +43,7 @@ public partial class SecurityLogo
     private string Tint => Palette.ForCategory(Ticker(Symbol));
     private string? Logo => !string.IsNullOrWhiteSpace(LogoUrl)
         ? LogoUrl
-        : (Kind is SecurityKind.Fund or SecurityKind.Index) ? null : Display.SecurityDomain(Symbol) is { } d
+        : (Kind is SecurityKind.MutualFund or SecurityKind.Etf) ? null : Display.SecurityDomain(Symbol) is { } d
             ? $"https://icons.duckduckgo.com/ip3/{d}.ico" : null;
 
     /// <summary>
