@@ -15,8 +15,8 @@ public sealed class AccountTargetChoice
     /// </summary>
     public bool AutoMatched { get; set; }
     public string NewName { get; set; } = "";
-    public AccountType NewType { get; set; } = AccountType.Brokerage;
-    public AssetClass NewAssetClass { get; set; } = AssetClass.Equity;
+    public AccountType NewType { get; set; } = AccountType.Equity;
+    public AssetClass NewAssetClass { get; set; } = AssetClass.EquityIndia;
 
     /// <summary>
     /// Null whenever the create-new path is chosen or ExistingId does not parse as a Guid, so a
