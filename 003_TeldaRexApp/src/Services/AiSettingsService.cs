@@ -45,7 +45,7 @@ public sealed class AiSettingsService
         {
             // With nothing saved, document reading defaults to local, except under the test
             // harness where it is off.
-            return new AiOptions { Mode = E2eHarness.IsActive ? AiExtractionMode.Off : AiExtractionMode.Local };
+            return new AiOptions { Mode = E2eHarness.IsActive ? AiExtractionMode.Off : AiExtractionMode.LocalServer };
         }
 
         AiOptions options;

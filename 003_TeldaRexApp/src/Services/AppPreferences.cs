@@ -65,9 +65,9 @@ public sealed class AppPreferences
 
     public PriceApiEnvironment PriceApiEnvironment
     {
-        // An unset or unrecognised stored name falls back to Localhost.
+        // An unset or unrecognised stored name falls back to Local.
         get => Enum.TryParse( PreferenceStore.Get( Key( nameof( PriceApiEnvironment ) ), "" ), out PriceApiEnvironment v )
-            ? v : PriceApiEnvironment.Localhost;
+            ? v : PriceApiEnvironment.Local;
         set
         {
             PreferenceStore.Set( Key( nameof( PriceApiEnvironment ) ), value.ToString() );

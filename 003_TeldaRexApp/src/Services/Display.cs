@@ -6,12 +6,12 @@ namespace TeldaRex.App.Services;
 public static class Display
 {
     /// <summary>The categories a user may pick for an insurance policy — i.e. everything but
-    /// <see cref="InsuranceCategory.Unspecified"/>.</summary>
+    /// <see cref="InsuranceCategory.Unknown"/>.</summary>
     public static readonly InsuranceCategory[] InsuranceCategoryChoices =
-        Enum.GetValues<InsuranceCategory>().Where(c => c != InsuranceCategory.Unspecified).ToArray();
+        Enum.GetValues<InsuranceCategory>().Where(c => c != InsuranceCategory.Unknown).ToArray();
 
     /// <summary>
-    /// Unspecified and any value without a case fall through to "Not set".
+    /// Unknown and any value without a case fall through to "Not set".
     /// </summary>
     public static string InsuranceCategoryLabel(InsuranceCategory c) => c switch
     {
@@ -21,9 +21,9 @@ public static class Display
         InsuranceCategory.MoneyBack => "Money back",
         InsuranceCategory.Ulip => "ULIP",
         InsuranceCategory.PensionAnnuity => "Pension / annuity",
-        InsuranceCategory.Child => "Child plan",
+        InsuranceCategory.ChildPlan => "Child plan",
         InsuranceCategory.Health => "Health",
-        InsuranceCategory.FamilyFloater => "Health (family floater)",
+        InsuranceCategory.HealthFamilyFloater => "Health (family floater)",
         InsuranceCategory.CriticalIllness => "Critical illness",
         InsuranceCategory.PersonalAccident => "Personal accident",
         InsuranceCategory.Motor => "Motor",
@@ -37,23 +37,23 @@ public static class Display
     public static string InsuranceCategoryIcon(InsuranceCategory c) => c switch
     {
         InsuranceCategory.PensionAnnuity => "piggy-bank",
-        InsuranceCategory.Health or InsuranceCategory.FamilyFloater or InsuranceCategory.CriticalIllness => "heart-pulse",
+        InsuranceCategory.Health or InsuranceCategory.HealthFamilyFloater or InsuranceCategory.CriticalIllness => "heart-pulse",
         InsuranceCategory.PersonalAccident => "alert-triangle",
         InsuranceCategory.Motor => "car",
         InsuranceCategory.Home => "house",
         InsuranceCategory.Travel => "plane",
-        InsuranceCategory.Other or InsuranceCategory.Unspecified => "umbrella",
+        InsuranceCategory.Other or InsuranceCategory.Unknown => "umbrella",
         _ => "shield",
     };
 
     /// <summary>Life / health / general grouping for an insurance category.</summary>
-    public static string InsuranceGroup(InsuranceCategory c) => c.IsLife() ? "Life" : c.IsHealth() ? "Health" : c == InsuranceCategory.Unspecified ? "Other" : "General";
+    public static string InsuranceGroup(InsuranceCategory c) => c.IsLife() ? "Life" : c.IsHealth() ? "Health" : c == InsuranceCategory.Unknown ? "Other" : "General";
 
     /// <summary>What the policy amount means for the category — sum insured vs sum assured vs IDV.</summary>
     public static string CoverLabel(InsuranceCategory c) => c switch
     {
         InsuranceCategory.Motor => "IDV",
-        InsuranceCategory.Health or InsuranceCategory.FamilyFloater or InsuranceCategory.CriticalIllness
+        InsuranceCategory.Health or InsuranceCategory.HealthFamilyFloater or InsuranceCategory.CriticalIllness
             or InsuranceCategory.PersonalAccident or InsuranceCategory.Home or InsuranceCategory.Travel => "Sum insured",
         _ => "Sum assured",
     };
@@ -90,11 +90,11 @@ public static class Display
     public static string NotificationKindIcon(NotificationKind k) => k switch
     {
         NotificationKind.PremiumDue => "calendar-clock",
-        NotificationKind.PolicyLapsing => "alert-triangle",
+        NotificationKind.PremiumOverdue => "alert-triangle",
         NotificationKind.PolicyRenewal => "refresh-cw",
-        NotificationKind.MaturityDue => "coins",
-        NotificationKind.ClaimOpportunity => "hand-coins",
-        NotificationKind.DocumentMissing => "file-text",
+        NotificationKind.Maturity => "coins",
+        NotificationKind.SurvivalBenefit => "hand-coins",
+        NotificationKind.NeedsReview => "file-text",
         NotificationKind.Goal => "gift",
         _ => "bell",
     };
@@ -104,13 +104,13 @@ public static class Display
     {
         AssetClass.Cash => "Cash",
         AssetClass.EquityIndia => "Equity (India)",
-        AssetClass.EquityIntl => "Equity (International)",
+        AssetClass.EquityInternational => "Equity (International)",
         AssetClass.MutualFund => "Mutual Fund",
         AssetClass.FixedIncome => "Fixed Income",
         AssetClass.Bullion => "Bullion",
         AssetClass.RealEstate => "Real Estate",
-        AssetClass.Unlisted => "Unlisted Shares",
-        AssetClass.ProvidentFund => "Provident Fund",
+        AssetClass.UnlistedShares => "Unlisted Shares",
+        AssetClass.Retirement => "Provident Fund",
         AssetClass.Insurance => "Insurance",
         AssetClass.Other => "Other",
         AssetClass.DigitalGold => "Digital Gold",
@@ -157,13 +157,13 @@ public static class Display
     {
         AssetClass.Cash => "wallet",
         AssetClass.EquityIndia => "trending-up",
-        AssetClass.EquityIntl => "globe",
+        AssetClass.EquityInternational => "globe",
         AssetClass.MutualFund => "layers",
         AssetClass.FixedIncome => "landmark",
         AssetClass.Bullion => "coins",
         AssetClass.RealEstate => "house",
-        AssetClass.Unlisted => "briefcase",
-        AssetClass.ProvidentFund => "piggy-bank",
+        AssetClass.UnlistedShares => "briefcase",
+        AssetClass.Retirement => "piggy-bank",
         AssetClass.Insurance => "shield",
         AssetClass.Other => "shapes",
         AssetClass.DigitalGold => "coins",
@@ -267,9 +267,9 @@ public static class Display
         AccountType.CreditCard => "credit-card",
         AccountType.Savings or AccountType.Current => "landmark",
         AccountType.Equity or AccountType.MutualFundFolio => "trending-up",
-        AccountType.GoldHolding or AccountType.DigitalGold => "coins",
+        AccountType.GoldHolding or AccountType.DigitalMetal => "coins",
         AccountType.RealEstate => "house",
-        AccountType.Fd or AccountType.Rd => "piggy-bank",
+        AccountType.FixedDeposit or AccountType.RecurringDeposit => "piggy-bank",
         _ => "wallet"
     };
 
@@ -284,19 +284,19 @@ public static class Display
     };
 
     /// <summary>
-    /// DigitalGold is labelled as covering silver too. Values without a case read "Unknown".
+    /// DigitalMetal is labelled as covering silver too. Values without a case read "Unknown".
     /// </summary>
     public static string AccountTypeLabel(AccountType type) => type switch
     {
         AccountType.Savings => "Savings",
         AccountType.Current => "Current",
         AccountType.CreditCard => "Credit Card",
-        AccountType.Fd => "Fixed Deposit",
-        AccountType.Rd => "Recurring Deposit",
+        AccountType.FixedDeposit => "Fixed Deposit",
+        AccountType.RecurringDeposit => "Recurring Deposit",
         AccountType.Equity => "Equity",
         AccountType.MutualFundFolio => "Mutual Fund Folio",
-        AccountType.Rsu => "RSU Account",
-        AccountType.Espp => "ESPP Account",
+        AccountType.RsuAccount => "RSU Account",
+        AccountType.EsppAccount => "ESPP Account",
         AccountType.Nps => "NPS",
         AccountType.Epf => "EPF",
         AccountType.Ppf => "PPF",
@@ -305,7 +305,7 @@ public static class Display
         AccountType.Cash => "Cash",
         AccountType.RealEstate => "Real Estate",
         AccountType.GoldHolding => "Gold Holding",
-        AccountType.DigitalGold => "Digital Gold / Silver",
+        AccountType.DigitalMetal => "Digital Gold / Silver",
         _ => "Unknown"
     };
 
@@ -329,7 +329,7 @@ public static class Display
     /// Every kind without a case, including any later addition, reads "Custom".
     /// </summary>
     public static string PaymentPlanKindLabel(PaymentPlanKind k) => k switch { PaymentPlanKind.ConstructionLinked => "Construction-linked", PaymentPlanKind.TimeLinked => "Time-linked", PaymentPlanKind.PossessionLinked => "Possession-linked", _ => "Custom" };
-    public static string CostLineKindLabel(CostLineKind k) => k switch { CostLineKind.Gst => "GST", CostLineKind.StampDuty => "Stamp duty", CostLineKind.Registration => "Registration", CostLineKind.Legal => "Legal and documentation", CostLineKind.Brokerage => "Brokerage", CostLineKind.Parking => "Parking", CostLineKind.Club => "Club membership", CostLineKind.Plc => "Preferential location charge", CostLineKind.Maintenance => "Maintenance deposit", CostLineKind.LoanProcessingFee => "Loan processing fee", CostLineKind.LoanLegal => "Loan legal and technical", CostLineKind.LoanInsurance => "Loan insurance", CostLineKind.Interiors => "Interiors", CostLineKind.Renovation => "Renovation", _ => "Other" };
+    public static string CostLineKindLabel(CostLineKind k) => k switch { CostLineKind.Gst => "GST", CostLineKind.StampDuty => "Stamp duty", CostLineKind.RegistrationFee => "Registration", CostLineKind.Legal => "Legal and documentation", CostLineKind.Brokerage => "Brokerage", CostLineKind.Parking => "Parking", CostLineKind.ClubMembership => "Club membership", CostLineKind.Plc => "Preferential location charge", CostLineKind.MaintenanceDeposit => "Maintenance deposit", CostLineKind.LoanProcessingFee => "Loan processing fee", CostLineKind.LoanLegalTechnical => "Loan legal and technical", CostLineKind.LoanInsurance => "Loan insurance", CostLineKind.Interiors => "Interiors", CostLineKind.Renovation => "Renovation", _ => "Other" };
     public static string FundingSourceLabel(FundingSource s) => s switch { FundingSource.BankAccount => "Bank account", FundingSource.LoanDisbursement => "Loan disbursement", FundingSource.InvestmentSale => "Investment sale", _ => "Other" };
     /// <summary>
     /// The fallback is "Cancelled", so a new status without a case would display as cancelled.
@@ -340,16 +340,16 @@ public static class Display
     /// <summary>
     /// Unlisted statuses fall back to the enum member's name.
     /// </summary>
-    public static string LoanStatusLabel(LoanStatus s) => s switch { LoanStatus.Sanctioned => "Sanctioned", LoanStatus.PartlyReleased => "Partly released", LoanStatus.FullyReleased => "Fully released", LoanStatus.Closed => "Closed", LoanStatus.Foreclosed => "Foreclosed", LoanStatus.Transferred => "Transferred", _ => s.ToString() };
+    public static string LoanStatusLabel(LoanStatus s) => s switch { LoanStatus.Sanctioned => "Sanctioned", LoanStatus.PartiallyDisbursed => "Partly released", LoanStatus.FullyDisbursed => "Fully released", LoanStatus.Closed => "Closed", LoanStatus.Foreclosed => "Foreclosed", LoanStatus.Transferred => "Transferred", _ => s.ToString() };
     /// <summary>
     /// Any value other than Floating or Fixed reads "Hybrid".
     /// </summary>
     public static string RateTypeLabel(RateType t) => t switch { RateType.Floating => "Floating", RateType.Fixed => "Fixed", _ => "Hybrid" };
     /// <summary>
-    /// Unlisted event kinds fall back to the enum member's name. EmiPaid is shown as "Instalment
+    /// Unlisted event kinds fall back to the enum member's name. Repayment is shown as "Instalment
     /// paid".
     /// </summary>
-    public static string LoanEventKindLabel(TeldaRex.Domain.Loans.LoanEventKind k) => k switch { TeldaRex.Domain.Loans.LoanEventKind.Disbursement => "Disbursement", TeldaRex.Domain.Loans.LoanEventKind.EmiPaid => "Instalment paid", TeldaRex.Domain.Loans.LoanEventKind.RateChange => "Rate change", TeldaRex.Domain.Loans.LoanEventKind.Prepayment => "Prepayment", TeldaRex.Domain.Loans.LoanEventKind.Fee => "Fee", TeldaRex.Domain.Loans.LoanEventKind.Adjustment => "Adjustment", TeldaRex.Domain.Loans.LoanEventKind.EmiStart => "EMI starts", _ => k.ToString() };
+    public static string LoanEventKindLabel(TeldaRex.Domain.Loans.LoanEventKind k) => k switch { TeldaRex.Domain.Loans.LoanEventKind.Disbursement => "Disbursement", TeldaRex.Domain.Loans.LoanEventKind.Repayment => "Instalment paid", TeldaRex.Domain.Loans.LoanEventKind.RateChange => "Rate change", TeldaRex.Domain.Loans.LoanEventKind.Prepayment => "Prepayment", TeldaRex.Domain.Loans.LoanEventKind.Fee => "Fee", TeldaRex.Domain.Loans.LoanEventKind.Adjustment => "Adjustment", TeldaRex.Domain.Loans.LoanEventKind.EmiStart => "EMI starts", _ => k.ToString() };
     /// <summary>
     /// Any status not listed reads "Paid", so a new status needs its own case to avoid being shown
     /// as settled.

@@ -62,7 +62,7 @@ public sealed class ModelProvisioner
         // An E2E run must never reach for the network.
         if (TeldaRex.App.Services.E2eHarness.IsActive) return;
         var prefs = AiSettingsService.Load();
-        if (prefs.Mode != TeldaRex.Application.Ingestion.AiExtractionMode.OnDevice) return;
+        if (prefs.Mode != TeldaRex.Application.Ingestion.AiExtractionMode.LocalEmbedded) return;
         if (AllReady || Busy) return;
 
         if (IsMeteredOnly())

@@ -9,21 +9,18 @@ namespace TeldaRex.App.Services;
 public static class Palette
 {
     /// <summary>
-    /// Indian_Bond and Cash share chart-8, so those two are not told apart by colour alone.
+    /// FixedIncome and Cash share chart-8, so those two are not told apart by colour alone.
     /// </summary>
     public static string ForAssetClass(AssetClass assetClass) => assetClass switch
     {
         AssetClass.MutualFund => "var(--chart-1)",
-        AssetClass.Indian_Equity => "var(--chart-5)",
-        AssetClass.US_Equity => "var(--chart-3)",
-        AssetClass.MutualFund_International => "var(--chart-2)",
-        AssetClass.International_Equity => "var(--chart-7)",
-        AssetClass.Indian_Bond => "var(--chart-8)",
-        AssetClass.International_Bond => "var(--chart-4)",
-        AssetClass.Crypto => "var(--chart-6)",
-        AssetClass.Sovereign_Gold_Bond => "var(--brand-700)",
-        AssetClass.Physical_Gold => "var(--gold-400)",
-        AssetClass.Silver => "var(--gold-300)",
+        AssetClass.EquityIndia => "var(--chart-5)",
+        AssetClass.EquityInternational => "var(--chart-3)",
+        AssetClass.FixedIncome => "var(--chart-8)",
+        AssetClass.Other => "var(--chart-6)",
+        AssetClass.DigitalGold => "var(--brand-700)",
+        AssetClass.Bullion => "var(--gold-400)",
+        AssetClass.DigitalSilver => "var(--gold-300)",
         AssetClass.Cash => "var(--chart-8)",
         _ => "var(--text-muted)",
     };

@@ -65,7 +65,7 @@ public sealed class SessionStartup
             // Once, before anything can write. A failure stops here on purpose.
             var pull = online
                 ? await _sync.PullRealOnStartupAsync()
-                : StartupPull.NotConnected;
+                : StartupPull.Offline;
 
             // Runs after the pull, so the local database starts from pulled data before anything
             // can write.

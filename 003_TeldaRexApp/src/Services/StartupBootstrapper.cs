@@ -45,7 +45,7 @@ public sealed class StartupBootstrapper(
         // to be rewritten; a fresh database has nothing to lose, and without a maintenance service
         // the migration runs unprotected.
         if (maintenance is not null && pending.Any(RewritingMigrations.Contains) && (await db.Database.GetAppliedMigrationsAsync(ct)).Any())
-            await maintenance.BackupAsync(BackupTrigger.SafetyNet, ct);
+            await maintenance.BackupAsync(BackupTrigger.BeforeUpgrade, ct);
         return pending;
     }
 

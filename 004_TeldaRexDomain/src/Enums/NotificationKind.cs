@@ -16,5 +16,6 @@ public enum NotificationKind
     DemandDue = 8,      // outstanding property demand, from its due date
     PropertyBillDue = 9, // maintenance/property bill deadline, N days ahead
     EmiSwitch = 10,     // a tranche flipped floating → fixed
-    VestDue = 11        // upcoming grant vest
+    VestDue = 11,       // upcoming grant vest
+    Goal = 12           // a savings goal
 }

@@ -395,7 +395,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         {
             // With a drawer or dialog open the reload waits for the user.
             if (Add.IsOpen || await JS.InvokeAsync<bool>("teldaRex.hasOpenDialog"))
-                Toasts.Show("Changes from your other device arrived.", onAction: () => JS.InvokeVoidAsync("teldaRex.reload").AsTask(), actionLabel: "Show them");
+                Toasts.Show("Changes from your other device arrived.", undo: () => JS.InvokeVoidAsync("teldaRex.reload").AsTask(), label: "Show them");
             else
             {
                 Toasts.Show("Updated with changes from your other device.");

@@ -55,7 +55,7 @@ public class Budget : ComponentBase
 
     /// <summary>The start of the span Period means: a month's first, a year's first day.</summary>
     private DateOnly StartOf(DateOnly date) =>
-        _period == BudgetPeriod.Month
+        _period == BudgetPeriod.Monthly
             ? new DateOnly(date.Year, date.Month, 1)
             : BudgetResolver.YearOf(date, _yearStart)[0];
 
@@ -66,7 +66,7 @@ public class Budget : ComponentBase
         {
             var now = StartOf(Today);
             var options = new List<DateOnly>();
-            if (_period == BudgetPeriod.Year)
+            if (_period == BudgetPeriod.Yearly)
             {
                 // Next year goes first and then this year and the five before it, so a year view
                 // offers seven chips unless the anchor adds an eighth.
@@ -90,7 +90,7 @@ public class Budget : ComponentBase
 
     private string PeriodChipLabel(DateOnly at)
     {
-        if (_period == BudgetPeriod.Year) return at == StartOf(Today) ? "This year" : YearLabel(at);
+        if (_period == BudgetPeriod.Yearly) return at == StartOf(Today) ? "This year" : YearLabel(at);
         return at == StartOf(Today) ? "This month" : at.ToString("MMM yy");
     }
 
@@ -112,9 +112,9 @@ public class Budget : ComponentBase
         _ => PeriodHeading,
     };
 
-    private string PeriodHeading => _period == BudgetPeriod.Year ? YearLabel(_anchor) : _anchor.ToString("MMMM yyyy");
+    private string PeriodHeading => _period == BudgetPeriod.Yearly ? YearLabel(_anchor) : _anchor.ToString("MMMM yyyy");
 
-    private string? SpanWord => _period == BudgetPeriod.Year ? YearLabel(_anchor) : _anchor.ToString("MMMM");
+    private string? SpanWord => _period == BudgetPeriod.Yearly ? YearLabel(_anchor) : _anchor.ToString("MMMM");
 
     private string? Subtitle
     {
@@ -328,12 +328,12 @@ public class Budget : ComponentBase
 
         _summary = await Budgets.GetAsync(Session.HouseholdId, _period, _anchor, CancellationToken.None, _yearStart);
 
-        var count = _period == BudgetPeriod.Month ? 12 : 6;
+        var count = _period == BudgetPeriod.Monthly ? 12 : 6;
         _previous = await Budgets.GetPreviousPeriodsAsync(Session.HouseholdId, _period, _anchor, count, CancellationToken.None, _yearStart);
 
         // Month view needs the year plan so that OpenTrackCell can find the cell for the month on
         // show. Year view does not use it.
-        _plan = _period == BudgetPeriod.Month
+        _plan = _period == BudgetPeriod.Monthly
             ? await Budgets.GetYearAsync(Session.HouseholdId, _anchor, _yearStart)
             : null;
         _commitments = await CommitmentsAsync(_summary);
@@ -361,16 +361,16 @@ public class Budget : ComponentBase
 
     private void OpenTrackCell(BudgetLine line)
     {
-        if (line.CategoryId is not { } id || _period != BudgetPeriod.Month) return;
+        if (line.CategoryId is not { } id || _period != BudgetPeriod.Monthly) return;
 
         // A line edits the matching category row's cell for the month on show.
         var row = _plan?.Rows.FirstOrDefault(r => r.CategoryId == id);
         // This is -1 when there is no plan or the anchor month is not in the plan's months. The
-        // cell is then built from the line's own limit, marked as Planned.
+        // cell is then built from the line's own limit, marked as Standing.
         var i = _plan is null ? -1 : _plan.Months.ToList().IndexOf(_anchor);
         var cell = row is not null && i >= 0
             ? row.Own[i]
-            : new BudgetCell(_anchor, line.OwnLimit, BudgetCellSource.Planned, 0);
+            : new BudgetCell(_anchor, line.OwnLimit, BudgetCellSource.Standing, 0);
         // A line whose name starts with "Other " under a parent with children is that parent's own
         // share, so the note explains it in the same way OpenPlanCell does.
         var parentShare = line.Name.StartsWith("Other ", StringComparison.Ordinal) && (row?.HasChildren ?? false);
@@ -381,8 +381,8 @@ public class Budget : ComponentBase
     private static string? NoteFor(bool parentShare, string parentName, BudgetCell cell)
     {
         // An auto figure names its own source: the loan, or each policy's due date.
-        if (cell.Source == BudgetCellSource.Loan) return "This is the instalment from your loan's schedule. A figure typed here takes its place.";
-        if (cell.Source == BudgetCellSource.Insurance) return "These are the premiums your policies fall due for this month, from each policy's next due date and frequency. A figure typed here takes its place.";
+        if (cell.Source == BudgetCellSource.Schedule) return "This is the instalment from your loan's schedule. A figure typed here takes its place.";
+        if (cell.Source == BudgetCellSource.Premium) return "These are the premiums your policies fall due for this month, from each policy's next due date and frequency. A figure typed here takes its place.";
 
         return parentShare ? $"Spending filed under {parentName} itself, outside its sub-categories. The sub-categories have their own budgets." : null;
     }
@@ -480,7 +480,7 @@ public class Budget : ComponentBase
         builder.CloseElement();
     };
 
-    private string HistLabel(BudgetPeriodResult p) => _period == BudgetPeriod.Year ? YearLabel(p.From) : p.From.ToString("MMM");
+    private string HistLabel(BudgetPeriodResult p) => _period == BudgetPeriod.Yearly ? YearLabel(p.From) : p.From.ToString("MMM");
 
     /// <summary>
     /// Bars have a floor of 4% so that an empty or unlimited period still shows, and a cap of 100%

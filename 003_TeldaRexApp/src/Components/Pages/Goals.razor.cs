@@ -48,7 +48,7 @@ public partial class Goals
         _coach = SavingsCoach.Suggest(_summary.Goals, Today);
 
         // Contributions of the open month — ledger entries carrying SavingsGoalId.
-        var ledger = await Ledger.GetAsync(hh, null, null, null, LedgerDirection.All, fromDate: MonthStart, toDate: MonthEnd, take: 1000);
+        var ledger = await Ledger.GetAsync(hh, null, null, null, LedgerDirection.All, null, from: MonthStart, to: MonthEnd, take: 1000);
         // Only entries tagged to a goal count, newest first; the ledger query caps the month at
         // 1000 entries, so entries beyond that never reach this list.
         _contributions = ledger.Where(e => e.SavingsGoalId is not null).OrderByDescending(e => e.Date).ToList();

@@ -182,7 +182,7 @@ public class Insurance : ComponentBase, IDisposable
         PremiumFrequency.Monthly => "/ mo",
         PremiumFrequency.Quarterly => "/ qtr",
         PremiumFrequency.HalfYearly => "/ half-year",
-        PremiumFrequency.Annual => "/ yr",
+        PremiumFrequency.Yearly => "/ yr",
         _ => "once"
     };
 

@@ -60,7 +60,7 @@ public partial class Investments : IDisposable
     /// </summary>
     private void GrantsLoaded(IReadOnlyList<GrantView> grants) => _unvested = grants
         .Where(g => g.Status == GrantStatus.Active)
-        .SelectMany(g => g.Vests.Where(v => v.Status == VestStatus.Unvested)
+        .SelectMany(g => g.Vests.Where(v => v.Status == VestStatus.Scheduled)
             .Select(v => new Unvested(g, v, v.Units)))
         .GroupBy(u => $"{u.Grant.AccountId:N}|{u.Grant.Symbol}")
         .ToDictionary(x => x.Key, x => x.OrderBy(u => u.Vest.Date).ToList());

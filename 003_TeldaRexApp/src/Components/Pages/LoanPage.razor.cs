@@ -79,7 +79,7 @@ public class LoanPage : ComponentBase
         _detail = await Loans.GetAsync(Session.HouseholdId, Id, Today);
         if (_detail is not null)
         {
-            Assistant.SetPage(new TeldaRex.Application.Assistant.PageContext("Loan", RecordSummary: _detail.Summary.Name));
+            Assistant.SetPage(new TeldaRex.Application.Assistant.PageContext("Loan", Detail: _detail.Summary.Name));
         }
         // A missing loan sends the user back to the list. The assistant context above is only set
         // when the loan exists, so a bad id never leaves this page's name behind.
@@ -835,11 +835,11 @@ public class LoanPage : ComponentBase
             body.AddContent(457, "Loan's default");
             body.CloseElement();
             body.OpenElement(458, "option");
-            body.AddAttribute(459, "value", RateResetMode.KeepEmi);
+            body.AddAttribute(459, "value", RateResetMode.KeepEmiAdjustTenure);
             body.AddContent(460, "Keep the EMI");
             body.CloseElement();
             body.OpenElement(461, "option");
-            body.AddAttribute(462, "value", RateResetMode.KeepTenure);
+            body.AddAttribute(462, "value", RateResetMode.KeepTenureAdjustEmi);
             body.AddContent(463, "Keep the tenure");
             body.CloseElement();
             body.CloseElement();

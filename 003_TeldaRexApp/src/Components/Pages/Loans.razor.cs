@@ -83,10 +83,10 @@ public partial class Loans
         // Picks for offers that no longer exist are dropped first, so the cap of 4 counts only
         // live offers.
         _picked.IntersectWith(_offers.Select(o => o.Id));
-        // Tops the comparison up to 4 by Ordinal while keeping existing picks. With 2 picks it
-        // adds offers in Ordinal order, skipping ones already picked, until the count reaches 4 or
+        // Tops the comparison up to 4 in list order while keeping existing picks. With 2 picks it
+        // adds offers in list order, skipping ones already picked, until the count reaches 4 or
         // the first four run out.
-        foreach (var o in _offers.OrderBy(o => o.Ordinal).Take(4))
+        foreach (var o in _offers.Take(4))
             if (_picked.Count < 4) _picked.Add(o.Id);
     }
 
@@ -139,7 +139,7 @@ public partial class Loans
         {
             // Only fiat accounts that are neither credit cards nor cash can pay instalments.
             _banks = (await Accounts.ListAsync(Session.HouseholdId))
-                .Where(a => a.AssetClass == AssetClass.Fiat && a.Type != AccountType.CreditCard
+                .Where(a => a.AssetClass == AssetClass.Cash && a.Type != AccountType.CreditCard
                          && a.Type != AccountType.Cash).ToList();
             // This stays empty when no account qualifies. It then fails Guid.TryParse in
             // ConvertAsync and is sent as no account.

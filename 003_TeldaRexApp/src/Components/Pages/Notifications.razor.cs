@@ -83,12 +83,11 @@ public partial class Notifications : IDisposable
 
     private static string Tile(TeldaRex.Domain.Enums.NotificationKind k) => k switch
     {
-        TeldaRex.Domain.Enums.NotificationKind.PolicyPremiumDue => "tile--red",
-        TeldaRex.Domain.Enums.NotificationKind.PolicyPremiumOverdue
-            or TeldaRex.Domain.Enums.NotificationKind.PolicyLapseRisk
-            or TeldaRex.Domain.Enums.NotificationKind.ReminderSet => "tile--gold",
-        TeldaRex.Domain.Enums.NotificationKind.SipInstallmentDue
-            or TeldaRex.Domain.Enums.NotificationKind.LoanReviewDue => "tile--green",
+        TeldaRex.Domain.Enums.NotificationKind.PremiumDue => "tile--red",
+        TeldaRex.Domain.Enums.NotificationKind.PremiumOverdue
+            or TeldaRex.Domain.Enums.NotificationKind.Test => "tile--gold",
+        TeldaRex.Domain.Enums.NotificationKind.EmiDue
+            or TeldaRex.Domain.Enums.NotificationKind.EmiSwitch => "tile--green",
         _ => "tile--blue",
     };
 

@@ -59,7 +59,7 @@ public class TaxCenter : ComponentBase, IDisposable
     private TaxAdjustmentKind _lineKind = TaxAdjustmentKind.Tds;
     private string? _lineLabel;
     private string _lineSection = "80C";
-    private GainClass _lineGain = GainClass.OtherLongTerm;
+    private GainClass _lineGain = GainClass.OtherLong;
     private decimal? _lineAmount;
     private DateOnly? _lineDate;
     private string? _lineError;
@@ -67,13 +67,13 @@ public class TaxCenter : ComponentBase, IDisposable
     private static readonly (TaxAdjustmentKind Kind, string Name)[] LineKinds =
         [(TaxAdjustmentKind.Tds, "TDS"), (TaxAdjustmentKind.TaxPaid, "Tax paid"),
          (TaxAdjustmentKind.Salary, "Salary"), (TaxAdjustmentKind.Interest, "Interest"),
-         (TaxAdjustmentKind.Dividend, "Dividends"), (TaxAdjustmentKind.Rent, "Rent"),
+         (TaxAdjustmentKind.Dividends, "Dividends"), (TaxAdjustmentKind.Rent, "Rent"),
          (TaxAdjustmentKind.Business, "Business"), (TaxAdjustmentKind.OtherIncome, "Other income"),
          (TaxAdjustmentKind.CapitalGain, "Capital gain"), (TaxAdjustmentKind.Deduction, "Deduction")];
 
     private static readonly (GainClass Class, string Name)[] GainKinds =
-        [(GainClass.EquityShortTerm, "Equity, short-term (20%)"), (GainClass.EquityLongTerm, "Equity, long-term (12.5%)"),
-         (GainClass.OtherLongTerm, "Other long-term (12.5%)"), (GainClass.Slab, "At the slab rate")];
+        [(GainClass.EquityShort, "Equity, short-term (20%)"), (GainClass.EquityLong, "Equity, long-term (12.5%)"),
+         (GainClass.OtherLong, "Other long-term (12.5%)"), (GainClass.Slab, "At the slab rate")];
 
     private static readonly string[] DeductionSections = ["80C", "80D", "80CCD(1B)", "24(b)", "80E", "80G"];
 
@@ -208,11 +208,11 @@ public class TaxCenter : ComponentBase, IDisposable
     private void OpenExempt(TaxItem item)
     {
         _exempting = item;
-        // Example: a long-term sale of a fund, or one under GainEquityLong, starts at "54F". A
+        // Example: a long-term sale of a fund, or one under EquityLong, starts at "54F". A
         // long-term sale under any other head starts at "54". Any short-term sale starts at
         // "Other". The amount is cleared so the blank field means the whole gain.
         _exemptSection = item.LongTerm
-            ? item.IsFund || item.Head == TaxHead.GainEquityLong ? "54F" : "54"
+            ? item.IsFund || item.Head == TaxHead.EquityLong ? "54F" : "54"
             : "Other";
         _exemptAmount = null;
     }
@@ -263,7 +263,7 @@ public class TaxCenter : ComponentBase, IDisposable
         // The flag passed is true when the fund currently sits under a non-equity head, and false
         // when it is under either equity head. The button label at the item row follows the same
         // split.
-        await Years.SetFundKindAsync(Session.HouseholdId, securityId, head is not (TaxHead.GainEquityShort or TaxHead.GainEquityLong));
+        await Years.SetFundKindAsync(Session.HouseholdId, securityId, head is not (TaxHead.EquityShort or TaxHead.EquityLong));
         await LoadAsync();
     }
 
@@ -449,35 +449,35 @@ public class TaxCenter : ComponentBase, IDisposable
     private static string HeadName(TaxHead h) => h switch
     {
         TaxHead.Salary                => "Salary",
-        TaxHead.HouseProperty         => "Rent (house property)",
+        TaxHead.Rent                  => "Rent (house property)",
         TaxHead.Business              => "Business and freelance",
         TaxHead.Interest              => "Interest",
-        TaxHead.Dividend              => "Dividends",
-        TaxHead.OtherSources          => "Other income",
-        TaxHead.GainEquityShort       => "Equity, short-term",
-        TaxHead.GainEquityLong        => "Equity, long-term",
-        TaxHead.GainSlab              => "Gains at the slab rate",
+        TaxHead.Dividends             => "Dividends",
+        TaxHead.OtherIncome           => "Other income",
+        TaxHead.EquityShort           => "Equity, short-term",
+        TaxHead.EquityLong            => "Equity, long-term",
+        TaxHead.SlabGains             => "Gains at the slab rate",
         _                             => "Other long-term gains",
     };
 
     private static string HeadNote(TaxHead h) => h switch
     {
-        TaxHead.HouseProperty    => "30% standard deduction",
-        TaxHead.GainEquityShort  => "20% · old 111A, new 196",
-        TaxHead.GainEquityLong   => "12.5% over ₹1.25 L · old 112A, new 198",
-        TaxHead.GainSlab         => "foreign, gold or unlisted under 24 months; debt funds",
-        TaxHead.GainOtherLong    => "12.5% · old 112, new 197",
+        TaxHead.Rent             => "30% standard deduction",
+        TaxHead.EquityShort      => "20% · old 111A, new 196",
+        TaxHead.EquityLong       => "12.5% over ₹1.25 L · old 112A, new 198",
+        TaxHead.SlabGains        => "foreign, gold or unlisted under 24 months; debt funds",
+        TaxHead.OtherLong        => "12.5% · old 112, new 197",
         _                        => "slab rate",
     };
 
     private static string HeadIcon(TaxHead h) => h switch
     {
         TaxHead.Salary => Display.CategoryIcon("salary"),
-        TaxHead.HouseProperty => "house",
+        TaxHead.Rent => "house",
         TaxHead.Business => "briefcase",
         TaxHead.Interest => Display.CategoryIcon("interest"),
-        TaxHead.Dividend => Display.CategoryIcon("dividend"),
-        TaxHead.OtherSources => "gift",
+        TaxHead.Dividends => Display.CategoryIcon("dividend"),
+        TaxHead.OtherIncome => "gift",
         _ => "trending-up",
     };
 
@@ -1553,7 +1553,7 @@ public class TaxCenter : ComponentBase, IDisposable
                             builder.AddContent(577, "Recategorise");
                             builder.CloseElement();
                         }
-                        else if (it.SecurityTransactionId is { } saleId && head.Head != TaxHead.Dividend)
+                        else if (it.SecurityTransactionId is { } saleId && head.Head != TaxHead.Dividends)
                         {
                             if (it.Treatment == null)
                             {
@@ -1577,7 +1577,7 @@ public class TaxCenter : ComponentBase, IDisposable
                                 builder.OpenElement(586, "button");
                                 builder.AddAttribute(587, "class", "tx-link");
                                 builder.AddAttribute(588, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => FlipFundAsync(secId, head.Head)));
-                                builder.AddContent(589, head.Head is TaxHead.GainEquityShort or TaxHead.GainEquityLong ? "It's a debt fund" : "It's an equity fund");
+                                builder.AddContent(589, head.Head is TaxHead.EquityShort or TaxHead.EquityLong ? "It's a debt fund" : "It's an equity fund");
                                 builder.CloseElement();
                             }
                         }

@@ -41,9 +41,9 @@ public partial class Transactions : ComponentBase, IDisposable
     decimal? _amtMin, _amtMax;
 
     List<ScheduledTransactionDto> _scheduled = new();
-    // Which button the scope sheet starts on. Exact is the gentler default — the merchant widening is the
+    // Which button the scope sheet starts on. ExactDescription is the gentler default — the merchant widening is the
     // one that deserves a deliberate press.
-    CategoryMatchScope _scopeChoice = CategoryMatchScope.Exact;
+    CategoryMatchScope _scopeChoice = CategoryMatchScope.ExactDescription;
 
     bool _showImport;
     bool _showAdd;
@@ -69,9 +69,9 @@ public partial class Transactions : ComponentBase, IDisposable
 
     static readonly AssetClass[] Order = new[]
     {
-        AssetClass.Cash, AssetClass.MutualFund, AssetClass.Indian, AssetClass.UsEquity, AssetClass.VestedRsu,
-        AssetClass.Gold, AssetClass.Silver, AssetClass.Crypto, AssetClass.RealEstate, AssetClass.Bonds,
-        AssetClass.ProvidentFund, AssetClass.Insurance, AssetClass.Other,
+        AssetClass.Cash, AssetClass.MutualFund, AssetClass.EquityIndia, AssetClass.EquityInternational,
+        AssetClass.DigitalGold, AssetClass.DigitalSilver, AssetClass.RealEstate, AssetClass.FixedIncome,
+        AssetClass.Retirement, AssetClass.Insurance, AssetClass.Other,
     };
 
     protected override async Task OnInitializedAsync()
@@ -204,9 +204,9 @@ public partial class Transactions : ComponentBase, IDisposable
     /// </summary>
     string? ModeForTab() => _tab is null or AssetClass.Cash
         ? null
-        : _tab is AssetClass.MutualFund or AssetClass.Indian or AssetClass.UsEquity
+        : _tab is AssetClass.MutualFund or AssetClass.EquityIndia or AssetClass.EquityInternational
             ? "trade"
-            : _tab is AssetClass.Gold or AssetClass.Silver ? "metal"
+            : _tab is AssetClass.DigitalGold or AssetClass.DigitalSilver ? "metal"
             : _accounts.Any(a => a.AssetClass == _tab) ? "entry" : "asset";
 
     string? QueryValue(string key)
@@ -282,7 +282,7 @@ public partial class Transactions : ComponentBase, IDisposable
 
         // The query key covers what's typed; "uncategorized" is a filter the key can't express, so it
         // post-filters like the amount range does.
-        _entries = (_categoryFilter == "uncategorized" ? all.Where(e => e.Source == LedgerSource.Txn && e.CategoryId is null) : all).ToList();
+        _entries = (_categoryFilter == "uncategorized" ? all.Where(e => e.Source == LedgerSource.Cash && e.CategoryId is null) : all).ToList();
 
         // The person switch names accounts; entries of household-owned assets drop out.
         if (View.For(Session.HouseholdId) is { } who)
@@ -292,11 +292,11 @@ public partial class Transactions : ComponentBase, IDisposable
         }
 
         Assistant.SetPage(new PageContext(
-            PageKey: "Transactions",
-            ScopeName: ownerId is { } oid ? OwnerOptions().FirstOrDefault(x => x.Id == oid).Name : null,
+            Page: "Transactions",
+            Account: ownerId is { } oid ? OwnerOptions().FirstOrDefault(x => x.Id == oid).Name : null,
             From: EffectiveFrom,
             To: EffectiveTo,
-            View: string.IsNullOrWhiteSpace(_search) ? null : $"search “{_search.Trim()}”"));
+            Detail: string.IsNullOrWhiteSpace(_search) ? null : $"search “{_search.Trim()}”"));
     }
 
     async Task SwitchTab(AssetClass? tab)
@@ -313,8 +313,8 @@ public partial class Transactions : ComponentBase, IDisposable
             return _accounts.Select(a => (a.Id, a.Name)).Concat(_manualAssets.Select(m => (m.Id, m.Name)));
         // These classes are account-backed; their owner options come from accounts, and every
         // other class lists manual holdings.
-        if (_tab is AssetClass.Cash or AssetClass.MutualFund or AssetClass.Indian or AssetClass.UsEquity
-            or AssetClass.Gold or AssetClass.Silver)
+        if (_tab is AssetClass.Cash or AssetClass.MutualFund or AssetClass.EquityIndia or AssetClass.EquityInternational
+            or AssetClass.DigitalGold or AssetClass.DigitalSilver)
             return _accounts.Where(a => a.AssetClass == _tab).Select(a => (a.Id, a.Name));
         return _manualAssets.Where(m => m.AssetClass == _tab).Select(m => (m.Id, m.Name));
     }
@@ -327,7 +327,9 @@ public partial class Transactions : ComponentBase, IDisposable
     /// </summary>
     int ActiveFilters => (!string.IsNullOrEmpty(_ownerFilter) ? 1 : 0)
         + (!string.IsNullOrEmpty(_categoryFilter) ? 1 : 0)
-        + (_direction != LedgerDirection.Both ? 1 : 0);
+        + (_direction != LedgerDirection.All ? 1 : 0);
+
+    bool HasActiveFilters => ActiveFilters > 0 || !string.IsNullOrWhiteSpace(_search) || _amtMin is not null || _amtMax is not null;
 
     // The amount range is applied here rather than in the query.
     List<LedgerEntry> FilteredEntries() => _entries
@@ -346,7 +348,7 @@ public partial class Transactions : ComponentBase, IDisposable
         _search = "";
         _ownerFilter = "";
         _categoryFilter = "";
-        _direction = LedgerDirection.Both;
+        _direction = LedgerDirection.All;
         _amtMin = _amtMax = null;
         // Clearing the range also navigates away from any from/to query, and it reloads on its
         // own, so the extra load is skipped.
@@ -400,7 +402,7 @@ public partial class Transactions : ComponentBase, IDisposable
 
         // Narrow start, wide exit: default to the rows that literally look alike, since widening by
         // guesswork is worse than doing it twice.
-        _scopeChoice = CategoryMatchScope.Exact;
+        _scopeChoice = CategoryMatchScope.ExactDescription;
         _scopeShowSamples = false;
         _scope = preview;
     }
@@ -580,7 +582,7 @@ public partial class Transactions : ComponentBase, IDisposable
     void Edit(LedgerEntry e)
     {
         // Metal rows are trades — they open the trade editor.
-        if (e.Source == LedgerSource.AssetTxn && e.AssetClass is AssetClass.Gold or AssetClass.Silver)
+        if (e.Source == LedgerSource.Trade && e.AssetClass is AssetClass.DigitalGold or AssetClass.DigitalSilver)
         {
             _editTrade = e.Id;
             return;
@@ -626,14 +628,14 @@ public partial class Transactions : ComponentBase, IDisposable
 
     static string Label(AssetClass ac) => Display.AssetClassLabel(ac);
 
-    static string AmountClass(LedgerEntry e) => e.Source is LedgerSource.AssetTxn or LedgerSource.ManualAsset
+    static string AmountClass(LedgerEntry e) => e.Source is LedgerSource.Trade or LedgerSource.AssetAdjustment
         ? "invest"
         : e.AmountInr >= 0 ? "gain" : "";
 
     static string TileClass(LedgerEntry e) => e.Source switch
     {
-        LedgerSource.AssetTxn => "tile--blue",
-        LedgerSource.ManualAsset => "tile--gold",
+        LedgerSource.Trade => "tile--blue",
+        LedgerSource.AssetAdjustment => "tile--gold",
         _ => e.TypeLabel == "Transfer" ? "" : e.AmountInr >= 0 ? "tile--green" : "",
     };
 
@@ -665,7 +667,7 @@ public partial class Transactions : ComponentBase, IDisposable
         {
             AssetClass.RealEstate => ("property", "properties"),
             AssetClass.Insurance => ("policy", "policies"),
-            AssetClass.VestedRsu or AssetClass.Crypto or AssetClass.Bonds => ("holding", "holdings"),
+            AssetClass.Other or AssetClass.FixedIncome => ("holding", "holdings"),
             _ => ("account", "accounts"),
         };
         var count = $"{n} {(n == 1 ? one : many)}";

@@ -194,7 +194,7 @@ public class Wealth : ComponentBase, IDisposable
             builder.OpenComponent<Investments>(26);
             // Holdings and Stock plans share one component, and the part tells it which to show.
             builder.AddComponentParameter(27, "Part",
-                _tab == Tab.Plans ? Investments.MarketPart.Plans : Investments.MarketPart.Holdings);
+                _tab == Tab.Plans ? Investments.MarketPart.StockPlans : Investments.MarketPart.Holdings);
             // The grant id goes through on either market tab, and it may be null.
             builder.AddComponentParameter(28, "VestId", VestId);
             builder.CloseComponent();
@@ -589,7 +589,7 @@ public class Wealth : ComponentBase, IDisposable
     private static Tab TabOf(WealthGroupKind kind) => kind switch
     {
         WealthGroupKind.Investments => Tab.Holdings,
-        WealthGroupKind.Equity      => Tab.Plans,
+        WealthGroupKind.StockPlans  => Tab.Plans,
         _                           => Tab.Accounts,
     };
 
@@ -600,8 +600,8 @@ public class Wealth : ComponentBase, IDisposable
     {
         WealthGroupKind.Banking      => "Banking",
         WealthGroupKind.Investments  => "Investments",
-        WealthGroupKind.Equity       => "Stock plans",
-        WealthGroupKind.CreditLoans  => "Credit & loans",
+        WealthGroupKind.StockPlans   => "Stock plans",
+        WealthGroupKind.CreditAndLoans => "Credit & loans",
         _                            => "Other assets",
     };
 
@@ -609,8 +609,8 @@ public class Wealth : ComponentBase, IDisposable
     {
         WealthGroupKind.Banking      => "landmark",
         WealthGroupKind.Investments  => "trending-up",
-        WealthGroupKind.Equity       => "briefcase",
-        WealthGroupKind.CreditLoans  => "wallet",
+        WealthGroupKind.StockPlans   => "briefcase",
+        WealthGroupKind.CreditAndLoans => "wallet",
         _                            => "gem",
     };
 
