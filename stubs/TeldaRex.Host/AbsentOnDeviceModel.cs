@@ -1,0 +1,15 @@
+// Stand-in for the MAUI head's IOnDeviceModel implementations (none is in 001-006): nothing can be
+// downloaded here, so the model is never present.
+using TeldaRex.App.Services;
+
+namespace TeldaRex.Host;
+
+public sealed class AbsentOnDeviceModel : IOnDeviceModel
+{
+    public string ModelSizeHint => "not available in this host";
+
+    public bool IsModelReady => false;
+
+    public Task DownloadModelAsync(IProgress<double> progress, CancellationToken ct = default) =>
+        Task.FromException(new NotSupportedException("On-device models cannot be downloaded in this host."));
+}
