@@ -1,26 +1,36 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using TeldaRex.Application;
-using TeldaRex.Application.Ingestion;
-using TeldaRex.Infrastructure;
 using TeldaRex.Infrastructure.Persistence;
+
+// The program's composition sets process-wide state (AppPlatform.Current, AccountScope, the vault)
+// for the data folder it opens, so tests that build it run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TeldaRex.Tests;
 
-/// <summary>The program's own service registrations over a migrated SQLite file in a temp folder.</summary>
+/// <summary>
+/// The program's own composition (the host's registrations) over a temp data folder; the database is
+/// migrated unless the test runs the start itself. <paramref name="configure"/> comes last, so it
+/// replaces what it registers again.
+/// </summary>
 public sealed class TestApp : IDisposable
 {
     public string Folder { get; } = Directory.CreateTempSubdirectory("teldarex-").FullName;
     public string DbPath => Path.Combine(Folder, "teldarex.db");
     public ServiceProvider Services { get; }
 
-    public TestApp(Action<IServiceCollection>? configure = null)
+    public TestApp(Action<IServiceCollection>? configure = null, bool migrate = true)
     {
         var services = new ServiceCollection();
+        Program.AddTeldaRex(services, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["data"] = Folder,
+            ["PriceApi:Local"] = "http://127.0.0.1:8765/",
+        }).Build());
         configure?.Invoke(services);
-        services.AddTeldaRexApplication();
-        services.AddTeldaRexInfrastructure(DbPath, new AiOptions());
         Services = services.BuildServiceProvider();
+        if (!migrate) return;
         using var scope = Services.CreateScope();
         scope.ServiceProvider.GetRequiredService<TeldaRexDbContext>().Database.Migrate();
     }
