@@ -7,6 +7,7 @@ window.teldaRex = (() => {
     const save = (key, value) => value ? localStorage.setItem(key, value) : localStorage.removeItem(key);
     const mark = (name, value) => value ? root.setAttribute('data-' + name, value) : root.removeAttribute('data-' + name);
     const zoom = size => size ? root.style.setProperty('--zoom', size / 100) : root.style.removeProperty('--zoom');
+    const layout = {};
     const ready = el => el && el.__teldaRex !== true && (el.__teldaRex = true);
 
     const api = {
@@ -40,20 +41,28 @@ window.teldaRex = (() => {
         isPhone: () => matchMedia('(max-width: 760px)').matches,
         hasOpenDialog: () => !!document.querySelector('.modal[role=dialog], [role=dialog][aria-modal=true]'),
 
+        // The layout is rebuilt after a sign-out and sign-in: the listeners are added once and
+        // call whichever layout is current.
         initPullToRefresh(ref) {
+            const first = !layout.pull;
+            layout.pull = ref;
+            if (!first) return;
             let startY = null;
             addEventListener('touchstart', e => { startY = scrollY === 0 ? e.touches[0].clientY : null; }, { passive: true });
             addEventListener('touchend', e => {
-                if (startY !== null && e.changedTouches[0].clientY - startY > 80) ref.invokeMethodAsync('OnPullRefresh');
+                if (startY !== null && e.changedTouches[0].clientY - startY > 80) layout.pull.invokeMethodAsync('OnPullRefresh');
                 startY = null;
             }, { passive: true });
         },
         initShortcuts(ref) {
+            const first = !layout.keys;
+            layout.keys = ref;
+            if (!first) return;
             addEventListener('keydown', e => {
                 if (!(e.ctrlKey || e.metaKey) || e.altKey) return;
                 const key = e.key.toLowerCase();
-                if (key === 'n') { e.preventDefault(); ref.invokeMethodAsync('OnAddShortcut'); }
-                else if (key === '/') { e.preventDefault(); ref.invokeMethodAsync('OnAssistantShortcut'); }
+                if (key === 'n') { e.preventDefault(); layout.keys.invokeMethodAsync('OnAddShortcut'); }
+                else if (key === '/') { e.preventDefault(); layout.keys.invokeMethodAsync('OnAssistantShortcut'); }
             });
         },
 
