@@ -21,6 +21,7 @@ using TeldaRex.Infrastructure.Ingestion.Ai;
 using TeldaRex.Infrastructure.Llm;
 
 var builder = WebApplication.CreateBuilder(args);
+// Serves blazor.web.js and 003's wwwroot from the build output in any environment.
 builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 Program.AddTeldaRex(builder.Services, builder.Configuration);
