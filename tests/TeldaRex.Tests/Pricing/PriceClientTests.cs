@@ -1,9 +1,10 @@
+extern alias PriceApi;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using TeldaRex.Application.Metals;
 using TeldaRex.Application.Pricing;
 using TeldaRex.Infrastructure;
-using TeldaRex.PriceApi;
+using PriceApi::TeldaRex.PriceApi;
 
 namespace TeldaRex.Tests.Pricing;
 
