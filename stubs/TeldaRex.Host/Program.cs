@@ -103,11 +103,6 @@ public partial class Program
         services.AddSingleton<AccountSwitcher>();
         services.AddSingleton<Toasts>();
         services.AddSingleton<RefreshBus>();
-        services.AddSingleton<AddFlow>();
-        services.AddSingleton<AssistantFlow>();
-        services.AddSingleton<PersonView>();
-        services.AddSingleton<ImportHandoff>();
-        services.AddSingleton<InsuranceHandoff>();
         services.AddSingleton<PendingNavigation>();
         services.AddSingleton<AiSettingsService>();
         services.AddSingleton<SbiForexDailyRefresh>();
@@ -119,7 +114,13 @@ public partial class Program
         services.AddSingleton<IAssistantModelFiles>(sp => sp.GetRequiredService<AssistantModelStore>());
         services.AddSingleton<LocalAssistantModel>();
 
-        // Scoped: they hold the DbContext; one scope per page (circuit), as one per WebView.
+        // Scoped: one per page (circuit), as one per WebView: the page's own UI state, and what holds
+        // the DbContext.
+        services.AddScoped<AddFlow>();
+        services.AddScoped<AssistantFlow>();
+        services.AddScoped<PersonView>();
+        services.AddScoped<ImportHandoff>();
+        services.AddScoped<InsuranceHandoff>();
         services.AddScoped<StartupBootstrapper>();
         services.AddScoped<SessionStartup>();
     }
