@@ -11,7 +11,7 @@ using TeldaRex.Application.Transactions;
 using TeldaRex.Domain.Enums;
 
 [Route("/budget")]
-public class Budget : ComponentBase
+public partial class Budget : ComponentBase
 {
     /// <summary>
     /// The tab to open, handed in as <c>?tab=</c>.
