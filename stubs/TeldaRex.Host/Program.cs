@@ -7,6 +7,7 @@ using TeldaRex.App.Services;
 using TeldaRex.Application;
 using TeldaRex.Application.Accounts;
 using TeldaRex.Application.Assistant;
+using TeldaRex.Application.Categorization;
 using TeldaRex.Application.Common;
 using TeldaRex.Application.Documents;
 using TeldaRex.Application.Identity;
@@ -106,7 +107,10 @@ public partial class Program
         services.AddSingleton<PendingNavigation>();
         services.AddSingleton<AiSettingsService>();
         services.AddSingleton<SbiForexDailyRefresh>();
-        services.AddSingleton(new OnDeviceModels(new AbsentOnDeviceModel(), new AbsentOnDeviceModel()));
+        // The embedding model is also the categorisation model; the statement model stays absent.
+        var embedder = new MiniLmEmbedder();
+        services.AddSingleton<ITextEmbedder>(embedder);
+        services.AddSingleton(new OnDeviceModels(new AbsentOnDeviceModel(), embedder));
         services.AddSingleton<ModelProvisioner>();
         services.AddHttpClient<HuggingFaceModelDownloader>();
         services.AddSingleton<ILocalLanguageModel, LlamaLocalModel>();

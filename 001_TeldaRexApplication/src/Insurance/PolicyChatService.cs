@@ -15,7 +15,7 @@ namespace TeldaRex.Application.Insurance;
 /// go in as context, the answer comes back grounded in them and citing the pages (<c>[p.N]</c>) it drew from, and
 /// each exchange is kept under its own policy rather than in the general chat.
 /// </summary>
-public sealed partial class PolicyChatService(ITeldaRexDbContext db, IInsuranceAi ai, ITextEmbedder? embedder = null) : IPolicyChatService
+public sealed partial class PolicyChatService(ITeldaRexDbContext db, IInsuranceAi ai, ITextEmbedder embedder) : IPolicyChatService
 {
     public const int ContextTurns = 8;
 
@@ -182,7 +182,7 @@ public sealed partial class PolicyChatService(ITeldaRexDbContext db, IInsuranceA
         float[]? queryVector = null;
         // With no stored vectors there is nothing to rank against, so the question is not
         // embedded.
-        if (embedder is { IsEnabled: true } && vectors.Count > 0)
+        if (embedder.IsEnabled && vectors.Count > 0)
         {
             try
             {
