@@ -19,13 +19,13 @@ public class PolicyDocumentServiceTests
     /// What the program's own registrations lack for the policy-document service: a folder for kept
     /// PDFs, and a cloud store (005's AddCloudSync needs a signed-in identity to resolve).
     /// </summary>
-    private static TestApp NewApp(string documents) => new(s =>
+    internal static TestApp NewApp(string documents) => new(s =>
     {
         s.AddSingleton(new PolicyDocumentLocation(documents));
         s.AddSingleton<ICloudSyncStore, NoDrive>();
     });
 
-    private static async Task<Guid> AddHouseholdAsync(TestApp app)
+    internal static async Task<Guid> AddHouseholdAsync(TestApp app)
     {
         using var scope = app.Services.CreateScope();
         var db = app.Get<TeldaRexDbContext>(scope);
