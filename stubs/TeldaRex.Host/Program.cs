@@ -19,6 +19,7 @@ using TeldaRex.Infrastructure;
 using TeldaRex.Infrastructure.Identity;
 using TeldaRex.Infrastructure.Ingestion.Ai;
 using TeldaRex.Infrastructure.Llm;
+using TeldaRex.Infrastructure.Sync;
 
 var builder = WebApplication.CreateBuilder(args);
 // Serves blazor.web.js and 003's wwwroot from the build output in any environment.
@@ -55,6 +56,8 @@ public partial class Program
         var vault = new FileSecretVault(Path.Combine(data, "secrets.json"));
         AiSettingsService.Vault = vault;
         var accounts = new AccountRegistry(Path.Combine(data, "accounts.json"), data);
+        // A second account's folder (accounts/<key>) is made on the first start that opens it.
+        Directory.CreateDirectory(accounts.ActiveFolder);
         AccountScope.Open(accounts.ActiveFolder);
         var dbPath = Path.Combine(accounts.ActiveFolder, "teldarex.db");
 
@@ -74,9 +77,11 @@ public partial class Program
         services.AddTeldaRexInfrastructure(dbPath, AiSettingsService.Load());
         services.AddDatabaseMaintenance(dbPath);
         services.AddCloudSync(dbPath);
+        // With CloudDrive:Address set, OneDriveSyncStore reaches the drive stand-in and sign-in gives tokens.
+        var drive = config["CloudDrive:Address"] is { Length: > 0 } address ? new Uri(address) : null;
+        if (drive is not null) services.AddHttpClient<OneDriveSyncStore>().AddHttpMessageHandler(() => new CloudDriveHandler(drive));
         services.AddSingleton<ICloudIdentityProvider>(new LocalIdentityProvider(
-            config["LocalUser:Name"] ?? "Local User", config["LocalUser:Email"] ?? "local.user@teldarex.local",
-            Path.Combine(data, "local-sign-in.json")));
+            LocalIdentityProvider.Users(config.GetSection("LocalUser")), Path.Combine(data, "local-sign-in.json"), drive is not null));
         services.AddCloudIdentity(
             new MicrosoftAuthOptions { ClientId = "REPLACE_WITH_AZURE_CLIENT_ID", TokenCachePath = Path.Combine(data, "msal-cache.bin") },
             null, accounts, Path.Combine(data, "provider.txt"));
