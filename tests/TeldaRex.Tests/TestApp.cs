@@ -12,7 +12,7 @@ namespace TeldaRex.Tests;
 /// <summary>
 /// The program's own composition (the host's registrations) over a temp data folder; the database is
 /// migrated unless the test runs the start itself. <paramref name="configure"/> comes last, so it
-/// replaces what it registers again.
+/// replaces what it registers again; <paramref name="settings"/> add to the host's settings.
 /// </summary>
 public sealed class TestApp : IDisposable
 {
@@ -20,14 +20,14 @@ public sealed class TestApp : IDisposable
     public string DbPath => Path.Combine(Folder, "teldarex.db");
     public ServiceProvider Services { get; }
 
-    public TestApp(Action<IServiceCollection>? configure = null, bool migrate = true)
+    public TestApp(Action<IServiceCollection>? configure = null, bool migrate = true, IDictionary<string, string?>? settings = null)
     {
         var services = new ServiceCollection();
         Program.AddTeldaRex(services, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["data"] = Folder,
             ["PriceApi:Local"] = "http://127.0.0.1:8765/",
-        }).Build());
+        }).AddInMemoryCollection(settings ?? new Dictionary<string, string?>()).Build());
         configure?.Invoke(services);
         Services = services.BuildServiceProvider();
         if (!migrate) return;
