@@ -35,7 +35,7 @@ public class PolicyDocumentServiceTests
         return household.Id;
     }
 
-    private static byte[] PolicyPdf()
+    internal static byte[] PolicyPdf()
     {
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
