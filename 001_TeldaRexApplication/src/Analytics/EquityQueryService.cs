@@ -29,6 +29,7 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
         var rows = await query
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
             .Join(db.Accounts, x => x.t.AccountId, a => a.Id, (x, a) => new { x.t, x.s, a })
+            .Where(x => x.a.AssetClass != AssetClass.DigitalGold && x.a.AssetClass != AssetClass.DigitalSilver)
             .OrderByDescending(x => x.t.TradeDate)
             .ThenByDescending(x => x.t.Id)
             .Take(take)
@@ -70,6 +71,8 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
             .Where(t => t.HouseholdId == householdId)
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
             .Join(db.Accounts, x => x.t.AccountId, a => a.Id, (x, a) => new { x.t, x.s, a })
+            // Digital gold and silver accounts are gram balances, valued on the metal path.
+            .Where(x => x.a.AssetClass != AssetClass.DigitalGold && x.a.AssetClass != AssetClass.DigitalSilver)
             .ToListAsync(ct);
 
         if (legMaterial.Count == 0)

@@ -125,7 +125,7 @@ public sealed class PriceClientTests
     }
 
     /// <summary>The stand-in on a free loopback port, serving a copy of its shipped data file.</summary>
-    private sealed class StandIn : IAsyncDisposable
+    internal sealed class StandIn : IAsyncDisposable
     {
         private readonly string folder = Directory.CreateTempSubdirectory("teldarex-prices-").FullName;
         private WebApplication server = null!;
