@@ -309,11 +309,12 @@ public partial class QuickAdd
         && _quantity == TakeTotal;
 
     /// <summary>
-    /// Save needs an owner and a positive amount; a transfer also needs where it goes, and a sale
-    /// that chooses its lots needs takes that add up.
+    /// Save needs an owner and a positive amount; a transfer also needs where it goes, a trade a
+    /// symbol and a positive quantity, and a sale that chooses its lots needs takes that add up.
     /// </summary>
     private bool CanSave => _owner is not null && Amount is not null && Kind switch
     {
+        Form.Trade when !_brokerCash && (string.IsNullOrWhiteSpace(_symbol) || _quantity <= 0) => false,
         Form.Cash when _direction == Direction.Transfer => _to is not null,
         Form.Trade when !_brokerCash && _side == TradeType.Sell && _relief == LotRelief.SpecificId => TakesValid,
         _ => true,
