@@ -30,6 +30,8 @@ public static class Display
         InsuranceCategory.Home => "Home",
         InsuranceCategory.Travel => "Travel",
         InsuranceCategory.Other => "Other",
+        InsuranceCategory.SuperTopUp => "Super top-up",
+        InsuranceCategory.TermRider => "Term rider",
         _ => "Not set",
     };
 
@@ -115,6 +117,7 @@ public static class Display
         AssetClass.Other => "Other",
         AssetClass.DigitalGold => "Digital Gold",
         AssetClass.DigitalSilver => "Digital Silver",
+        AssetClass.Liability => "Liability",
         _ => "Unknown"
     };
 
