@@ -15,6 +15,9 @@ public sealed class PortfolioAnalyticsService(ITeldaRexDbContext db, IPriceClien
         var rows = await db.SecurityTransactions
             .Where(t => t.HouseholdId == householdId)
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
+            .Join(db.Accounts, x => x.t.AccountId, a => a.Id, (x, a) => new { x.t, x.s, a })
+            // Digital gold and silver accounts are gram balances, valued on the metal path.
+            .Where(x => x.a.AssetClass != AssetClass.DigitalGold && x.a.AssetClass != AssetClass.DigitalSilver)
             .ToListAsync(ct);
 
         // With no qualifying trades, everything is zero, the return is null and there are no tax

@@ -11,7 +11,7 @@ namespace TeldaRex.Tests.Application;
 public class AssetAllocationTests
 {
     [Fact]
-    public async Task A_digital_gold_buy_is_valued_at_the_rate_and_left_out_of_the_equity_holdings()
+    public async Task A_digital_gold_buy_is_valued_at_the_rate_and_left_out_of_the_market_holdings()
     {
         await using var api = await PriceClientTests.StandIn.StartAsync();
         using var app = api.App();
@@ -32,5 +32,6 @@ public class AssetAllocationTests
         // The stand-in's latest 24K rate is 13,553 a gram.
         Assert.Equal((AssetClass.DigitalGold, 26000m, 27106m), (row.AssetClass, row.InvestmentValue, row.CurrentValue));
         Assert.Empty(await app.Get<EquityQueryService>(scope).GetHoldingsAsync(household.Id));
+        Assert.Equal(0m, (await app.Get<PortfolioAnalyticsService>(scope).GetSummaryAsync(household.Id)).MarketValue);
     }
 }
