@@ -19,15 +19,18 @@ public sealed class TestApp : IDisposable
     public string Folder { get; } = Directory.CreateTempSubdirectory("teldarex-").FullName;
     public string DbPath => Path.Combine(Folder, "teldarex.db");
     public ServiceProvider Services { get; }
+    /// <summary>The settings the composition is built with, for a component test to compose its own container.</summary>
+    public IConfiguration Configuration { get; }
 
     public TestApp(Action<IServiceCollection>? configure = null, bool migrate = true)
     {
         var services = new ServiceCollection();
-        Program.AddTeldaRex(services, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        Configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["data"] = Folder,
             ["PriceApi:Local"] = "http://127.0.0.1:8765/",
-        }).Build());
+        }).Build();
+        Program.AddTeldaRex(services, Configuration);
         configure?.Invoke(services);
         Services = services.BuildServiceProvider();
         if (!migrate) return;

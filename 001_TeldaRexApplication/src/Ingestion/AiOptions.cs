@@ -19,9 +19,9 @@ public sealed record AiOptions
 
     /// <summary>
     /// OpenAI-compatible chat-completions endpoint — an Ollama server for <see cref="AiExtractionMode.LocalServer"/>,
-    /// or e.g. <c>https://api.openai.com</c> for <see cref="AiExtractionMode.Cloud"/>.
+    /// or e.g. <c>https://api.openai.com/v1</c> for <see cref="AiExtractionMode.Cloud"/>.
     /// </summary>
-    public string Endpoint { get; init; } = "http://localhost:11434";
+    public string Endpoint { get; init; } = "http://localhost:11434/v1";
 
     public string Model { get; init; } = "";
 

@@ -307,7 +307,10 @@ public partial class AssistantPanel : ComponentBase, IDisposable
         {
             _error = "Stopped.";
         }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or IOException)
+        // The OpenAI client reports an unreachable or failing server as ClientResultException, wrapped
+        // in an AggregateException once its retries run out.
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or IOException
+                                   or System.ClientModel.ClientResultException or AggregateException)
         {
             _error = ex.Message;
         }
