@@ -117,7 +117,7 @@ public sealed class AssistantService : IAssistantService
 
         var tools = new AssistantTools(_scopes, householdId, today, webSearch);
 
-        var prompt = new AssistantPrompt(AssistantInstructions.Fixed, AssistantInstructions.Context(today, await tools.HouseholdContextAsync(), page));
+        var prompt = new AssistantPrompt(AssistantInstructions.Fixed, AssistantInstructions.Context(today, await tools.With(tools.GetContextAsync), page));
         // The agent opens with the tail of the recorded history.
         var recent = history
             .Where(m => m.Content.Length > 0)

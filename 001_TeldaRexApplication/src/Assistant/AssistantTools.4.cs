@@ -11,7 +11,7 @@ public sealed partial class AssistantTools
     /// Builds the plain-text household context; every query is scoped to the Hh household, so
     /// members or accounts of other households never appear.
     /// </summary>
-    private async Task<string> GetContextAsync(IServiceProvider sp)
+    internal async Task<string> GetContextAsync(IServiceProvider sp)
     {
         ITeldaRexDbContext db = sp.GetRequiredService<ITeldaRexDbContext>();
         List<string> members = await db.Members.AsNoTracking()

@@ -205,7 +205,7 @@ public sealed partial class AssistantTools(
         _ => c.ToString()
     };
 
-    private async Task<T> With<T>(Func<IServiceProvider, Task<T>> f)
+    internal async Task<T> With<T>(Func<IServiceProvider, Task<T>> f)
     {
         // Each call gets its own scope, so no context or tracked entity is shared between tool
         // calls. The finally block disposes the scope even when the call throws.

@@ -81,7 +81,7 @@ public sealed partial class ScriptedAssistantModel : IAssistantModel
                 date = today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                 amount = decimal.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
                 direction = "out",
-                payee = q.Contains("lunch") ? "Lunch" : "Expense",
+                description = q.Contains("lunch") ? "Lunch" : "Expense",
             });
         }
 
@@ -121,14 +121,14 @@ public sealed partial class ScriptedAssistantModel : IAssistantModel
         using var doc = System.Text.Json.JsonDocument.Parse(json);
         var root = doc.RootElement;
 
-        if (root.TryGetProperty("status", out var status)
+        if (root.TryGetProperty("result", out var status)
             && status.GetString() == "prepared")
             return $"It is ready for you to confirm: "
-                 + $"**{root.GetProperty("task").GetString()}**. "
+                 + $"**{root.GetProperty("title").GetString()}**. "
                  + "Nothing is saved until you press Save.";
 
-        // A spending result is recognised by group_by before total_inr, since it carries total_inr
-        // too and would otherwise read as net worth.
+        // A spending result is recognised by group_by; its total is total_spent_inr, while net
+        // worth's is total.
         if (root.TryGetProperty("group_by", out _))
         {
             var groups = root.GetProperty("groups");
@@ -139,12 +139,12 @@ public sealed partial class ScriptedAssistantModel : IAssistantModel
                 ? $"\n\n- Most of it went on **{top.GetProperty("key").GetString()}**: "
                   + Inr(top.GetProperty("amount_inr").GetDecimal())
                 : "";
-            return $"You spent **{Inr(root.GetProperty("total_inr").GetDecimal())}** "
+            return $"You spent **{Inr(root.GetProperty("total_spent_inr").GetDecimal())}** "
                  + $"from {root.GetProperty("from").GetString()} to "
                  + $"{root.GetProperty("to").GetString()}.{extra}";
         }
 
-        if (root.TryGetProperty("total_inr", out var total))
+        if (root.TryGetProperty("total", out var total))
             return $"Your net worth is **{Inr(total.GetDecimal())}** today.";
 
         if (root.TryGetProperty("error", out var error))
