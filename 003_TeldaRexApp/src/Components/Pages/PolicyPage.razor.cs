@@ -170,17 +170,4 @@ public partial class PolicyPage
         await LoadAsync();
         Toasts.Show(_docs.Count > before ? "Document added" : "This document is already saved with this policy.");
     }
-
-    private static string Where(DocumentPlace place) => place switch
-    {
-        DocumentPlace.Both => "device + cloud",
-        DocumentPlace.Device => "this device",
-        DocumentPlace.Cloud => "cloud",
-        _ => "missing",
-    };
-
-    private static string Size(long bytes)
-        => bytes >= 1024 * 1024 ? $"{bytes / 1024d / 1024d:0.#} MB"
-         : bytes >= 1024 ? $"{bytes / 1024d:0.#} KB"
-         : $"{bytes} B";
 }

@@ -107,7 +107,7 @@ public partial class Attachments
         await LoadAsync();
     }
 
-    private static string Where(DocumentPlace place) => place switch
+    internal static string Where(DocumentPlace place) => place switch
     {
         DocumentPlace.Both => "device + cloud",
         DocumentPlace.Device => "this device",
@@ -115,7 +115,7 @@ public partial class Attachments
         _ => "missing",
     };
 
-    private static string Size(long bytes)
+    internal static string Size(long bytes)
         => bytes >= 1024 * 1024 ? $"{bytes / 1024d / 1024d:0.#} MB"
          : bytes >= 1024 ? $"{bytes / 1024d:0.#} KB"
          : $"{bytes} B";
