@@ -38,11 +38,18 @@ public sealed class SqliteDatabaseSnapshot : ILocalDatabaseSnapshot
             // Demo scope keeps only rows of the demo household; any other scope removes them.
             // Without a demo household the copy is exported whole.
             var keepDemoOnly = scope == SyncScope.Demo;
+            // Tables are thinned in name order, not link order, so foreign keys are off for the
+            // deletes, as for the merge and the clear.
+            SqliteFile.Exec(db, "PRAGMA foreign_keys = OFF");
             // Child tables are cleared before Households, so rows never point at a household that
             // is already gone.
             foreach (var table in SqliteFile.TablesWithColumn(db, "HouseholdId"))
                 SqliteFile.Exec(db, $"DELETE FROM \"{table}\" WHERE HouseholdId {(keepDemoOnly ? "<>" : "=")} $id", ("$id", demo));
             SqliteFile.Exec(db, "DELETE FROM Households WHERE Id " + (keepDemoOnly ? "<>" : "=") + " $id", ("$id", demo));
+            // No cascade runs with foreign keys off: rows without a HouseholdId whose parent went
+            // (a tax return's deduction lines) go here.
+            while (SqliteFile.ScalarString(db, "SELECT \"table\" FROM pragma_foreign_key_check WHERE rowid IS NOT NULL LIMIT 1") is { } child)
+                SqliteFile.Exec(db, $"DELETE FROM \"{child}\" WHERE rowid IN (SELECT rowid FROM pragma_foreign_key_check($t))", ("$t", child));
         }
         // Deleted pages stay in the file until VACUUM, so without it the upload would keep its
         // original size.
