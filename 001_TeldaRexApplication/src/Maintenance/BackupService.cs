@@ -75,8 +75,8 @@ public sealed class BackupService : IBackupService
         var done = await _maintenance.BackupAsync(trigger, ct);
         var entry = new BackupEntry(done.FileName, done.CreatedUtc, done.Trigger, done.SizeBytes, BackupPlace.Device);
 
-        // A backup taken because something destructive is about to happen is the
-        // one worth keeping off the device.
+        // A backup the user asks for, or one taken because something destructive is about
+        // to happen, is worth keeping off the device.
         return WorthKeepingOffDevice(trigger) ? await TryUploadAsync(entry, ct) : entry;
     }
 
@@ -145,11 +145,11 @@ public sealed class BackupService : IBackupService
     }
 
     /// <summary>
-    /// Whether a backup taken under this trigger is also sent to the cloud: it's
-    /// the destructive act behind the backup that decides placement.
+    /// Whether a backup taken under this trigger is also sent to the cloud: the user's
+    /// own backups and those before a destructive act are.
     /// </summary>
     private static bool WorthKeepingOffDevice(BackupTrigger trigger) =>
-        trigger is BackupTrigger.BeforeRestore or BackupTrigger.BeforeClear or BackupTrigger.BeforeCloudPull;
+        trigger is BackupTrigger.Manual or BackupTrigger.BeforeRestore or BackupTrigger.BeforeClear or BackupTrigger.BeforeCloudPull;
 
     private async Task<BackupEntry> TryUploadAsync(BackupEntry entry, CancellationToken ct)
     {
