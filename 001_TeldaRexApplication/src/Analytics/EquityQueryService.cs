@@ -118,7 +118,8 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
 
             // Foreign lots are replayed in their own currency; value them at the average of the lots'
             // stored rates when they have one, else at the latest quote (or 1 when there is none).
-            decimal averageLotFx = grp.Where(x => (x.t.Type == TradeType.Buy || x.t.Type == TradeType.TransferIn)
+            decimal averageLotFx = grp.Where(x => (x.t.Type == TradeType.Buy || x.t.Type == TradeType.VestRsu
+                                                   || x.t.Type == TradeType.EsppPurchase || x.t.Type == TradeType.TransferIn)
                                                   && x.t.FxRateToInr is > 0)
                 .Select(x => x.t.FxRateToInr!.Value)
                 .DefaultIfEmpty(0m)

@@ -73,7 +73,7 @@ public sealed class PortfolioAnalyticsService(ITeldaRexDbContext db, IPriceClien
                 return latest > 0 ? latest : 1m;
             }
 
-            bool IsBuyLike(int i) => txns[i].Type is TradeType.Buy or TradeType.TransferIn;
+            bool IsBuyLike(int i) => txns[i].Type is TradeType.Buy or TradeType.VestRsu or TradeType.EsppPurchase or TradeType.TransferIn;
 
             var buyRates = Enumerable.Range(0, txns.Count).Where(IsBuyLike).Select(RateAt).ToList();
             // Buy-side rates are averaged per trade, not weighted by quantity: buys at 80 and 84
@@ -93,6 +93,8 @@ public sealed class PortfolioAnalyticsService(ITeldaRexDbContext db, IPriceClien
                 switch (leg.Type)
                 {
                     case TradeType.Buy:
+                    case TradeType.VestRsu:
+                    case TradeType.EsppPurchase:
                     case TradeType.TransferIn:
                         // Money paid in is negative and money received is positive, as the return
                         // calculation expects.
