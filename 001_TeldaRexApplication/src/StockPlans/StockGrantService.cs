@@ -51,7 +51,8 @@ public sealed class StockGrantService(
                         v.SecurityTransactionId == null
                             ? null
                             : lots.GetValueOrDefault(v.SecurityTransactionId.Value),
-                        v.Status == VestStatus.Scheduled && v.VestDate <= today))
+                        v.Status == VestStatus.Scheduled && v.VestDate <= today,
+                        v.TaxSaleTransactionId != null))
                     .ToList()))
             .ToList();
     }
