@@ -571,8 +571,10 @@ public partial class AssistantPanel : ComponentBase, IDisposable
                         else
                         {
                             var reach = preview.Merchant;
+                            // The apply moves the transaction itself and the others not set by hand.
+                            var moves = 1 + reach.Count - reach.ManualCount;
                             _confirming[(m.Id, index)] =
-                                $"Moves {reach.Count} transaction{(reach.Count == 1 ? "" : "s")} of {preview.MerchantKey} to {Str(a, "category")}" +
+                                $"Moves {moves} transaction{(moves == 1 ? "" : "s")} of {preview.MerchantKey} to {Str(a, "category")}" +
                                 (reach.ManualCount > 0 ? $" ({reach.ManualCount} you set by hand stay)" : "") + ", and remembers it for next time.";
                         }
                     }
