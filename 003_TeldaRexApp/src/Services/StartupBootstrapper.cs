@@ -7,6 +7,7 @@ using TeldaRex.Application.Metals;
 using TeldaRex.Application.Maintenance;
 using TeldaRex.Application.Notifications;
 using TeldaRex.Application.StockPlans;
+using TeldaRex.Application.Transactions;
 using TeldaRex.Application.Categorization;
 using TeldaRex.Infrastructure.Persistence;
 using TeldaRex.Domain.Entities;
@@ -79,6 +80,8 @@ public sealed class StartupBootstrapper(
                 Relationship = RelationshipType.Self
             });
             await db.SaveChangesAsync(ct);
+            // The standard tree comes first, before a policy, loan or bill can add a category of its own.
+            await new TransactionService(db).EnsureDefaultCategoriesAsync(household.Id, ct);
         }
         // Runs on every start, not only the first, so a placeholder written when no user was known
         // is renamed on a later signed-in start.
