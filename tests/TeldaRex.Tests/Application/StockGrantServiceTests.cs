@@ -1,7 +1,10 @@
 using Microsoft.Extensions.DependencyInjection;
+using TeldaRex.Application.Analytics;
 using TeldaRex.Application.Common;
+using TeldaRex.Application.Ingestion.Equity;
 using TeldaRex.Application.StockPlans;
 using TeldaRex.Domain.Entities;
+using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Tests.Application;
 
@@ -23,5 +26,31 @@ public class StockGrantServiceTests
 
         var vests = Assert.Single(await grants.ListAsync(household.Id, new DateOnly(2026, 12, 14))).Vests;
         Assert.Equal(new[] { true, false }, vests.Select(v => v.IsDue));
+    }
+
+    [Fact]
+    public async Task A_vest_counts_as_money_paid_in_at_its_price_and_rate_in_the_return()
+    {
+        using var app = new TestApp();
+        using var scope = app.Services.CreateScope();
+        var db = app.Get<ITeldaRexDbContext>(scope);
+        var household = new Household { Name = "H" };
+        var rsu = new Account { HouseholdId = household.Id, Name = "Contoso RSU", Type = AccountType.RsuAccount, AssetClass = AssetClass.EquityInternational };
+        db.Households.Add(household);
+        db.Accounts.Add(rsu);
+        await db.SaveChangesAsync();
+        var trades = app.Get<IEquityCommitService>(scope);
+        var vestDay = DateOnly.FromDateTime(DateTime.Today).AddYears(-1);
+
+        // As Quick add records a buy on a stock plan account, then the shares sold to cover the tax.
+        await trades.AddTradeAsync(household.Id, rsu.Id, "CTSO", "Contoso", null, "USD", vestDay,
+            StockPlanLots.AcquisitionFor(rsu.Type), 10m, 100m, 0, 80m);
+        await trades.AddTradeAsync(household.Id, rsu.Id, "CTSO", "Contoso", null, "USD", vestDay,
+            TradeType.Sell, 4m, 100m, 0, 80m);
+
+        // No quote or live rate: the six kept shares are worth what they cost on the vest day.
+        var summary = await app.Get<PortfolioAnalyticsService>(scope).GetSummaryAsync(household.Id);
+        Assert.Equal(48_000m, summary.Invested);
+        Assert.InRange(summary.Xirr!.Value, -0.001, 0.001);
     }
 }

@@ -1,7 +1,9 @@
 extern alias CloudDrive;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using TeldaRex.App.Services;
+using TeldaRex.Application.Demo;
 using TeldaRex.Application.Identity;
 using TeldaRex.Application.Sync;
 using TeldaRex.Domain.Entities;
@@ -51,6 +53,34 @@ public sealed class CloudDriveSyncTests
             var stale = (await store.GetInfoAsync(SyncBlobs.RealDb)).ETag;
             await store.UploadAsync(SyncBlobs.RealDb, b.DbPath, stale);
             await Assert.ThrowsAsync<SyncConflictException>(() => store.UploadAsync(SyncBlobs.RealDb, b.DbPath, stale));
+        }
+        Directory.Delete(folder, recursive: true);
+    }
+
+    [Fact]
+    public async Task A_push_with_the_demo_household_in_the_file_sends_the_real_household_only()
+    {
+        var folder = Directory.CreateTempSubdirectory("teldarex-drive-").FullName;
+        await using var drive = CloudDriveServer.Build(["--urls", "http://127.0.0.1:0", "--data", folder, "--Logging:LogLevel:Default=Warning"]);
+        await drive.StartAsync();
+        using (var app = new TestApp(settings: new Dictionary<string, string?> { ["CloudDrive:Address"] = drive.Urls.Single() }))
+        using (var scope = app.Services.CreateScope())
+        {
+            var user = await app.Get<ICloudIdentityService>(scope).SignInInteractiveAsync(CloudProvider.Microsoft);
+            await app.Get<StartupBootstrapper>(scope).InitializeAsync(user);
+            await app.Get<IDemoDataService>(scope).EnsureDemoHouseholdAsync();
+            var sync = app.Get<ICloudSyncService>(scope);
+            await sync.PushAsync(SyncScope.Real);
+            Assert.Equal(SyncPhase.Synced, sync.Status.Phase);
+
+            var copy = Path.Combine(app.Folder, "drive-copy.db");
+            await app.Get<ICloudSyncStore>(scope).DownloadAsync(SyncBlobs.RealDb, copy);
+            using var db = new SqliteConnection($"Data Source={copy};Pooling=False");
+            db.Open();
+            using var cmd = db.CreateCommand();
+            // The demo's tax returns carry deduction lines, which have no household of their own.
+            cmd.CommandText = "SELECT (SELECT group_concat(Name) FROM Households) || ' ' || (SELECT count(*) FROM TaxDeductionLines)";
+            Assert.Equal("My Household 0", cmd.ExecuteScalar());
         }
         Directory.Delete(folder, recursive: true);
     }
