@@ -31,7 +31,8 @@ public class StockGrantServiceTests
     [Fact]
     public async Task A_vest_counts_as_money_paid_in_at_its_price_and_rate_in_the_return()
     {
-        using var app = new TestApp();
+        // No Price API answers here, even when the stand-in runs on its usual port.
+        using var app = new TestApp(settings: new Dictionary<string, string?> { ["PriceApi:Local"] = "http://127.0.0.1:1/" });
         using var scope = app.Services.CreateScope();
         var db = app.Get<ITeldaRexDbContext>(scope);
         var household = new Household { Name = "H" };
@@ -48,7 +49,7 @@ public class StockGrantServiceTests
         await trades.AddTradeAsync(household.Id, rsu.Id, "CTSO", "Contoso", null, "USD", vestDay,
             TradeType.Sell, 4m, 100m, 0, 80m);
 
-        // No quote or live rate: the six kept shares are worth what they cost on the vest day.
+        // So no quote or live rate: the six kept shares are worth what they cost on the vest day.
         var summary = await app.Get<PortfolioAnalyticsService>(scope).GetSummaryAsync(household.Id);
         Assert.Equal(48_000m, summary.Invested);
         Assert.InRange(summary.Xirr!.Value, -0.001, 0.001);
