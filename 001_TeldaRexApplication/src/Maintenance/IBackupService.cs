@@ -39,8 +39,9 @@ public interface IBackupService
     /// Writes a checkpointed snapshot, hashes it, and appends a manifest
     /// entry (FR-DATA-6) carrying its schema version — the entry an upload
     /// replicates (same name/size/hash), so no export runs on the app tier.
-    /// This is what the auto-backup pass calls, and it never uploads: a pass
-    /// that ran at app start must not go look for a connection (ADR-031 §9.4).
+    /// A manual backup, or one before a restore, clear or cloud pull, is also
+    /// uploaded when the drive answers. The pass at app start backs up through
+    /// the maintenance service instead, so it never looks for a connection (ADR-031 §9.4).
     /// Folder path unchanged — scripted callers keep working.
     /// </summary>
     Task<BackupEntry> BackupAsync(BackupTrigger trigger = BackupTrigger.Manual, CancellationToken ct = default);
