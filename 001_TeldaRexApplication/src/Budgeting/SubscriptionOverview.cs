@@ -24,9 +24,10 @@ public sealed record SubscriptionOverview(
     public decimal PaidThisMonth => Active.Sum(s => s.PaidThisMonth);
 
     /// <summary>
-    /// Whatever falls due after today up to month end, as each subscription's own DueBy counts it.
+    /// Whatever falls due this month and has not been charged yet, as each subscription's own DueBy
+    /// counts it; a charge expected in an earlier month is not this month's.
     /// </summary>
-    public decimal RemainingThisMonth => DueBy(MonthEnd);
+    public decimal RemainingThisMonth => DueBy(MonthEnd) - DueBy(MonthEnd.AddDays(-MonthEnd.Day));
 
     /// <summary>
     /// Paid and remaining are kept as separate sums so a bill already paid this month is not
