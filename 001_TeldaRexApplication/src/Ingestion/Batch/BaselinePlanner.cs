@@ -97,9 +97,9 @@ public static class BaselinePlanner
         IReadOnlyList<ExtractedTransaction> before,
         IReadOnlyList<ExtractedTransaction> kept)
     {
-        // Once any row collapses, the last collapsed row's running balance is returned as is, even
-        // when it is null.
-        if (before.LastOrDefault() is { } prior) return prior.Balance;
+        // Once any row collapses, the last collapsed row's running balance is returned when it
+        // has one.
+        if (before.LastOrDefault() is { Balance: { } priorBalance }) return priorBalance;
 
         // Takes the first statement in the group that declares an opening balance.
         var declared = group.Statements.Select(s => s.Extracted.OpeningBalance).FirstOrDefault(o => o.HasValue);
