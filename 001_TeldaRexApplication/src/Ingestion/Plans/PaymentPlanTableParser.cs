@@ -169,7 +169,7 @@ public static partial class PaymentPlanTableParser
                 // "%of" is excluded so a share phrase like "10%of cost incl. gst" does not set the
                 // rate; the rate must also be above 0 and at most 28 and the line must look like a
                 // rate statement.
-                if (rate.Success && !lower.Contains("%of") && decimal.Parse(rate.Groups[1].Value, CultureInfo.InvariantCulture) is var rv && rv > 0 && rv <= 28 && IsGstRateLine(lower))
+                if (rate.Success && rate.Index > lower.IndexOf("gst", StringComparison.Ordinal) && !lower.Contains("%of") && decimal.Parse(rate.Groups[1].Value, CultureInfo.InvariantCulture) is var rv && rv > 0 && rv <= 28 && IsGstRateLine(lower))
                 {
                     // The first rate line wins; any rate read from row cells later replaces it.
                     planRate ??= rv;
