@@ -123,7 +123,7 @@ public static class StockPlanLots
             var lotId = row.LotId;
             // A hand-typed name is kept, but its position is still counted, so later lots keep
             // their serial numbers.
-            if (lotId is not null && !IsAutoName(lotId))
+            if (!string.IsNullOrEmpty(lotId) && !IsAutoName(lotId))
             {
                 continue;
             }
