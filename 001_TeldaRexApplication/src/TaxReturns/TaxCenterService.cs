@@ -53,9 +53,11 @@ public sealed class TaxCenterService
         var existing = await _db.TaxReturns.Include(t => t.Deductions)
             .FirstOrDefaultAsync(t => t.HouseholdId == householdId
                 && t.AssessmentYearStart == parsed.AssessmentYearStart
-                && (t.MemberId == memberId || (parsed.Pan != null && t.Pan == parsed.Pan)), ct);
+                && ((t.MemberId == memberId && (memberId != null || parsed.Pan == null || t.Pan == null))
+                    || (parsed.Pan != null && t.Pan == parsed.Pan)), ct);
         // The match also hits on the same PAN with a different or null memberId, so re-importing a
-        // year under another member still replaces that PAN's earlier return.
+        // year under another member still replaces that PAN's earlier return. Without a member, a
+        // return with another known PAN is another person's and stays.
         bool replaced = existing != null;
         if (existing != null) _db.TaxReturns.Remove(existing);
 
@@ -106,9 +108,11 @@ public sealed class TaxCenterService
         // Zero is the parser's "not found" value, and no stored return is looked up for it.
         if (ayStart == 0) throw new InvalidOperationException("Couldn't find an assessment year in this PDF. Is it an ITR acknowledgement?");
 
-        // Only the first return for that year is checked; with several members filing the same
-        // year, which one is picked is not defined here.
-        var rt = await _db.TaxReturns.FirstOrDefaultAsync(t => t.HouseholdId == householdId && t.AssessmentYearStart == ayStart, ct);
+        // With several members filing the same year, the return whose PAN appears in the PDF is
+        // checked; if none appears, the first return for that year is used.
+        var candidates = await _db.TaxReturns.Where(t => t.HouseholdId == householdId && t.AssessmentYearStart == ayStart).ToListAsync(ct);
+        var rt = candidates.FirstOrDefault(t => !string.IsNullOrEmpty(t.Pan) && text.Contains(t.Pan, StringComparison.OrdinalIgnoreCase))
+            ?? candidates.FirstOrDefault();
         if (rt == null)
             return new TaxPdfValidation(false, ayStart, false, 0, 0, Array.Empty<TaxPdfCheckLine>(),
                 $"No imported return for AY {ayStart}-{(ayStart + 1) % 100:00}. Import that year's JSON first, then re-check the PDF.");
