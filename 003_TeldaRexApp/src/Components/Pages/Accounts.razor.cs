@@ -920,7 +920,7 @@ public partial class Accounts : ComponentBase, IDisposable
         try
         {
             // The account is deleted before its secret; if deletion throws, the secret stays and
-            // the exception is not caught here.
+            // the error message is kept for display.
             await AccountsSvc.DeleteAsync(Session.HouseholdId, id);
             await Secrets.RemoveAsync(id);
             _confirmDeleteId = null;
@@ -929,6 +929,7 @@ public partial class Accounts : ComponentBase, IDisposable
             if (_form?.Id == id) _form = null;
             await LoadAsync();
         }
+        catch (Exception ex) { _error = ex.Message; }
         finally { _busy = false; }
     }
 
