@@ -56,15 +56,21 @@ public partial class Assets
     private async Task CreateAsync()
     {
         _saving = true;
-        // The button stays disabled while the name is blank or the value is zero or less, so only
-        // trimmed, positive entries reach here.
-        await AssetSvc.CreateAsync(Session.HouseholdId, _name.Trim(), _class, _value, DateOnly.FromDateTime(DateTime.Today));
-        _name = "";
-        _value = 0;
-        _adding = false;
-        // There is no try/finally here, so a failing CreateAsync leaves _saving set and the form
-        // stuck on "Saving…".
-        _saving = false;
+        try
+        {
+            // The button stays disabled while the name is blank or the value is zero or less, so only
+            // trimmed, positive entries reach here.
+            await AssetSvc.CreateAsync(Session.HouseholdId, _name.Trim(), _class, _value, DateOnly.FromDateTime(DateTime.Today));
+            _name = "";
+            _value = 0;
+            _adding = false;
+        }
+        catch (Exception ex) { Toasts.Show(ex.Message); }
+        finally
+        {
+            // A failing CreateAsync still clears _saving, so the form does not stay on "Saving…".
+            _saving = false;
+        }
         await LoadAsync();
     }
 
