@@ -55,7 +55,14 @@ public class LoanPage : ComponentBase
     /// </summary>
     private static DateOnly Today => DateOnly.FromDateTime(DateTime.Today);
 
-    protected override Task OnInitializedAsync() => LoadAsync();
+    private Guid? _loadedId;
+
+    protected override Task OnParametersSetAsync()
+    {
+        if (_loadedId == Id) { return Task.CompletedTask; }
+        _loadedId = Id;
+        return LoadAsync();
+    }
 
     private async Task PayBillAsync(LoanBillView bill)
     {
