@@ -58,6 +58,8 @@ public partial class Transactions : ComponentBase, IDisposable
     // ledger down the page, so this lives as a toast instead.
     string? _scopeResult;
     bool _disposed;
+    // Set by ApplyQueryFlags when a query handoff moves the search or range; the caller awaits the load.
+    bool _needsLoad;
 
     // The categorisation sheet: opened after a manual change, waits on an answer rather than committing.
     CategoryEditPreview? _scope;
@@ -97,6 +99,7 @@ public partial class Transactions : ComponentBase, IDisposable
         // Query flags are read after the subscriptions exist, and before the first load, so a ?q
         // or ?from&to link decides what that load fetches.
         ApplyQueryFlags();
+        _needsLoad = false;
         await LoadAsync();
         // Renders the ledger before the allocation call returns, so the list does not wait on the
         // summary tiles; _alloc is null until then and the tiles stay hidden.
@@ -106,10 +109,22 @@ public partial class Transactions : ComponentBase, IDisposable
 
     // The sidebar and bottom add-menu link here with ?from=&to= or ?q=; react when already on this page
     // instead of only applying the query on the next full navigation.
-    void OnLocationChanged(object? sender, LocationChangedEventArgs e) => InvokeAsync(() =>
+    void OnLocationChanged(object? sender, LocationChangedEventArgs e) => InvokeAsync(async () =>
     {
-        ApplyQueryFlags();
-        StateHasChanged();
+        try
+        {
+            ApplyQueryFlags();
+            if (_needsLoad)
+            {
+                _needsLoad = false;
+                await LoadAsync();
+            }
+            StateHasChanged();
+        }
+        catch (Exception ex)
+        {
+            await DispatchExceptionAsync(ex);
+        }
     });
 
     // Query-string handoffs into this screen:
@@ -145,7 +160,7 @@ public partial class Transactions : ComponentBase, IDisposable
             _search = q;
             // Wide back then so pinning the whole statement actually finds older rows.
             _periodMonths = 0;
-            _ = LoadAsync();
+            _needsLoad = true;
         }
 
         // Both dates must parse as yyyy-MM-dd; a single date or a malformed one leaves the current
@@ -161,7 +176,7 @@ public partial class Transactions : ComponentBase, IDisposable
             {
                 _rangeFrom = a;
                 _rangeTo = b;
-                _ = LoadAsync();
+                _needsLoad = true;
             }
         }
     }
