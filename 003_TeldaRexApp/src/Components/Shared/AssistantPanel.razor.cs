@@ -616,6 +616,7 @@ public partial class AssistantPanel : ComponentBase, IDisposable
                     .ApplyAsync(transactionId, Id(a, "category_id"), CategoryMatchScope.Merchant);
                 Toasts.Show($"Moved {result.Updated} transaction{(result.Updated == 1 ? "" : "s")} to {Str(a, "category")}.");
             }
+            else return;
 
             Add.NotifySaved();
             // A confirmed proposal is stored as Opened, the same settled state an opened form
