@@ -182,9 +182,27 @@ public class GrantForm : ComponentBase
         var generated = VestingSchedule.Generate(remaining, _start, _years * 12, _cliff, _frequency);
 
         // A locked tranche may share a date with a generated one; the generated
-        // one is then left out.
-        foreach (var t in generated.Where(t => locked.All(l => l.Date != t.Date)))
-            _rows.Add(new Row { Date = t.Date, Units = t.Units });
+        // one is then left out and its units move to the next generated vest.
+        var carry = 0m;
+        Row? last = null;
+        foreach (var t in generated)
+        {
+            if (locked.Any(l => l.Date == t.Date))
+            {
+                carry += t.Units;
+                continue;
+            }
+            last = new Row { Date = t.Date, Units = t.Units + carry };
+            carry = 0m;
+            _rows.Add(last);
+        }
+        if (carry > 0m)
+        {
+            if (last is not null)
+                last.Units += carry;
+            else
+                _rows.Add(new Row { Date = _rows.Max(r => r.Date).AddMonths((int)_frequency), Units = carry });
+        }
     }
 
     private void AddRow()
