@@ -61,6 +61,9 @@ public partial class GrantsPanel : ComponentBase, IDisposable
 
     private Guid? _openedFor;
 
+    // The last deep-link vest a parameter set reloaded for, so a missing vest reloads only once.
+    private Guid? _reloadedFor;
+
     private bool _busy;
     private string? _error;
 
@@ -94,9 +97,12 @@ public partial class GrantsPanel : ComponentBase, IDisposable
     protected override async Task OnParametersSetAsync()
     {
         // Runs only once grants are loaded, so the first render's load is never doubled; a link
-        // already handled is skipped by comparing against _openedFor.
-        if (OpenVestId is { } target && target != _openedFor && _grants.Count > 0)
+        // already handled, or already reloaded for, is skipped by comparing against _openedFor
+        // and _reloadedFor.
+        if (OpenVestId is { } target && target != _openedFor && target != _reloadedFor
+            && _grants.Count > 0)
         {
+            _reloadedFor = target;
             await ReloadAsync();
         }
     }
