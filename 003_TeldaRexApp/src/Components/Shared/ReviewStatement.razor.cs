@@ -880,7 +880,7 @@ public class ReviewStatement : ComponentBase
             ExtractedStatement edited = Extracted with
             {
                 AccountName = _accountName, AccountNumber = _accountNumber,
-                Branch = _branch, Ifsc = _ifsc,
+                BankName = _bankName, Branch = _branch, Ifsc = _ifsc,
                 // Time of day is dropped, which is lossless since the inputs only ever produce
                 // midnight.
                 PeriodStart = _periodStart is { } s ? DateOnly.FromDateTime(s) : null,
