@@ -5,8 +5,8 @@ namespace TeldaRex.App.Services;
 
 /// <summary>
 /// The single sign-in gate. Exists to make one guarantee structural: the sync
-/// worker does not start before the startup pull. Initialization runs at most
-/// once, however many callers race into it.
+/// worker does not start before the startup pull. Online initialization runs at
+/// most once, however many callers race into it.
 /// </summary>
 public sealed class SessionStartup
 {
@@ -17,6 +17,7 @@ public sealed class SessionStartup
     private readonly AuthState _auth;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private bool _started;
+    private bool _startedOnline;
 
     public SessionStartup(ICloudSyncService sync, StartupBootstrapper bootstrap,
         CloudSyncScheduler scheduler, ISyncStatePreferences prefs, AuthState auth)
@@ -60,7 +61,7 @@ public sealed class SessionStartup
         {
             // _started is set only at the end, so a failed pull or bootstrap lets the next caller
             // try again.
-            if (_started) return; // lost the race: no second pull
+            if (online ? _startedOnline : _started) return; // lost the race: no second pull
 
             // Once, before anything can write. A failure stops here on purpose.
             var pull = online
@@ -80,6 +81,7 @@ public sealed class SessionStartup
                     _sync.PushAsync(SyncScope.Real);
             }
             _started = true;
+            _startedOnline |= online;
         }
         finally { _gate.Release(); }
     }
