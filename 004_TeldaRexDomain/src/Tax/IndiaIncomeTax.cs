@@ -173,7 +173,7 @@ public static class IndiaIncomeTax
         var tax = slabTax + stcgTax + ltcgTax + otherLtcgTax - rebate;
         var surchargeRate = rules.SurchargeRate(totalIncome, regime);
         var remainingSlab = SlabRateAt(normalIncome, slabs);
-        var specialIncomeTotal = stcgTax + ltcgTax + input.Dividends * remainingSlab;
+        var specialIncomeTotal = stcgTax + ltcgTax + otherLtcgTax + input.Dividends * remainingSlab;
         // Tax that comes from special-rate income and dividends has its surcharge rate held to at
         // most 15%; the rest of the tax takes the full rate.
         var surcharge = surchargeRate == 0 ? 0 : Math.Max(0, tax - specialIncomeTotal) * surchargeRate +
