@@ -77,9 +77,11 @@ public sealed class AccountRegistry
             var existing = _state.Accounts.FirstOrDefault(a => a.Key == key);
             // An existing account keeps its folder so it reopens its own database. Only the very
             // first account on the device gets "" (the root); every later new one gets
-            // accounts/<key>.
+            // accounts/<key>, as does one whose folder is already on disk when the registry was
+            // lost, so it never opens the root's database.
             var folder = existing?.Folder
-                ?? (_state.Accounts.Count == 0 ? "" : Path.Combine("accounts", key));
+                ?? (_state.Accounts.Count == 0 && !Directory.Exists(Path.Combine(DataRoot, "accounts", key))
+                    ? "" : Path.Combine("accounts", key));
 
             var account = new KnownAccount(
                 key, provider, user.Id, user.DisplayName, user.Email,
