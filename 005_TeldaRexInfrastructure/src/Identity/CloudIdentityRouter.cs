@@ -127,9 +127,10 @@ public sealed class CloudIdentityRouter(
 
     public void SwitchTo(string accountKey)
     {
-        // Only the registry changes here; _active keeps pointing at the previous provider until
-        // the next sign-in, so tokens still come from it.
+        // The registry changes here and no provider stays active until the next sign-in pins the
+        // new account, so token calls answer null rather than serving the previous account.
         _registry.SetActive(accountKey, _clock.GetUtcNow());
+        _active = null;
     }
 
     public async Task SignOutAsync(CancellationToken ct = default)
