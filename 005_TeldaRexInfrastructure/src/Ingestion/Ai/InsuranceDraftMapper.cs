@@ -27,7 +27,7 @@ public static partial class InsuranceDraftMapper
     // Tried before the relaxed parser so an ISO date is never shaken by it.
     private static readonly string[] DateFormats =
     {
-        "yyyy-MM-dd", "dd/MM/yyyy", "dd-MM-yyyy", "dd MMM yyyy", "d MMM yyyy", "dd-MMM-yyyy", "d-MMM-yyyy", "dd/MMM/yyyy", "d/MMM/yyyy", "yyyy/MM/dd",
+        "yyyy-MM-dd", "dd/MM/yyyy", "dd-MM-yyyy", "d/M/yyyy", "d-M-yyyy", "dd MMM yyyy", "d MMM yyyy", "dd-MMM-yyyy", "d-MMM-yyyy", "dd/MMM/yyyy", "d/MMM/yyyy", "yyyy/MM/dd",
     };
 
     /// <summary>
@@ -348,7 +348,7 @@ public static partial class InsuranceDraftMapper
         {
             return InsuranceCategory.Health;
         }
-        if (t.Contains("motor") || t.Contains("car") || t.Contains("two wheeler") || t.Contains("vehicle") || t.Contains("bike"))
+        if (t.Contains("motor") || System.Text.RegularExpressions.Regex.IsMatch(t, @"\bcar\b") || t.Contains("two wheeler") || t.Contains("vehicle") || t.Contains("bike"))
         {
             return InsuranceCategory.Motor;
         }
