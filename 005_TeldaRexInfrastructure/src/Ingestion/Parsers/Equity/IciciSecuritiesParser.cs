@@ -57,6 +57,7 @@ public sealed partial class IciciSecuritiesParser : IEquityStatementParser
             if (!data.Success) continue;
 
             var prev = i > 0 ? lines[i - 1].Text.Trim() : "";
+            if (DataLine().IsMatch(prev)) prev = "";
             var next = i + 1 < lines.Count ? lines[i + 1].Text.Trim() : "";
 
             // The date on the line above takes priority over the row's own date when one exists.
