@@ -88,6 +88,7 @@ public sealed class LineStatementParser : IStatementParser
     private static List<ExtractedTransaction> ParseBankRows(IReadOnlyList<string> lines, List<string> warnings)
     {
         var transactions = new List<ExtractedTransaction>();
+        decimal? previousBalance = null;
         foreach (var raw in lines)
         {
             var start = StatementText.FirstDateOf(raw);
@@ -124,7 +125,15 @@ public sealed class LineStatementParser : IStatementParser
             }
             else if (moves.Count == 1)
             {
-                debit = moves[0].Value;
+                // A single unsuffixed movement is a credit when the running balance rose.
+                if (previousBalance is decimal prior && balance > prior)
+                {
+                    credit = moves[0].Value;
+                }
+                else
+                {
+                    debit = moves[0].Value;
+                }
             }
             else
             {
@@ -142,6 +151,7 @@ public sealed class LineStatementParser : IStatementParser
 
             var description = DescriptionBetween(raw, dateEnd, amounts[0].Index);
             transactions.Add(new ExtractedTransaction { Date = date, Description = description, Debit = debit, Credit = credit, Balance = balance });
+            previousBalance = balance;
         }
 
         if (transactions.Count == 0)
