@@ -12,9 +12,9 @@ internal static partial class StatementText
     /// </summary>
     private static readonly string[] DateFormats =
     [
-        "dd/MM/yyyy", "dd-MM-yyyy", "dd.MM.yyyy",
-        "dd/MM/yy", "dd-MM-yy",
-        "dd MMM yyyy", "dd-MMM-yyyy", "dd MMM yy", "dd-MMM-yy",
+        "d/MM/yyyy", "d-MM-yyyy", "d.MM.yyyy",
+        "d/MM/yy", "d-MM-yy",
+        "d MMM yyyy", "d-MMM-yyyy", "d MMM yy", "d-MMM-yy",
         "yyyy-MM-dd"
     ];
 
