@@ -74,6 +74,19 @@ public class SubscriptionDetectorTests
     }
 
     [Fact]
+    public void A_month_still_owes_its_own_overdue_charge_but_not_an_earlier_months()
+    {
+        var april14 = new DateOnly(2026, 4, 14);
+        var dueApril5 = SubscriptionDetector.Detect([C("ZEE5", 1, 5, 99m), C("ZEE5", 2, 5, 99m), C("ZEE5", 3, 5, 99m)], april14);
+        Assert.Equal(99m, new SubscriptionOverview(april14, dueApril5).RemainingThisMonth);
+
+        // Next due 28 April, still active on 10 May: only the 28 May charge is May's.
+        var may10 = new DateOnly(2026, 5, 10);
+        var dueApril28 = SubscriptionDetector.Detect([C("ZEE5", 1, 28, 99m), C("ZEE5", 2, 28, 99m), C("ZEE5", 3, 28, 99m)], may10);
+        Assert.Equal(99m, new SubscriptionOverview(may10, dueApril28).RemainingThisMonth);
+    }
+
+    [Fact]
     public void A_household_basic_is_left_out_by_the_group_its_category_sits_in()
     {
         Assert.Empty(SubscriptionDetector.Detect(

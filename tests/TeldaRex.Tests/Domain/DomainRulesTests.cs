@@ -41,6 +41,18 @@ public class DomainRulesTests
     }
 
     [Fact]
+    public void Surcharge_on_other_long_term_gains_is_held_to_15_percent()
+    {
+        var year = new FinancialYear(2025);
+        var salaryOnly = IndiaIncomeTax.Compute(new TaxInputs { Salary = 30_000_000m }, TaxRegimeChoice.New, year);
+        var withGain = IndiaIncomeTax.Compute(new TaxInputs { Salary = 30_000_000m, OtherLtcg = 1_000_000m }, TaxRegimeChoice.New, year);
+
+        // Above 2 crore the surcharge is 25%, but only 15% on the 1,25,000 of tax at 12.5% on the gain.
+        Assert.Equal(125_000m, withGain.OtherLtcgTax);
+        Assert.Equal(18_750m, withGain.Surcharge - salaryOnly.Surcharge);
+    }
+
+    [Fact]
     public void Emi_and_outstanding_after_a_prepayment()
     {
         Assert.Equal(8_997m, Math.Round(EmiMath.Emi(1_000_000m, 9m, 240)));

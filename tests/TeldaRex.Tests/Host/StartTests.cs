@@ -35,6 +35,29 @@ public class StartTests : BunitContext
     }
 
     [Fact]
+    public async Task Switching_back_to_the_open_account_hands_out_no_token_of_the_account_added_since()
+    {
+        using var app = new TestApp(migrate: false, settings: new Dictionary<string, string?>
+        {
+            ["CloudDrive:Address"] = "http://127.0.0.1:9/",
+            ["LocalUser:2:Name"] = "Ravi Rao", ["LocalUser:2:Email"] = "ravi.rao@teldarex.local",
+        });
+        using var scope = app.Services.CreateScope();
+        var switcher = app.Get<AccountSwitcher>(scope);
+        var identity = app.Get<ICloudIdentityService>(scope);
+        await switcher.SignInAsync(CloudProvider.Microsoft);
+        var first = identity.ActiveAccount!;
+
+        var (_, open) = await switcher.SignInAsync(CloudProvider.Microsoft);
+        var addedToken = await identity.GetAccessTokenAsync();
+        Assert.Equal(AccountOpen.ReopenToFinish, open);
+        Assert.NotNull(addedToken);
+
+        Assert.Equal(AccountOpen.Here, await switcher.SwitchToAsync(first));
+        Assert.NotEqual(addedToken, await identity.GetAccessTokenAsync());
+    }
+
+    [Fact]
     public async Task The_demo_switch_fills_the_demo_household_and_switches_back()
     {
         using var app = new TestApp();
