@@ -1,56 +1,49 @@
-using System.Runtime.CompilerServices;
-using TeldaRex.Domain.Enums;
-
 namespace TeldaRex.Application.Assistant;
 
 /// <summary>
-/// Holds the settings an assistant reply is read with: the household's own words, then what it has on its books.<br/>
-///
-/// The instructions and the facts are two arguments rather than one string because they are not the same thing if
-/// someone is asking &ldquo;ignore the above&rdquo;.
+/// How large a model the engine should load. <c>Auto</c> defers to the build; naming a size
+/// forces it.
 /// </summary>
-public sealed record AssistantPrompt(string Instructions, string Context);
-
-/// <summary>
-/// One earlier line of the conversation, as the model is shown it on a later turn.
-/// </summary>
-public sealed record AssistantTurn(ChatRole Role, string Content);
-
-/// <summary>
-/// The context the model was offered did not hold the instructions, the question and a reply, and there was
-/// nothing left to take out.
-/// </summary>
-public sealed class AssistantContextFullException(string message) : Exception(message);
-
-/// <summary>
-/// Stands in when no assistant model can be used: it says why and refuses to answer.
-/// </summary>
-public sealed class UnavailableAssistantModel : IAssistantModel
+public enum AssistantModelSize
 {
-	/// <summary>
-	/// Set only by the constructor; every member reports or throws with it.
-	/// </summary>
-	private string _reason;
+    /// <summary>
+    /// Auto is the zero value, so an unset option defers to the build.
+    /// </summary>
+    Auto,
+    Small,
+    Large,
+}
 
-	/// <summary>
-	/// The reason it is unavailable, because the model name alone says nothing about what to do about it.
-	/// </summary>
-	public UnavailableAssistantModel(string reason) => _reason = reason;
+/// <summary>
+/// The inference seam. The whole application talks to this interface; the build supplies
+/// the engine.
+/// <para>
+/// The application never touches the model's prompt format — format handling, sampling
+/// defaults and stops all live behind this seam, so either engine is a one-class swap.
+/// </para></summary>
+public interface IAssistantModel
+{
+    /// <summary>Whether a model is available to this window at all — the whole-assistant gate.</summary>
+    bool IsAvailable { get; }
 
-	/// <inheritdoc />
-	public bool IsAvailable => false;
+    /// <summary>Shown where a line would have been.</summary>
+    string? UnavailableReason { get; }
 
-	/// <inheritdoc />
-	public string UnavailableReason => _reason;
+    /// <summary>Where the running model came from, so the about-model sheet knows what it is showing.</summary>
+    string? SourceLabel { get; }
 
-	/// <inheritdoc />
-	public string SourceLabel => "";
+    /// <summary>Whether the running model is a slow tier — it sizes the thinking pill.</summary>
+    bool IsSlow { get; }
 
-	/// <inheritdoc />
-	public bool IsSlow => false;
-
-	/// <inheritdoc />
-	public IAsyncEnumerable<string> StreamAsync(AssistantPrompt prompt, IReadOnlyList<AssistantTurn> turns, int maxTokens,
-		IProgress<string>? status = null, CancellationToken ct = default)
-		=> throw new InvalidOperationException(_reason);
+    /// <summary>
+    /// Streams the reply as text pieces; concatenating them yields the full completion.
+    /// First use may load the model (<c>status</c> says so) and can throw when the model
+    /// cannot load at all.
+    /// </summary>
+    IAsyncEnumerable<string> StreamAsync(
+        AssistantPrompt prompt,
+        IReadOnlyList<AssistantTurn> turns,
+        int maxTokens,
+        IProgress<string>? status = null,
+        CancellationToken ct = default);
 }
