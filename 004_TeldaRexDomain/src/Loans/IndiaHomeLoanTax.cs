@@ -35,8 +35,7 @@ public static class IndiaHomeLoanTax
         // add up to 100.
         var borrowers = input.Borrowers.Count > 0 ? input.Borrowers : [(default(Guid?), "You", 100m)];
 
-        DateOnly? completion = input.Completion;
-        FinancialYear? completionFy = completion is { } c ? FinancialYear.Of(c) : null;
+        FinancialYear? completionFy = input.Completion is { } c ? FinancialYear.Of(c) : null;
         var firstFy = FinancialYear.Of(input.LoanStart);
         // The lower cap applies only when completion falls more than five financial years after
         // the loan's first year, e.g. a loan started in FY 2018 and completed in FY 2024.
@@ -75,19 +74,19 @@ public static class IndiaHomeLoanTax
             var principal = byFy.Sum(p => p.Principal + p.Prepaid);
             var stamp = input.StampDutyAndRegistration.Where(s => fy.Contains(s.PaidOn)).Sum(s => s.Amount);
 
-            bool isPreConstructionYear = completionFy is { } cfy3 && fy.StartYear >= cfy3.StartYear;
+            bool isFromCompletionYear = completionFy is { } cfy3 && fy.StartYear >= cfy3.StartYear;
             var interestBeforeCompletion = input.Periods
                 .Where(p => p.To <= fy.End && (completionFy is not { } cfy4 || p.To < cfy4.Start))
                 .Sum(p => p.Interest);
             var preConstructionInstalment =
-                isPreConstructionYear && fy.StartYear < completionFy!.Value.StartYear + PreConstructionInstalments
+                isFromCompletionYear && fy.StartYear < completionFy!.Value.StartYear + PreConstructionInstalments
                     ? preConstructionInstalmentAmount
                     : 0m;
 
-            var section24Pool = isPreConstructionYear ? interest + preConstructionInstalment : 0m;
+            var section24Pool = isFromCompletionYear ? interest + preConstructionInstalment : 0m;
             // Stamp duty counts in the year it was paid, even before completion. Principal counts
             // only from the completion year on.
-            var section80CPool = (isPreConstructionYear ? principal : 0m) + stamp;
+            var section80CPool = (isFromCompletionYear ? principal : 0m) + stamp;
 
             // A year is projected if it has not yet ended as of Today, or if any of its periods is
             // still planned.
@@ -108,7 +107,7 @@ public static class IndiaHomeLoanTax
 
             result.Add(new HomeLoanTaxYear(
                 fy, projected, interest, principal,
-                PreConstructionInterestToDate: isPreConstructionYear ? interestBetweenStartAndCompletion : interestBeforeCompletion,
+                PreConstructionInterestToDate: isFromCompletionYear ? interestBetweenStartAndCompletion : interestBeforeCompletion,
                 PreConstructionInstalment: preConstructionInstalment,
                 StampDutyAndRegistration: stamp,
                 Section24Eligible: section24Pool,

@@ -87,7 +87,7 @@ public static class LoanReplay
             decimal interestThisPeriod = 0m;
             decimal emiTopUp = 0m;
             decimal prepaid = 0m;
-            decimal prepaymentFee = 0m;
+            decimal charges = 0m;
             decimal adjustments = 0m;
             decimal repayments = 0m;
             bool sawAnyRepayment = false, anyRepaymentActual = false;
@@ -100,7 +100,7 @@ public static class LoanReplay
             // Interest is earned only while something is outstanding, and is counted
             // at the rate that was current over each stretch.
             DateOnly intervalStart = from;
-            // The floor of 1 keeps the disbursement top-up at line 115 from dividing by zero.
+            // The floor of 1 keeps the monthly reducing disbursement top-up below from dividing by zero.
             int days = Math.Max(1, EmiMath.Days(from, to, spec.DayCount));
 
             while (ev < resolved.Count && resolved[ev].Date <= to)
@@ -134,14 +134,14 @@ public static class LoanReplay
                         principal -= applied;
                         prepaid += applied;
                         totalPrepay += applied;
-                        prepaymentFee += e.Charges;
+                        charges += e.Charges;
                         totalFees += e.Charges;
                         // A prepayment without a mode shortens the tenure.
                         prepaymentModeApplied = e.PrepaymentMode ?? PrepaymentMode.ReduceTenure;
                         hadPrepayment = true;
                         break;
                     case LoanEventKind.Fee:
-                        prepaymentFee += e.Amount;
+                        charges += e.Amount;
                         totalFees += e.Amount;
                         break;
                     case LoanEventKind.Adjustment:
@@ -223,23 +223,22 @@ public static class LoanReplay
                 status = LoanEventStatus.Planned;
             }
 
-            // Despite its name, this is the part of the payment left after interest, which is what
-            // reduces principal. When it is negative, line 215 adds the unpaid interest to the
-            // balance.
-            decimal interestPaid = due - interestThisPeriod;
-            bool shortpaid = interestPaid < 0m;          // the rest of the interest waits
+            // The part of the payment left after interest, which is what reduces principal. When it
+            // is negative, the principal update below adds the unpaid interest to the balance.
+            decimal principalPaid = due - interestThisPeriod;
+            bool shortpaid = principalPaid < 0m;          // the rest of the interest waits
             // Caps the principal part at the balance, so an overpayment is cut down to balance
             // plus interest.
-            if (interestPaid > principal)                // never repay more than the loan
+            if (principalPaid > principal)                // never repay more than the loan
             {
-                interestPaid = principal;
+                principalPaid = principal;
                 due = policy.Balance(principal + interestThisPeriod);
             }
 
-            principal = policy.Balance(principal - interestPaid);
+            principal = policy.Balance(principal - principalPaid);
 
             totalInterest += interestThisPeriod;
-            totalPrincipal += interestPaid;
+            totalPrincipal += principalPaid;
 
             // --- Carry the schedule forward. ---
             if (phase == RepaymentPhase.Emi && emiComputed)
@@ -284,7 +283,7 @@ public static class LoanReplay
                         // Holding the count at 1 makes every later period the final instalment, so
                         // the next period settles the whole balance.
                         remaining = 1;
-                        // The flag also silences the below-interest note at line 186 from then on.
+                        // The flag also silences the note that the EMI was below the interest due from then on.
                         if (!interestOnlyNotedOnEmi) { interestOnlyNotedOnEmi = true; notes.Add("A balance remained after the last scheduled EMI; the schedule runs on until it is cleared."); }
                     }
                 }
@@ -293,8 +292,8 @@ public static class LoanReplay
             periods.Add(new LoanPeriod(
                 periodNo + 1, from, to, phase, status,
                 rate, principalBefore, disbursed,
-                interestThisPeriod, due, interestPaid,
-                prepaid, prepaymentFee, adjustments, principal, emi, remaining, shortpaid));
+                interestThisPeriod, due, principalPaid,
+                prepaid, charges, adjustments, principal, emi, remaining, shortpaid));
 
             // Closing is checked after recording the period, so the closing period is included.
             // Any balance below zero is reset to zero.
@@ -377,8 +376,8 @@ public static class LoanReplay
     private static decimal Accrue(LoanSpec spec, decimal principal, decimal rate,
         DateOnly from, DateOnly to)
     {
-        // For the monthly reducing method, this returns zero and line 153 computes the whole
-        // amount.
+        // For the monthly reducing method, this returns zero and Run computes the whole
+        // amount at the period end.
         if (spec.Interest == InterestMethod.MonthlyReducing) return 0m;
         return EmiMath.InterestForDays(principal, rate, EmiMath.Days(from, to, spec.DayCount), spec.DayCount);
     }

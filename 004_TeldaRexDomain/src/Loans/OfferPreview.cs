@@ -133,14 +133,13 @@ public sealed record OfferPreview(
 
         // Policy years over the tenure, a part year counting as a whole one: a recurring premium is paid
         // once in each.
-        var instalments = (spec.TenureMonths + 11) / 12;
-        // Here "instalments" counts policy years, not EMIs: 240 months gives 20, and 241 gives 21.
+        var policyYears = (spec.TenureMonths + 11) / 12;
+        // 240 months gives 20 policy years, and 241 gives 21.
         // A one-off premium is counted once, financed or not.
-        var insuranceTotal = terms.InsuranceRecurring ? terms.InsurancePremium * instalments : terms.InsurancePremium;
+        var insuranceTotal = terms.InsuranceRecurring ? terms.InsurancePremium * policyYears : terms.InsurancePremium;
 
         // Every rupee the schedule asks for: pre-EMI payments, EMIs, prepayments and charges.
-        var interestCost = schedule.Periods.Sum(p => p.Payment + p.Prepaid + p.Charges);
-        var feesTotal = terms.UpfrontFees;
+        var schedulePaid = schedule.Periods.Sum(p => p.Payment + p.Prepaid + p.Charges);
         // The insurance the schedule does not already carry. A recurring premium is always paid
         // outside, a financed one-off is already inside the EMIs, and an unfinanced one-off is
         // paid outside.
@@ -159,7 +158,7 @@ public sealed record OfferPreview(
         // years, so the effective rate sets their actual dates against the disbursals rather than the same
         // rupees at month zero; a one-off premium is paid on the drawdown date.
         if (terms.InsuranceRecurring)
-            for (int year = 0; year < instalments; year++)
+            for (int year = 0; year < policyYears; year++)
                 flows.Add(new CashFlow(firstDrawdown.AddYears(year), -terms.InsurancePremium));
         else if (!terms.InsuranceFinanced && terms.InsurancePremium > 0)
             flows.Add(new CashFlow(firstDrawdown, -terms.InsurancePremium));
@@ -200,9 +199,9 @@ public sealed record OfferPreview(
             preEmi,
             schedule.TotalInterest,
             insuranceTotal,
-            feesTotal,
+            terms.UpfrontFees,
             TotalCost: schedule.TotalInterest + terms.UpfrontFees + insuranceTotal,
-            TotalPaid: interestCost + terms.UpfrontFees + insuranceOutsideLoan,
+            TotalPaid: schedulePaid + terms.UpfrontFees + insuranceOutsideLoan,
             xirr is null ? null : Math.Round((decimal)xirr.Value * 100m, 2),
             schedule.EmiStart,
             schedule.ClosureDate,
