@@ -41,8 +41,7 @@ public static class XirrCalculator
         var years = ordered.Select(f => (f.Date.DayNumber - baseDate.DayNumber) / 365d).ToArray();
         var amounts = ordered.Select(f => (double)f.Amount).ToArray();
 
-        var rate = NewtonRaphson(amounts, years);
-        return rate ?? Bisect(amounts, years);
+        return NewtonRaphson(amounts, years) ?? Bisect(amounts, years);
     }
 
     private static double? NewtonRaphson(double[] amounts, double[] years)

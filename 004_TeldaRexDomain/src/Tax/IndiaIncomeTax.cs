@@ -59,26 +59,26 @@ public static class IndiaIncomeTax
         var otherLtcg = input.OtherLtcg;
 
         // Pool current-year losses: short-term losses and long-term losses separately.
-        var slabLossRemaining = Math.Max(0, -slabCg) + Math.Max(0, -equityStcg);
+        var shortTermLossRemaining = Math.Max(0, -slabCg) + Math.Max(0, -equityStcg);
         // Long-term losses are pooled on their own because they may only be set off against
         // long-term gains; short-term losses (slab and equity STCG) share one pool.
-        var specialLossRemaining = Math.Max(0, -equityLtcg) + Math.Max(0, -otherLtcg);
+        var longTermLossRemaining = Math.Max(0, -equityLtcg) + Math.Max(0, -otherLtcg);
         slabCg = Math.Max(0, slabCg);
         equityStcg = Math.Max(0, equityStcg);
         equityLtcg = Math.Max(0, equityLtcg);
         otherLtcg = Math.Max(0, otherLtcg);
 
         // Short-term losses set off against any gain; long-term losses only against long-term gains.
-        slabLossRemaining = Absorb(ref slabCg, slabLossRemaining);
+        shortTermLossRemaining = Absorb(ref slabCg, shortTermLossRemaining);
         // Order matters: the short-term pool is spent on slab gains first, then equity STCG, then
         // other LTCG, and equity LTCG last, so the §112A exemption keeps as much equity LTCG as
         // possible to shield.
-        slabLossRemaining = Absorb(ref equityStcg, slabLossRemaining);
-        slabLossRemaining = Absorb(ref otherLtcg, slabLossRemaining);
-        slabLossRemaining = Absorb(ref equityLtcg, slabLossRemaining);
+        shortTermLossRemaining = Absorb(ref equityStcg, shortTermLossRemaining);
+        shortTermLossRemaining = Absorb(ref otherLtcg, shortTermLossRemaining);
+        shortTermLossRemaining = Absorb(ref equityLtcg, shortTermLossRemaining);
         // The long-term pool runs after the short-term one and again leaves equity LTCG for last.
-        specialLossRemaining = Absorb(ref otherLtcg, specialLossRemaining);
-        specialLossRemaining = Absorb(ref equityLtcg, specialLossRemaining);
+        longTermLossRemaining = Absorb(ref otherLtcg, longTermLossRemaining);
+        longTermLossRemaining = Absorb(ref equityLtcg, longTermLossRemaining);
 
         // Salary head: standard deduction reduces salary first.
         var standardDeduction = input.Salary > 0
@@ -172,12 +172,12 @@ public static class IndiaIncomeTax
 
         var tax = slabTax + stcgTax + ltcgTax + otherLtcgTax - rebate;
         var surchargeRate = rules.SurchargeRate(totalIncome, regime);
-        var remainingSlab = SlabRateAt(normalIncome, slabs);
-        var specialIncomeTotal = stcgTax + ltcgTax + otherLtcgTax + input.Dividends * remainingSlab;
+        var marginalSlabRate = SlabRateAt(normalIncome, slabs);
+        var specialRateTax = stcgTax + ltcgTax + otherLtcgTax + input.Dividends * marginalSlabRate;
         // Tax that comes from special-rate income and dividends has its surcharge rate held to at
         // most 15%; the rest of the tax takes the full rate.
-        var surcharge = surchargeRate == 0 ? 0 : Math.Max(0, tax - specialIncomeTotal) * surchargeRate +
-                        Math.Min(specialIncomeTotal, tax) * Math.Min(surchargeRate, 0.15m);
+        var surcharge = surchargeRate == 0 ? 0 : Math.Max(0, tax - specialRateTax) * surchargeRate +
+                        Math.Min(specialRateTax, tax) * Math.Min(surchargeRate, IndiaTaxRules.CappedSurcharge);
         var cess = (tax + surcharge) * rules.Cess;
 
         return new TaxComputation(regime)
@@ -195,7 +195,7 @@ public static class IndiaIncomeTax
             Cess = Round(cess),
             TotalTax = Math.Round(Math.Max(0, tax + surcharge + cess) / 10m, MidpointRounding.AwayFromZero) * 10m,
             EquityLtcgExempted = Math.Min(equityLtcg, rules.EquityLtcgExemption),
-            UnabsorbedLoss = Round(slabLossRemaining + specialLossRemaining),
+            UnabsorbedLoss = Round(shortTermLossRemaining + longTermLossRemaining),
             DeductionLines = deductionLines,
             Steps = steps,
         };

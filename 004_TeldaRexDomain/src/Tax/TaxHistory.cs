@@ -27,14 +27,14 @@ public static class TaxHistory
             var change = latest.Tax - previous.Tax;
             // A zero previous income or tax counts as zero growth, so the division never hits
             // zero.
-            var earnings = previous.GrossIncome > 0 ? (latest.GrossIncome - previous.GrossIncome) / previous.GrossIncome : 0m;
+            var incomeGrowth = previous.GrossIncome > 0 ? (latest.GrossIncome - previous.GrossIncome) / previous.GrossIncome : 0m;
             var taxChange = previous.Tax > 0 ? change / previous.Tax : 0m;
 
             if (change != 0)
             {
                 // Tax is flagged as rising faster only when its growth beats income growth by more
                 // than two points: income up 10% and tax up 13% is flagged, tax up 11% is not.
-                var faster = previous.Tax > 0 && taxChange > earnings + 0.02m;
+                var faster = previous.Tax > 0 && taxChange > incomeGrowth + 0.02m;
                 insights.Add(new TaxInsight(faster ? InsightTone.Watch : InsightTone.Neutral,
                     $"Tax {(change > 0 ? "up" : "down")} {Money(change)} on {Label(previous.Year)}",
                     $"{Label(latest.Year)}: {Money(latest.Tax)} on {Money(latest.GrossIncome)} of income, against {Money(previous.Tax)} on {Money(previous.GrossIncome)}. " +
@@ -92,7 +92,7 @@ public static class TaxHistory
     /// Years starting 2026 or later are labelled "tax year", earlier ones "FY".
     /// </summary>
     private static string Label(FinancialYear y) =>
-        y.StartYear >= 2026 ? "tax year " + y.Short : "FY " + y.Short;
+        y.StartYear >= FinancialYear.TaxYearFrom ? "tax year " + y.Short : "FY " + y.Short;
 
     private static string Name(TaxRegimeChoice r) => r == TaxRegimeChoice.Old ? "old" : "new";
     private static string Pct(decimal share) => (share * 100).ToString("0.#", CultureInfo.InvariantCulture) + "%";

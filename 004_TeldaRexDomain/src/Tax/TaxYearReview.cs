@@ -105,9 +105,9 @@ public static class TaxYearReview
                 "Equity held past 12 months pays 12.5% instead of 20%, and the first ₹1.25 L of long-term gains each year is free."));
         // Exemption left after this year's long-term gains, never negative: 80,000 of gains leaves
         // 45,000; a net long-term loss counts as zero gains, so the full 125,000 stays free.
-        var freelt = Math.Max(0m, 125_000m - Math.Max(0, filed.LongTermGains));
-        if (freelt > 25_000 && unrealisedLongTermEquityGain > 0)
-            nextYear.Add(new TaxInsight(InsightTone.Good, "Up to " + Money(Math.Min(freelt, unrealisedLongTermEquityGain)) + " of long-term gains could be booked tax-free",
+        var ltcgExemptionLeft = Math.Max(0m, 125_000m - Math.Max(0, filed.LongTermGains));
+        if (ltcgExemptionLeft > 25_000 && unrealisedLongTermEquityGain > 0)
+            nextYear.Add(new TaxInsight(InsightTone.Good, "Up to " + Money(Math.Min(ltcgExemptionLeft, unrealisedLongTermEquityGain)) + " of long-term gains could be booked tax-free",
                 "This year left part of the ₹1.25 L equity exemption unused. Selling and buying back long-held equity raises its cost without tax."));
 
         if (filed.Tax > 0)
