@@ -151,7 +151,7 @@ public static class DependencyInjection
         services.AddSingleton(microsoft);
         // ProtectedTokenFile is built even if no ISecretVault is registered, receiving null in
         // that case.
-        services.AddSingleton(_ => new ProtectedTokenFile(_.GetService<ISecretVault>()));
+        services.AddSingleton(sp => new ProtectedTokenFile(sp.GetService<ISecretVault>()));
         services.AddSingleton<ICloudIdentityProvider, MicrosoftIdentityService>();
         // Without Google options only the Microsoft provider is in the list handed to the router.
         if (google is not null)
@@ -186,7 +186,7 @@ public static class DependencyInjection
         services.AddTransient<PriceApiCredentialHandler>();
         // Falls back to the system clock when no TimeProvider is registered, so this method works
         // without AddTeldaRexInfrastructure.
-        services.AddSingleton(_ => new PriceMemo(_.GetService<TimeProvider>() ?? TimeProvider.System));
+        services.AddSingleton(sp => new PriceMemo(sp.GetService<TimeProvider>() ?? TimeProvider.System));
         services.AddHttpClient<IPriceClient, PriceApiClient>(c =>
         {
             c.BaseAddress = baseAddress;

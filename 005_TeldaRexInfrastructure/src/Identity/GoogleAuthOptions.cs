@@ -87,8 +87,8 @@ public sealed class GoogleAuthOptions
     /// Null, blank, or anything starting "REPLACE_" in any case reads as unset, so a template value
     /// never reaches Google.
     /// </summary>
-    private static string? Usable(string? clientId) =>
-        string.IsNullOrWhiteSpace(clientId) || clientId.StartsWith(Placeholder, StringComparison.OrdinalIgnoreCase) ? null : clientId;
+    private static string? Usable(string? value) =>
+        string.IsNullOrWhiteSpace(value) || value.StartsWith(Placeholder, StringComparison.OrdinalIgnoreCase) ? null : value;
 
     /// <summary>
     /// drive.appdata limits Drive access to the app's hidden data folder; the first three scopes

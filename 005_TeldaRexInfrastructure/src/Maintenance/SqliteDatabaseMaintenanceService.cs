@@ -68,7 +68,6 @@ public sealed class SqliteDatabaseMaintenanceService : IDatabaseMaintenanceServi
 
         IReadOnlyList<DatabaseBackup> list = new DirectoryInfo(BackupDirectory).EnumerateFiles("*.db")
             .Select(Describe)
-            .OfType<DatabaseBackup>()
             .OrderByDescending(b => b.CreatedUtc)
             .ToList();
         return Task.FromResult(list);
@@ -171,7 +170,7 @@ public sealed class SqliteDatabaseMaintenanceService : IDatabaseMaintenanceServi
     private void PruneAutomatic(string? keep = null)
     {
         var automatic = new DirectoryInfo(BackupDirectory).EnumerateFiles("*.db")
-            .Select(Describe).OfType<DatabaseBackup>()
+            .Select(Describe)
             .Where(b => b.Trigger is BackupTrigger.BeforeRestore or BackupTrigger.BeforeClear or BackupTrigger.BeforeCloudPull or BackupTrigger.BeforeUpgrade);
 
         // Never prune the backup that was just restored from.

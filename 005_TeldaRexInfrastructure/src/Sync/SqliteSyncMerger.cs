@@ -86,9 +86,9 @@ internal static class SqliteSyncMerger
         // The household check is only needed on a first sync. With a base, the copies already
         // share history.
         if (hasBase) return;
-        var ours = "Demo Household";
-        var localHouseholds = Strings(target, "SELECT Id FROM main.Households WHERE Name <> $n", ("$n", ours));
-        var otherHouseholds = Strings(target, "SELECT Id FROM o.Households WHERE Name <> $n", ("$n", ours));
+        var demoName = "Demo Household";
+        var localHouseholds = Strings(target, "SELECT Id FROM main.Households WHERE Name <> $n", ("$n", demoName));
+        var otherHouseholds = Strings(target, "SELECT Id FROM o.Households WHERE Name <> $n", ("$n", demoName));
         // Refusal requires both sides to hold real (non-demo) households with no Id in common. An
         // empty side never blocks the merge.
         if (localHouseholds.Count > 0 && otherHouseholds.Count > 0 && !localHouseholds.Overlaps(otherHouseholds))
@@ -172,13 +172,13 @@ internal static class SqliteSyncMerger
             }
             foreach (var key in missing)
             {
-                Stamp? at, head;
+                Stamp? localStamp, baseStamp;
                 // Rows already gone locally or never in the base need no action.
-                if (!localStamps.TryGetValue(key, out at) || !baseStamps.TryGetValue(key, out head)) continue;
+                if (!localStamps.TryGetValue(key, out localStamp) || !baseStamps.TryGetValue(key, out baseStamp)) continue;
                 // A local edit made after the base takes precedence over the remote deletion and
                 // is counted as a conflict.
-                if (!Same(at, head)) { conflict++; continue; }
-                SqliteFile.Exec(db, $"DELETE FROM main.\"{table}\" WHERE Id = $id", ("$id", at.Id));
+                if (!Same(localStamp, baseStamp)) { conflict++; continue; }
+                SqliteFile.Exec(db, $"DELETE FROM main.\"{table}\" WHERE Id = $id", ("$id", localStamp.Id));
                 removed++;
             }
         }

@@ -140,9 +140,9 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
                 .OrderBy(p => Math.Abs(p.Y - cont.Y)).FirstOrDefault();
             // Larger Y means higher on the page, so this picks the closest posting above the
             // continuation.
-            var aboveMarker = candidates.Where(p => p.Y > cont.Y).OrderBy(p => p.Y - cont.Y).FirstOrDefault();
+            var nearestAbove = candidates.Where(p => p.Y > cont.Y).OrderBy(p => p.Y - cont.Y).FirstOrDefault();
             var nearest = candidates.OrderBy(p => Math.Abs(p.Y - cont.Y)).First();
-            (onOwnRow ?? aboveMarker ?? nearest).AddFragment(cont.Y, cont.ParticularsText);
+            (onOwnRow ?? nearestAbove ?? nearest).AddFragment(cont.Y, cont.ParticularsText);
         }
 
         return BuildTransactions(postings, warnings);
@@ -234,14 +234,14 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
         return (opening, closing, transactions);
     }
 
-    private static Row Columnize(PdfTextLine line, IReadOnlyList<(Col column, double center, double end)> columns)
+    private static Row Columnize(PdfTextLine line, IReadOnlyList<(Col column, double start, double end)> columns)
     {
         var date = new List<string>();
         var narration = new List<string>();
         var deposit = new List<string>();
         var withdrawal = new List<string>();
         var balance = new List<string>();
-        var balanceOverflow = false;
+        var balanceIsDebit = false;
 
         foreach (var word in line.Words)
         {
@@ -267,7 +267,7 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
                 case Col.Balance when SignMarker().IsMatch(word.Text):
                     // A "Dr" marker makes the balance negative (an overdrawn account); "Cr" leaves
                     // it positive.
-                    balanceOverflow = word.Text.StartsWith('D') || word.Text.StartsWith('d');
+                    balanceIsDebit = word.Text.StartsWith('D') || word.Text.StartsWith('d');
                     break;
                 // Money in sweep columns is dropped. Other text there falls to default and joins
                 // the narration.
@@ -280,7 +280,7 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
         }
 
         var balanceValue = ParseMoney(balance);
-        if (balanceOverflow && balanceValue is not null)
+        if (balanceIsDebit && balanceValue is not null)
         {
             balanceValue = -balanceValue;
         }
@@ -295,11 +295,11 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
             balanceValue);
     }
 
-    private static Col ColumnOf(double x, IReadOnlyList<(Col column, double center, double end)> columns)
+    private static Col ColumnOf(double x, IReadOnlyList<(Col column, double start, double end)> columns)
     {
-        foreach (var (column, center, end) in columns)
+        foreach (var (column, start, end) in columns)
         {
-            if (x >= center && x < end)
+            if (x >= start && x < end)
             {
                 return column;
             }
@@ -310,7 +310,7 @@ public abstract partial class ColumnBankStatementParser : IStatementParser
         return Col.Particulars;
     }
 
-    private static IReadOnlyList<(Col column, double center, double end)> ReadColumns(PdfTextLine header)
+    private static IReadOnlyList<(Col column, double start, double end)> ReadColumns(PdfTextLine header)
     {
         var found = new List<(Col column, double center)>();
         foreach (var word in header.Words)

@@ -205,8 +205,8 @@ public sealed class LineStatementParser : IStatementParser
     {
         // Both offsets are clamped to the line length; when the amount does not lie after the
         // date, the rest of the line is returned instead.
-        var start = Math.Min(firstAmountIndex, line.Length);
+        var end = Math.Min(firstAmountIndex, line.Length);
         var from = Math.Min(afterDate, line.Length);
-        return start <= from ? line[from..].Trim() : line[from..start].Trim();
+        return end <= from ? line[from..].Trim() : line[from..end].Trim();
     }
 }

@@ -44,22 +44,22 @@ public sealed partial class InteractiveBrokersParser : IEquityStatementParser
             if (leadDate.Success && DateOnly.TryParse(leadDate.Groups["date"].Value, CultureInfo.InvariantCulture, out var d))
                 currentDate = d;
 
-            var step = BuySell().Match(t);
+            var trade = BuySell().Match(t);
             // Buy/sell is tried first, and a match skips the dividend test for that line.
-            if (step.Success && currentDate is { } date)
+            if (trade.Success && currentDate is { } date)
             {
                 stmt.Trades.Add(new ExtractedTrade
                 {
                     TradeDate = date,
-                    Type = step.Groups["side"].Value.Equals("Sell", StringComparison.OrdinalIgnoreCase) ? TradeType.Sell : TradeType.Buy,
+                    Type = trade.Groups["side"].Value.Equals("Sell", StringComparison.OrdinalIgnoreCase) ? TradeType.Sell : TradeType.Buy,
                     Kind = EquityRowKind.Trade,
-                    Symbol = step.Groups["sym"].Value,
-                    SecurityName = step.Groups["sym"].Value,
-                    Quantity = Math.Abs(Num(step.Groups["qty"].Value)),
-                    Price = Num(step.Groups["price"].Value),
-                    Fees = Math.Abs(Num(step.Groups["comm"].Value)),
-                    NetAmount = Num(step.Groups["net"].Value),
-                    Currency = step.Groups["ccy"].Value,
+                    Symbol = trade.Groups["sym"].Value,
+                    SecurityName = trade.Groups["sym"].Value,
+                    Quantity = Math.Abs(Num(trade.Groups["qty"].Value)),
+                    Price = Num(trade.Groups["price"].Value),
+                    Fees = Math.Abs(Num(trade.Groups["comm"].Value)),
+                    NetAmount = Num(trade.Groups["net"].Value),
+                    Currency = trade.Groups["ccy"].Value,
                     Notes = "IB",
                 });
                 continue;

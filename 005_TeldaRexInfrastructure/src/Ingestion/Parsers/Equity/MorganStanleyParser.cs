@@ -30,7 +30,7 @@ public sealed partial class MorganStanleyParser : IEquityStatementParser
             SuggestedAccountType = AccountType.Equity,
             Source = "Morgan Stanley parser",
             AccountNumber = Field(full, @"Account Number:\s*(\S+)"),
-            AccountHolder = FirstNonEmpty(text),
+            AccountHolder = HolderFromFirstLine(text),
         };
 
         // A lot is keyed by symbol, vest date and share count, so a row that the PDF text repeats,
@@ -93,7 +93,7 @@ public sealed partial class MorganStanleyParser : IEquityStatementParser
     private static string Clean(string s) =>
         Regex.Replace(s.Replace('\u200B', ' ').Replace('\u200C', ' ').Replace('\u200D', ' ').Replace('\uFEFF', ' '), @"[ \t]+", " ");
 
-    private static string? FirstNonEmpty(PdfTextModel text)
+    private static string? HolderFromFirstLine(PdfTextModel text)
     {
         PdfTextLine? line = text.Lines.FirstOrDefault(l => Clean(l.Text).Trim().Length > 0);
         if (line is null) return null;
