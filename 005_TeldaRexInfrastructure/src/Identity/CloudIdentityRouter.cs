@@ -3,7 +3,7 @@ using TeldaRex.Application.Identity;
 namespace TeldaRex.Infrastructure.Identity;
 
 /// <summary>
-/// One-account cloud-identity router (spec §15.4). Every operation targets the provider owning the
+/// One-account cloud-identity router. Every operation targets the provider owning the
 /// current account; the router only uses providers that report themselves configured.
 /// Multi-account is data (the account registry); THE prohibited capability is MERGING two
 /// accounts' data, never switching between owners' accounts.
@@ -23,7 +23,7 @@ public sealed class CloudIdentityRouter(
 
     private readonly AccountRegistry _registry = registry;
 
-    // The pre-registry single-account record (spec §15.4), a one-time fallback for an install
+    // The pre-registry single-account record, a one-time fallback for an install
     // that predates the registry.
     private readonly string _legacyStatePath = legacyStatePath;
 
@@ -110,7 +110,7 @@ public sealed class CloudIdentityRouter(
 
     /// <summary>
     /// Interactive sign-in registers a (possibly second) account and promotes it active. Any signed
-    /// in account is an owner: there is no ownership check here (spec §15.4).
+    /// in account is an owner: there is no ownership check here.
     /// </summary>
     public async Task<AppUser> SignInInteractiveAsync(CloudProvider provider, CancellationToken ct = default)
     {

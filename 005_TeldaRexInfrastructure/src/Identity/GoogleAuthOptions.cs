@@ -1,7 +1,7 @@
 namespace TeldaRex.Infrastructure.Identity;
 
 /// <summary>
-/// Google OAuth for Drive sync (spec §15.3). TeldaRex speaks stock OAuth directly — no auth
+/// Google OAuth for Drive sync. TeldaRex speaks stock OAuth directly — no auth
 /// broker, no vendor middleman — with exactly one vendor scope: drive.appdata.
 ///
 /// Client secrets: a desktop/Web-application client can only ship its secret as code, and a
@@ -63,7 +63,7 @@ public sealed class GoogleAuthOptions
         : Usable(ClientId) is { } desktop && Usable(ClientSecret) is not null ? desktop
         : null;
 
-    /// <summary>True when the current platform has a usable client id — the desktop client also requires a configured secret, mobile clients carry none (spec §15.3).</summary>
+    /// <summary>True when the current platform has a usable client id — the desktop client also requires a configured secret, mobile clients carry none.</summary>
     public bool IsConfigured => ClientIdForCurrentPlatform is not null;
 
     /// <summary>The secret that rides along in token requests — mobile clients have none, so it reads null there.</summary>

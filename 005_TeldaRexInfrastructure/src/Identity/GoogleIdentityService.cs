@@ -79,8 +79,7 @@ public sealed class GoogleIdentityService(
 
         // This is the PKCE verifier: 32 random bytes become 43 base64url chars, which falls inside
         // the 43–128 range the S256 challenge requires.
-        byte[] verifierBytes = RandomNumberGenerator.GetBytes(32);
-        string verifier = Base64Url(verifierBytes);
+        string verifier = Base64Url(RandomNumberGenerator.GetBytes(32));
         string challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
         // Random state ties the redirect back to this request. GetCodeAsync receives it so it can
         // check the returned value.

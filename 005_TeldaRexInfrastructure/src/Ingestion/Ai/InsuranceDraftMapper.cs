@@ -105,8 +105,7 @@ public static partial class InsuranceDraftMapper
     /// </summary>
     private static System.Collections.Generic.List<Ai.AiFieldConfidenceDto>? ReadConfidences(System.Text.Json.JsonElement o)
     {
-        var c = Get(o, "confidences");
-        if (c is not { } ce)
+        if (Get(o, "confidences") is not { } ce)
         {
             return null;
         }

@@ -67,8 +67,7 @@ internal static partial class StatementText
 
             // A token that matches the regex but fails to parse, such as "31/02/2025", is skipped
             // and the next candidate is tried.
-            var date = TryParseDate(match.Groups[1].Value);
-            if (date is { } d)
+            if (TryParseDate(match.Groups[1].Value) is { } d)
             {
                 return (d, match.Index + match.Length);
             }

@@ -10,8 +10,7 @@ public sealed class GrantVestConfiguration : IEntityTypeConfiguration<GrantVest>
     {
         // Lists a grant's vests in date order.
         builder.HasIndex(v => new { v.GrantId, v.VestDate });
-        // Reconciliation lookup — a grant's RSU lapse vest is found via its SecurityTransactionId,
-        // SIP 3.4.
+        // Reconciliation lookup — a grant's RSU lapse vest is found via its SecurityTransactionId.
         builder.HasIndex(v => v.SecurityTransactionId);
     }
 }

@@ -13,7 +13,7 @@ public sealed class TaxReturnConfiguration : IEntityTypeConfiguration<TaxReturn>
         builder.Property(t => t.AckNumber).HasMaxLength(32);
         builder.Property(t => t.SourceSha256).HasMaxLength(64);
 
-        // A PDF imports once, whoever imports it (design §3.11).
+        // A PDF imports once, whoever imports it.
         builder.HasIndex(t => t.SourceSha256).IsUnique();
 
         // At most one filed return per member per assessment year.

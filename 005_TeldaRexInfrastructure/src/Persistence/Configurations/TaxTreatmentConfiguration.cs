@@ -11,9 +11,9 @@ public sealed class TaxTreatmentConfiguration : IEntityTypeConfiguration<TaxTrea
         builder.Property(t => t.Section).HasMaxLength(16);
         builder.Property(t => t.Note).HasMaxLength(512);
 
-        // Add-tax-flag (SIP 4.3) looks up a transaction's/sell-trade's treatment; roll-forward
+        // Add-tax-flag looks up a transaction's/sell-trade's treatment; roll-forward
         // scans a year's treatments; re-materialise looks a fund scheme's trades up across years.
-        // The SIP-4.7 "Unclassified" lens is a Contains over Note by household.
+        // The "Unclassified" lens is a Contains over Note by household.
         builder.HasIndex(t => new { t.HouseholdId, t.TransactionId });
         // Each index leads with HouseholdId so every lookup stays inside one household.
         builder.HasIndex(t => new { t.HouseholdId, t.SecurityTransactionId });

@@ -24,10 +24,10 @@ public sealed class TransactionConfiguration : IEntityTypeConfiguration<Transact
         // Supports grouping a household's spending by merchant.
         builder.HasIndex(t => new { t.HouseholdId, t.MerchantKey });
 
-        // The loan lens (SIP 3.4) filters by LoanEventId on every statement/anchor read.
+        // The loan lens filters by LoanEventId on every statement/anchor read.
         builder.HasIndex(t => t.LoanEventId);
 
-        // Deleting an account that still has transactions is refused (SIP 6 row 3.1.7) — the
+        // Deleting an account that still has transactions is refused — the
         // transaction escape hatches (security-linked / RSU-lapse) run before that refusal, deleting
         // their own transactions first, so this constraint only bites a genuinely-held account.
         builder.HasOne(t => t.Account)

@@ -67,8 +67,7 @@ public sealed partial class IciciSecuritiesParser : IEquityStatementParser
 
             // The name is stitched from the line above with its dates stripped, the row's own name
             // text, and the line below with its time columns stripped. Any part may be empty.
-            var tail = $"{NameAfterDates(prev)} {data.Groups["name"].Value} {NameAfterTimes(next)}";
-            var name = Collapse(tail);
+            var name = Collapse($"{NameAfterDates(prev)} {data.Groups["name"].Value} {NameAfterTimes(next)}");
 
             // Keeps only a 12-character ISIN. Without one, the collapsed name becomes the symbol,
             // or "UNKNOWN" when there is no name.
