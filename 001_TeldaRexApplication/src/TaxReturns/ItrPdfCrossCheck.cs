@@ -32,7 +32,7 @@ public static partial class ItrPdfCrossCheck
         string? pan,
         string formLabel,
         string ackNumber,
-        IReadOnlyList<(string Field, decimal MinorUnits)> figures)
+        IReadOnlyList<(string Field, decimal Rupees)> figures)
     {
         var lines = new List<TaxPdfCheckLine>();
 
@@ -59,13 +59,13 @@ public static partial class ItrPdfCrossCheck
             lines.Add(new TaxPdfCheckLine("Acknowledgement no.", ackNumber,
                 pdfText.Contains(ackNumber)));
 
-        foreach (var (field, minorUnits) in figures)
+        foreach (var (field, amount) in figures)
         {
-            if (minorUnits == 0) continue;
+            if (amount == 0) continue;
 
             // "N0" in en-IN uses Indian digit grouping with no decimals, so 12345678 is looked for
             // as "1,23,45,678". The value is formatted as given, without scaling.
-            var rupees = minorUnits.ToString("N0", Inr);
+            var rupees = amount.ToString("N0", Inr);
             lines.Add(new TaxPdfCheckLine(field, "₹" + rupees, pdfText.Contains(rupees)));
         }
 
