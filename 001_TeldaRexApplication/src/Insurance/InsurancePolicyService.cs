@@ -7,35 +7,35 @@ using TeldaRex.Domain.Enums;
 namespace TeldaRex.Application.Insurance;
 
 /// <summary>
-/// Maintains insurance policies: the register, the policy record, and its premium schedule (CONCEPT §4.7).
+/// Maintains insurance policies: the register, the policy record, and its premium schedule.
 /// The purchase transaction and each premium payment live in the shared transaction form against an
-/// insurance category (§4.8); this service owns everything around them.
+/// insurance category; this service owns everything around them.
 /// </summary>
 public sealed class InsurancePolicyService : IInsurancePolicyService
 {
-    private readonly ITeldaRexDbContext dcm;
-    private readonly IPremiumScheduleSync dcn;
-    private readonly IReminderReplanSignal dco;
-    private readonly PolicyDocumentLocation dcp;
+    private readonly ITeldaRexDbContext _db;
+    private readonly IPremiumScheduleSync _premiums;
+    private readonly IReminderReplanSignal _replan;
+    private readonly PolicyDocumentLocation _documents;
 
     public InsurancePolicyService(ITeldaRexDbContext db, IPremiumScheduleSync premiums,
         IReminderReplanSignal replan, PolicyDocumentLocation documents)
     {
-        dcm = db;
-        dcn = premiums;
-        dco = replan;
-        dcp = documents;
+        _db = db;
+        _premiums = premiums;
+        _replan = replan;
+        _documents = documents;
     }
 
     public async Task<IReadOnlyList<PolicySummary>> ListAsync(Guid householdId, CancellationToken ct = default)
-        => await Summaries(dcm.InsurancePolicies.Where(p => p.HouseholdId == householdId)
+        => await Summaries(_db.InsurancePolicies.Where(p => p.HouseholdId == householdId)
                 .OrderBy(p => p.Status).ThenBy(p => p.NextPremiumDueDate == null).ThenBy(p => p.NextPremiumDueDate)
                 .ThenBy(p => p.PlanName))
             .ToListAsync(ct);
 
     public async Task<PolicyDetail?> GetAsync(Guid householdId, Guid id, CancellationToken ct = default)
     {
-        var p = await dcm.InsurancePolicies
+        var p = await _db.InsurancePolicies
             .Include(x => x.Institution).Include(x => x.Member)
             .Include(x => x.PayingAccount).Include(x => x.LinkedAccount).Include(x => x.LinkedManualAsset)
             .FirstOrDefaultAsync(x => x.Id == id && x.HouseholdId == householdId, ct);
@@ -44,21 +44,21 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         // The whole document history — the current copy and every one it replaced — so the drawer
         // can offer to open each. A superseded copy is older proof of the same policy, not
         // something to lose.
-        var docs = (await dcm.PolicyDocuments.Where(d => d.PolicyId == id && d.Status == DocumentExtractionStatus.Committed)
+        var docs = (await _db.PolicyDocuments.Where(d => d.PolicyId == id && d.Status == DocumentExtractionStatus.Committed)
                 .ToListAsync(ct))
             .OrderByDescending(d => d.CreatedUtc).ToList();
 
-        var summary = await Summaries(dcm.InsurancePolicies.Where(x => x.Id == id)).FirstAsync(ct);
+        var summary = await Summaries(_db.InsurancePolicies.Where(x => x.Id == id)).FirstAsync(ct);
         decimal? cash = null;
         // Cash value comes from the newest valuation snapshot. For a linked account with no
         // snapshot it falls back to the opening balance. A manual asset has no such fallback, so
         // it stays null.
         if (p.LinkedAccountId is { } acc)
-            cash = await SnapshotOrder.NewestFirst(dcm.ValuationSnapshots.Where(v => v.AccountId == acc))
+            cash = await SnapshotOrder.NewestFirst(_db.ValuationSnapshots.Where(v => v.AccountId == acc))
                        .Select(v => (decimal?)v.Value).FirstOrDefaultAsync(ct)
                    ?? p.LinkedAccount?.OpeningBalance;
         else if (p.LinkedManualAssetId is { } asset)
-            cash = await SnapshotOrder.NewestFirst(dcm.ValuationSnapshots.Where(v => v.ManualAssetId == asset))
+            cash = await SnapshotOrder.NewestFirst(_db.ValuationSnapshots.Where(v => v.ManualAssetId == asset))
                 .Select(v => (decimal?)v.Value).FirstOrDefaultAsync(ct);
 
         return new PolicyDetail(summary,
@@ -66,12 +66,12 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
             p.PolicyTermYears, p.RidersJson, p.SurvivalBenefitsJson,
             p.PayingAccountId, p.PayingAccount?.Name, p.LinkedAccountId, p.LinkedAccount?.Name,
             p.LinkedManualAssetId, p.LinkedManualAsset?.Name, cash, p.ExtractionConfidence, p.Notes,
-            docs.Select(d => PolicyDocumentService.Describe(d, dcp)).ToList());
+            docs.Select(d => PolicyDocumentService.Describe(d, _documents)).ToList());
     }
 
     public async Task<CoverTotals> CoverTotalsAsync(Guid householdId, CancellationToken ct = default)
     {
-        var active = await dcm.InsurancePolicies
+        var active = await _db.InsurancePolicies
             .Where(p => p.HouseholdId == householdId && p.Status == PolicyStatus.Active)
             .Select(p => new { p.Category, p.SumAssured, p.PremiumAmount, p.PremiumFrequency })
             .ToListAsync(ct);
@@ -89,12 +89,12 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         await ApplyAsync(policy, input, ct);
         // The policy is added before the sync so the schedule rows can refer to a tracked policy.
         // A single SaveChangesAsync then commits both together.
-        dcm.InsurancePolicies.Add(policy);
-        await dcn.SyncAsync(policy, ct);
-        await dcm.SaveChangesAsync(ct);
+        _db.InsurancePolicies.Add(policy);
+        await _premiums.SyncAsync(policy, ct);
+        await _db.SaveChangesAsync(ct);
         // The replan signal is raised only after the save, so a replan reads the committed
         // schedule.
-        dco.NotifyChanged();
+        _replan.NotifyChanged();
         return policy.Id;
     }
 
@@ -105,27 +105,27 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         await ApplyAsync(policy, input, ct);
         // An edit may move the premium date or set a fresh one; the open schedule and its
         // reminder are rewritten to match. Paid history is untouched.
-        await dcn.SyncAsync(policy, ct);
-        await dcm.SaveChangesAsync(ct);
-        dco.NotifyChanged();
+        await _premiums.SyncAsync(policy, ct);
+        await _db.SaveChangesAsync(ct);
+        _replan.NotifyChanged();
     }
 
     public async Task<bool> DeleteAsync(Guid householdId, Guid id, CancellationToken ct = default)
     {
         // Filtering by household means another household's id reads as not found.
-        var p = await dcm.InsurancePolicies.FirstOrDefaultAsync(p => p.Id == id && p.HouseholdId == householdId, ct);
+        var p = await _db.InsurancePolicies.FirstOrDefaultAsync(p => p.Id == id && p.HouseholdId == householdId, ct);
         if (p is null) return false;
         // Only active schedules are removed; paid history stays. Pending reminders are dismissed
         // rather than deleted.
-        var open = await dcm.ScheduledTransactions.Where(s => s.InsurancePolicyId == id
+        var open = await _db.ScheduledTransactions.Where(s => s.InsurancePolicyId == id
                                                             && s.Status == ScheduledTransactionStatus.Pending).ToListAsync(ct);
-        dcm.ScheduledTransactions.RemoveRange(open);
-        foreach (var n in await dcm.Notifications.Where(n => n.SourceId == id
+        _db.ScheduledTransactions.RemoveRange(open);
+        foreach (var n in await _db.Notifications.Where(n => n.SourceId == id
                                                           && n.Status == NotificationStatus.Pending).ToListAsync(ct))
             n.Status = NotificationStatus.Dismissed;
-        dcm.InsurancePolicies.Remove(p);
-        await dcm.SaveChangesAsync(ct);
-        dco.NotifyChanged();
+        _db.InsurancePolicies.Remove(p);
+        await _db.SaveChangesAsync(ct);
+        _replan.NotifyChanged();
         return true;
     }
 
@@ -133,9 +133,9 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
     {
         var p = await FindAsync(householdId, id, ct);
         p.Status = status;
-        await dcn.SyncAsync(p, ct);      // a lapsed or surrendered policy stops being premium obligation
-        await dcm.SaveChangesAsync(ct);
-        dco.NotifyChanged();
+        await _premiums.SyncAsync(p, ct);      // a lapsed or surrendered policy stops being premium obligation
+        await _db.SaveChangesAsync(ct);
+        _replan.NotifyChanged();
     }
 
     public async Task LinkCashValueAsync(Guid householdId, Guid id, Guid? accountId, Guid? manualAssetId,
@@ -149,24 +149,24 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
                 $"A {policy.Category} policy has no cash value to carry in net worth.");
         if (accountId is not null && manualAssetId is not null)
             throw new InvalidOperationException("Link either an account or a manual asset, not both.");
-        if (accountId is { } acc && !await dcm.Accounts.AnyAsync(a => a.Id == acc && a.HouseholdId == householdId, ct))
+        if (accountId is { } acc && !await _db.Accounts.AnyAsync(a => a.Id == acc && a.HouseholdId == householdId, ct))
             throw new InvalidOperationException("That account was not found.");
-        if (manualAssetId is { } asset && !await dcm.ManualAssets.AnyAsync(a => a.Id == asset && a.HouseholdId == householdId, ct))
+        if (manualAssetId is { } asset && !await _db.ManualAssets.AnyAsync(a => a.Id == asset && a.HouseholdId == householdId, ct))
             throw new InvalidOperationException("That asset was not found.");
         // Passing both ids as null clears the link.
         policy.LinkedAccountId = accountId;
         policy.LinkedManualAssetId = manualAssetId;
-        await dcm.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     public async Task<IReadOnlyList<(Guid Id, string Name)>> ListInsurersAsync(CancellationToken ct = default)
-        => (await dcm.Institutions.Where(i => i.Kind == InstitutionKind.Insurer)
+        => (await _db.Institutions.Where(i => i.Kind == InstitutionKind.Insurer)
                 .OrderBy(i => i.DisplayName).Select(r => new { r.Id, r.DisplayName }).ToListAsync(ct))
             .Select(r => (r.Id, r.DisplayName)).ToList();
 
     public async Task<Guid?> SuggestPayingAccountAsync(Guid householdId, CancellationToken ct = default)
     {
-        var banks = await dcm.Accounts
+        var banks = await _db.Accounts
             .Where(a => a.HouseholdId == householdId && (a.Type == AccountType.Savings || a.Type == AccountType.Current))
             .Select(a => a.Id).ToListAsync(ct);
         if (banks.Count == 1) return banks[0];        // one bank account — nothing to decide
@@ -174,7 +174,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
 
         // A premium is a recurring payment, so the account paying policies most often is the one to
         // default to. Only policies whose premiums point at one of this household's accounts count.
-        var paid = await dcm.InsurancePolicies
+        var paid = await _db.InsurancePolicies
             .Where(p => p.HouseholdId == householdId && p.PayingAccountId != null
                      && banks.Contains(p.PayingAccountId!.Value))
             .Select(p => new { p.PayingAccountId, p.ModifiedUtc }).ToListAsync(ct);
@@ -186,13 +186,13 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         // No policy has gone through this yet. A purchase — the policy's price, once, paid up
         // front — is a transaction against the insurance category, so falls back to what the
         // household has already coded its insurance outflows to.
-        var insurance = await dcm.Categories
+        var insurance = await _db.Categories
             .Where(c => c.HouseholdId == householdId
                      && (c.Name == "Insurance" || (c.Parent != null && c.Parent.Name == "Insurance")))
             .Select(c => c.Id).ToListAsync(ct);
         // Takes the bank account of the latest outflow coded to "Insurance" or one of its direct
         // child categories.
-        var paidFrom = await dcm.Transactions
+        var paidFrom = await _db.Transactions
             .Where(t => t.HouseholdId == householdId && t.Amount < 0 && banks.Contains(t.AccountId)
                      && t.CategoryId != null && insurance.Contains(t.CategoryId!.Value))
             .OrderByDescending(t => t.PostedDate).Select(t => (Guid?)t.AccountId).FirstOrDefaultAsync(ct);
@@ -200,7 +200,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
 
         // Last resort is the bank account with the most outflows. With no outflows at all, the
         // first id returned by the query is used.
-        var coded = await dcm.Transactions
+        var coded = await _db.Transactions
             .Where(t => t.HouseholdId == householdId && t.Amount < 0 && banks.Contains(t.AccountId))
             .GroupBy(t => t.AccountId).OrderByDescending(g => g.Count()).Select(g => (Guid?)g.Key)
             .FirstOrDefaultAsync(ct);
@@ -209,22 +209,22 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
 
     /// <summary>
     /// Resolves the insurer a policy is with, creating a register entry when none is picked.
-    /// Insurance companies live in the shared register (CONCEPT §4.2) and are usually typed rather
+    /// Insurance companies live in the shared register and are usually typed rather
     /// than chosen — so typing a name files the insurer for next time instead of losing it.
     /// </summary>
     public async Task<Guid?> ResolveInsurerAsync(Guid? institutionId, string? insurerName, CancellationToken ct)
     {
         // A picked id that no longer exists falls through to the typed name rather than failing.
-        if (institutionId is { } id && await dcm.Institutions.AnyAsync(i => i.Id == id, ct)) return id;
+        if (institutionId is { } id && await _db.Institutions.AnyAsync(i => i.Id == id, ct)) return id;
         var name = insurerName?.Trim();
         if (string.IsNullOrEmpty(name)) return null;
 
-        var existing = await dcm.Institutions.FirstOrDefaultAsync(
+        var existing = await _db.Institutions.FirstOrDefaultAsync(
             i => i.Kind == InstitutionKind.Insurer && i.DisplayName.ToLower() == name.ToLower(), ct);
         if (existing is not null) return existing.Id;
 
         var code = CodeFor(name);
-        var clash = await dcm.Institutions.AnyAsync(i => i.Code == code, ct);
+        var clash = await _db.Institutions.AnyAsync(i => i.Code == code, ct);
         var made = new Institution
         {
             Code = clash ? code + "_" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant() : code,
@@ -233,7 +233,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         };
         // The institution is only added to the context here. It is written by the caller's
         // SaveChangesAsync, together with the policy that points at it.
-        dcm.Institutions.Add(made);
+        _db.Institutions.Add(made);
         return made.Id;
     }
 
@@ -274,7 +274,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
         // The navigation is reloaded so it matches the newly resolved InstitutionId within this
         // same unit of work.
         p.Institution = p.InstitutionId is { } iid
-            ? await dcm.Institutions.FirstOrDefaultAsync(i => i.Id == iid, ct)
+            ? await _db.Institutions.FirstOrDefaultAsync(i => i.Id == iid, ct)
             : null;
     }
 
@@ -292,7 +292,7 @@ public sealed class InsurancePolicyService : IInsurancePolicyService
     }
 
     private async Task<InsurancePolicy> FindAsync(Guid householdId, Guid id, CancellationToken ct)
-        => await dcm.InsurancePolicies.Include(p => p.Institution)
+        => await _db.InsurancePolicies.Include(p => p.Institution)
                .FirstOrDefaultAsync(p => p.Id == id && p.HouseholdId == householdId, ct)
            ?? throw new InvalidOperationException("Policy not found.");
 

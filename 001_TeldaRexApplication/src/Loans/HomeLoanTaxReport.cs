@@ -28,7 +28,7 @@ public sealed record HomeLoanTaxReport(IReadOnlyList<HomeLoanTaxLoan> Loans, Fin
                 // Self-occupied interest is summed across all of this person's self-occupied loans
                 // before the 200,000 cap, so two such loans with 150,000 each give 200,000, not
                 // 300,000.
-                var occupiedInterest = Math.Min(200_000m, g.Where(r => r.SelfOccupied).Sum(r => r.b.Section24));
+                var occupiedInterest = Math.Min(IndiaHomeLoanTax.SelfOccupiedInterestCap, g.Where(r => r.SelfOccupied).Sum(r => r.b.Section24));
                 // Let-out interest is added uncapped and never shares the self-occupied cap.
                 var letFullInterest = g.Where(r => !r.SelfOccupied).Sum(r => r.b.Section24);
                 // Name and member id come from the first row; rows grouped by member id may carry
@@ -40,7 +40,7 @@ public sealed record HomeLoanTaxReport(IReadOnlyList<HomeLoanTaxLoan> Loans, Fin
                     first.MemberId,
                     first.Name,
                     occupiedInterest + letFullInterest,
-                    Math.Min(150_000m, g.Sum(r => r.b.Section80C)),
+                    Math.Min(IndiaHomeLoanTax.Section80CCap, g.Sum(r => r.b.Section80C)),
                     g.Sum(r => r.b.InterestShare),
                     g.Sum(r => r.b.PrincipalShare));
             })

@@ -15,4 +15,4 @@ public sealed record LoanDetail(
     IReadOnlyList<LoanEventView> Events,
     IReadOnlyList<DemandChoice> OpenDemands,
     IReadOnlyList<LoanBillView> Bills,
-    IReadOnlyList<(Guid ContactId, string Name, decimal Debt)> Borrowers);
+    IReadOnlyList<(Guid MemberId, string Name, decimal Percent)> Borrowers);

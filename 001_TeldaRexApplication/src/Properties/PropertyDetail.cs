@@ -2,7 +2,7 @@ using TeldaRex.Domain.Entities;
 
 namespace TeldaRex.Application.Properties;
 
-/// <summary>Property detail-page aggregate (spec §7.6.2): every section of the detail page in one payload.</summary>
+/// <summary>Property detail-page aggregate: every section of the detail page in one payload.</summary>
 public sealed record PropertyDetail(
     PropertySummary Summary,
     PropertyInput Input,
@@ -15,13 +15,13 @@ public sealed record PropertyDetail(
     IReadOnlyList<PropertyLoanCard> Loans,
     IReadOnlyList<TimelineEvent> Timeline,
     IReadOnlyList<ValuationPoint> Valuations,
-    IReadOnlyList<(Guid UserId, string DisplayName, decimal Percent)> Owners,
+    IReadOnlyList<(Guid MemberId, string DisplayName, decimal Percent)> Owners,
     IReadOnlyList<FundingPoint> FundingOverTime = null,
     bool ReadyForPossession = false)
 {
-    /// <summary>Funding-over-time curve points (spec §C.4).</summary>
+    /// <summary>Funding-over-time curve points.</summary>
     public IReadOnlyList<FundingPoint> FundingOverTime { get; init; } = FundingOverTime;
 
-    /// <summary>Display-only possession-readiness flag (spec §7.6.2).</summary>
+    /// <summary>Display-only possession-readiness flag.</summary>
     public bool ReadyForPossession { get; init; } = ReadyForPossession;
 }
