@@ -45,7 +45,7 @@ public sealed class AssetAllocationService
         var latestSnap = snaps.GroupBy(v => v.AccountId ?? v.ManualAssetId)
             .ToDictionary(g => g.Key, g => SnapshotOrder.NewestFirst(g).First().Value);
 
-        var rows = new List<(AssetClass Cls, Guid AccountId, string Name, decimal Invested, decimal Value)>();
+        var rows = new List<(AssetClass Class, Guid AccountId, string Name, decimal Invested, decimal Value)>();
 
         // Grouped by class and account together, so one account holding instruments that map to
         // two classes yields one row in each class.
@@ -162,7 +162,7 @@ public sealed class AssetAllocationService
             }
         }
 
-        static IReadOnlyList<AccountAllocation> Children(IGrouping<AssetClass, (AssetClass Cls, Guid AccountId, string Name, decimal Invested, decimal Value)> g)
+        static IReadOnlyList<AccountAllocation> Children(IGrouping<AssetClass, (AssetClass Class, Guid AccountId, string Name, decimal Invested, decimal Value)> g)
             => g.OrderByDescending(p => p.Value)
                 .Select(p => new AccountAllocation(p.AccountId, p.Name, p.Invested, p.Value))
                 .ToList();
@@ -170,7 +170,7 @@ public sealed class AssetAllocationService
         // Classes sort by current value, largest first, so a class made only of card debt sorts
         // last.
         var grouped = rows
-            .GroupBy(p => p.Cls)
+            .GroupBy(p => p.Class)
             .Select(g => new AssetAllocationRow(g.Key, g.Sum(p => p.Invested), g.Sum(p => p.Value), Children(g)))
             .OrderByDescending(r => r.CurrentValue)
             .ToList();

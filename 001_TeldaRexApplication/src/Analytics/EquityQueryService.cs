@@ -67,7 +67,7 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
     {
         // One pull of the equity book, then FIFO per (account, security) replayed once and both INR totals derived
         // from that single replay.
-        var legMaterial = await db.SecurityTransactions
+        var rows = await db.SecurityTransactions
             .Where(t => t.HouseholdId == householdId)
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
             .Join(db.Accounts, x => x.t.AccountId, a => a.Id, (x, a) => new { x.t, x.s, a })
@@ -75,11 +75,11 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
             .Where(x => x.a.AssetClass != AssetClass.DigitalGold && x.a.AssetClass != AssetClass.DigitalSilver)
             .ToListAsync(ct);
 
-        if (legMaterial.Count == 0)
+        if (rows.Count == 0)
             return [];
 
         IReadOnlyList<EquityQuoteDto> quotes = await prices.GetEquitiesAsync(
-            [.. legMaterial.Select(x => x.s.Symbol).Distinct()], ct);
+            [.. rows.Select(x => x.s.Symbol).Distinct()], ct);
         // ToDictionary throws if the quote list repeats a symbol under any casing.
         Dictionary<string, EquityQuoteDto> bySymbol = quotes.ToDictionary(q => q.Symbol, q => q, StringComparer.OrdinalIgnoreCase);
 
@@ -88,8 +88,8 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
         var latestFx = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase) { ["INR"] = 1m };
         // Currencies come from both securities and legs, one FX lookup per distinct code; a failed
         // lookup leaves the code out of the map.
-        foreach (string ccy in legMaterial.Select(x => x.s.Currency)
-                .Concat(legMaterial.Select(x => x.t.Currency))
+        foreach (string ccy in rows.Select(x => x.s.Currency)
+                .Concat(rows.Select(x => x.t.Currency))
                 .Where(c => !string.IsNullOrWhiteSpace(c) && !Inr(c))
                 .Distinct())
         {
@@ -105,7 +105,7 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
         var list = new List<HoldingView>();
         // Grouping by account and security keeps FIFO lots from one account from matching sales in
         // another.
-        foreach (var grp in legMaterial.GroupBy(x => (x.t.AccountId, x.t.SecurityId)))
+        foreach (var grp in rows.GroupBy(x => (x.t.AccountId, x.t.SecurityId)))
         {
             Security security = grp.First().s;
             Account account = grp.First().a;
@@ -176,17 +176,17 @@ public sealed class EquityQueryService(ITeldaRexDbContext db, IPriceClient price
     public async Task<IReadOnlyList<OpenLotView>> GetOpenLotsAsync(Guid householdId, Guid accountId, string symbol,
         DateOnly? asOf = null, CancellationToken ct = default)
     {
-        var legMaterial = await db.SecurityTransactions
+        var rows = await db.SecurityTransactions
             .Where(t => t.HouseholdId == householdId && t.AccountId == accountId)
             .Join(db.Securities, t => t.SecurityId, s => s.Id, (t, s) => new { t, s })
             .Where(x => x.s.Symbol == symbol)
             .ToListAsync(ct);
 
-        if (legMaterial.Count == 0)
+        if (rows.Count == 0)
             return [];
 
-        Security security = legMaterial[0].s;
-        LotReplayResult replay = FifoLotEngine.Replay(LotEngineKeys.ToLegs(legMaterial.Select(x => x.t)));
+        Security security = rows[0].s;
+        LotReplayResult replay = FifoLotEngine.Replay(LotEngineKeys.ToLegs(rows.Select(x => x.t)));
         if (replay.OpenLots.Count == 0)
             return [];
 

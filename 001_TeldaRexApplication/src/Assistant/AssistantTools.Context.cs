@@ -28,7 +28,7 @@ public sealed partial class AssistantTools
             })
             .ToListAsync();
         // Only the first list from NamesAsync is used here.
-        List<string> categories = (await NamesAsync(db)).Item1;
+        List<string> categories = (await NamesAsync(db)).Categories;
         // Accounts are sorted by name so the text is stable between calls; the holder is left out
         // of the parentheses when none was found.
         string accountLines = string.Join("; ",
@@ -46,13 +46,13 @@ public sealed partial class AssistantTools
     {
         IPropertyService props = sp.GetRequiredService<IPropertyService>();
         IReadOnlyList<PropertySummary> list = await props.ListAsync(Hh, Today);
-        var pout = new List<object>();
+        var properties = new List<object>();
         foreach (PropertySummary p in list)
         {
             // One detail query per property; when it returns null, Cost and Split are null and
             // Demands is omitted rather than empty.
             PropertyDetail? d = await props.GetAsync(Hh, p.Id, Today);
-            pout.Add(new
+            properties.Add(new
             {
                 p.Name, Type = p.Type.ToString(), Status = p.Status.ToString(), p.City,
                 p.Builder,
@@ -80,6 +80,6 @@ public sealed partial class AssistantTools
                 }
             });
         }
-        return Out(new { properties = pout });
+        return Out(new { properties });
     }
 }

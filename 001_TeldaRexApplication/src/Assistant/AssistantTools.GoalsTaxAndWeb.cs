@@ -103,7 +103,7 @@ public sealed partial class AssistantTools
 
         // Takes only the latest financial year by FyStartYear. Returns null when there are no tax
         // years, and equity_gains is then left out of the output entirely.
-        var twentyFour = portfolio.TaxYears
+        var latestYear = portfolio.TaxYears
             .OrderByDescending(t => t.FyStartYear).FirstOrDefault();
         return Out(new
         {
@@ -113,11 +113,11 @@ public sealed partial class AssistantTools
                 new { code = l.Code, name = l.Name, income = R(l.Income), rate = l.RateLabel, tax = R(l.Tax) }),
             taxable_income = R(tax.TotalTaxableIncome),
             estimated_tax = R(tax.EstimatedTax),
-            equity_gains = twentyFour is null ? null : new
+            equity_gains = latestYear is null ? null : new
             {
-                short_term = R(twentyFour.EquityStcg),
-                long_term = R(twentyFour.EquityLtcg),
-                taxable_long_term = R(twentyFour.EquityLtcgTaxable),
+                short_term = R(latestYear.EquityStcg),
+                long_term = R(latestYear.EquityLtcg),
+                taxable_long_term = R(latestYear.EquityLtcgTaxable),
             },
             home_loans = loanSection,
         });

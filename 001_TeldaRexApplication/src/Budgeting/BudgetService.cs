@@ -316,16 +316,16 @@ public sealed class BudgetService(ITeldaRexDbContext db, ILoanService? loans = n
         var rows = await set
             .Where(b => b.HouseholdId == householdId && b.CategoryId == categoryId)
             .ToListAsync(ct);
-        var this1 = rows.FirstOrDefault(r => r.Month == month && r.Kind == BudgetAmountKind.Exception);
+        var thisMonthException = rows.FirstOrDefault(r => r.Month == month && r.Kind == BudgetAmountKind.Exception);
 
         if (scope == BudgetChangeScope.ThisMonth)
         {
             // Same level: drop the exception instead of keeping an identical one.
             if (amount == BudgetResolver.StandingFor(rows.Select(Entry), month))
             {
-                if (this1 != null) set.Remove(this1);
+                if (thisMonthException != null) set.Remove(thisMonthException);
             }
-            else if (this1 == null)
+            else if (thisMonthException == null)
             {
                 set.Add(new T
                 {
@@ -333,13 +333,13 @@ public sealed class BudgetService(ITeldaRexDbContext db, ILoanService? loans = n
                     Month = month, Kind = BudgetAmountKind.Exception, Amount = amount,
                 });
             }
-            else this1.Amount = amount;
+            else thisMonthException.Amount = amount;
             // A this-month change never touches standings or other months.
             return;
         }
 
         // From this month on, the new standing decides this month, so this month's exception goes.
-        if (this1 != null) set.Remove(this1);
+        if (thisMonthException != null) set.Remove(thisMonthException);
         // Later standings are superseded; later exceptions go only on request. Past months keep theirs.
         foreach (var r in rows.Where(r => r.Month > month
             && (r.Kind == BudgetAmountKind.Standing || replaceLaterExceptions)))
@@ -660,12 +660,12 @@ public sealed class BudgetService(ITeldaRexDbContext db, ILoanService? loans = n
 
         // The standing starts at the oldest transaction, so every month of recorded spend
         // is under it.
-        var presentYear = await db.Transactions.Where(t => t.HouseholdId == householdId)
+        var firstPosted = await db.Transactions.Where(t => t.HouseholdId == householdId)
             .OrderBy(t => t.PostedDate).Select(t => (DateOnly?)t.PostedDate).FirstOrDefaultAsync(ct)
             ?? DateOnly.FromDateTime(DateTime.Today);
 
         // The standing is dated from the first of the earliest transaction's month.
-        var from = BudgetResolver.MonthOf(presentYear);
+        var from = BudgetResolver.MonthOf(firstPosted);
         var categoriesWithStanding = await db.BudgetAmounts.Where(b => b.HouseholdId == householdId)
             .Select(b => b.CategoryId).Distinct().ToListAsync(ct);
 

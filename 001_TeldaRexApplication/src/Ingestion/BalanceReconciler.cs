@@ -49,9 +49,9 @@ public static class BalanceReconciler
             var movement = balance - before;
 
             // Compared against the figure as it was extracted, before anything below rewrites it.
-            var agreement = movement - row.SignedAmount;
+            var mismatch = movement - row.SignedAmount;
 
-            if (Math.Abs(agreement) <= Tolerance)
+            if (Math.Abs(mismatch) <= Tolerance)
             {
                 corrected.Add(row);
             }

@@ -46,10 +46,10 @@ public static partial class TransactionDeduplicator
             var hash = HashDescription(tx.Description);
             // SignedAmount is used, so a debit and a credit of equal size on the same day never
             // share a key.
-            var k3 = (tx.Date, tx.SignedAmount, hash);
+            var key = (tx.Date, tx.SignedAmount, hash);
             // A missing key yields 0, so two identical rows get indexes 0 and 1.
-            seen.TryGetValue(k3, out var occurrence);
-            seen[k3] = occurrence + 1;
+            seen.TryGetValue(key, out var occurrence);
+            seen[key] = occurrence + 1;
             result.Add((tx, new TransactionKey(tx.Date, tx.SignedAmount, hash, occurrence)));
         }
         return result;

@@ -26,15 +26,15 @@ public sealed class LoanService(
         var loans = await db.Loans.Include(l => l.Institution).Include(l => l.Property)
             .Where(l => l.HouseholdId == householdId).OrderBy(l => l.Status).ThenBy(l => l.Name).ToListAsync(ct);
 
-        var outliers = new List<LoanSummary>(loans.Count);
+        var summaries = new List<LoanSummary>(loans.Count);
 
         foreach (var loan in loans)
         {
             var events = await EventsAsync(loan.Id, ct);
-            outliers.Add(Summarise(loan, events, today));
+            summaries.Add(Summarise(loan, events, today));
         }
 
-        return outliers;
+        return summaries;
     }
 
     public async Task<LoanDetail?> GetAsync(Guid householdId, Guid id, DateOnly today, CancellationToken ct = default)

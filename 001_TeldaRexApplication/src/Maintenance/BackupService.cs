@@ -45,11 +45,11 @@ public sealed class BackupService : IBackupService
         var byName = new Dictionary<string, BackupEntry>(StringComparer.OrdinalIgnoreCase);
 
         // This device first — the local half is always there.
-        foreach (var on in await _maintenance.ListBackupsAsync(ct))
+        foreach (var backup in await _maintenance.ListBackupsAsync(ct))
         {
             // Device metadata is entered first, and a cloud match later keeps it, changing only
             // the place to Both.
-            byName[on.FileName] = new BackupEntry(on.FileName, on.CreatedUtc, on.Trigger, on.SizeBytes, BackupPlace.Device);
+            byName[backup.FileName] = new BackupEntry(backup.FileName, backup.CreatedUtc, backup.Trigger, backup.SizeBytes, BackupPlace.Device);
         }
 
         // Then the cloud; a blob already found on this device becomes both.

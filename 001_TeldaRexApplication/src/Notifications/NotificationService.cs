@@ -43,15 +43,15 @@ public sealed class NotificationService : INotificationService
         var bills = await db.ScheduledTransactions
             .Where(s => s.HouseholdId == householdId && s.PropertyId != null && s.Status == ScheduledTransactionStatus.Pending)
             .ToListAsync(ct);
-        var exemptBills = await db.ScheduledTransactions
+        var loanBills = await db.ScheduledTransactions
             .Where(s => s.HouseholdId == householdId && s.LoanId != null && s.Status == ScheduledTransactionStatus.Pending)
             .ToListAsync(ct);
-        var loanIds = await db.Loans.Where(l => l.HouseholdId == householdId)
+        var loans = await db.Loans.Where(l => l.HouseholdId == householdId)
             .Select(l => new { l.Id, l.Name, l.Repayment, l.EmiStartDate }).ToListAsync(ct);
         var instalments = new List<InstalmentReminderSource>();
-        foreach (var bill in exemptBills)
+        foreach (var bill in loanBills)
         {
-            var loan = loanIds.FirstOrDefault(l => l.Id == bill.LoanId);
+            var loan = loans.FirstOrDefault(l => l.Id == bill.LoanId);
             if (loan is not null)
             {
                 // Only a description ending in "Pre-EMI" (any case) is labelled Pre-EMI; every
@@ -110,7 +110,7 @@ public sealed class NotificationService : INotificationService
                 row.Body = reminder.Body;
                 row.Route = reminder.Route;
                 row.DueDate = reminder.DueDate;
-                // Only rows not yet delivered move to the new fire time; delivered or read rows
+                // Only rows not yet upcoming move to the new fire time; upcoming or read rows
                 // keep the time they were shown at.
                 if (row.Status == NotificationStatus.Pending)
                     row.FireAtUtc = reminder.FireAtUtc;
@@ -138,7 +138,7 @@ public sealed class NotificationService : INotificationService
                 toSchedule.Add(ToScheduled(created));
         }
 
-        // Only still-scheduled rows that are no longer planned are deleted; delivered, read and
+        // Only still-scheduled rows that are no longer planned are deleted; upcoming, read and
         // dismissed rows stay as history even when their source is gone.
         foreach (var row in existing)
         {
@@ -150,7 +150,7 @@ public sealed class NotificationService : INotificationService
         }
 
         // This runs after the inserts and removals, so new rows that are already due are marked
-        // delivered in the same save.
+        // upcoming in the same save.
         foreach (var row in rows.Values)
         {
             if (row.Status == NotificationStatus.Pending && row.FireAtUtc <= now)
@@ -174,16 +174,16 @@ public sealed class NotificationService : INotificationService
         if (!toPlatform || !platform.IsSupported)
             return;
 
-        // Despite the name, this holds only rows still scheduled for the future, ordered by fire
-        // time, and it replaces whatever the device had queued.
-        var delivered = rows.Values.Where(n => n.Status == NotificationStatus.Pending && n.FireAtUtc > now)
+        // Only rows still scheduled for the future, ordered by fire time; they replace whatever the
+        // device had queued.
+        var upcoming = rows.Values.Where(n => n.Status == NotificationStatus.Pending && n.FireAtUtc > now)
             .OrderBy(n => n.FireAtUtc)
             .Select(ToScheduled).ToList();
         // Permission is requested only when there is something to show or schedule.
-        if ((delivered.Count > 0 || toSchedule.Count > 0) && !await platform.EnsurePermissionAsync(ct))
+        if ((upcoming.Count > 0 || toSchedule.Count > 0) && !await platform.EnsurePermissionAsync(ct))
             return;
 
-        await platform.RescheduleAsync(delivered, ct);
+        await platform.RescheduleAsync(upcoming, ct);
         foreach (var note in toSchedule)
             await platform.ShowNowAsync(note, ct);
     }
@@ -248,7 +248,7 @@ public sealed class NotificationService : INotificationService
     public async Task MarkReadAsync(Guid householdId, Guid id, CancellationToken ct = default)
     {
         var row = await db.Notifications.FirstOrDefaultAsync(n => n.Id == id && n.HouseholdId == householdId, ct);
-        // Only delivered rows become read; scheduled or dismissed ones are left as they are.
+        // Only upcoming rows become read; scheduled or dismissed ones are left as they are.
         if (row is null || row.Status != NotificationStatus.Delivered)
             return;
         row.Status = NotificationStatus.Read;

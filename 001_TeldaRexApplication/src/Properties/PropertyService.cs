@@ -733,7 +733,7 @@ public sealed class PropertyService : IPropertyService
         decimal builderGstOut = Math.Max(0, Math.Max(gstTotal, builderGstDue) - builderGstPaid);
 
         List<CostLineView> spend = costs.Where(c => c.Status != CostLineStatus.Cancelled).ToList();
-        List<CostLineView> ownSpend = spend.Where(c => c.Kind == CostLineKind.Gst).ToList();
+        List<CostLineView> gstLines = spend.Where(c => c.Kind == CostLineKind.Gst).ToList();
         List<CostLineView> home = spend.Where(c => IsHomeKind(c.Kind)).ToList();
         List<CostLineView> other = spend.Where(c => c.Kind != CostLineKind.Gst && !IsHomeKind(c.Kind)).ToList();
 
@@ -747,8 +747,8 @@ public sealed class PropertyService : IPropertyService
             p.AgreementValue,
             builderPaid,
             builderBaseOut,
-            builderGstPaid + ownSpend.Sum(c => c.Paid),
-            builderGstOut + ownSpend.Sum(c => c.Outstanding),
+            builderGstPaid + gstLines.Sum(c => c.Paid),
+            builderGstOut + gstLines.Sum(c => c.Outstanding),
             other.Sum(c => c.Paid),
             other.Sum(c => c.Outstanding),
             home.Sum(c => c.Paid),

@@ -43,12 +43,12 @@ public sealed record SavingsGoalDto(
 }
 
 /// <summary>
-/// Plans counts goals from the caller; nothing here ties it to Goals.Count.
+/// GoalCount counts goals from the caller; nothing here ties it to Goals.Count.
 /// </summary>
 public sealed record SavingsSummary(
     decimal TotalSaved,
     decimal TotalTarget,
-    int Plans,
+    int GoalCount,
     double Progress,
     IReadOnlyList<SavingsGoalDto> Goals);
 

@@ -504,7 +504,7 @@ public sealed partial class TaxYearService(ITeldaRexDbContext db, IHomeLoanTaxSe
     }
 
     /// <summary>The monthly snapshots of a person's plan for a year, oldest first.</summary>
-    public async Task<IReadOnlyList<(DateOnly, TaxPlanFigures)>> PlansAsync(Guid householdId, Guid? memberId, FinancialYear year, CancellationToken ct = default)
+    public async Task<IReadOnlyList<(DateOnly Month, TaxPlanFigures Figures)>> PlansAsync(Guid householdId, Guid? memberId, FinancialYear year, CancellationToken ct = default)
     {
         var self = SelfOf(await db.Members.Where(m => m.HouseholdId == householdId).ToListAsync(ct));
         var isSelf = !memberId.HasValue || memberId == self?.Id;
@@ -546,14 +546,14 @@ public sealed partial class TaxYearService(ITeldaRexDbContext db, IHomeLoanTaxSe
         var plans = await PlansAsync(householdId, memberId, year, ct);
         // The last snapshot taken on or before the year's end is used. A tuple default has a null
         // Item2, which means no snapshot was found.
-        var kept = plans.LastOrDefault(p => p.Item1 <= year.End);
+        var kept = plans.LastOrDefault(p => p.Month <= year.End);
 
         DateOnly? plannedOn;
         TaxPlanFigures figures;
-        if (kept.Item2 is not null)
+        if (kept.Figures is not null)
         {
-            plannedOn = kept.Item1;
-            figures = kept.Item2;
+            plannedOn = kept.Month;
+            figures = kept.Figures;
         }
         else
         {
@@ -606,7 +606,7 @@ public sealed partial class TaxYearService(ITeldaRexDbContext db, IHomeLoanTaxSe
             filed.SelfAssessmentTax,
             filed.RefundDue);
 
-        return TaxYearReview.Build(year, planned, kept.Item2 is not null, actual, 0m);
+        return TaxYearReview.Build(year, planned, kept.Figures is not null, actual, 0m);
     }
 
     /// <summary>Every return a person has filed, newest first, with what they say over the years.</summary>

@@ -212,13 +212,13 @@ public sealed partial class LedgerEditService : ILedgerEditService
         // A transfer is compared on magnitude, because each leg stores its own sign; a cash row is
         // compared on its signed, rounded amount. For example, an edit of 99.999 against a stored
         // 100.00 does not count as a change.
-        var reamount = view.Kind == LedgerEditKind.Transfer
+        var amountChanged = view.Kind == LedgerEditKind.Transfer
             ? Math.Round(Math.Abs(edit.Amount), 2) != Math.Abs(tx.Amount)
             : Math.Round(edit.Amount, 2) != tx.Amount;
 
         // The positive check applies only when a transfer's amount actually changes, so a transfer
         // is never refused for an amount it already has.
-        if (reamount && view.Kind == LedgerEditKind.Transfer && edit.Amount <= 0)
+        if (amountChanged && view.Kind == LedgerEditKind.Transfer && edit.Amount <= 0)
         {
             throw new InvalidOperationException("Enter an amount greater than zero.");
         }
@@ -231,7 +231,7 @@ public sealed partial class LedgerEditService : ILedgerEditService
         // the row being edited was entered by hand.
         if (legs.Any(l => l.StatementImportId is not null))
         {
-            if (reamount || edit.Date != tx.PostedDate)
+            if (amountChanged || edit.Date != tx.PostedDate)
             {
                 throw new InvalidOperationException(
                     "This came from a statement, so its date and amount are the bank's. " +
@@ -308,7 +308,7 @@ public sealed partial class LedgerEditService : ILedgerEditService
         await EntryBalances.RebuildAsync(_db, account.Id, ct);
     }
 
-    private async Task DeleteCashAsync(Guid houseHoldId, LedgerEditView view, CancellationToken ct)
+    private async Task DeleteCashAsync(Guid householdId, LedgerEditView view, CancellationToken ct)
     {
         var tx = await _db.Transactions.FirstAsync(t => t.Id == view.Id, ct);
 
@@ -316,7 +316,7 @@ public sealed partial class LedgerEditService : ILedgerEditService
         if (tx.TransferGroupId is { } g)
         {
             legs = await _db.Transactions
-                .Where(t => t.HouseholdId == houseHoldId && t.TransferGroupId == g)
+                .Where(t => t.HouseholdId == householdId && t.TransferGroupId == g)
                 .ToListAsync(ct);
         }
         else

@@ -120,12 +120,12 @@ public sealed class LedgerService
         }
 
         // --- manually-tracked assets/debts ---
-        var oth = await db.ManualAssetTransactions.Where(t => t.HouseholdId == householdId
+        var assetFlows = await db.ManualAssetTransactions.Where(t => t.HouseholdId == householdId
                 && t.Date >= from && t.Date <= to)
             .Select(t => new { t.Id, t.Date, t.ManualAssetId, t.Flow, t.Amount, t.Note })
             .ToListAsync(ct);
 
-        foreach (var t in oth)
+        foreach (var t in assetFlows)
         {
             // Movements on assets missing from the map are skipped, as with accounts above.
             if (!assets.TryGetValue(t.ManualAssetId, out var m)) continue;

@@ -144,13 +144,13 @@ public sealed class StatementBundleStager : IStatementBundleStager
             {
                 // Older bundles may lack the statement's period, and their transactions carry no
                 // categories, so both are filled in here.
-                var cover = await CategorizeAsync(WithPeriod(bank!), householdId, ct);
-                import.InstitutionCode = Clip(cover.InstitutionCode, 64);
-                import.PeriodStart = cover.PeriodStart;
-                import.PeriodEnd = cover.PeriodEnd;
-                import.RawExtractionJson = JsonSerializer.Serialize(cover);
+                var statement = await CategorizeAsync(WithPeriod(bank!), householdId, ct);
+                import.InstitutionCode = Clip(statement.InstitutionCode, 64);
+                import.PeriodStart = statement.PeriodStart;
+                import.PeriodEnd = statement.PeriodEnd;
+                import.RawExtractionJson = JsonSerializer.Serialize(statement);
                 _db.StatementImports.Add(import);
-                staged.Add(new StagedBundleStatement(import.Id, label, cover, null));
+                staged.Add(new StagedBundleStatement(import.Id, label, statement, null));
             }
 
             // With SaveEvery at 100, a bundle of 250 new statements is saved after the 100th, the

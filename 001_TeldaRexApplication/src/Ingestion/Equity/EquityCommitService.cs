@@ -142,8 +142,8 @@ public sealed class EquityCommitService : IEquityCommitService
             created++;
         }
 
-        foreach (var db in existingTrades.Where(h => h.ClosesLotId is not null && renamed.ContainsKey(h.ClosesLotId!)))
-            db.ClosesLotId = renamed[db.ClosesLotId!];
+        foreach (var closing in existingTrades.Where(h => h.ClosesLotId is not null && renamed.ContainsKey(h.ClosesLotId!)))
+            closing.ClosesLotId = renamed[closing.ClosesLotId!];
 
         await MarkCommittedAsync(importId, accountId, ct);
         await _db.SaveChangesAsync(ct);

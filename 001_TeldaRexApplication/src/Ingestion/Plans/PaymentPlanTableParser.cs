@@ -105,7 +105,7 @@ public static partial class PaymentPlanTableParser
         string? costSection = null;
         var serial = 0;
 
-        foreach (var (piece, raw) in lines)
+        foreach (var (page, raw) in lines)
         {
             var text = raw.Trim();
             if (text.Length < 3) continue;
@@ -128,13 +128,13 @@ public static partial class PaymentPlanTableParser
             // 51,011,218.00". The first statement wins.
             if (StatedValueLabels.Any(lower.Contains) && !PercentToken().IsMatch(text))
             {
-                var stamounts = Amounts(text);
-                if (stamounts is { Count: > 0 })
+                var statedAmounts = Amounts(text);
+                if (statedAmounts is { Count: > 0 })
                 {
                     // The last amount on the line is taken, so a label carrying a figure of its
                     // own before the value does not win; ??= keeps the first such line and ignores
                     // later restatements.
-                    stated ??= stamounts[^1];
+                    stated ??= statedAmounts[^1];
                     continue;
                 }
             }
@@ -244,7 +244,7 @@ public static partial class PaymentPlanTableParser
             if (section == Section.Costs)
             {
                 // Charges under a cost heading are kept apart from the stages.
-                if (CostLineOf(text, piece, costSection, percents, amts) is { } line)
+                if (CostLineOf(text, page, costSection, percents, amts) is { } line)
                     costLines.Add(line);
                 continue;
             }
@@ -298,7 +298,7 @@ public static partial class PaymentPlanTableParser
                 appliesGst,
                 due,
                 1.0,
-                piece,
+                page,
                 text));
             rowGst.Add(gstRate);
         }
