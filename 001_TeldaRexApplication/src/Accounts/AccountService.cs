@@ -305,9 +305,8 @@ public sealed class AccountService : IAccountService
         // Transactions and security transactions are removed in the same SaveChanges as the
         // account, so either all of them go or none do.
         _db.Transactions.RemoveRange(txns);
-        var sec = _db.SecurityTransactions;
         var secTxns = await _db.SecurityTransactions.Where(t => t.AccountId == id).ToListAsync(ct);
-        sec.RemoveRange(secTxns);
+        _db.SecurityTransactions.RemoveRange(secTxns);
 
         _db.Accounts.Remove(account);
         await _db.SaveChangesAsync(ct);

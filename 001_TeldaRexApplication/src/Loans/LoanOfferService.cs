@@ -280,7 +280,7 @@ public sealed class LoanOfferService(ITeldaRexDbContext db, ILoanService loans, 
                 Amount: PaymentPlanValidator.AmountOf(
                     new PlanRow(m.Order, m.Name, m.Percent, m.Amount, m.GstApplicable, m.ExpectedDate),
                     property.AgreementValue),
-                ExpectedOn: (DateOnly?)m.ExpectedDate))
+                ExpectedOn: m.ExpectedDate))
             .ToList();
 
         return stages.Count == 0

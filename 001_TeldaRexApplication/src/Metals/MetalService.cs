@@ -107,9 +107,7 @@ public sealed class MetalService : IMetalService
                 RealizedInr:   realised) { Purities = pieces });
         }
 
-        var ordered = new List<MetalHoldingView>();
-        ordered.AddRange(result.OrderByDescending(h => h.MarketValueInr));
-        return ordered;
+        return result.OrderByDescending(h => h.MarketValueInr).ToList();
     }
 
     // ---------- trades ----------
@@ -121,15 +119,12 @@ public sealed class MetalService : IMetalService
         // read first.
         var rows = await MetalSnapshots.RowsAsync(_db, householdId, accountId, ct);
 
-        var list = new List<MetalTradeView>();
-        list.AddRange(rows.OrderByDescending(x => x.Trade.TradeDate).ThenByDescending(x => x.Trade.Id)
+        return rows.OrderByDescending(x => x.Trade.TradeDate).ThenByDescending(x => x.Trade.Id)
             .Take(take)
             .Select(x => new MetalTradeView(
                 x.Trade.Id, x.Trade.TradeDate,
                 x.Account.Id, x.Account.Name, MetalOf(x.Account.AssetClass),
-                x.Trade.Type, x.Trade.Quantity, x.Trade.Quantity * x.Trade.Price, x.Trade.Price, x.Trade.Notes) { Purity = MetalSnapshots.PurityOf(x.Symbol, MetalOf(x.Account.AssetClass)) }));
-
-        return list;
+                x.Trade.Type, x.Trade.Quantity, x.Trade.Quantity * x.Trade.Price, x.Trade.Price, x.Trade.Notes) { Purity = MetalSnapshots.PurityOf(x.Symbol, MetalOf(x.Account.AssetClass)) }).ToList();
     }
 
     public async Task<Guid> RecordAsync(

@@ -161,9 +161,8 @@ public sealed class ScheduledTransactionService : IScheduledTransactionService
         var schedule = await Find(householdId, id, ct);
         var linked = await this.LinkedTransactionIdsAsync(householdId, ct);
         var target = Math.Abs(schedule.Amount);
-        const int windowDays = ScheduledTransactionService.MatchWindowDays;
-        var from = schedule.DueDate.AddDays(-windowDays);
-        var to = schedule.DueDate.AddDays(windowDays);
+        var from = schedule.DueDate.AddDays(-MatchWindowDays);
+        var to = schedule.DueDate.AddDays(MatchWindowDays);
         // Zero-amount schedules count as income, so they only match transactions of zero or more.
         var sameSignPositive = schedule.Amount >= 0;
 

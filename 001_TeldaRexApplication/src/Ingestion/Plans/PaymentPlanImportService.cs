@@ -144,10 +144,8 @@ public sealed class PaymentPlanImportService : IPaymentPlanImportService
         var parsed = PaymentPlanTableParser.TryParse(
             pdf.Lines.Select(l => (l.PageNumber, l.Text)).ToList(), agreementValue);
 
-        var draft = parsed ?? await MapAsync(pdf.FullText, agreementValue,
+        return parsed ?? await MapAsync(pdf.FullText, agreementValue,
             "The PDF has text but no table the parser recognised", ct);
-
-        return draft;
     }
 
     private async Task<PaymentPlanDraft> ReadPhotoAsync(OcrResult ocr, decimal? agreementValue, CancellationToken ct)

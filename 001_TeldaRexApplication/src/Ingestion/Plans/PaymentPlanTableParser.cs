@@ -377,7 +377,7 @@ public static partial class PaymentPlanTableParser
 
         var first = ParseAmount(amount.Groups[1].Value);
         var last = amounts.Count > 1 ? ParseAmount(amounts[^1].Groups[1].Value) : first;
-        var gst = percents.Cast<Match>().Where(m => m.Index > amount.Index)
+        var gst = percents.Where(m => m.Index > amount.Index)
             .Select(PercentOf).Where(x => x > 0 && x <= 28).Cast<decimal?>().LastOrDefault();
 
         return new PlanCostLineDraft(label, Amount: first, GstPercent: gst,
