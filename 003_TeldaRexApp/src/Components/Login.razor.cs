@@ -5,8 +5,7 @@ using TeldaRex.Application.Identity;
 namespace TeldaRex.App.Components;
 
 /// <summary>
-/// The sign-in screen — shown instead of every other page until someone signs in
-/// (docs/ux.md § Sign-in).
+/// The sign-in screen — shown instead of every other page until someone signs in.
 /// </summary>
 public class Login : ComponentBase
 {
@@ -20,8 +19,7 @@ public class Login : ComponentBase
     string? _error;
 
     /// <summary>Set after signing into <i>another</i> account in the flow that is already open — one
-    /// process holds one database, which this app may not switch mid-run (docs/ux.md §
-    /// Multi-account).</summary>
+    /// process holds one database, which this app may not switch mid-run.</summary>
     string? _reopen;
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
@@ -35,19 +33,17 @@ public class Login : ComponentBase
         __builder.AddMarkupContent(6, "<p class=\"login__sub\">\r\n            Sign in to TeldaRex. Your data is stored privately in your own cloud account and syncs\r\n            across your devices — it never lives on our servers.\r\n        </p>");
         // A pending reopen shows as a note above the choices; that flow cannot switch databases in
         // this process.
-        string? __render_P1 = _reopen;
-        if (__render_P1 != null)
+        if (_reopen != null)
         {
             __builder.OpenElement(7, "p");
             __builder.AddAttribute(8, "class", "login__note");
             __builder.AddContent(9, "TeldaRex will open as ");
             __builder.OpenElement(10, "b");
-            __builder.AddContent(11, __render_P1);
+            __builder.AddContent(11, _reopen);
             __builder.CloseElement();
             __builder.AddContent(12, ". Close it and open it again to finish.");
             __builder.CloseElement();
         }
-        CloudProvider __render_P2;
         if (Identity.Accounts.Count > 0)
         {
             __builder.OpenElement(13, "div");
@@ -74,16 +70,13 @@ public class Login : ComponentBase
                 __builder.AddContent(27, account.DisplayName);
                 __builder.CloseElement();
                 __builder.OpenElement(28, "i");
-                Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2 = __builder;
-                int __seq3 = 29;
-                string? __encoded4 = account.Email;
+                string? subtitle = account.Email;
                 // Accounts without an email show their provider's enum name in that slot instead.
-                if (__encoded4 == null)
+                if (subtitle == null)
                 {
-                    __render_P2 = account.Provider;
-                    __encoded4 = __render_P2.ToString();
+                    subtitle = account.Provider.ToString();
                 }
-                __builder2.AddContent(__seq3, __encoded4);
+                __builder.AddContent(29, subtitle);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(30, "\r\n                        ");
@@ -106,14 +99,10 @@ public class Login : ComponentBase
             }));
             __builder.AddAttribute(38, "disabled", _busy);
             __builder.AddMarkupContent(39, "<span class=\"login__ms\" aria-hidden=\"true\"><span style=\"background:#F25022\"></span><span style=\"background:#7FBA00\"></span>\r\n                    <span style=\"background:#00A4EF\"></span><span style=\"background:#FFB900\"></span></span>\r\n                ");
-            Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder5 = __builder;
-            int __seq6 = 40;
-            var signingIn = _pending;
-            __render_P2 = CloudProvider.Microsoft;
             // Only the provider currently being signed into swaps its label; with no pending
             // provider, both buttons keep their normal text.
-            var __encoded7 = signingIn.GetValueOrDefault() == __render_P2 && signingIn.HasValue ? "Opening sign-in…" : "Sign in with Microsoft";
-            __builder5.AddContent(__seq6, __encoded7);
+            var label = _pending == CloudProvider.Microsoft ? "Opening sign-in…" : "Sign in with Microsoft";
+            __builder.AddContent(40, label);
             __builder.CloseElement();
         }
         if (Identity.AvailableProviders.Contains(CloudProvider.Google))
@@ -166,8 +155,8 @@ public class Login : ComponentBase
             if (!account.SignedIn)
             {
                 _pending = account.Provider;
-                (user, var onFile) = await Switcher.SignInAsync(account.Provider);
-                await AfterOpenAsync(user, onFile);
+                (user, open) = await Switcher.SignInAsync(account.Provider);
+                await AfterOpenAsync(user, open);
                 return;
             }
 
@@ -210,7 +199,7 @@ public class Login : ComponentBase
     [Inject] SessionStartup Session { get; set; } = default!;
     [Inject] ICloudIdentityService Identity { get; set; } = default!;
 
-    /// <summary>Opens an existing user, or says this process cannot (docs/ux.md § Multi-account).</summary>
+    /// <summary>Opens an existing user, or says this process cannot.</summary>
     async Task AfterOpenAsync(AppUser? user, AccountOpen open)
     {
         switch (open)

@@ -36,14 +36,14 @@ public sealed class ReminderScheduler(IServiceScopeFactory scopes, AppSession se
     {
         // Each call cancels the previous pending pass, so only the last of a burst reaches
         // RunAsync.
-        CancellationTokenSource token;
+        CancellationTokenSource cts;
         lock (_lock)
         {
             _pending?.Cancel();
-            _pending = token = new CancellationTokenSource();
+            _pending = cts = new CancellationTokenSource();
         }
 
-        var ct = token.Token;
+        var ct = cts.Token;
         // The token is also given to Task.Run, so an already-cancelled pass never starts.
         _ = Task.Run(async () =>
         {
@@ -96,8 +96,7 @@ public sealed class ReminderScheduler(IServiceScopeFactory scopes, AppSession se
         LastRunUtc = DateTimeOffset.UtcNow;
 
         // The handler is copied before invoking; this runs on a pool thread.
-        var changed = Changed;
-        changed?.Invoke();
+        Changed?.Invoke();
     }
 
     public void Dispose()

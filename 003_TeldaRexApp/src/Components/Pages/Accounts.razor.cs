@@ -997,7 +997,7 @@ public partial class Accounts : ComponentBase, IDisposable
         // words give the first letters of the first and last words. For example, "State Bank of
         // India" gives "SI".
         if (words.Length == 1) return words[0].Length >= 2 ? words[0][..2].ToUpperInvariant() : words[0].ToUpperInvariant();
-        return (char.ToUpperInvariant(words[0][0]) + "" + char.ToUpperInvariant(words[^1][0])).ToString();
+        return char.ToUpperInvariant(words[0][0]) + "" + char.ToUpperInvariant(words[^1][0]);
     }
 
     /// <summary>

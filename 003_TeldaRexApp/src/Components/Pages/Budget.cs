@@ -316,8 +316,7 @@ public partial class Budget : ComponentBase
 
     private async Task LoadAsync()
     {
-        var categories = await Txns.ListCategoriesAsync(Session.HouseholdId);
-        _categories = categories;
+        _categories = await Txns.ListCategoriesAsync(Session.HouseholdId);
         // The Plan tab loads only the year plan and returns early. The summary, history and
         // commitments keep whatever they held before until another tab loads.
         if (_view == View.Plan)

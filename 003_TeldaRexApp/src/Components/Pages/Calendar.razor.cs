@@ -117,8 +117,7 @@ public partial class Calendar : ComponentBase
         _rangeTxnCount = null;
         if (_selected == day) { _selected = null; _dayTxns = Array.Empty<TransactionListItem>(); return; }
         _selected = day;
-        var page = await Txns.ListAsync(Session.HouseholdId, null, null, 500, day, day);
-        _dayTxns = page;
+        _dayTxns = await Txns.ListAsync(Session.HouseholdId, null, null, 500, day, day);
     }
 
     private void BeginDrag(DateOnly day)

@@ -80,10 +80,10 @@ public class CashFlowForecast : Microsoft.AspNetCore.Components.ComponentBase
                 __builder.OpenElement(19, "button");
                 __builder.AddAttribute(20, "class", "cff__month " + (m.IsSpike ? "cff__month--spike" : "") + " " + (m.Month == selected.Month ? "cff__month--picked" : ""));
                 __builder.AddAttribute(21, "role", "listitem");
-                __builder.AddAttribute(22, "title", (string)$"{m.Month:MMMM yyyy}: {Money.Inr0(m.Total)}");
+                __builder.AddAttribute(22, "title", $"{m.Month:MMMM yyyy}: {Money.Inr0(m.Total)}");
                 // Each handler captures its own loop variable m, so a click selects that bar's
                 // month; the callback then causes a re-render with the new selection.
-                __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(23, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, () => _picked = m.Month));
+                __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(23, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => _picked = m.Month));
                 __builder.OpenElement(24, "span");
                 __builder.AddAttribute(25, "class", "cff__flag");
                 __builder.AddContent(26, m.IsSpike ? "▲" : "");
@@ -141,10 +141,9 @@ public class CashFlowForecast : Microsoft.AspNetCore.Components.ComponentBase
                 __builder.OpenElement(61, "li");
                 __builder.AddAttribute(62, "class", "cff__item");
                 __builder.OpenElement(63, "i");
-                Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder1 = __builder;
                 // Any kind other than Instalment or PropertyBill is drawn as a builder demand, so a new
                 // kind would silently take the builder colour.
-                builder1.AddAttribute(64, "class", "cff__key cff__key--" + (item.Kind == TeldaRex.Application.Properties.ForecastKind.Instalment ? "loan" : item.Kind == TeldaRex.Application.Properties.ForecastKind.PropertyBill ? "bill" : "builder"));
+                __builder.AddAttribute(64, "class", "cff__key cff__key--" + (item.Kind == TeldaRex.Application.Properties.ForecastKind.Instalment ? "loan" : item.Kind == TeldaRex.Application.Properties.ForecastKind.PropertyBill ? "bill" : "builder"));
                 __builder.CloseElement();
                 __builder.AddMarkupContent(65, "\r\n                        ");
                 __builder.OpenElement(66, "span");

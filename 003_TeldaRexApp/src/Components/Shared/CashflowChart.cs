@@ -60,7 +60,7 @@ public class CashflowChart : Microsoft.AspNetCore.Components.ComponentBase
             {
                 __builder.OpenElement(8, "div");
                 __builder.AddAttribute(9, "class", "cashflow__month");
-                __builder.AddAttribute(10, "title", (string)($"{p.Label}: in {Money.Inr0(p.Income)}, out {Money.Inr0(p.Expense)}"));
+                __builder.AddAttribute(10, "title", $"{p.Label}: in {Money.Inr0(p.Income)}, out {Money.Inr0(p.Expense)}");
                 __builder.OpenElement(11, "div");
                 __builder.AddAttribute(12, "class", "cashflow__bars");
                 __builder.OpenElement(13, "span");
