@@ -45,7 +45,7 @@ public sealed class HostPlatform(string dataDirectory) : IAppPlatform
 
     public void Restart() => throw new NotSupportedException("A browser page cannot relaunch the host.");
 
-    public (double Width, double Height)? MeasureSafeArea() => null;
+    public (double Top, double Bottom)? MeasureSafeArea() => null;
 
     public event Action DisplayChanged { add { } remove { } }
 

@@ -26,8 +26,8 @@ public interface IAppPlatform
     /// <summary>Relaunches the host, for settings only the next process reads.</summary>
     void Restart();
 
-    /// <summary>The usable screen area, or <see langword="null"/> where the host cannot know.</summary>
-    (double Width, double Height)? MeasureSafeArea();
+    /// <summary>The top and bottom safe-area insets, or <see langword="null"/> where the host cannot know.</summary>
+    (double Top, double Bottom)? MeasureSafeArea();
 
     /// <summary>Raised when the display changes while the process runs.</summary>
     event Action DisplayChanged;

@@ -485,7 +485,7 @@ public class TaxCenter : ComponentBase, IDisposable
     /// Years starting in 2026 or later are called "Tax year", and earlier ones "FY". This matches
     /// the note that the 2025 Act applies from April 2026.
     /// </summary>
-    private static string YearPrefix(FinancialYear y) => y.StartYear >= 2026 ? "Tax year " : "FY ";
+    private static string YearPrefix(FinancialYear y) => y.StartYear >= FinancialYear.TaxYearFrom ? "Tax year " : "FY ";
 
     private static string EffectiveRate(TaxComputation c)
         => c.TotalIncome <= 0 ? "0%" : (c.TotalTax / c.TotalIncome * 100m).ToString("0.0") + "%";
@@ -1273,9 +1273,9 @@ public class TaxCenter : ComponentBase, IDisposable
                 // The new regime is always listed first, then the old.
                 foreach (var computation in new[] { y.New, y.Old })
                 {
-                    var using_ = computation.Regime == y.Chosen;
+                    var isChosen = computation.Regime == y.Chosen;
                     builder.OpenElement(417, "div");
-                    builder.AddAttribute(418, "class", "tx-regime " + (using_ ? "tx-regime--on" : ""));
+                    builder.AddAttribute(418, "class", "tx-regime " + (isChosen ? "tx-regime--on" : ""));
                     builder.AddAttribute(419, "data-regime", computation.Regime);
                     builder.OpenElement(420, "div");
                     builder.AddAttribute(421, "class", "tx-regime__top");
@@ -1305,7 +1305,7 @@ public class TaxCenter : ComponentBase, IDisposable
                     builder.AddContent(436, Money.Compact(computation.TotalIncome));
                     builder.AddContent(437, computation.Deductions > 0 ? " · deductions " + Money.Compact(computation.Deductions) : "");
                     builder.CloseElement();
-                    if (using_)
+                    if (isChosen)
                     {
                         builder.AddMarkupContent(438, "<span class=\"tx-regime__using\">Using</span>");
                     }

@@ -15,12 +15,12 @@ using Microsoft.JSInterop;
 namespace TeldaRex.App.Components.Shared;
 
 /// <summary>
-/// The assistant panel body, shared by the desktop dock and the mobile full screen (mockup C5-C6 and
-/// upgrade §16): empty state with suggested questions, streaming answer bubbles, and the proposal
-/// cards described in §16.3 where writing an entry is a suggestion until tapped, never a record.
+/// The assistant panel body, shared by the desktop dock and the mobile full screen: empty state
+/// with suggested questions, streaming answer bubbles, and the proposal
+/// cards where writing an entry is a suggestion until tapped, never a record.
 ///
 /// Proposals are offered/opened/dismissed here. Confirming one runs the SAME service the form above
-/// it calls, so a transaction id the model guessed fails closed exactly as a bad form field does (§16.5).
+/// it calls, so a transaction id the model guessed fails closed exactly as a bad form field does.
 /// Nothing but <c>mark_bill_paid</c> and <c>recategorize</c> writes from here, and both are always this
 /// deliberate Confirm tap - no proposal is ever recorded just for being shown.
 /// </summary>
@@ -65,7 +65,7 @@ public partial class AssistantPanel : ComponentBase, IDisposable
 
     /// <summary>
     /// Nothing asked yet. The transcript-from-storage may already hold history, but the empty state is
-    /// about the session: a fresh panel offers suggestions instead of looking abandoned (mockup C5).
+    /// about the session: a fresh panel offers suggestions instead of looking abandoned.
     /// </summary>
     private bool Fresh => _messages.Count == 0 && _live == null && !_showChats;
 
@@ -204,8 +204,8 @@ public partial class AssistantPanel : ComponentBase, IDisposable
         await LoadChatsAsync();
     }
 
-    /// <summary>A second press on "Delete all" is the confirmation (§AI-15 names both the confirm and
-    /// the guard test): deleting every conversation has no undo, so it is never one click.</summary>
+    /// <summary>A second press on "Delete all" is the confirmation:
+    /// deleting every conversation has no undo, so it is never one click.</summary>
     private async Task DeleteAllAsync()
     {
         // The first press only arms the button. Any toggle of the chat list disarms it again.
@@ -233,7 +233,7 @@ public partial class AssistantPanel : ComponentBase, IDisposable
     ///
     /// OperationCanceledException is caught and swallowed where other streams let it propagate (the
     /// Categorize and Receipt ones do): routed through ErrorState it would end in ErrorReporter.Report,
-    /// and this is a stop the person expects, not a fault (§16.7).
+    /// and this is a stop the person expects, not a fault.
     /// </summary>
     private async Task AskAsync(string question)
     {
@@ -511,8 +511,8 @@ public partial class AssistantPanel : ComponentBase, IDisposable
                     // Only the exact string "in" counts as incoming. A missing or other direction
                     // becomes a cash-out.
                     var incoming = Str(a, "direction") == "in";
-                    var spend = incoming ? "cash-in" : "cash-out";
-                    Add.Open(spend, new AddPrefill(
+                    var mode = incoming ? "cash-in" : "cash-out";
+                    Add.Open(mode, new AddPrefill(
                         Id(a, "account_id"),
                         Num(a, "amount"),
                         incoming,
@@ -550,7 +550,7 @@ public partial class AssistantPanel : ComponentBase, IDisposable
                 case "mark_bill_paid":
                     // No service of its own: this is the same posting the Pay action runs, so the
                     // model naming the wrong sub-transaction fails the same way a mis-keyed amount
-                    // does on the form, before anything is written (§16.5).
+                    // does on the form, before anything is written.
                     _confirming[(m.Id, index)] =
                         $"Posts {Inr(Num(a, "amount") ?? 0)} to the ledger and moves the bill to its next date.";
                     // Returning here keeps the proposal Offered. Only the Confirm tap in

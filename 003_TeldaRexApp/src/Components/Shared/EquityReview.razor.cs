@@ -309,7 +309,7 @@ public class EquityReview : ComponentBase
     {
         // Buys and sells are counted by trade type and dividends by row kind. A row can fall into
         // none of the chips, so the three counts need not add up to TradeCount.
-        _buys = Portfolio.Trades.Count(t => t.Type == AccountingBuy);
+        _buys = Portfolio.Trades.Count(t => t.Type == TradeType.Buy);
         _sells = Portfolio.Trades.Count(t => t.Type == TradeType.Sell);
         _dividends = Portfolio.Trades.Count(t => t.Kind == EquityRowKind.Dividend);
 
@@ -331,8 +331,6 @@ public class EquityReview : ComponentBase
         else
             _target.UseNew();
     }
-
-    private static TradeType AccountingBuy => TradeType.Buy;
 
     /// <summary>
     /// The order is fixed: resolve or create the account, commit the trades, then record the
@@ -359,14 +357,14 @@ public class EquityReview : ComponentBase
 
             // The import id is passed so the saved trades stay linked to their source file. The
             // result reports inserted rows, duplicates skipped and securities created.
-            var item = await EquityCommit.CommitAsync(Session.HouseholdId, accountId, Portfolio, importId: ImportId);
+            var report = await EquityCommit.CommitAsync(Session.HouseholdId, accountId, Portfolio, importId: ImportId);
 
             await Accounts.LearnIdentityAsync(Session.HouseholdId, accountId, Portfolio.AccountNumber, Portfolio.InstitutionCode);
 
             // The parent is told only after every step has succeeded. Any exception becomes the
             // visible error text, and finally always re-enables the button, including on the early
             // return.
-            await OnCommitted.InvokeAsync(new ReviewOutcome(accountId, item.Inserted, item.DuplicatesSkipped, item.SecuritiesCreated));
+            await OnCommitted.InvokeAsync(new ReviewOutcome(accountId, report.Inserted, report.DuplicatesSkipped, report.SecuritiesCreated));
         }
         catch (Exception ex) { _error = ex.Message; }
         finally { _committing = false; }

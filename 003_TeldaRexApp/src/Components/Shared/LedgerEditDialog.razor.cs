@@ -115,7 +115,7 @@ public partial class LedgerEditDialog : ComponentBase
                 : amount;
             // A dividend shows only the amount field, so its amount goes in the quantity slot and
             // price and fees go as zero.
-            var typed = _view.TradeType is TradeType.Dividend;
+            var isDividend = _view.TradeType is TradeType.Dividend;
 
             var edit = new LedgerEdit(
                 _date,
@@ -123,9 +123,9 @@ public partial class LedgerEditDialog : ComponentBase
                 _desc ?? "",
                 Guid.TryParse(_category, out var c) ? c : null,
                 _note,
-                typed ? amount : Parse(_qty),
-                typed ? 0 : Parse(_price),
-                typed ? 0 : Parse(_fees)
+                isDividend ? amount : Parse(_qty),
+                isDividend ? 0 : Parse(_price),
+                isDividend ? 0 : Parse(_fees)
             );
 
             await Edits.UpdateAsync(Session.HouseholdId, Source, EntryId, edit);

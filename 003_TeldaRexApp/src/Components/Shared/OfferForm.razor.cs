@@ -552,11 +552,11 @@ public class OfferForm : ComponentBase
         // Cancelling the earlier source makes its Task.Delay throw, so that call returns without
         // previewing. Only the newest source reaches PreviewAsync.
         _debounce?.Cancel();
-        var tick = _debounce = new CancellationTokenSource();
+        var cts = _debounce = new CancellationTokenSource();
 
         // A cancelled wait is the normal outcome of typing on, not an error, so it is swallowed
         // and no preview runs for it.
-        try { await Task.Delay(250, tick.Token); }
+        try { await Task.Delay(250, cts.Token); }
         catch (TaskCanceledException) { return; }
 
         await PreviewAsync();

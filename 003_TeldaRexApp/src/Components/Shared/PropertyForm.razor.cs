@@ -69,11 +69,11 @@ public partial class PropertyForm
             _notes = e.Notes ?? "";
             _carpet = e.CarpetAreaSqFt;
             _builtUp = e.BuiltUpAreaSqFt;
-            _booking = D(e.BookingDate);
-            _agreement = D(e.AgreementDate);
-            _registration = D(e.RegistrationDate);
-            _expectedPossession = D(e.ExpectedPossessionDate);
-            _actualPossession = D(e.ActualPossessionDate);
+            _booking = ToDateTime(e.BookingDate);
+            _agreement = ToDateTime(e.AgreementDate);
+            _registration = ToDateTime(e.RegistrationDate);
+            _expectedPossession = ToDateTime(e.ExpectedPossessionDate);
+            _actualPossession = ToDateTime(e.ActualPossessionDate);
             if (e.Shares is { Count: > 0 })
             {
                 // Stored shares replace the default, so clear the primary member's preset 100%
@@ -111,15 +111,15 @@ public partial class PropertyForm
         // Only the name is trimmed; other text fields go out as typed, with blanks as empty
         // strings rather than null.
         var input = new PropertyInput(_name.Trim(), _type, _status, _agreementValue, _address, _city, _state, _pin,
-            _builder, _project, _unit, _rera, _carpet, _builtUp, O(_booking), O(_agreement), O(_registration),
-            O(_expectedPossession), O(_actualPossession), _margin, shares, _notes);
+            _builder, _project, _unit, _rera, _carpet, _builtUp, ToDateOnly(_booking), ToDateOnly(_agreement), ToDateOnly(_registration),
+            ToDateOnly(_expectedPossession), ToDateOnly(_actualPossession), _margin, shares, _notes);
         await OnSave.InvokeAsync(input);
     }
 
     /// <summary>
-    /// Dates are carried as DateTime at midnight because the date inputs bind to DateTime?; O drops
+    /// Dates are carried as DateTime at midnight because the date inputs bind to DateTime?; ToDateOnly drops
     /// the time again on save.
     /// </summary>
-    private static DateTime? D(DateOnly? d) => d?.ToDateTime(TimeOnly.MinValue);
-    private static DateOnly? O(DateTime? d) => d.HasValue ? DateOnly.FromDateTime(d.Value) : null;
+    private static DateTime? ToDateTime(DateOnly? d) => d?.ToDateTime(TimeOnly.MinValue);
+    private static DateOnly? ToDateOnly(DateTime? d) => d.HasValue ? DateOnly.FromDateTime(d.Value) : null;
 }

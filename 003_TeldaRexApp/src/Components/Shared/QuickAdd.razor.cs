@@ -517,7 +517,7 @@ public partial class QuickAdd
             {
                 case Form.Cash when _direction == Direction.Transfer:
                 {
-                    var group = await Txns.AddTransferAsync(hh, _owner.Id, _to!.Id, _date, amount, Blank(_note));
+                    var group = await Txns.AddTransferAsync(hh, _owner.Id, _to!.Id, _date, amount, NullIfBlank(_note));
                     done = $"Moved {Money.Inr0(amount)} from {_owner.Name} to {_to.Name}";
                     // Undo deletes the whole transfer group, both sides together.
                     undo = () => Txns.DeleteAsync(hh, group);
@@ -532,13 +532,13 @@ public partial class QuickAdd
                     // Broker cash has no instrument to buy or sell, so the amount is simply
                     // added to or taken out of the account like any other transaction.
                     var signed = _direction == Direction.In ? amount : -amount;
-                    var end = string.IsNullOrWhiteSpace(_description) ? "Manual entry" : _description.Trim();
+                    var description = string.IsNullOrWhiteSpace(_description) ? "Manual entry" : _description.Trim();
                     // Broker cash never carries a category, even if one was picked earlier on a
                     // cash form.
                     var category = Kind == Form.Cash ? _categoryId : null;
                     var ids = await Txns.AddManyAsync(hh,
                     [
-                        new NewTransaction(_owner.Id, _date, signed, end,
+                        new NewTransaction(_owner.Id, _date, signed, description,
                             category,
                             category is null ? CategorySource.None : _categorySource),
                     ]);
@@ -549,10 +549,10 @@ public partial class QuickAdd
                 }
                 case Form.Trade:
                 {
-                    var market = _owner.Account!.AssetClass == AssetClass.MutualFund;
+                    var isFund = _owner.Account!.AssetClass == AssetClass.MutualFund;
                     var symbol = _symbol.Trim().ToUpperInvariant();
                     var ccy = _currency.Trim().ToUpperInvariant();
-                    var kind = market ? SecurityKind.MutualFund : SecurityKind.Equity;
+                    var kind = isFund ? SecurityKind.MutualFund : SecurityKind.Equity;
                     // A buy on a stock plan account is recorded as that plan's own kind of acquisition.
                     var type = _side == TradeType.Buy ? StockPlanLots.AcquisitionFor(_owner.Account.Type) : _side;
                     // Each chosen lot goes in as its own sale with its take and the same per-unit
@@ -577,16 +577,16 @@ public partial class QuickAdd
                         await EquityCommit.AddTradeAsync(hh, _owner.Id, symbol, _name.Trim(), null, ccy, _date,
                             type, _quantity, amount, 0, null, kind, relief: _side == TradeType.Sell ? _relief : LotRelief.Fifo);
                     }
-                    var bought = _side == TradeType.Buy
+                    var verb = _side == TradeType.Buy
                         ? BuyLabel switch { "Vest" => "Vested", "Purchase" => "Purchased", _ => "Bought" }
                         : "Sold";
-                    done = $"{bought} {_quantity:0.####} {_symbol.ToUpperInvariant()} · {_owner.Name}";
+                    done = $"{verb} {_quantity:0.####} {_symbol.ToUpperInvariant()} · {_owner.Name}";
                     break;
                 }
                 case Form.Metal:
                 {
                     var purity = MetalPurities.Resolve(OwnerMetal, _purity);
-                    await MetalsSvc.RecordAsync(hh, _owner.Id, _date, _side, amount, Grams, Blank(_note), purity: purity.Code);
+                    await MetalsSvc.RecordAsync(hh, _owner.Id, _date, _side, amount, Grams, NullIfBlank(_note), purity: purity.Code);
                     // The metal is already recorded at this point, so a failed valuation refresh
                     // does not fail the save.
                     try { await MetalsSvc.RefreshValuationsAsync(hh); } catch { }
@@ -595,11 +595,11 @@ public partial class QuickAdd
                     break;
                 }
                 case Form.Entry:
-                    await Entries.AddAsync(hh, _owner.Id, _date, _entryKind, amount, Blank(_note));
+                    await Entries.AddAsync(hh, _owner.Id, _date, _entryKind, amount, NullIfBlank(_note));
                     done = $"{AccountEntryRouting.Label(_entryKind)} {Money.Inr0(amount)} · {_owner.Name}";
                     break;
                 default: // Form.Asset
-                    await AssetsSvc.AddTransactionAsync(_owner.Id, _date, _assetFlow, amount, Blank(_note));
+                    await AssetsSvc.AddTransactionAsync(_owner.Id, _date, _assetFlow, amount, NullIfBlank(_note));
                     done = $"{(_assetFlow == AssetFlow.Buy ? "Bought more of" : "Sold from")} {_owner.Name} · {Money.Inr0(amount)}";
                     break;
             }
@@ -621,7 +621,7 @@ public partial class QuickAdd
     /// <summary>
     /// Whitespace-only notes are stored as null, never as an empty string.
     /// </summary>
-    private static string? Blank(string s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    private static string? NullIfBlank(string s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
     /// <summary>
     /// Keeps the account and direction (usually the same for a run of entries) and clears

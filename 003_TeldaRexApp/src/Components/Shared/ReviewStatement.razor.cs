@@ -11,8 +11,7 @@ using TeldaRex.Domain.Enums;
 namespace TeldaRex.App.Components.Shared;
 
 /// <summary>
-/// Review-first commit of an extracted statement (AC-009, AC-017, SC-003, SC-051, SC-052,
-/// REQ-019, REQ-048).
+/// Review-first commit of an extracted statement.
 ///
 /// Nothing reaches the database until the household picks an account and every extracted row
 /// and header field is editable — the difference between a transcription tool and a tool that
@@ -34,7 +33,7 @@ public class ReviewStatement : ComponentBase
 
     /// <summary>
     /// An account to commit into without asking the household to pick one — a lead left on an
-    /// account it belongs to (transactions.md AC-003). Used only while it still belongs to this
+    /// account it belongs to. Used only while it still belongs to this
     /// household; otherwise the matcher picks as usual.
     /// </summary>
     [Parameter] public Guid? PreferredAccountId { get; set; }
@@ -52,7 +51,7 @@ public class ReviewStatement : ComponentBase
 
     /// <summary>
     /// The passphrase that opened this statement — stored against the account once the
-    /// commit has settled which account that is (REQ-048).
+    /// commit has settled which account that is.
     /// </summary>
     [Parameter] public string? UsedPassword { get; set; }
 
@@ -70,7 +69,7 @@ public class ReviewStatement : ComponentBase
     private bool _onlyFlagged;
     private string? _error;
 
-    // ---------- Reconciliation (REQ-019) ---------------------------------------------
+    // ---------- Reconciliation -------------------------------------------------------
 
     /// <summary>
     /// opening + credits − debits compared with the statement's own closing balance, to the
@@ -194,19 +193,19 @@ public class ReviewStatement : ComponentBase
         {
             // Rows whose source is None are left out even when they carry a category id, so the
             // count is of rows with a marker, not of rows with a category.
-            List<EditableRow> set = _rows.Where(r => r.Source != CategorySource.None).ToList();
+            List<EditableRow> categorised = _rows.Where(r => r.Source != CategorySource.None).ToList();
             // An empty table shows no summary at all, rather than saying nothing was categorised.
-            if (set.Count == 0)
+            if (categorised.Count == 0)
                 return _rows.Count == 0 ? null
                     : "Nothing was categorised automatically — set categories here or later in Transactions.";
 
             // The largest group is listed first; a source with no label, such as one outside the
             // known set, still counts under "set".
-            List<string> parts = set.GroupBy(r => r.Source)
+            List<string> parts = categorised.GroupBy(r => r.Source)
                 .OrderByDescending(g => g.Count())
                 .Select(g => $"{g.Count()} {SourceLabel(g.Key) ?? "set"}")
                 .ToList();
-            return $"{set.Count} of {_rows.Count} categorised ({string.Join(", ", parts)}). Change any before committing.";
+            return $"{categorised.Count} of {_rows.Count} categorised ({string.Join(", ", parts)}). Change any before committing.";
         }
     }
 
@@ -829,9 +828,9 @@ public class ReviewStatement : ComponentBase
             _target.UseExisting(pref, PreferredIsAutoMatch);
         else if (await Accounts.FindMatchAsync(Session.HouseholdId, Extracted.AccountNumber,
                      Extracted.InstitutionCode) is { } match)
-            _target.UseExisting(match, true); // Chosen because it is probably the same account (REQ-020)
+            _target.UseExisting(match, true); // Chosen because it is probably the same account
         else
-            _target.UseNew(); // Never a silent duplicate — no match means a new account (REQ-020)
+            _target.UseNew(); // Never a silent duplicate — no match means a new account
     }
 
     private async Task LoadAccountsAsync()
@@ -845,7 +844,7 @@ public class ReviewStatement : ComponentBase
 
     private void AddRow() => _rows.Add(new EditableRow { Date = DateOnly.FromDateTime(_periodEnd ?? DateTime.Today) });
 
-    // ---------- Commit (AC-009) --------------------------------------------------------
+    // ---------- Commit -----------------------------------------------------------------
 
     private async Task CommitAsync()
     {
@@ -907,7 +906,7 @@ public class ReviewStatement : ComponentBase
                 await Secrets.SetAsync(accountId, UsedPassword);
             }
 
-            // Remember how this account identifies itself on statements (AC-022), so the next
+            // Remember how this account identifies itself on statements, so the next
             // statement for it is matched without asking.
             await Accounts.LearnIdentityAsync(
                 Session.HouseholdId, accountId, _accountNumber, Extracted.InstitutionCode);
