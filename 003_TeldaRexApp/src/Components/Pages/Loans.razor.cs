@@ -86,14 +86,14 @@ public partial class Loans
         // Tops the comparison up to 4 in list order while keeping existing picks. With 2 picks it
         // adds offers in list order, skipping ones already picked, until the count reaches 4 or
         // the first four run out.
-        foreach (var o in _offers.Take(4))
-            if (_picked.Count < 4) _picked.Add(o.Id);
+        foreach (var o in _offers.Take(LoanOfferService.MaxCompared))
+            if (_picked.Count < LoanOfferService.MaxCompared) _picked.Add(o.Id);
     }
 
     private void Pick(Guid id, bool on)
     {
         if (!on) { _picked.Remove(id); return; }
-        if (_picked.Count >= 4)
+        if (_picked.Count >= LoanOfferService.MaxCompared)
         {
             Toasts.Show("Up to 4 offers side by side");
             return;

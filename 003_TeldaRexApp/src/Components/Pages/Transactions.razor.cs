@@ -36,7 +36,7 @@ public partial class Transactions : ComponentBase, IDisposable
 
     LedgerDirection _direction;
     // How many day groups are rendered; "Show older" pages further back.
-    int _daysShown = 30;
+    int _daysShown = DaysPerPage;
     const int DaysPerPage = 30;
     decimal? _amtMin, _amtMax;
 
