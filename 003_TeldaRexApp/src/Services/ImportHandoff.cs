@@ -4,7 +4,7 @@ namespace TeldaRex.App.Services;
 
 /// <summary>
 /// Carries a file picked for import from whichever page owns the button (Accounts,
-/// Transactions) over to the Import page, which is where <see cref="TransactionIngestionService"/>
+/// Transactions) over to the Import page, which is where <see cref="StatementIngestionService"/>
 /// reads it, detects which bank it is for, and shows the review queue.
 /// </summary>
 public sealed class ImportHandoff

@@ -4,8 +4,7 @@ using TeldaRex.Contracts;
 namespace TeldaRex.App.Services;
 
 /// <summary>
-/// The single transient message the app can show (docs/design/ui-component-layer.md §
-/// Reversibility).
+/// The single transient message the app can show.
 /// </summary>
 /// <remarks>
 /// "Nothing is deleted behind your back": the page already deleted when these appear, so the
@@ -20,7 +19,7 @@ namespace TeldaRex.App.Services;
 public sealed record Toast(int Id, string Text, Func<Task>? Undo, string UndoLabel = "Undo");
 
 /// <summary>
-/// The app's async toast (docs/ux.md § Feedback) and the one place that raises it — the
+/// The app's async toast and the one place that raises it — the
 /// shell reads <see cref="Current"/>.
 /// </summary>
 /// <remarks>

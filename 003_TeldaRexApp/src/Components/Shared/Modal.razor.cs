@@ -21,7 +21,7 @@ public partial class Modal
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // A modal takes the keyboard (Review and to do): move focus into it the moment it opens. A test or
+        // A modal takes the keyboard: move focus into it the moment it opens. A test or
         // a node without a layout box cannot be focused; that changes nothing about what is on screen.
         if (firstRender) try { await _root.FocusAsync(preventScroll: true); } catch { }
     }
