@@ -1,8 +1,8 @@
 namespace TeldaRex.Application.Ingestion;
 
 /// <summary>
-/// How statement text is turned into a transaction list (architecture.md §5.1).
-/// Phase 4 wired only <see cref="Off"/>; phase 5 adds on-device inference
+/// How statement text is turned into a transaction list.
+/// Besides <see cref="Off"/>, there is on-device inference
 /// (<see cref="LocalEmbedded"/>), a user-configured local server
 /// (<see cref="LocalServer"/>) and BYO cloud (<see cref="Cloud"/>).
 /// </summary>

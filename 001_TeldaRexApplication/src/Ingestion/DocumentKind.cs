@@ -1,7 +1,7 @@
 namespace TeldaRex.Application.Ingestion;
 
 /// <summary>
-/// What kind of document arrived at the funnel (architecture.md §5.1). The MVP
+/// What kind of document arrived at the funnel. The MVP
 /// pipeline only fully understands PDF; CSV and Excel entry points exist but
 /// throw <see cref="NotSupportedException"/> until the structured importer lands.
 /// </summary>
@@ -13,7 +13,7 @@ public enum DocumentKind
     /// <summary>An actual PDF file — magic bytes <c>%PDF-</c>. Reachable via the onboarding funnel.</summary>
     Pdf,
 
-    /// <summary>A CSV/TSV bank export (phase 12, ADR-027 P8). Reachable via the onboarding funnel.</summary>
+    /// <summary>A CSV/TSV bank export. Reachable via the onboarding funnel.</summary>
     Csv,
 
     /// <summary>An Excel workbook — <c>.xlsx</c> (a zip) / <c>.xls</c> (OLE). Reachable via the onboarding funnel.</summary>

@@ -2,7 +2,7 @@ using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Application.Ingestion;
 
-/// <summary>AI transaction extraction from statement text (architecture.md §5.1).</summary>
+/// <summary>AI transaction extraction from statement text.</summary>
 public interface IAiExtractor
 {
     /// <summary>

@@ -3,7 +3,7 @@ using TeldaRex.Application.Ingestion;
 namespace TeldaRex.Application.Ingestion;
 
 /// <summary>
-/// Phase-15.2 (B-3) AI multi-account split: pulls one <see cref="ExtractedStatement"/> per
+/// AI multi-account split: pulls one <see cref="ExtractedStatement"/> per
 /// account out of a multi-section statement the deterministic splitter couldn't divide by
 /// header phrase (e.g. a combined HDFC statement whose sections aren't delimited the way the
 /// heuristic expects). Kept off the single-account <see cref="IAiExtractor"/> deliberately —

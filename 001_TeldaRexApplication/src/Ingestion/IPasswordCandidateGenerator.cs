@@ -1,7 +1,7 @@
 namespace TeldaRex.Application.Ingestion;
 
 /// <summary>
-/// Derives likely PDF passwords for the import wizard (PDF.md §6). The DOB's
+/// Derives likely PDF passwords for the import wizard. The DOB's
 /// format never matters here — only its day, month and year — but the generator
 /// emits every common format so the documents detected in the field all match.
 /// </summary>

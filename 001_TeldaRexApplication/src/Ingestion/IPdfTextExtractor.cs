@@ -1,6 +1,6 @@
 namespace TeldaRex.Application.Ingestion;
 
-/// <summary>Text layer (and page count / encryption state) of an opened PDF — PDF.md §7.</summary>
+/// <summary>Text layer (and page count / encryption state) of an opened PDF.</summary>
 public interface IPdfTextExtractor
 {
     /// <summary>

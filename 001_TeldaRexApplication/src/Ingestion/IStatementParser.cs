@@ -3,7 +3,7 @@ using TeldaRex.Domain.Enums;
 namespace TeldaRex.Application.Ingestion;
 
 /// <summary>
-/// Format-specific extraction from already-pulled text (architecture.md §5.1).
+/// Format-specific extraction from already-pulled text.
 /// Each parser owns one bank × statement type pair; <see cref="CanParse"/> is a
 /// cheap fail-fast so the service only runs the matching parser.
 /// </summary>
@@ -11,9 +11,9 @@ public interface IStatementParser
 {
     /// <summary>
     /// True when this parser handles per the detection + text. <paramref name="detection"/>
-    /// is nullable (phase 12) because the deterministic rung no longer gates on
+    /// is nullable because the deterministic rung no longer gates on
     /// it — a transaction header in the extracted rows is enough. A null or
-    /// other-bank <c>Detected.Profile</c> must return false rather than match.
+    /// other-bank <c>DetectionResult.Bank</c> must return false rather than match.
     /// </summary>
     bool CanParse(DetectionResult? detection, PdfTextModel text);
 

@@ -1,7 +1,7 @@
 namespace TeldaRex.Application.Insurance;
 
 /// <summary>
-/// Phase 14 (ADR-039 §7.1) — "is this an insurance document?" +
+/// "Is this an insurance document?" +
 /// document-class tagging, consumed by the shared go-AI transition so a
 /// mismatched routing lands in the existing quarantine rather than a
 /// silent mess. False positive = assume policy schedule (cheap, user

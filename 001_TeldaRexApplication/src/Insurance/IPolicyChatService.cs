@@ -1,15 +1,14 @@
 namespace TeldaRex.Application.Insurance;
 
 /// <summary>
-/// Phase 14.4, this phase's own per-document chat surface — deliberately
-/// NOT the fixed phase-5 NL query window, and NOT the cross-domain
-/// <c>chat.NlQuery</c> this spec rejected for phase 14 (ADR-039 §4.8's own
-/// resolution). Storage is this module's own plain tables (§4.8's revised
-/// storage decision); consent/source/clear all sit on this one surface.
+/// The per-document policy chat surface — deliberately
+/// NOT the fixed NL query window, and NOT a cross-domain
+/// chat. Storage is this module's own plain tables;
+/// consent/source/clear all sit on this one surface.
 /// </summary>
 public interface IPolicyChatService
 {
-    /// <summary>True when the configured rung is on — the UI hides the drawer entirely otherwise (invariant 10, no dark affordance).</summary>
+    /// <summary>True when the configured rung is on — the UI hides the drawer entirely otherwise (no dark affordance).</summary>
     bool IsAvailable { get; }
 
     /// <summary>"Cloud AI" / "local Ollama — &lt;model&gt;". Empty when not available.</summary>

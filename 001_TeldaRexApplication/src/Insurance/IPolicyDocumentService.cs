@@ -3,11 +3,11 @@ using TeldaRex.Application.Ingestion;
 namespace TeldaRex.Application.Insurance;
 
 /// <summary>
-/// Phase 14 (ADR-039 §5/§7/§8) — upload → extract → review → save,
-/// mirroring phase 13.2's staged shape (<c>PaymentPlanDraft</c> →
-/// rows/<c>ImportBatch</c>) without that subsystem: the draft rides in
-/// <c>PolicyDocument.DetectedJson</c>, committing deletes the raw file
-/// (phase-11 doc lifecycle), discarding deletes the row.
+/// Upload → extract → review → save,
+/// mirroring the payment-plan import's staged shape (<c>PaymentPlanDraft</c> →
+/// rows) without that subsystem: the draft rides in
+/// <c>PolicyDocument.RawExtractionJson</c>, committing deletes the raw file,
+/// discarding deletes the row.
 /// </summary>
 public interface IPolicyDocumentService
 {
@@ -52,25 +52,23 @@ public interface IPolicyDocumentService
 
     /// <summary>
     /// Writes a decrypted working copy of the document to temp storage and
-    /// returns its path, for the platform's file-open intent (same seam
-    /// phase 9 /13.6 uses) — works equally whether the raw is staged or
-    /// already destroyed (plain <c>EncryptedBytes</c> still exist either
-    /// way). Null when the record or its bytes are gone.
+    /// returns its path, for the platform's file-open intent — works
+    /// equally whether the raw is staged or already destroyed. Null when
+    /// the record or its bytes are gone.
     /// </summary>
     Task<string?> OpenAsync(Guid householdId, Guid documentId, CancellationToken ct = default);
 
-    /// <summary>Manual cloud shadow — same per-item upload URL/wire shape phase 11 established (<c>PolicyDocument</c> root row plus its ciphertext blob). Returns whether the server will hold a retrievable copy afterwards.</summary>
+    /// <summary>Manual cloud shadow — the shared per-item upload URL/wire shape (<c>PolicyDocument</c> root row plus its ciphertext blob). Returns whether the server will hold a retrievable copy afterwards.</summary>
     Task<bool> UploadAsync(Guid householdId, Guid documentId, CancellationToken ct = default);
 
     /// <summary>
-    /// Phase 14.2 — the page-selection ladder's readback of a STILL-STAGED
+    /// The page-selection ladder's readback of a STILL-STAGED
     /// document's own stored text layer (no re-extract, no model): the
-    /// review screen shows this read-only (FR-INS-7), the AI call narrows
+    /// review screen shows this read-only, the AI call narrows
     /// it to its printed budget, and the "dump whole document to AI" escape
-    /// hatch (FR-INS-10) uses it as a single chunk. Null when the document
+    /// hatch uses it as a single chunk. Null when the document
     /// isn't this household's or has no text layer (e.g. an AI-declined
-    /// ingest — that path leaves <c>EncryptedBytes</c> untouched, unlike an
-    /// AI-attempted ingest's §5.4 destroy).
+    /// ingest).
     /// </summary>
     Task<IReadOnlyList<DocumentPageText>?> PagesAsync(Guid householdId, Guid documentId, CancellationToken ct = default);
 }

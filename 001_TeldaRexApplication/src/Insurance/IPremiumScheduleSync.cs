@@ -1,15 +1,13 @@
 namespace TeldaRex.Application.Insurance;
 
 /// <summary>
-/// Phase 14 (ADR-039 §4.4). <see cref="SyncAsync"/> is idempotent: it keeps
+/// <see cref="SyncAsync"/> is idempotent: it keeps
 /// AT MOST one active, non-ended recurring expense ScheduledTransaction
 /// per policy (update, don't duplicate), or ends one when premiums stop
 /// being actionable (cessation/lapse) — so it can run on every policy save
-/// without accumulating rows. The P-1 transaction-composer prefill wiring
-/// the spec text names (InsurancePolicy.InitialPremiumPrefill et al.) is
-/// superseded by the actual delivered approach: the in-process
-/// IScheduledTransactionService is what actually records/reads schedules
-/// (ADR-022 P1), a direct, simpler route taken deliberately.
+/// without accumulating rows. The in-process
+/// IScheduledTransactionService is what actually records/reads schedules,
+/// a direct, simpler route taken deliberately.
 /// </summary>
 public interface IPremiumScheduleSync
 {

@@ -4,18 +4,16 @@ using TeldaRex.Domain.Loans;
 namespace TeldaRex.Application.Loans;
 
 /// <summary>
-/// Phase E (§E-2). Keeps ONE dynamic, monthly loan-EMI
+/// Keeps ONE dynamic, monthly loan-EMI
 /// <see cref="ScheduledTransaction"/> per loan, pinned to the loan's own EMI
-/// account (never the household default — invariant 3), whose amount tracks
+/// account (never the household default), whose amount tracks
 /// the loan's current agreed EMI (rate-change re-amortisation, prepayment
 /// EQUATED re-derivation) and whose due date skips any month-end-settled
 /// standing instructions (no reminder when the bill's already been posted
-/// from the loan session). Idempotent, mirroring phase 14's
+/// from the loan session). Idempotent, mirroring the
 /// <c>IPremiumScheduleSync</c> shape: one recurring row per loan, updated in
 /// place on every call; ended (never duplicated) when the loan closes.
-/// Resolved from DI when registered (null no-op otherwise), the same
-/// optional-seam discipline HomeLoan.Insurance and Import.Insurance use —
-/// Phase E ships entirely on its own.
+/// Resolved from DI when registered (null no-op otherwise).
 /// </summary>
 public interface IEmiBillSync
 {

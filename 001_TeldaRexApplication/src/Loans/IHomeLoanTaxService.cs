@@ -1,6 +1,6 @@
 namespace TeldaRex.Application.Loans;
 
-/// <summary>The lifetime/FY-split income-tax view over active home loans (ADR-015 P5). Resolved from DI only when HomeLoan.Insurance's Tax seam is compiled in; otherwise the HomeLoanTaxSummaryWidget renders nothing.</summary>
+/// <summary>The lifetime/FY-split income-tax view over active home loans.</summary>
 public interface IHomeLoanTaxService
 {
     /// <summary>

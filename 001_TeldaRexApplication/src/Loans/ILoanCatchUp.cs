@@ -1,15 +1,10 @@
 namespace TeldaRex.Application.Loans;
 
 /// <summary>
-/// Phase E (§0, POSTREVIEW P2-6). The app-start loop's scan over already-Paid
+/// The app-start loop's scan over already-Paid
 /// EMI bills that have no <see cref="TeldaRex.Domain.Entities.LoanEventRow"/>
-/// yet — the scenario "app was closed while the month end passed":
-/// EF normally defers instance materialisation to first-read
-/// (<c>ScheduledTransactionService.ProjectOccurrencesAsync</c>), so a bill
-/// whose month already elapsed may not even exist as a
-/// <c>BillOccurrence</c> row by the time the forward-looking
-/// <c>IScheduledTransactionService.OnEmiPostedAsync</c> ever fires. Re-driving
-/// <c>SettleEmiEventAsync</c> with today as the effective date re-projects and
+/// yet — the scenario "app was closed while the month end passed".
+/// Re-driving settlement with today as the effective date re-projects and
 /// settles it through the same exactly-once guards every other caller uses.
 /// A seam no-op when the bills port has no EMI bills: nothing to catch up.
 /// Resolved from DI only when the loan migration is present.

@@ -1,12 +1,12 @@
 namespace TeldaRex.Application.Loans;
 
 /// <summary>
-/// Phase E (E-6) open-questions Q5: the "Compare offers" flow IS the
+/// The "Compare offers" flow IS the
 /// offer-only EMI calculator — entering terms compares without committing
 /// anything to the ledger. Offers are disposable until converted
 /// (<see cref="ConvertAsync"/>), which commits through the SAME
 /// <see cref="ILoanService.AddAsync"/> path a hand-entered loan uses, then
-/// marks this one <c>Converted</c> rather than duplicating it —
+/// records the new loan on this one (<c>ConvertedLoanId</c>) rather than duplicating it —
 /// non-destructive by construction, since a Rejected/Expired row stays
 /// readable until the user deletes it explicitly.
 /// </summary>

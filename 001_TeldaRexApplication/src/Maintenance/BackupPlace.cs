@@ -1,6 +1,6 @@
 namespace TeldaRex.Application.Maintenance;
 
-/// <summary>Where a backup archive lives. An entry that exists in both places (by name, size and content hash) is <see cref="Both"/> — the reconcile pass that materialises that is phase 10's own deliverable, not the service's.</summary>
+/// <summary>Where a backup archive lives. An entry that exists in both places (by name, size and content hash) is <see cref="Both"/> — the reconcile pass that materialises that is a separate deliverable, not the service's.</summary>
 public enum BackupPlace
 {
     /// <summary>

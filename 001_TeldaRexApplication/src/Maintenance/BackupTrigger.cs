@@ -1,7 +1,7 @@
 namespace TeldaRex.Application.Maintenance;
 
 /// <summary>
-/// Why a backup was taken — recorded in its manifest (FR-DATA-5), which is what makes the untagged phase-2 archives lose the join to a point in the audit timeline.
+/// Why a backup was taken — recorded in its manifest, which is what makes the older untagged archives lose the join to a point in the audit timeline.
 /// </summary>
 public enum BackupTrigger
 {
@@ -14,12 +14,12 @@ public enum BackupTrigger
     /// <summary>The auto-backup pass that runs before a clear.</summary>
     BeforeClear,
 
-    /// <summary>The phase-5 cloud pull, which snapshots local data before overwriting it. Reserved: no caller yet.</summary>
+    /// <summary>The cloud pull, which snapshots local data before overwriting it. Reserved: no caller yet.</summary>
     BeforeCloudPull,
 
     /// <summary>An Enough import — its own archive, not re-captured as user data.</summary>
     Imported,
 
-    /// <summary>The pass that runs at first launch of a new build (ADR-036): backs up the install's existing data before its first migration can run.</summary>
+    /// <summary>The pass that runs at first launch of a new build: backs up the install's existing data before its first migration can run.</summary>
     BeforeUpgrade,
 }

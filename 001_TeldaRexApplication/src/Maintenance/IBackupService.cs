@@ -2,30 +2,28 @@
 namespace TeldaRex.Application.Maintenance;
 
 /// <summary>
-/// Local SQLite backups (FR-APP-6 / FR-APP-7) and the phase-10 unified backup
-/// view across the device and the cloud (devices-and-cloud.md §14, ADR-026/031).
+/// Local SQLite backups and the unified backup
+/// view across the device and the cloud.
 ///
-/// This is the phase-10 successor to <see cref="IDatabaseMaintenanceService"/>,
+/// This is the successor to <see cref="IDatabaseMaintenanceService"/>,
 /// which treats one backend as the whole story: <c>ListBackupsAsync</c> there
-/// reads the device directory and stops, so phase 2's aggregate Restore nuked a
+/// reads the device directory and stops, so the earlier aggregate Restore nuked a
 /// cloud household by applying a device-shaped archive to it. This interface is
 /// the one surface the backups UI talks to now; the old service died with the
-/// grid it fed. The grid screen itself is still parked (phase 10 §15.1) — this
-/// seam is the whole of part (d)'s service work.
+/// grid it fed. The grid screen itself is still parked.
 /// </summary>
 public interface IBackupService
 {
     /// <summary>
-    /// The backup directory on this device. Cloud archives live server-side
-    /// (<c>Database.BackupDirectory</c>, ADR-026), so this exists only for the
-    /// reveal-in-explorer leg of part (d) — the one place a binary is read
+    /// The backup directory on this device. Cloud archives live server-side,
+    /// so this exists only for the
+    /// reveal-in-explorer leg — the one place a binary is read
     /// locally besides Restore.
     /// </summary>
     string BackupDirectory { get; }
 
     /// <summary>True when a cloud account is linked on this device. Drives the cloud
-    /// leg and its "needs sync" affordance; auto-backup uses
-    /// <c>Auth.AuthService.IsLinkedAsync</c> instead of an HTTP probe (ADR-031 §9.4).</summary>
+    /// leg and its "needs sync" affordance.</summary>
     Task<bool> IsCloudAvailableAsync(CancellationToken ct = default);
 
     /// <summary>
@@ -37,32 +35,32 @@ public interface IBackupService
 
     /// <summary>
     /// Writes a checkpointed snapshot, hashes it, and appends a manifest
-    /// entry (FR-DATA-6) carrying its schema version — the entry an upload
+    /// entry carrying its schema version — the entry an upload
     /// replicates (same name/size/hash), so no export runs on the app tier.
     /// A manual backup, or one before a restore, clear or cloud pull, is also
     /// uploaded when the drive answers. The pass at app start backs up through
-    /// the maintenance service instead, so it never looks for a connection (ADR-031 §9.4).
+    /// the maintenance service instead, so it never looks for a connection.
     /// Folder path unchanged — scripted callers keep working.
     /// </summary>
     Task<BackupEntry> BackupAsync(BackupTrigger trigger = BackupTrigger.Manual, CancellationToken ct = default);
 
     /// <summary>
-    /// Phase 10 device→cloud upload (§14, ADR-026). Moves a device-only manual
+    /// Device→cloud upload. Moves a device-only manual
     /// backup to the sync-folder root via an atomic temp+rename, idempotent on
     /// name+size. Throws <c>Maintenance.Backup.HashMismatch</c> as the tamper
-    /// gate (§10.2) before shipping anything that didn't read back cleanly;
+    /// gate before shipping anything that didn't read back cleanly;
     /// returns the entry for its new cloud location (name, size, hash unchanged).
-    /// Throws on a device-only entry that carries no bytes (<c>Maintenance.Backup.NoContent</c>,
-    /// ADR-031 §9.5) - and <c>Maintenance.Backup.SchemaUnsupported</c> on one carrying a newer schema.
+    /// Throws on a device-only entry that carries no bytes (<c>Maintenance.Backup.NoContent</c>)
+    /// and <c>Maintenance.Backup.SchemaUnsupported</c> on one carrying a newer schema.
     /// </summary>
     Task<BackupEntry> UploadAsync(BackupEntry entry, CancellationToken ct = default);
 
     /// <summary>
-    /// Restores an archive. Two things <see cref="DatabaseMaintenanceService.RestoreAsync"/>
+    /// Restores an archive. Two things <see cref="IDatabaseMaintenanceService.RestoreAsync"/>
     /// did per-service that this method does once for everyone: it refuses a
     /// device-shaped file aimed at a cloud household
     /// (<c>Maintenance.Backup.WrongCarrier</c>) before ClearAll ever runs, and it
-    /// takes the FR-DATA-5 auto-backup itself, after the point of no return.
+    /// takes the auto-backup itself, after the point of no return.
     /// </summary>
     Task<BackupEntry> RestoreAsync(BackupEntry entry, CancellationToken ct = default);
 
@@ -75,10 +73,10 @@ public interface IBackupService
 
     /// <summary>
     /// Auto-backups first, then deletes every user row (credentials and
-    /// settings included, FR-DATA-7), chosen by the entry's carrier: ClearAll
+    /// settings included), chosen by the entry's carrier: ClearAll
     /// for a device archive, the server's <c>POST /db/clear</c> for a cloud
     /// one. Either way the API bearer survives — cloud data is server-held, so
-    /// invalidating it would strand the device on its own clear (ADR-026).
+    /// invalidating it would strand the device on its own clear.
     /// </summary>
     Task<BackupEntry> ClearAllDataAsync(CancellationToken ct = default);
 }

@@ -8,7 +8,7 @@ namespace TeldaRex.Application.Metals;
 /// </summary>
 public interface IMetalService
 {
-    /// <summary>Reads the cached ledgers (24 h / 7 d, /cmd.md D-5) — never hits the network.</summary>
+    /// <summary>Reads the cached ledgers (24 h / 7 d) — never hits the network.</summary>
     Task<MetalRates> GetRatesAsync(CancellationToken ct = default);
 
     /// <summary>
@@ -22,13 +22,13 @@ public interface IMetalService
     /// <param name="amountInr">The INR value of the trade (price incl. premium) — drives the bank debit; the grams drive the holding.</param>
     Task<Guid> RecordAsync(Guid householdId, Guid accountId, DateOnly date, TradeType type, decimal amountInr, decimal grams, string? note = null, CancellationToken ct = default, string? purity = null);
 
-    /// <summary>One trade's stored values — what the transaction editor's metal mode needs to pre-fill (docs/features/gold-silver-provenance.md §8.3).</summary>
+    /// <summary>One trade's stored values — what the transaction editor's metal mode needs to pre-fill.</summary>
     Task<MetalTradeView?> GetTradeAsync(Guid householdId, Guid tradeId, CancellationToken ct = default);
 
     /// <summary>
-    /// Edit a metal trade (metal-trades.md §3.2, <c>ROADMAP.md</c> G9): rewrites the trade's own
+    /// Edit a metal trade: rewrites the trade's own
     /// fields and its coupled ledger side (the buy/sell movement and, for Buy/Sell, its funding
-    /// bank transaction) to match (<c>docs/features/gold-silver-provenance.md</c> §8.5).
+    /// bank transaction) to match.
     /// </summary>
     Task UpdateAsync(Guid householdId, Guid tradeId, DateOnly date, TradeType type, decimal amountInr, decimal grams, string? note, string? purity, CancellationToken ct = default);
 
@@ -38,9 +38,9 @@ public interface IMetalService
     /// </summary>
     Task DeleteAsync(Guid householdId, Guid tradeId, CancellationToken ct = default);
 
-    /// <summary>The previous trade's purity — the record form's default (clean-architecture.md §3.8 §5.9).</summary>
+    /// <summary>The previous trade's purity — the record form's default.</summary>
     Task<MetalPurity> LastPurityAsync(Guid householdId, Guid accountId, CancellationToken ct = default);
 
-    /// <summary>Re-prices every ManualAsset that is this household's metal valuation dependent and was valued before the latest successful rate fetch (clean-architecture.md §3.8 §5.9). Returns true when a new rate was persisted this call, false on a no-op (cache still fresh) or a failed fetch.</summary>
+    /// <summary>Re-prices every ManualAsset that is this household's metal valuation dependent and was valued before the latest successful rate fetch. Returns true when a new rate was persisted this call, false on a no-op (cache still fresh) or a failed fetch.</summary>
     Task<bool> RefreshValuationsAsync(Guid householdId, CancellationToken ct = default);
 }

@@ -4,7 +4,7 @@ namespace TeldaRex.Application.Notifications;
 
 /// <summary>
 /// The user-facing reminder surface — the one place both local taps land and
-/// server pushes arrive (notifications-goals.md §8.3).
+/// server pushes arrive.
 /// </summary>
 public interface INotificationService
 {
@@ -23,6 +23,6 @@ public interface INotificationService
     /// </summary>
     Task DismissAsync(Guid householdId, Guid id, CancellationToken ct = default);
 
-    /// <summary>Phase 15.3 (ADR-043 §5.5) — available to any signed-in-to-the-server install, even one not itself the notification provider; a no-op-safe recorded failure when nobody enrolled a device yet.</summary>
+    /// <summary>Available to any signed-in-to-the-server install, even one not itself the notification provider; a no-op-safe recorded failure when nobody enrolled a device yet.</summary>
     Task SendTestAsync(CancellationToken ct = default);
 }

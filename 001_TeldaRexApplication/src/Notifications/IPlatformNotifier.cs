@@ -1,9 +1,9 @@
 namespace TeldaRex.Application.Notifications;
 
-/// <summary>Android posts through its BOUND NotificationChannels; everywhere else (the Linux life-cycle host, the tests) is the silent no-op (notifications-goals.md §8.3/§9.2).</summary>
+/// <summary>Android posts through its BOUND NotificationChannels; everywhere else (the Linux life-cycle host, the tests) is the silent no-op.</summary>
 public interface IPlatformNotifier
 {
-    /// <summary>False off-Android — saying "enabled" while nothing fires would be a worse lie than step 2's recorded failures.</summary>
+    /// <summary>False off-Android — saying "enabled" while nothing fires would be a worse lie than the recorded failures.</summary>
     bool IsSupported { get; }
 
     /// <summary>

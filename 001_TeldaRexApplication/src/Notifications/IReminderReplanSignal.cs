@@ -1,6 +1,6 @@
 namespace TeldaRex.Application.Notifications;
 
-/// <summary>A replan signal with no core caller to satisfy it would be dead ceremony (notifications-goals.md §0 #9, ADR-022 amendment).</summary>
+/// <summary>A replan signal with no core caller to satisfy it would be dead ceremony.</summary>
 public interface IReminderReplanSignal
 {
     /// <summary>

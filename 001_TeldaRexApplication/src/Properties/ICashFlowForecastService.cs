@@ -1,7 +1,7 @@
 namespace TeldaRex.Application.Properties;
 
 /// <summary>
-/// Phase E's month-keyed cash-flow sum (ADR-015 P7, <c>docs/features/loans.md</c> §10.4 + §0.9) — demands/expected-stage/instalment/property bills summed into one row per month, the house's outflow series that <c>Loans.ILoanService.RecordPrepaymentAsync</c>/<c>RecordRateChangeAsync</c>'s affordability check reads against. Resolved from DI only when the loan migration is present.
+/// The month-keyed cash-flow sum — demands/expected-stage/instalment/property bills summed into one row per month, the house's outflow series that <c>Loans.ILoanService.RecordPrepaymentAsync</c>/<c>RecordRateChangeAsync</c>'s affordability check reads against. Resolved from DI only when the loan migration is present.
 /// </summary>
 public interface ICashFlowForecastService
 {

@@ -21,7 +21,7 @@ public interface IPropertyService
 
     Task AddValuationAsync(Guid householdId, Guid id, decimal value, DateOnly asOf, CancellationToken ct = default);
 
-    /// <summary>Replace the editor grid's materialised slots — milestones AND demands in one atomic save, the server's resulting plan in the answer (ADR-020 §3) — and record where the INR anchor resolved from. Remaining-demand recompute is not here: it's a pure projection at every read (ADR-022 P3).</summary>
+    /// <summary>Replace the editor grid's materialised slots — milestones AND demands in one atomic save, the server's resulting plan in the answer — and record where the INR anchor resolved from. Remaining-demand recompute is not here: it's a pure projection at every read.</summary>
     Task<IReadOnlyList<PlanIssue>> SavePlanAsync(Guid householdId, Guid id, PaymentPlanInput input, CancellationToken ct = default);
     /// <summary>
     /// Synchronous despite its return type and writes nothing; it only returns a starting template

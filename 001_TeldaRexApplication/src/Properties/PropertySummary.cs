@@ -2,7 +2,7 @@ using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Application.Properties;
 
-/// <summary>Property list-card row (spec §7.6.1). <see cref="Equity"/> is derived.</summary>
+/// <summary>Property list-card row. <see cref="Equity"/> is derived.</summary>
 public sealed record PropertySummary(
     Guid Id,
     Guid ManualAssetId,
@@ -21,6 +21,6 @@ public sealed record PropertySummary(
     NextPayment Next,
     DateOnly? ExpectedPossessionDate)
 {
-    /// <summary>Equity = Market Value − Debt (spec §2.4.4, §22.3).</summary>
+    /// <summary>Equity = Market Value − Debt.</summary>
     public decimal Equity => MarketValue - LoansOutstanding;
 }

@@ -3,11 +3,10 @@ using TeldaRex.Domain.Enums;
 namespace TeldaRex.Application.Savings;
 
 /// <summary>
-/// Savings goals, named and kind-tagged (FEATURE-INVENTORY P-7; ADR-012 records retiring NW + FIRE
-/// goals as phase 8B's concern, so <c>docs/features/purpose-scope.md</c> §1).
+/// Savings goals, named and kind-tagged.
 /// <see cref="Domain.Entities.Transaction"/> itself carries no goal link, so tagging/untagging is a
 /// service-level write the editor's optional Goal field routes through
-/// (<see cref="TagTransactionAsync"/>) — not a <c>TransactionInput</c> column.
+/// (<see cref="TagTransactionAsync"/>) — not a <c>NewTransaction</c> column.
 /// </summary>
 public interface ISavingsGoalService
 {
@@ -26,6 +25,6 @@ public interface ISavingsGoalService
     /// <summary>Deletes a goal, clearing any transaction tagged with it first (no orphan <c>GoalId</c>). Returns false if the goal isn't this household's.</summary>
     Task<bool> DeleteAsync(Guid householdId, Guid goalId, CancellationToken ct = default);
 
-    /// <summary>Sets or clears <see cref="Domain.Entities.FinancialGoal.PlannedMonthlyContribution"/> only (spending-caps.md §2 / N-9) — leaves name/target/link/settlement untouched.</summary>
+    /// <summary>Sets or clears <see cref="Domain.Entities.SavingsGoal.PlannedMonthly"/> only — leaves name/target/link/settlement untouched.</summary>
     Task SetPlannedMonthlyAsync(Guid householdId, Guid goalId, decimal? plannedMonthly, CancellationToken ct = default);
 }

@@ -3,11 +3,10 @@ using TeldaRex.Domain.Enums;
 namespace TeldaRex.Application.ScheduledTransactions;
 
 /// <summary>
-/// Recurring ledger events + bills (FEATURE-INVENTORY rows 23-24, ADR-022 P1;
-/// <c>docs/features/scheduled-transactions.md</c>). Every method threads
-/// <c>householdId</c> explicitly — the PLATFORM.md "explicit household in the
+/// Recurring ledger events + bills. Every method threads
+/// <c>householdId</c> explicitly — the "explicit household in the
 /// DTO" rule, not removable now that server mode serves several households
-/// from one request host (ADR-026 banner).
+/// from one request host.
 /// </summary>
 public interface IScheduledTransactionService
 {
@@ -24,7 +23,7 @@ public interface IScheduledTransactionService
     /// </summary>
     Task DeleteAsync(Guid householdId, Guid id, CancellationToken ct = default);
 
-    // App surface (P1).
+    // App surface.
     Task<Guid> MarkDonePostingAsync(Guid householdId, Guid id, CancellationToken ct = default);
     /// <summary>
     /// Maps an existing transaction to the due instance instead of posting a new one.
@@ -37,9 +36,9 @@ public interface IScheduledTransactionService
     /// </summary>
     Task SkipAsync(Guid householdId, Guid id, CancellationToken ct = default);
 
-    /// <summary>Phase 13.3 (BILL.md.feature/§7.3) — only ever the answer to a DIRECTION mismatch: lists the instance's own due date's imported candidates with the opposite <c>TransactionType</c> (debit↔credit), ranked by <c>CategoryId</c> link-key match in memory (scale-invariant, no materialized category-match column — ADR-008 §3.10.2).</summary>
+    /// <summary>Only ever the answer to a DIRECTION mismatch: lists the instance's own due date's imported candidates with the opposite <c>TransactionType</c> (debit↔credit), ranked by <c>CategoryId</c> link-key match in memory (scale-invariant, no materialized category-match column).</summary>
     Task<IReadOnlyList<CandidateMatch>> SuggestMatchesAsync(Guid householdId, Guid id, CancellationToken ct = default);
 
-    /// <summary>Phase 13.4 P-5 (BILL.md.feature/§7.4) — a plain browse over imported <c>Transaction</c> rows by <c>OccurredOn</c> desc, case-insensitive <paramref name="search"/> matched against <c>Note</c> OR <c>Description</c>, capped at <paramref name="take"/> — no candidate scoring at all, this is the shared management affordance's entry point beside SuggestMatchesAsync (direction-mismatch only).</summary>
+    /// <summary>A plain browse over imported <c>Transaction</c> rows by <c>PostedDate</c> desc, case-insensitive <paramref name="search"/> matched against <c>Description</c>, capped at <paramref name="take"/> — no candidate scoring at all, this is the shared management affordance's entry point beside SuggestMatchesAsync (direction-mismatch only).</summary>
     Task<IReadOnlyList<CandidateMatch>> BrowseTransactionsAsync(Guid householdId, string? search = null, int take = 25, CancellationToken ct = default);
 }

@@ -7,7 +7,7 @@ namespace TeldaRex.Application.Tax;
 /// <summary>
 /// Everything the Tax page needs for one person's return, in one shape.
 ///
-/// This is the Tax feature's read model (PLAN.md §4.6): the page, the export and the text
+/// This is the Tax feature's read model: the page, the export and the text
 /// summary all render the SAME object, so they can never disagree and the engine stays a pure
 /// function of it.
 /// </summary>

@@ -1,11 +1,11 @@
 namespace TeldaRex.Application.Ingestion.Batch;
 
 /// <summary>
-/// Phase 15-B (B-1) §2.3 <b>stage-only</b> path (ADR-038): unlock → detect → parse →
+/// The <b>stage-only</b> path: unlock → detect → parse →
 /// validate → dedup-remove → stage every account in the file. Commits nothing — the
-/// caller (<see cref="IStatementBatchService"/>) decides, per staged result, which
+/// caller (the import flow, <c>ImportFlow</c>) decides, per staged result, which
 /// accounts to finalize. This is the deliberate asymmetry with
-/// <c>Import.Ingestion.StatementIngestionService.IngestSplitAsync</c> (which commits
+/// <c>StatementIngestionService.IngestSplitAsync</c> (which commits
 /// every account): same extract/verify/AI-fallback pipeline, different commit policy —
 /// the whole reason this is a separate port rather than a flag on the old service.
 /// </summary>

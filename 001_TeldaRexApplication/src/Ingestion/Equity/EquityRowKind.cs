@@ -1,7 +1,7 @@
 namespace TeldaRex.Application.Ingestion.Equity;
 
 /// <summary>
-/// 360-onboarding-fix F1: the type of a broker row, so the setup import can
+/// The type of a broker row, so the setup import can
 /// bring dividends across — in an investment account a dividend posting is an
 /// <b>income</b>, never a transfer.
 /// </summary>

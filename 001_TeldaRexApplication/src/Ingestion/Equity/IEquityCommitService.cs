@@ -3,11 +3,9 @@ using TeldaRex.Domain.Enums;
 namespace TeldaRex.Application.Ingestion.Equity;
 
 /// <summary>
-/// Writes a reviewed portfolio statement into an investment account —
-/// ADR-023 P4. Phase 17-A's Account–Holding fold: the <c>InvestmentAccount</c>
-/// root is gone; its credentials live on the account and everything keys off
-/// the account id. Journal writes stay out of scope in vet reads
-/// (<c>docs/features/single-holding-view-track-a-vet.md</c> §P3-4).
+/// Writes a reviewed portfolio statement into an investment account.
+/// Its credentials live on the account itself and everything keys off
+/// the account id. Journal writes stay out of scope in vet reads.
 /// </summary>
 public interface IEquityCommitService
 {
@@ -22,8 +20,8 @@ public interface IEquityCommitService
         CancellationToken ct = default,
         Guid? importId = null);
 
-    /// <summary>Manual add (architecture.md §8.2 path b) — staged as pending when
-    /// neither quantity nor price came from the PDF (FR-EQ-4).</summary>
+    /// <summary>Manual add — staged as pending when
+    /// neither quantity nor price came from the PDF.</summary>
     Task<Guid> AddTradeAsync(
         Guid householdId,
         Guid accountId,

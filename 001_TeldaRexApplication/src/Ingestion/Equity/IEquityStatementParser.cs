@@ -1,8 +1,7 @@
 namespace TeldaRex.Application.Ingestion.Equity;
 
 /// <summary>
-/// Per-broker portfolio statement parser
-/// (<c>docs/features/sharebroker-holdings.md</c> §8.3.1). Hand-written, one per broker:
+/// Per-broker portfolio statement parser. Hand-written, one per broker:
 /// text layers vary too much across formats/generation dates to fit a single
 /// generic parser reliably.
 /// </summary>

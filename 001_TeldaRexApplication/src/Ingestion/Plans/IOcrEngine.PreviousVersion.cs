@@ -1,10 +1,9 @@
 namespace TeldaRex.Application.Ingestion.Plans;
 
 /// <summary>
-/// Image → text, on the device (phase 13.2, P-1). Phones take a REST screenshot
+/// Image → text, on the device. Phones take a REST screenshot
 /// from a browser, so screenshot import is how the app learns plans its
-/// predecessor never told a machine about. Platform-divergent by the
-/// <c>Ingestion.PasswordJobs.IArchiveReader</c> pattern (Web.Pdf precedent):
+/// predecessor never told a machine about. Platform-divergent:
 /// Android's is ML Kit Text Recognition v2 bundled; everywhere else (Linux/Win
 /// dev and tests) an unsupported stub. No network.
 /// </summary>

@@ -1,12 +1,12 @@
 namespace TeldaRex.Application.Ingestion.Plans;
 
 /// <summary>
-/// Invoice text → a draft schedule (phase 13.2 / ADR-053) — the schedule-import
-/// phase's own rung, kept off the statement pipeline's Format layer deliberately.
+/// Invoice text → a draft schedule — the schedule import's
+/// own rung, kept off the statement pipeline's Format layer deliberately.
 /// The Cloud implementation (already-accepted
 /// documents) is the MVP; a local Ollama rung waits for <c>AiExtractionMode</c>
-/// to grow an OCR capability — until then P-2 is "Scan file + AI" with SMS and
-/// free-text legs (ADR-053 §3). <see cref="MapAsync"/> throws
+/// to grow an OCR capability — until then the import screen is "Scan file + AI" with SMS and
+/// free-text legs. <see cref="MapAsync"/> throws
 /// <c>Import.Extraction.NoModel</c> when nothing's available.
 /// </summary>
 public interface IPaymentPlanAi
@@ -14,7 +14,7 @@ public interface IPaymentPlanAi
     /// <summary>True when the configured/available rung can run right now.</summary>
     bool IsEnabled { get; }
 
-    /// <summary>Human label for the P-2 screen ("Cloud AI"). Empty when not enabled.</summary>
+    /// <summary>Human label for the schedule-import screen ("Cloud AI"). Empty when not enabled.</summary>
     string SourceLabel { get; }
 
     /// <summary>
