@@ -1,4 +1,4 @@
-// Stand-in for an OpenAI-compatible AI server: builds the app and maps the one path that 005's
+// Stand-in for an OpenAI-compatible AI server: builds the app and maps the one path that TeldaRex.Infrastructure's
 // ChatClientFactory (the OpenAI client) calls, POST {Endpoint}/chat/completions, in both forms:
 // a whole chat.completion, or with "stream": true server-sent chat.completion.chunk events ending [DONE].
 using System.Text.Json;

@@ -1,5 +1,5 @@
 // Stand-in for the OneDrive app folder (Graph /me/drive/special/approot): builds the app and maps the
-// requests that 005's OneDriveSyncStore sends (item info by name, content download and upload with an
+// requests that TeldaRex.Infrastructure's OneDriveSyncStore sends (item info by name, content download and upload with an
 // optional If-Match, the children listing paged through @odata.nextLink, delete), each on the files
 // of the caller's own folder.
 using System.Security.Cryptography;

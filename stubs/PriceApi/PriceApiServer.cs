@@ -1,4 +1,4 @@
-// Stand-in for the program's Price API server: builds the app and maps every path that 005's
+// Stand-in for the program's Price API server: builds the app and maps every path that TeldaRex.Infrastructure's
 // PriceApiClient calls, each a lookup on the loaded data file.
 using TeldaRex.Contracts;
 
@@ -6,7 +6,7 @@ namespace TeldaRex.PriceApi;
 
 public static class PriceApiServer
 {
-    /// <summary>The Local address of IPriceApiEndpoint (001 Pricing), used when --urls is not given.</summary>
+    /// <summary>The Local address of IPriceApiEndpoint (TeldaRex.Application Pricing), used when --urls is not given.</summary>
     public const string LocalAddress = "http://127.0.0.1:8765";
 
     /// <summary>--urls binds the address; --data (or configuration "data") names the data file, default data/prices.json beside the app.</summary>

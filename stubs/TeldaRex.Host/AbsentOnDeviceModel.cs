@@ -1,4 +1,4 @@
-// Stand-in for the MAUI head's statement-model IOnDeviceModel (none is in 001-006): nothing can be
+// Stand-in for the MAUI head's statement-model IOnDeviceModel (none is in the program): nothing can be
 // downloaded here, so the model is never present.
 using TeldaRex.App.Services;
 

@@ -1,4 +1,4 @@
-// Stand-in for the MAUI head's IAppPlatform (none is in 006): the platform as a browser page sees it.
+// Stand-in for the MAUI head's IAppPlatform (none is in TeldaRex.App): the platform as a browser page sees it.
 // Preferences live in a JSON file of the data directory; files are picked through a file input in
 // the page and opened by handing them to the browser.
 using System.Collections.Concurrent;

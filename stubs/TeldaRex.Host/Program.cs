@@ -1,5 +1,5 @@
-// Stand-in for 006's MauiProgram.CreateMauiApp (called from AppDelegate, missing in 006): the one
-// composition root, serving 003's Routes in interactive server mode instead of a BlazorWebView.
+// Stand-in for TeldaRex.App's MauiProgram.CreateMauiApp (called from AppDelegate, missing in TeldaRex.App): the one
+// composition root, serving TeldaRex.UI's Routes in interactive server mode instead of a BlazorWebView.
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.AspNetCore.StaticFiles;
 using TeldaRex.App.Components;
@@ -23,7 +23,7 @@ using TeldaRex.Infrastructure.Llm;
 using TeldaRex.Infrastructure.Sync;
 
 var builder = WebApplication.CreateBuilder(args);
-// Serves blazor.web.js and 003's wwwroot from the build output in any environment.
+// Serves blazor.web.js and TeldaRex.UI's wwwroot from the build output in any environment.
 builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 Program.AddTeldaRex(builder.Services, builder.Configuration);
@@ -47,7 +47,7 @@ public partial class Program
     public static string DataDirectory(IConfiguration config) =>
         Path.GetFullPath(config["data"] ?? config["TELDAREX_DATA"] ?? "teldarex-data");
 
-    /// <summary>What MauiProgram would register: the back end, 003's services and the platform pieces.</summary>
+    /// <summary>What MauiProgram would register: the back end, TeldaRex.UI's services and the platform pieces.</summary>
     public static void AddTeldaRex(IServiceCollection services, IConfiguration config)
     {
         var data = DataDirectory(config);
@@ -68,7 +68,7 @@ public partial class Program
         services.AddSingleton<ISecretVault>(vault);
         services.AddScoped<CircuitHandler, CircuitJs>();
 
-        // 003's replacements for AddTeldaRexApplication's TryAdd defaults go in first.
+        // TeldaRex.UI's replacements for AddTeldaRexApplication's TryAdd defaults go in first.
         services.AddSingleton<ReminderScheduler>();
         services.AddSingleton<IReminderReplanSignal>(sp => sp.GetRequiredService<ReminderScheduler>());
         services.AddSingleton<ReminderSettingsStore>();
@@ -95,7 +95,7 @@ public partial class Program
         services.AddSingleton<IPriceApiEndpoint>(endpoint);
         services.AddPriceClient(endpoint.BaseAddress);
 
-        // 001's pieces that nothing registers.
+        // TeldaRex.Application's pieces that nothing registers.
         services.AddSingleton(new PolicyDocumentLocation(Path.Combine(accounts.ActiveFolder, "policies")));
         services.AddSingleton(new DocumentLocation(Path.Combine(accounts.ActiveFolder, "documents")));
         services.AddSingleton<IStatementSecretStore, VaultStatementSecretStore>();

@@ -17,7 +17,7 @@ public class PolicyDocumentServiceTests
 {
     /// <summary>
     /// What the program's own registrations lack for the policy-document service: a folder for kept
-    /// PDFs, and a cloud store (005's AddCloudSync needs a signed-in identity to resolve).
+    /// PDFs, and a cloud store (TeldaRex.Infrastructure's AddCloudSync needs a signed-in identity to resolve).
     /// </summary>
     internal static TestApp NewApp(string documents) => new(s =>
     {
