@@ -76,7 +76,7 @@ public sealed class StatementIngestionService : IStatementIngestionService
         // run got as far as staging but was never committed, its staging rows are stranded with
         // no way to finish them — clear those and re-ingest so the statement isn't stuck.
         var existingImports = await _db.StatementImports
-            .Where(s => s.FileSha256 == sha).ToListAsync(ct);
+            .Where(s => s.HouseholdId == householdId && s.FileSha256 == sha).ToListAsync(ct);
         // A committed row wins even when stale staged or failed rows share the hash.
         if (existingImports.Any(s => s.Status == ImportStatus.Committed))
         {
@@ -221,7 +221,7 @@ public sealed class StatementIngestionService : IStatementIngestionService
         var sha = Convert.ToHexStringLower(SHA256.HashData(file.Content));
 
         // Idempotency / stale-stage cleanup — same as single-account ingest.
-        var existing = await _db.StatementImports.Where(s => s.FileSha256 == sha).ToListAsync(ct);
+        var existing = await _db.StatementImports.Where(s => s.HouseholdId == householdId && s.FileSha256 == sha).ToListAsync(ct);
         if (existing.Any(s => s.Status == ImportStatus.Committed))
         {
             return new SplitIngestionResult(IngestionStatus.AlreadyImported, null,

@@ -98,7 +98,7 @@ public sealed class StatementBundleStager : IStatementBundleStager
                 Array.Empty<StagedBundleStatement>(), 0, "This bundle holds no statements.");
 
         var hashes = parsed.Select(p => p.Hash).ToList();
-        var existing = await _db.StatementImports.Where(s => hashes.Contains(s.FileSha256)).ToListAsync(ct);
+        var existing = await _db.StatementImports.Where(s => s.HouseholdId == householdId && hashes.Contains(s.FileSha256)).ToListAsync(ct);
         // Committed hashes are the ones skipped below, and their count is reported back as already
         // imported.
         var committed = existing.Where(s => s.Status == ImportStatus.Committed).Select(s => s.FileSha256).ToHashSet();

@@ -13,9 +13,9 @@ public sealed class StatementImportConfiguration : IEntityTypeConfiguration<Stat
         builder.Property(s => s.InstitutionCode).HasMaxLength(64);
         builder.Property(s => s.UnlockPattern).HasMaxLength(128);
 
-        // One row per file hash across all households, so the same statement file is refused a
-        // second time whoever uploads it.
-        builder.HasIndex(s => s.FileSha256).IsUnique();
+        // One row per file hash in each household, so the same statement file is refused a
+        // second time in the household that imported it.
+        builder.HasIndex(s => new { s.HouseholdId, s.FileSha256 }).IsUnique();
 
         // Deleting the account keeps the import record with AccountId cleared, so the hash still
         // blocks re-importing the file.

@@ -2495,7 +2495,7 @@ namespace TeldaRex.Infrastructure.Persistence.Migrations
 
                     b.HasIndex("AccountId");
 
-                    b.HasIndex("FileSha256")
+                    b.HasIndex("HouseholdId", "FileSha256")
                         .IsUnique();
 
                     b.ToTable("StatementImports");
