@@ -405,11 +405,14 @@ public class AddTransactionPanel : ComponentBase
                         return;
                     }
                     // Transfers are sent one call at a time, in row order. If a call throws, the
-                    // rows after it are not sent. The rows before it have already gone through,
-                    // and the row list itself is left unchanged.
+                    // rows after it are not sent. The rows before it have already gone through and
+                    // leave the list, so a retry does not send them again.
                     foreach (var r in entered)
+                    {
                         await Txns.AddTransferAsync(household, Guid.Parse(r.FromId), Guid.Parse(r.ToId),
                             r.Date, r.Amount, string.IsNullOrWhiteSpace(r.Note) ? null : r.Note);
+                        _transfer.Remove(r);
+                    }
                     break;
                 }
 
@@ -454,6 +457,7 @@ public class AddTransactionPanel : ComponentBase
                             kind: AccountFor(r.OwnerId)?.AssetClass == AssetClass.MutualFund
                                 ? Domain.Enums.SecurityKind.MutualFund
                                 : Domain.Enums.SecurityKind.Equity);
+                        _trade.Remove(r);
                     }
                     break;
                 }
@@ -486,6 +490,7 @@ public class AddTransactionPanel : ComponentBase
                     // receives only amount and grams, so for example 5000 for 0.8 g is stored as
                     // those two numbers, never as 6250/g.
                     foreach (var r in entered)
+                    {
                         await MetalsSvc.RecordAsync(
                             householdId: household,
                             accountId: Guid.Parse(r.OwnerId),
@@ -494,6 +499,8 @@ public class AddTransactionPanel : ComponentBase
                             amountInr: r.Amount,
                             grams: r.Grams,
                             note: string.IsNullOrWhiteSpace(r.Note) ? null : r.Note);
+                        _metal.Remove(r);
+                    }
                     break;
                 }
 
@@ -507,8 +514,11 @@ public class AddTransactionPanel : ComponentBase
                         return;
                     }
                     foreach (var r in entered)
+                    {
                         await Entries.AddAsync(household, Guid.Parse(r.OwnerId), r.Date, r.Kind, r.Amount,
                             string.IsNullOrWhiteSpace(r.Note) ? null : r.Note);
+                        _entry.Remove(r);
+                    }
                     break;
                 }
 
@@ -524,8 +534,11 @@ public class AddTransactionPanel : ComponentBase
                         return;
                     }
                     foreach (var r in entered)
+                    {
                         await AssetsSvc.AddTransactionAsync(Guid.Parse(r.OwnerId), r.Date, r.Flow, r.Amount,
                             string.IsNullOrWhiteSpace(r.Note) ? null : r.Note);
+                        _asset.Remove(r);
+                    }
                     break;
                 }
             }
