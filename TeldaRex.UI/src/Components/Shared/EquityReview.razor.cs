@@ -351,6 +351,9 @@ public class EquityReview : ComponentBase
             {
                 accountId = await Accounts.CreateAsync(Session.HouseholdId, _target.NewName.Trim(), _target.NewType, _target.NewAssetClass,
                     maskedNumber: Portfolio.AccountNumber, institutionCode: Portfolio.InstitutionCode);
+                // A retry after a later step fails saves into this account rather than making another.
+                _accounts = (await Accounts.ListAsync(Session.HouseholdId)).ToList();
+                _target.UseExisting(accountId, autoMatched: false);
             }
             else if (_target.ExistingAccountId is { } id) accountId = id;
             else { _error = "Choose an account to save into."; return; }

@@ -857,11 +857,12 @@ public class ReviewStatement : ComponentBase
             if (_target.CreateNew)
             {
                 // The account is created before the statement is committed; if the commit then
-                // fails, the new account stays and a retry with the same choice would create
-                // another.
+                // fails, the new account stays and becomes the choice, so a retry saves into it.
                 accountId = await Accounts.CreateAsync(
                     Session.HouseholdId, _target.NewName.Trim(), _target.NewType, _target.NewAssetClass,
                     maskedNumber: _accountNumber, institutionCode: Extracted.InstitutionCode);
+                await LoadAccountsAsync();
+                _target.UseExisting(accountId, autoMatched: false);
             }
             else if (_target.ExistingAccountId is { } id)
             {
