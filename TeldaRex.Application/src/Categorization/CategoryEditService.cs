@@ -38,10 +38,12 @@ public sealed class CategoryEditService(ITeldaRexDbContext db) : ICategoryEditSe
         return new CategoryEditPreview(tx.Description, merchant, exact, bySpecificMerchant);
     }
 
-    public async Task<CategoryEditResult> ApplyAsync(Guid transactionId, Guid? categoryId, CategoryMatchScope scope, CancellationToken ct = default)
+    public async Task<CategoryEditResult> ApplyAsync(Guid householdId, Guid transactionId, Guid? categoryId, CategoryMatchScope scope, CancellationToken ct = default)
     {
-        var tx = await db.Transactions.FirstOrDefaultAsync(t => t.Id == transactionId, ct)
+        var tx = await db.Transactions.FirstOrDefaultAsync(t => t.Id == transactionId && t.HouseholdId == householdId, ct)
                  ?? throw new InvalidOperationException($"Transaction {transactionId} not found.");
+        if (categoryId is { } cid && !await db.Categories.AnyAsync(c => c.Id == cid && c.HouseholdId == householdId, ct))
+            throw new InvalidOperationException($"Category {cid} not found.");
 
         tx.CategoryId = categoryId;
         // Clearing the category marks the row Uncategorized rather than Manual, so it can still be

@@ -8,8 +8,8 @@ public interface ICategoryEditService
 
     /// <summary>
     /// A null categoryId clears the category. scope decides which other matching transactions
-    /// change along with this one.
+    /// change along with this one. The transaction and the category must both be the household's.
     /// </summary>
-    Task<CategoryEditResult> ApplyAsync(Guid transactionId, Guid? categoryId, CategoryMatchScope scope,
+    Task<CategoryEditResult> ApplyAsync(Guid householdId, Guid transactionId, Guid? categoryId, CategoryMatchScope scope,
         CancellationToken ct = default);
 }

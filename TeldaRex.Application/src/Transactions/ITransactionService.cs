@@ -3,8 +3,7 @@ using TeldaRex.Domain.Enums;
 namespace TeldaRex.Application.Transactions;
 
 /// <summary>
-/// Every method except SetCategoryAsync is scoped to a household, so rows of other households are
-/// not touched.
+/// Every method is scoped to a household, so rows of other households are not touched.
 /// </summary>
 public interface ITransactionService
 {
@@ -37,7 +36,7 @@ public interface ITransactionService
         int take = 500, DateOnly? from = null, DateOnly? to = null, CancellationToken ct = default);
 
     /// <summary>Changes a transaction's category.</summary>
-    Task SetCategoryAsync(Guid transactionId, Guid? categoryId, CancellationToken ct = default);
+    Task SetCategoryAsync(Guid householdId, Guid transactionId, Guid? categoryId, CancellationToken ct = default);
 
     /// <summary>Sets (or clears) the notes on a transaction.</summary>
     Task SetNotesAsync(Guid householdId, Guid transactionId, string? notes, CancellationToken ct = default);

@@ -153,11 +153,14 @@ public sealed class TransactionService(ITeldaRexDbContext db) : ITransactionServ
             .ToList();
     }
 
-    /// <summary>Sets (or clears, with null) a transaction's category — as a manual override.</summary>
-    public async Task SetCategoryAsync(Guid transactionId, Guid? categoryId, CancellationToken ct = default)
+    /// <summary>Sets (or clears, with null) a transaction's category — as a manual override. The
+    /// transaction and the category must both be the household's.</summary>
+    public async Task SetCategoryAsync(Guid householdId, Guid transactionId, Guid? categoryId, CancellationToken ct = default)
     {
-        var t = await db.Transactions.FirstOrDefaultAsync(t => t.Id == transactionId, ct)
+        var t = await db.Transactions.FirstOrDefaultAsync(t => t.Id == transactionId && t.HouseholdId == householdId, ct)
             ?? throw new InvalidOperationException($"Transaction {transactionId} not found.");
+        if (categoryId is { } cid && !await db.Categories.AnyAsync(c => c.Id == cid && c.HouseholdId == householdId, ct))
+            throw new InvalidOperationException($"Category {cid} not found.");
 
         t.CategoryId = categoryId;
         t.CategorySource = categoryId is null ? CategorySource.None : CategorySource.Manual;

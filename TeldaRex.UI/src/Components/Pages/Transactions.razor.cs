@@ -404,7 +404,7 @@ public partial class Transactions : ComponentBase, IDisposable
         // otherwise nothing is saved until the sheet is answered.
         if (preview is null || (preview.Exact.Count == 0 && preview.Merchant.Count == 0))
         {
-            await Txns.SetCategoryAsync(e.Id, categoryId);
+            await Txns.SetCategoryAsync(Session.HouseholdId, e.Id, categoryId);
             await LoadAsync();
             return;
         }
@@ -435,7 +435,7 @@ public partial class Transactions : ComponentBase, IDisposable
         _scopeBusy = true;
         try
         {
-            var result = await CategoryEdits.ApplyAsync(_scopeTransactionId, _scopeCategoryId, scope);
+            var result = await CategoryEdits.ApplyAsync(Session.HouseholdId, _scopeTransactionId, _scopeCategoryId, scope);
             _scope = null;
             _scopeResult = Summarize(result);
             await LoadAsync();

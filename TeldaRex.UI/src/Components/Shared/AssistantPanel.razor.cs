@@ -613,7 +613,7 @@ public partial class AssistantPanel : ComponentBase, IDisposable
             else if (p.Kind == "recategorize" && Id(a, "transaction_id") is { } transactionId)
             {
                 var result = await scope.ServiceProvider.GetRequiredService<ICategoryEditService>()
-                    .ApplyAsync(transactionId, Id(a, "category_id"), CategoryMatchScope.Merchant);
+                    .ApplyAsync(Session.HouseholdId, transactionId, Id(a, "category_id"), CategoryMatchScope.Merchant);
                 Toasts.Show($"Moved {result.Updated} transaction{(result.Updated == 1 ? "" : "s")} to {Str(a, "category")}.");
             }
             else return;
