@@ -894,25 +894,34 @@ public class ImportFlow : ComponentBase
         _progressDone = 0;
         StateHasChanged();
 
-        if (first)
+        try
         {
-            var accountsResult = await AccountsSvc.ListAsync(Session.HouseholdId);
-            _accounts = accountsResult.ToList();
-            _savedPasswords = await LoadSavedPasswordsAsync();
-        }
+            if (first)
+            {
+                var accountsResult = await AccountsSvc.ListAsync(Session.HouseholdId);
+                _accounts = accountsResult.ToList();
+                _savedPasswords = await LoadSavedPasswordsAsync();
+            }
 
-        foreach (var f in files)
+            foreach (var f in files)
+            {
+                var item = new FileItem { FileName = f.FileName, File = f };
+                // Files are read one after another, not in parallel. That keeps _progressDone and the
+                // password list consistent and the progress bar monotonic.
+                await IngestIntoAsync(item, explicitPassword: null);
+                _files.Add(item);
+                _progressDone++;
+                StateHasChanged();
+            }
+
+            await RegroupAsync();
+        }
+        catch
         {
-            var item = new FileItem { FileName = f.FileName, File = f };
-            // Files are read one after another, not in parallel. That keeps _progressDone and the
-            // password list consistent and the progress bar monotonic.
-            await IngestIntoAsync(item, explicitPassword: null);
-            _files.Add(item);
-            _progressDone++;
-            StateHasChanged();
+            // Back to the screen the read started from, which shows the error the caller sets.
+            _phase = first ? Phase.Pick : Phase.Queue;
+            throw;
         }
-
-        await RegroupAsync();
 
         _phase = Phase.Queue;
 
