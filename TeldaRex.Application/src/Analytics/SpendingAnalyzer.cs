@@ -116,11 +116,10 @@ public sealed class SpendingAnalyzer
         // month starts inclusive. months = 1 starts at end itself.
         var start = end.AddMonths(-(months - 1));
 
-        // No upper bound on PostedDate: transactions dated after the month of `today` are loaded
-        // and emitted as their own months. The whole set is pulled into memory and grouped by
-        // month client-side.
+        // Transactions dated after the month of `today` are left out, so the series ends there.
+        // The whole set is pulled into memory and grouped by month client-side.
         var rows = await Rows(householdId, accounts)
-            .Where(t => t.PostedDate >= start && t.Type != TransactionType.Transfer)
+            .Where(t => t.PostedDate >= start && t.PostedDate < end.AddMonths(1) && t.Type != TransactionType.Transfer)
             .Select(t => new { t.PostedDate, t.Amount })
             .ToListAsync(ct);
 
