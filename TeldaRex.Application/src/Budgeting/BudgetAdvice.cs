@@ -46,7 +46,7 @@ public static class BudgetAdvice
 	/// </summary>
 	public static IReadOnlyDictionary<Guid, decimal> Committed(
 		IEnumerable<ScheduledTransactionDto> schedules, DateOnly to) =>
-		schedules.Where(s => s.CategoryId != null).GroupBy(s => s.CategoryId!.Value)
+		schedules.Where(s => s.CategoryId != null && s.DueDate <= to).GroupBy(s => s.CategoryId!.Value)
 			.ToDictionary(g => g.Key, g => g.Sum(s => Math.Abs(s.Amount)));
 
 	/// <summary>
