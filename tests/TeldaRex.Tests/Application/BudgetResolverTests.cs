@@ -1,4 +1,5 @@
 using TeldaRex.Application.Budgeting;
+using TeldaRex.Application.ScheduledTransactions;
 using TeldaRex.Domain.Enums;
 
 namespace TeldaRex.Tests.Application;
@@ -67,5 +68,19 @@ public class BudgetResolverTests
         var cy = BudgetResolver.YearOf(new DateOnly(2026, 2, 14), BudgetYearStart.January);
         Assert.Equal(M(2026, 1), cy[0]);
         Assert.Equal(M(2026, 12), cy[^1]);
+    }
+
+    [Fact]
+    public void Only_schedules_due_by_the_period_end_are_committed_against_their_category()
+    {
+        var rent = Guid.NewGuid();
+        ScheduledTransactionDto Due(DateOnly date, decimal amount, Guid? category) => new(Guid.NewGuid(), date,
+            Guid.NewGuid(), "Savings", amount, "Rent", category, null, null, ScheduleFrequency.Monthly,
+            ScheduledTransactionStatus.Pending, null, null);
+
+        var committed = BudgetAdvice.Committed([Due(new(2026, 12, 5), -20_000m, rent), Due(new(2027, 1, 5), -20_000m, rent),
+            Due(new(2026, 12, 5), -500m, null)], new DateOnly(2026, 12, 31));
+
+        Assert.Equal(20_000m, Assert.Single(committed, c => c.Key == rent).Value);
     }
 }
