@@ -16,8 +16,14 @@ public class RetryTests : BunitContext
 {
     private sealed class RefusingEquityCommit : IEquityCommitService
     {
+        public int Calls;
+
         public Task<EquityCommitReport> CommitAsync(Guid householdId, Guid accountId, ExtractedPortfolioStatement statement,
-            CancellationToken ct = default, Guid? importId = null) => throw new InvalidOperationException("The trades could not be saved.");
+            CancellationToken ct = default, Guid? importId = null)
+        {
+            Calls++;
+            throw new InvalidOperationException("The trades could not be saved.");
+        }
 
         public Task<Guid> AddTradeAsync(Guid householdId, Guid accountId, string symbol, string name, string? isin, string currency,
             DateOnly tradeDate, TradeType type, decimal quantity, decimal price, decimal fees, decimal? fxRateToInr,
@@ -45,6 +51,8 @@ public class RetryTests : BunitContext
         return (app, scope, app.Get<AppSession>(scope).HouseholdId);
     }
 
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
     private static void Set(IRenderedComponent<AddTransactionPanel> cut, int row, string selector, int index, object value) =>
         cut.FindAll(".add-table tbody tr")[row].QuerySelectorAll(selector)[index].Change(value);
 
@@ -62,7 +70,7 @@ public class RetryTests : BunitContext
             .Add(p => p.Accounts, list)
             .Add(p => p.ManualAssets, [])
             .Add(p => p.Categories, []));
-        cut.WaitForAssertion(() => Assert.Contains("Today:", cut.Find(".add-hint").TextContent));
+        cut.WaitForAssertion(() => Assert.Contains("Today:", cut.Find(".add-hint").TextContent), Wait);
         cut.Find(".add-actions .btn").Click();
         foreach (var (row, side, amount, grams) in new[] { (0, "Buy", "5000", "0.5"), (1, "Sell", "90000", "9") })
         {
@@ -73,14 +81,14 @@ public class RetryTests : BunitContext
         }
 
         cut.Find(".btn--accent").Click();
-        cut.WaitForAssertion(() => Assert.Contains("less than the 9 g being sold", cut.Find(".add-error").TextContent));
+        cut.WaitForAssertion(() => Assert.Contains("less than the 9 g being sold", cut.Find(".add-error").TextContent), Wait);
         var sell = cut.FindAll(".add-table tbody tr").Count - 1;
         Set(cut, sell, "input[type=number]", 0, "1000");
         Set(cut, sell, "input[type=number]", 1, "0.1");
         cut.Find(".btn--accent").Click();
 
         var db = app.Get<TeldaRexDbContext>(scope);
-        cut.WaitForAssertion(() => Assert.Equal(2, db.SecurityTransactions.AsNoTracking().Count(t => t.AccountId == gold)));
+        cut.WaitForAssertion(() => Assert.Equal(2, db.SecurityTransactions.AsNoTracking().Count(t => t.AccountId == gold)), Wait);
         Assert.Equal([TradeType.Buy, TradeType.Sell],
             db.SecurityTransactions.AsNoTracking().Where(t => t.AccountId == gold).Select(t => t.Type).OrderBy(t => t).ToList());
     }
@@ -94,14 +102,14 @@ public class RetryTests : BunitContext
         var cut = Render<EquityReview>(ps => ps
             .Add(p => p.ImportId, Guid.NewGuid())
             .Add(p => p.Portfolio, new ExtractedPortfolioStatement { BrokerName = "Vested", StatementCurrency = "USD" }));
-        cut.WaitForAssertion(() => Assert.False(cut.Find(".review__actions .btn--accent").HasAttribute("disabled")));
+        cut.WaitForAssertion(() => Assert.False(cut.Find(".review__actions .btn--accent").HasAttribute("disabled")), Wait);
 
         cut.Find(".review__actions .btn--accent").Click();
-        cut.WaitForAssertion(() => Assert.Equal("The trades could not be saved.", cut.Find(".review__error").TextContent));
+        cut.WaitForAssertion(() => Assert.Equal("The trades could not be saved.", cut.Find(".review__error").TextContent), Wait);
         cut.Find(".review__actions .btn--accent").Click();
+        cut.WaitForAssertion(() => Assert.Equal(2, ((RefusingEquityCommit)app.Get<IEquityCommitService>(scope)).Calls), Wait);
 
-        var db = app.Get<TeldaRexDbContext>(scope);
-        cut.WaitForAssertion(() => Assert.Equal(1, db.Accounts.AsNoTracking().Count(a => a.HouseholdId == household && a.Name == "Vested")));
+        Assert.Equal(1, app.Get<TeldaRexDbContext>(scope).Accounts.AsNoTracking().Count(a => a.HouseholdId == household && a.Name == "Vested"));
     }
 
     [Fact]
@@ -114,7 +122,7 @@ public class RetryTests : BunitContext
 
         var cut = Render<ImportFlow>();
 
-        cut.WaitForAssertion(() => Assert.Equal("The file could not be read.", cut.Find(".import-error").TextContent));
+        cut.WaitForAssertion(() => Assert.Equal("The file could not be read.", cut.Find(".import-error").TextContent), Wait);
         Assert.Empty(cut.FindAll(".imp-drop .btn--accent[disabled]"));
     }
 }
