@@ -11,7 +11,8 @@ public static class InsuranceCategoryExtensions
     /// sales charge is more damaging on them.</summary>
     public static bool HasCashValue(this InsuranceCategory c) => c is
         InsuranceCategory.WholeLife or InsuranceCategory.Endowment or InsuranceCategory.MoneyBack
-            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip;
+            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip
+            or InsuranceCategory.ChildPlan;
 
     /// <summary>True when the cover is renewed term after term: health, top-up, accident and rider
     /// policies.</summary>
@@ -24,13 +25,15 @@ public static class InsuranceCategoryExtensions
     /// <summary>True when the plan has a fixed term and pays a lump sum when it ends.</summary>
     public static bool HasMaturity(this InsuranceCategory c) => c is
         InsuranceCategory.WholeLife or InsuranceCategory.Endowment or InsuranceCategory.MoneyBack
-            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip;
+            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip
+            or InsuranceCategory.ChildPlan;
 
     /// <summary>True for life cover: term insurance and every plan with a cash value.</summary>
     public static bool IsLife(this InsuranceCategory c) => c is
         InsuranceCategory.Term or InsuranceCategory.WholeLife or InsuranceCategory.Endowment
             or InsuranceCategory.MoneyBack
-            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip;
+            or InsuranceCategory.PensionAnnuity or InsuranceCategory.Ulip
+            or InsuranceCategory.ChildPlan;
 
     /// <summary>True when the cover pays medical bills rather than a sum on death — the only categories
     /// whose worth is measured in claims paid rather than in what remains if someone dies early.</summary>

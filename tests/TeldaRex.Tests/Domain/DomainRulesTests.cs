@@ -125,4 +125,12 @@ public class DomainRulesTests
             Assert.True(bytes[i].AsSpan().SequenceCompareTo(bytes[i - 1]) > 0);
         Assert.All(bytes, b => { Assert.Equal(0x70, b[6] & 0xF0); Assert.Equal(0x80, b[8] & 0xC0); });
     }
+
+    [Fact]
+    public void A_child_plan_is_life_cover_that_matures_with_a_cash_value()
+    {
+        Assert.True(InsuranceCategory.ChildPlan.IsLife());
+        Assert.True(InsuranceCategory.ChildPlan.HasMaturity());
+        Assert.True(InsuranceCategory.ChildPlan.HasCashValue());
+    }
 }
